@@ -1,0 +1,24 @@
+namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
+{
+	/// <summary>
+	/// One attribute of a data object: its tag, its stored VR information and its value.
+	/// </summary>
+	public class DataAttribute
+	{
+		public DataAttribute(uint tag, int valueKind, int vr, AttributeValue value)
+		{
+			Tag = tag;
+			ValueKind = valueKind;
+			Vr = vr;
+			Value = value;
+		}
+
+		public uint Tag { get; private set; }
+
+		public int ValueKind { get; private set; }
+
+		public int Vr { get; private set; }
+
+		public AttributeValue Value { get; private set; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
+{
+	public static class DataSetTags
+	{
+		public const uint SOP_CLASS_UID = 0x00080016u;
+		public const uint SOP_INSTANCE_UID = 0x00080018u;
+	}
+}

@@ -1,0 +1,7 @@
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
+{
+	public interface IDataAttributeValue
+	{
+		int NrOfElements { get; }
+	}
+}

@@ -1,0 +1,9 @@
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
+{
+	/// <summary>
+	/// The value of a sequence attribute: its items.
+	/// </summary>
+	public interface IDataObjectArray : IDataAttributeValue
+	{
+	}
+}

@@ -1,0 +1,16 @@
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
+{
+	/// <summary>
+	/// Typed writes. valueKind and vr are the stored VR information: the kind of value held and the index of
+	/// the DICOM VR (AE AS AT CS DA DS DT FL FD IS LO LT OB OW PN SH SL SQ SS ST TM UI UL UN US UT).
+	/// </summary>
+	public interface IDataObjectWriteAccess : IDataObject
+	{
+		/// <summary>removes the attribute; does nothing when it is absent</summary>
+		void RemoveTag(uint tag);
+
+		void SetString(uint tag, int valueKind, int vr, string[] values);
+
+		void SetDataObject(uint tag, int valueKind, int vr, IDataObject[] values);
+	}
+}
