@@ -2,15 +2,8 @@
 
 using System;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Base.Manager;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces.Config.Setting;
-using Zentevik.EvvaVex.Private.Interfaces.Viewing.Process;
-using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Operation;
-using Zentevik.EvvaVex.Public.Base.Foundation.Exceptions;
-using Zentevik.EvvaVex.Public.Base.Foundation.Logging;
-using Zentevik.EvvaVex.Public.Exceptions.ErrorCode;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.Diagnostics;
 
 #endregion
 

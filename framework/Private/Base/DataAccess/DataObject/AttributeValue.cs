@@ -23,10 +23,19 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		{
 			switch (valueKind)
 			{
+				case ValueKind.UInt16:
+				case ValueKind.UInt16Array:
+					return new ArrayValue<ushort>(null);
+				case ValueKind.Int32:
+				case ValueKind.Int32Array:
+					return new ArrayValue<int>(null);
+				case ValueKind.Double:
+				case ValueKind.DoubleArray:
+					return new ArrayValue<double>(null);
 				case ValueKind.DataObjectArray:
-					return new DataObjectArray(new IDataObject[0]);
+					return new DataObjectArray(null);
 				default:
-					return new StringArray(new string[0]);
+					return new StringArray(null);
 			}
 		}
 	}

@@ -1,9 +1,11 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 {
 	/// <summary>
 	/// One attribute of a data object: its tag, its stored VR information and its value.
 	/// </summary>
-	public class DataAttribute
+	public class DataAttribute : IDataAttribute
 	{
 		public DataAttribute(uint tag, int valueKind, int vr, AttributeValue value)
 		{

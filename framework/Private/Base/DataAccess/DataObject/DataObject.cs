@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
@@ -10,7 +13,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 	/// <summary>
 	/// The data object: a typed set of attributes kept in tag order.
 	/// </summary>
-	public class DataObject : IDataObjectReadAccess, IDataObjectWriteAccess, IDataObjectAttributeModify, IPkgDataObject
+	public class DataObject : IDataObjectReadAccess, IDataObjectWriteAccess, IDataObjectModify, IDataObjectAttributeModify, IPkgDataObject
 	{
 		private readonly SortedDictionary<uint, DataAttribute> attributes = new SortedDictionary<uint, DataAttribute>();
 
@@ -33,7 +36,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 
 		public bool IsKindOfType(string objectType)
 		{
-			return Type == objectType;
+			return Dictionary.ZENNETODictionary.IsKindOf(Type, objectType);
 		}
 
 		public bool HasAttribute(uint tag)
@@ -41,14 +44,30 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 			return attributes.ContainsKey(tag);
 		}
 
+		public IDataAttribute GetAttribute(uint tag)
+		{
+			return FindAttribute(tag);
+		}
+
+		public IDataAttributeValue GetAttributeValue(uint tag)
+		{
+			DataAttribute attribute = FindAttribute(tag);
+			return attribute == null ? null : attribute.Value;
+		}
+
 		public string[] GetString(uint tag)
 		{
-			return ((StringArray)GetPresentValue(tag)).Values;
+			return GetValues<string>(tag);
+		}
+
+		public double[] GetDouble(uint tag)
+		{
+			return GetValues<double>(tag);
 		}
 
 		public IDataObject[] GetDataObject(uint tag)
 		{
-			return ((DataObjectArray)GetPresentValue(tag)).Values;
+			return GetValues<IDataObject>(tag);
 		}
 
 		public void RemoveTag(uint tag)
@@ -61,6 +80,21 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 			SetAttribute(new DataAttribute(tag, valueKind, vr, new StringArray(values)));
 		}
 
+		public void SetUInt16(uint tag, int valueKind, int vr, ushort[] values)
+		{
+			SetAttribute(new DataAttribute(tag, valueKind, vr, new ArrayValue<ushort>(values)));
+		}
+
+		public void SetInt32(uint tag, int valueKind, int vr, int[] values)
+		{
+			SetAttribute(new DataAttribute(tag, valueKind, vr, new ArrayValue<int>(values)));
+		}
+
+		public void SetDouble(uint tag, int valueKind, int vr, double[] values)
+		{
+			SetAttribute(new DataAttribute(tag, valueKind, vr, new ArrayValue<double>(values)));
+		}
+
 		public void SetDataObject(uint tag, int valueKind, int vr, IDataObject[] values)
 		{
 			SetAttribute(new DataAttribute(tag, valueKind, vr, new DataObjectArray(values)));
@@ -69,6 +103,16 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public void SetAttributeNoValue(uint tag, int valueKind, int vr)
 		{
 			SetAttribute(new DataAttribute(tag, valueKind, vr, AttributeValue.Empty(valueKind)));
+		}
+
+		public void SetAttributeValue(uint tag, int vr, int length, IDataAttributeValue value)
+		{
+			SetAttribute(new DataAttribute(tag, length, vr, (AttributeValue)value));
+		}
+
+		public void AddAttribute(IDataAttribute attribute)
+		{
+			SetAttribute((DataAttribute)attribute);
 		}
 
 		/// <summary>
@@ -80,20 +124,25 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 			return attributes.TryGetValue(tag, out attribute) ? attribute : null;
 		}
 
-		/// <summary>
-		/// Adds the attribute, replacing one with the same tag.
-		/// </summary>
-		public void SetAttribute(DataAttribute attribute)
+		private void SetAttribute(DataAttribute attribute)
 		{
 			attributes[attribute.Tag] = attribute;
 		}
 
-		private AttributeValue GetPresentValue(uint tag)
+		/// <summary>
+		/// The values as the type asked for; an absent attribute throws NotPresentException.
+		/// </summary>
+		public T[] GetValues<T>(uint tag)
 		{
 			DataAttribute attribute = FindAttribute(tag);
 			if (attribute == null)
 				throw new NotPresentException(string.Format("attribute {0:X8} is not present", tag));
-			return attribute.Value;
+			ArrayValue<T> value = attribute.Value as ArrayValue<T>;
+			if (value != null)
+				return value.Values;
+			// a number held in its DICOM string form (DS, IS) or in another number type
+			return attribute.Value.Elements.Cast<object>()
+				.Select(element => (T)Convert.ChangeType(element, typeof(T), CultureInfo.InvariantCulture)).ToArray();
 		}
 	}
 }

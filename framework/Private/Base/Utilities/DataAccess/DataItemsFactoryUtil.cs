@@ -1,5 +1,7 @@
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
@@ -8,24 +10,21 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 	/// </summary>
 	public static class DataItemsFactoryUtil
 	{
-		private const int UnknownVr = 23;
+		/// <summary>
+		/// A new, empty data object; a null broker stands for the default context.
+		/// </summary>
+		public static IDataObject CreateIDataObject(Broker broker)
+		{
+			return new DataObject();
+		}
 
 		/// <summary>
 		/// Sets a single string value, creating or replacing the attribute; null gives a zero-length value.
 		/// </summary>
 		public static void SetIString(IDataObject dataObject, uint tag, string value)
 		{
-			((IDataObjectWriteAccess)dataObject).SetString(tag, ValueKind.String, StoredVr(dataObject, tag),
+			((IDataObjectWriteAccess)dataObject).SetString(tag, ValueKind.String, Dictionary.ZENNETODictionary.GetVr(tag),
 				value == null ? new string[0] : new string[] { value });
-		}
-
-		/// <summary>
-		/// The VR the attribute is stored with, UN for a new one.
-		/// </summary>
-		private static int StoredVr(IDataObject dataObject, uint tag)
-		{
-			DataAttribute attribute = ((DataObject)dataObject).FindAttribute(tag);
-			return attribute == null ? UnknownVr : attribute.Vr;
 		}
 	}
 }

@@ -15,8 +15,17 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 
 		void Init(string objectType);
 
+		/// <summary>true when the type is objectType or, by the data dictionary, a kind of it</summary>
 		bool IsKindOfType(string objectType);
 
 		bool HasAttribute(uint tag);
+
+		/// <summary>the attribute, or null when absent</summary>
+		IDataAttribute GetAttribute(uint tag);
+
+		/// <summary>the attribute's value, or null when absent</summary>
+		IDataAttributeValue GetAttributeValue(uint tag);
+
+		double[] GetDouble(uint tag);
 	}
 }

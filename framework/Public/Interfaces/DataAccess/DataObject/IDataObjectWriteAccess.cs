@@ -11,6 +11,12 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 
 		void SetString(uint tag, int valueKind, int vr, string[] values);
 
+		void SetUInt16(uint tag, int valueKind, int vr, ushort[] values);
+
+		void SetInt32(uint tag, int valueKind, int vr, int[] values);
+
+		void SetDouble(uint tag, int valueKind, int vr, double[] values);
+
 		void SetDataObject(uint tag, int valueKind, int vr, IDataObject[] values);
 	}
 }

@@ -1,0 +1,36 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
+{
+	/// <summary>
+	/// Typed reads that tolerate a null object and an absent attribute: they give null, or 0 for numbers.
+	/// </summary>
+	public static class DAIUtil
+	{
+		/// <summary>the items of the sequence, the stored items themselves; null when absent</summary>
+		public static IDataObject[] GetDataObjectArrayValue(IDataObject dataObject, uint tag)
+		{
+			return dataObject != null && dataObject.HasAttribute(tag) ? ((IDataObjectReadAccess)dataObject).GetDataObject(tag) : null;
+		}
+
+		/// <summary>the first value, null when absent or empty</summary>
+		public static string GetStringValue(IDataObject dataObject, uint tag)
+		{
+			return FirstValue(dataObject, tag, (values) => values.GetString(tag), null);
+		}
+
+		public static ushort GetUInt16Value(IDataObject dataObject, uint tag)
+		{
+			return FirstValue(dataObject, tag, (values) => ((DataObject)values).GetValues<ushort>(tag), (ushort)0);
+		}
+
+		private static T FirstValue<T>(IDataObject dataObject, uint tag, System.Func<IDataObjectReadAccess, T[]> read, T absent)
+		{
+			if (dataObject == null || !dataObject.HasAttribute(tag))
+				return absent;
+			T[] values = read((IDataObjectReadAccess)dataObject);
+			return values.Length > 0 ? values[0] : absent;
+		}
+	}
+}

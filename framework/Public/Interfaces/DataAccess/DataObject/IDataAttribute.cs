@@ -1,0 +1,9 @@
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
+{
+	/// <summary>
+	/// An attribute with its tag, taken from one data object to be added to another.
+	/// </summary>
+	public interface IDataAttribute
+	{
+	}
+}
