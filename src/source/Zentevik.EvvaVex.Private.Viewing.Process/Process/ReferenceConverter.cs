@@ -271,6 +271,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     sfImage2MFImageMapping = new System.Collections.Hashtable();
                     mfSOPInstance2SOPClassMapping = new System.Collections.Hashtable();
                     mfImage2HashMapping = new System.Collections.Hashtable();
+                    old2NewSopInstanceMapping = new System.Collections.Hashtable();
+                    newSOPInstance2SOPClassMapping = new System.Collections.Hashtable();
 
                     patID2MapCache[pid] = hashCache;
 
@@ -399,6 +401,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 String sfSOPInstanceUID = DAIUtil.GetStringValue(sfImage, (uint)0x80018u);
                 referenceHash[sfFrameNum] = sfSOPInstanceUID;
                 mfImage2HashMapping[mfSOPInstanceUID] = referenceHash;
+                SetmfSOPInstance2mfSOPClassMapping(mfSOPInstanceUID, mfRefSOPClassUID);
             }
         }
 

@@ -28,10 +28,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 					return new ArrayValue<ushort>(null);
 				case ValueKind.Int32:
 				case ValueKind.Int32Array:
-					return new ArrayValue<int>(null);
+					return new Int32Array(null);
 				case ValueKind.Double:
 				case ValueKind.DoubleArray:
-					return new ArrayValue<double>(null);
+					return new DoubleArray(null);
 				case ValueKind.DataObjectArray:
 					return new DataObjectArray(null);
 				default:

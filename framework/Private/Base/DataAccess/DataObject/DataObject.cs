@@ -85,14 +85,24 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 			SetAttribute(new DataAttribute(tag, valueKind, vr, new ArrayValue<ushort>(values)));
 		}
 
+		public void SetInt16(uint tag, int valueKind, int vr, short[] values)
+		{
+			SetAttribute(new DataAttribute(tag, valueKind, vr, new Int16Array(values)));
+		}
+
 		public void SetInt32(uint tag, int valueKind, int vr, int[] values)
 		{
-			SetAttribute(new DataAttribute(tag, valueKind, vr, new ArrayValue<int>(values)));
+			SetAttribute(new DataAttribute(tag, valueKind, vr, new Int32Array(values)));
+		}
+
+		public void SetUInt32(uint tag, int valueKind, int vr, uint[] values)
+		{
+			SetAttribute(new DataAttribute(tag, valueKind, vr, new UInt32Array(values)));
 		}
 
 		public void SetDouble(uint tag, int valueKind, int vr, double[] values)
 		{
-			SetAttribute(new DataAttribute(tag, valueKind, vr, new ArrayValue<double>(values)));
+			SetAttribute(new DataAttribute(tag, valueKind, vr, new DoubleArray(values)));
 		}
 
 		public void SetDataObject(uint tag, int valueKind, int vr, IDataObject[] values)

@@ -2,7 +2,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 {
-	public class StringArray : ArrayValue<string>, IStringArray
+	public class StringArray : ArrayValue<string>, IStringArray, IString
 	{
 		public StringArray(string[] theValues) : base(theValues)
 		{

@@ -14,6 +14,24 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			return dataObject != null && dataObject.HasAttribute(tag) ? ((IDataObjectReadAccess)dataObject).GetDataObject(tag) : null;
 		}
 
+		/// <summary>the value as stored, null when absent</summary>
+		public static IDataAttributeValue GetAttributeValue(IDataObject dataObject, uint tag)
+		{
+			return dataObject == null ? null : dataObject.GetAttributeValue(tag);
+		}
+
+		/// <summary>the values as integers, null when absent</summary>
+		public static int[] GetInt32ArrayValue(IDataObject dataObject, uint tag)
+		{
+			return AllValues<int>(dataObject, tag);
+		}
+
+		/// <summary>the values as floating-point numbers, null when absent</summary>
+		public static double[] GetDoubleArrayValue(IDataObject dataObject, uint tag)
+		{
+			return AllValues<double>(dataObject, tag);
+		}
+
 		/// <summary>the first value, null when absent or empty</summary>
 		public static string GetStringValue(IDataObject dataObject, uint tag)
 		{
@@ -23,6 +41,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static ushort GetUInt16Value(IDataObject dataObject, uint tag)
 		{
 			return FirstValue(dataObject, tag, (values) => ((DataObject)values).GetValues<ushort>(tag), (ushort)0);
+		}
+
+		private static T[] AllValues<T>(IDataObject dataObject, uint tag)
+		{
+			return dataObject != null && dataObject.HasAttribute(tag) ? ((DataObject)dataObject).GetValues<T>(tag) : null;
 		}
 
 		private static T FirstValue<T>(IDataObject dataObject, uint tag, System.Func<IDataObjectReadAccess, T[]> read, T absent)

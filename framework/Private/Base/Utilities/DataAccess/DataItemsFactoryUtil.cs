@@ -1,7 +1,9 @@
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
@@ -16,6 +18,23 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static IDataObject CreateIDataObject(Broker broker)
 		{
 			return new DataObject();
+		}
+
+		/// <summary>
+		/// A new, empty sequence value; a null broker stands for the default context.
+		/// </summary>
+		public static IDataObjectArray CreateIDataObjectArray(Broker broker)
+		{
+			return new DataObjectArray(null);
+		}
+
+		/// <summary>
+		/// A deep copy: the copy's sequences hold copies of the items. The objects of this process all follow the
+		/// ZENNETO dictionary, so a dictionary given and the broker context do not change the copy made.
+		/// </summary>
+		public static IDataObject CopyDataObject(IDataObject dataObject, IDataDictionary dictionary, string brokerContext)
+		{
+			return DICOMCodecUtils.CopyDataObject(dataObject);
 		}
 
 		/// <summary>

@@ -25,7 +25,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			return (AttributeValue)Activator.CreateInstance(value.GetType(), value.Elements.Clone());
 		}
 
-		private static IDataObject CopyDataObject(IDataObject item)
+		internal static IDataObject CopyDataObject(IDataObject item)
 		{
 			DataObject copy = new DataObject();
 			copy.Init(item.Type);

@@ -5,5 +5,18 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 	/// </summary>
 	public interface IDataObjectArray : IDataAttributeValue
 	{
+		/// <summary>the item itself, not a copy</summary>
+		IDataObject get_Element(int index);
+
+		void set_Element(int index, IDataObject item);
+
+		/// <summary>the item itself, not a copy</summary>
+		IDataObject this[int index] { get; }
+
+		/// <summary>makes the sequence hold size empty places</summary>
+		void Init(int size);
+
+		/// <summary>the items from first to last, both included</summary>
+		IDataObject[] GetElementsRange(int first, int last);
 	}
 }

@@ -13,7 +13,11 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 
 		void SetUInt16(uint tag, int valueKind, int vr, ushort[] values);
 
+		void SetInt16(uint tag, int valueKind, int vr, short[] values);
+
 		void SetInt32(uint tag, int valueKind, int vr, int[] values);
+
+		void SetUInt32(uint tag, int valueKind, int vr, uint[] values);
 
 		void SetDouble(uint tag, int valueKind, int vr, double[] values);
 

@@ -4,12 +4,15 @@ using System.Globalization;
 using System.IO;
 using System.Xml;
 
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
+
 namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 {
 	/// <summary>
 	/// A data dictionary read from its XML form: the VR of each attribute and the type each object type is a kind of.
 	/// </summary>
-	public class DataDictionary
+	public class DataDictionary : IDataDictionary, ISopTypeMapping
 	{
 		/// <summary>the DICOM VRs in the order of the VR index used by the stored VR information</summary>
 		private static readonly string[] VrNames = {
@@ -20,6 +23,7 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 
 		private readonly Dictionary<uint, int> vrs = new Dictionary<uint, int>();
 		private readonly Dictionary<string, string> kindOf = new Dictionary<string, string>();
+		private readonly Dictionary<string, string> sopClassTypes = new Dictionary<string, string>();
 
 		public DataDictionary(Stream xml)
 		{
@@ -36,6 +40,8 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 				string baseType = objectType.GetAttribute("kindOf");
 				kindOf[objectType.GetAttribute("name")] = baseType.Length == 0 ? null : baseType;
 			}
+			foreach (XmlElement sopClass in document.DocumentElement.GetElementsByTagName("SopClass"))
+				sopClassTypes[sopClass.GetAttribute("uid")] = sopClass.GetAttribute("type");
 		}
 
 		/// <summary>
@@ -45,6 +51,15 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 		{
 			int vr;
 			return vrs.TryGetValue(tag, out vr) && vr >= 0 ? vr : UnknownVr;
+		}
+
+		/// <summary>
+		/// The object type of the SOP class, null when the dictionary does not know the SOP class.
+		/// </summary>
+		public string SopClassUIDToDataObjectType(string sopClassUID)
+		{
+			string objectType;
+			return sopClassUID != null && sopClassTypes.TryGetValue(sopClassUID, out objectType) ? objectType : null;
 		}
 
 		/// <summary>

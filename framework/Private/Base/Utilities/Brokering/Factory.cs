@@ -1,0 +1,30 @@
+using System;
+
+using Zentevik.EvvaVex.Public.Exceptions;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
+{
+	/// <summary>
+	/// Makes objects of classes known by their configured name.
+	/// </summary>
+	public static class Factory
+	{
+		/// <summary>
+		/// A new instance, made with the constructor without arguments, of the class with the name: a full class
+		/// name, searched in the loaded assemblies, or an assembly-qualified one. FailException when no class has it.
+		/// </summary>
+		public static object CreateInstance(string className)
+		{
+			Type type = Type.GetType(className);
+			foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+			{
+				if (type != null)
+					break;
+				type = assembly.GetType(className);
+			}
+			if (type == null)
+				throw new FailException("no class is named " + className);
+			return Activator.CreateInstance(type);
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository
+{
+	/// <summary>
+	/// A connection to a repository of data objects.
+	/// </summary>
+	public interface IDataRepositoryConnection
+	{
+	}
+}
