@@ -77,7 +77,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             double num2 = attributeValue == null ? 0.0 : attributeValue[selectedFrameNumbers[0] - 1];
             dbLValues[0] = 0.0;
             for (int index = 1; index < selectedFrameNumbers.Length; ++index)
-                dbLValues[index] = attributeValue == null ? 0.0 : attributeValue[selectedFrameNumbers[index] - 1] - (double)(int)num2;
+                dbLValues[index] = attributeValue == null ? 0.0 : attributeValue[selectedFrameNumbers[index] - 1] - num2;
             this.SetDouble(mfImage, tag, dbLValues);
         }
 
@@ -328,7 +328,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (mfImage.HasAttribute(1577061U))
             {
                 IDoubleArray attributeValue = (IDoubleArray)DAIUtil.GetAttributeValue(mfImage, 1577061U);
-                for (int index2 = 0; index2 < index1; ++index2)
+                for (int index2 = 0; index2 <= index1; ++index2)
                     num += attributeValue[index2];
             }
             else if (mfImage.HasAttribute(1577059U))

@@ -38,6 +38,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		}
 
 		/// <summary>
+		/// A new single-string value; a null broker stands for the default context.
+		/// </summary>
+		public static IString CreateIString(string value, Broker broker)
+		{
+			return new StringArray(new string[] { value });
+		}
+
+		/// <summary>
 		/// Sets a single string value, creating or replacing the attribute; null gives a zero-length value.
 		/// </summary>
 		public static void SetIString(IDataObject dataObject, uint tag, string value)

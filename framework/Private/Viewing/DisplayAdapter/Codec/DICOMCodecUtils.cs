@@ -17,6 +17,38 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			return new DataAttribute(attribute.Tag, attribute.ValueKind, attribute.Vr, CopyValue(attribute.Value));
 		}
 
+		/// <summary>
+		/// Replaces, in the object and in the items of its sequences at any depth, every value of the tag that equals
+		/// oldValue (element by element) by a copy of newValue.
+		/// </summary>
+		public static void ReplaceAll(IDataObject dataObject, uint tag, IDataAttributeValue oldValue, IDataAttributeValue newValue)
+		{
+			foreach (uint attributeTag in dataObject.AttributeTags)
+			{
+				DataAttribute attribute = (DataAttribute)dataObject.GetAttribute(attributeTag);
+				DataObjectArray items = attribute.Value as DataObjectArray;
+				if (items != null)
+				{
+					foreach (IDataObject item in items.Values)
+						ReplaceAll(item, tag, oldValue, newValue);
+				}
+				else if (attributeTag == tag
+					&& attribute.Value.Elements.Cast<object>().SequenceEqual(((AttributeValue)oldValue).Elements.Cast<object>()))
+				{
+					((IDataObjectModify)dataObject).AddAttribute(new DataAttribute(tag, attribute.ValueKind, attribute.Vr,
+						CopyValue((AttributeValue)newValue)));
+				}
+			}
+		}
+
+		/// <summary>
+		/// A new sequence value with the items of the sequence but the one given (the same object, not an equal one).
+		/// </summary>
+		public static IDataObjectArray RemoveFromObjectArray(IDataObjectArray sequence, IDataObject item)
+		{
+			return new DataObjectArray(((DataObjectArray)sequence).Values.Where(element => !ReferenceEquals(element, item)).ToArray());
+		}
+
 		private static AttributeValue CopyValue(AttributeValue value)
 		{
 			DataObjectArray items = value as DataObjectArray;

@@ -12,7 +12,7 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 	/// <summary>
 	/// A data dictionary read from its XML form: the VR of each attribute and the type each object type is a kind of.
 	/// </summary>
-	public class DataDictionary : IDataDictionary, ISopTypeMapping
+	public class DataDictionary : IDataDictionary, ISopTypeMapping, IDataDictionaryModule
 	{
 		/// <summary>the DICOM VRs in the order of the VR index used by the stored VR information</summary>
 		private static readonly string[] VrNames = {
@@ -24,6 +24,7 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 		private readonly Dictionary<uint, int> vrs = new Dictionary<uint, int>();
 		private readonly Dictionary<string, string> kindOf = new Dictionary<string, string>();
 		private readonly Dictionary<string, string> sopClassTypes = new Dictionary<string, string>();
+		private readonly Dictionary<string, ModuleDefinition> modules = new Dictionary<string, ModuleDefinition>();
 
 		public DataDictionary(Stream xml)
 		{
@@ -42,6 +43,12 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 			}
 			foreach (XmlElement sopClass in document.DocumentElement.GetElementsByTagName("SopClass"))
 				sopClassTypes[sopClass.GetAttribute("uid")] = sopClass.GetAttribute("type");
+			foreach (XmlElement module in document.DocumentElement.GetElementsByTagName("Module"))
+			{
+				uint[] tags = Array.ConvertAll(module.GetAttribute("attributes").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries),
+					tag => uint.Parse(tag, NumberStyles.HexNumber));
+				modules[module.GetAttribute("name")] = new ModuleDefinition(tags);
+			}
 		}
 
 		/// <summary>
@@ -60,6 +67,15 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 		{
 			string objectType;
 			return sopClassUID != null && sopClassTypes.TryGetValue(sopClassUID, out objectType) ? objectType : null;
+		}
+
+		/// <summary>
+		/// The module of the name, null when the dictionary has none.
+		/// </summary>
+		public IDataModuleDefinition GetModuleDefinition(string moduleName)
+		{
+			ModuleDefinition module;
+			return modules.TryGetValue(moduleName, out module) ? module : null;
 		}
 
 		/// <summary>
