@@ -9,6 +9,8 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public const int UInt16Array = 4;
 		public const int Int32 = 5;
 		public const int Int32Array = 6;
+		/// <summary>bulk data (OB, OW) held as bytes</summary>
+		public const int ByteArray = 12;
 		public const int Double = 13;
 		public const int DoubleArray = 14;
 		public const int String = 15;

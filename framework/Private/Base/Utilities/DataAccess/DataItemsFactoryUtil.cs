@@ -12,6 +12,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 	/// </summary>
 	public static class DataItemsFactoryUtil
 	{
+		private const int UsVr = 24;
+
 		/// <summary>
 		/// A new, empty data object; a null broker stands for the default context.
 		/// </summary>
@@ -43,6 +45,24 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static IString CreateIString(string value, Broker broker)
 		{
 			return new StringArray(new string[] { value });
+		}
+
+		/// <summary>
+		/// Sets bulk data (pixel or overlay data), with the dictionary's VR, replacing what is there; a null broker
+		/// stands for the default context.
+		/// </summary>
+		public static void SetIBulkData(IDataObjectWriteAccess dataObject, uint tag, byte[] data, Broker broker)
+		{
+			((IDataObjectModify)dataObject).AddAttribute(new DataAttribute(tag, ValueKind.ByteArray,
+				Dictionary.ZENNETODictionary.GetVr(tag), new ArrayValue<byte>(data)));
+		}
+
+		/// <summary>
+		/// Sets a single US value, creating or replacing the attribute.
+		/// </summary>
+		public static void SetIUInt16(IDataObjectWriteAccess dataObject, uint tag, ushort value)
+		{
+			dataObject.SetUInt16(tag, ValueKind.UInt16, UsVr, new ushort[] { value });
 		}
 
 		/// <summary>
