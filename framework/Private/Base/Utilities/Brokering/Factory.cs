@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using Zentevik.EvvaVex.Public.Exceptions;
 
@@ -15,13 +16,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
 		/// </summary>
 		public static object CreateInstance(string className)
 		{
-			Type type = Type.GetType(className);
-			foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-			{
-				if (type != null)
-					break;
-				type = assembly.GetType(className);
-			}
+			Type type = Type.GetType(className)
+				?? AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(className)).FirstOrDefault(found => found != null);
 			if (type == null)
 				throw new FailException("no class is named " + className);
 			return Activator.CreateInstance(type);

@@ -53,9 +53,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		/// <summary>
 		/// An overlay plane held in words of bulk data of its own, as one-bit overlay data: the bit at highBit of each
-		/// word of bitsAllocated bits under the tag, of the frame (-1: of all frames), packed eight pixels a byte. The
-		/// plane is one bit of each word whatever bitsStored, aligned and packed at that. Null, and Ok false, when the
-		/// object holds no bulk data under the tag.
+		/// word of bitsAllocated bits under the tag, of the frame (-1: of all frames), packed eight pixels a byte.
+		/// Whatever bitsStored, the plane is one bit of each word, so it comes aligned and packed. Null, and Ok false,
+		/// when the object holds no bulk data under the tag.
 		/// </summary>
 		public object GetPixels(int frame, int bitsAllocated, int bitsStored, int highBit, uint pixelTag, bool aligned, bool packed)
 		{
