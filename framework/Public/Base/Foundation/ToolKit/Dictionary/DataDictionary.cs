@@ -4,12 +4,15 @@ using System.Globalization;
 using System.IO;
 using System.Xml;
 
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
+
 namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 {
 	/// <summary>
 	/// A data dictionary read from its XML form: the VR of each attribute and the type each object type is a kind of.
 	/// </summary>
-	public class DataDictionary
+	public class DataDictionary : IDataDictionary, ISopTypeMapping, IDataDictionaryModule
 	{
 		/// <summary>the DICOM VRs in the order of the VR index used by the stored VR information</summary>
 		private static readonly string[] VrNames = {
@@ -20,6 +23,8 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 
 		private readonly Dictionary<uint, int> vrs = new Dictionary<uint, int>();
 		private readonly Dictionary<string, string> kindOf = new Dictionary<string, string>();
+		private readonly Dictionary<string, string> sopClassTypes = new Dictionary<string, string>();
+		private readonly Dictionary<string, ModuleDefinition> modules = new Dictionary<string, ModuleDefinition>();
 
 		public DataDictionary(Stream xml)
 		{
@@ -36,6 +41,14 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 				string baseType = objectType.GetAttribute("kindOf");
 				kindOf[objectType.GetAttribute("name")] = baseType.Length == 0 ? null : baseType;
 			}
+			foreach (XmlElement sopClass in document.DocumentElement.GetElementsByTagName("SopClass"))
+				sopClassTypes[sopClass.GetAttribute("uid")] = sopClass.GetAttribute("type");
+			foreach (XmlElement module in document.DocumentElement.GetElementsByTagName("Module"))
+			{
+				uint[] tags = Array.ConvertAll(module.GetAttribute("attributes").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries),
+					tag => uint.Parse(tag, NumberStyles.HexNumber));
+				modules[module.GetAttribute("name")] = new ModuleDefinition(tags);
+			}
 		}
 
 		/// <summary>
@@ -45,6 +58,24 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 		{
 			int vr;
 			return vrs.TryGetValue(tag, out vr) && vr >= 0 ? vr : UnknownVr;
+		}
+
+		/// <summary>
+		/// The object type of the SOP class, null when the dictionary does not know the SOP class.
+		/// </summary>
+		public string SopClassUIDToDataObjectType(string sopClassUID)
+		{
+			string objectType;
+			return sopClassUID != null && sopClassTypes.TryGetValue(sopClassUID, out objectType) ? objectType : null;
+		}
+
+		/// <summary>
+		/// The module of the name, null when the dictionary has none.
+		/// </summary>
+		public IDataModuleDefinition GetModuleDefinition(string moduleName)
+		{
+			ModuleDefinition module;
+			return modules.TryGetValue(moduleName, out module) ? module : null;
 		}
 
 		/// <summary>
