@@ -115,9 +115,9 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 			SetAttribute(new DataAttribute(tag, valueKind, vr, AttributeValue.Empty(valueKind)));
 		}
 
-		public void SetAttributeValue(uint tag, int vr, int length, IDataAttributeValue value)
+		public void SetAttributeValue(uint tag, int valueKind, int vr, IDataAttributeValue value)
 		{
-			SetAttribute(new DataAttribute(tag, length, vr, (AttributeValue)value));
+			SetAttribute(new DataAttribute(tag, valueKind, vr, (AttributeValue)value));
 		}
 
 		public void AddAttribute(IDataAttribute attribute)

@@ -6,6 +6,6 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 		void SetAttributeNoValue(uint tag, int valueKind, int vr);
 
 		/// <summary>sets a value taken from another attribute, with that attribute's stored VR information</summary>
-		void SetAttributeValue(uint tag, int vr, int length, IDataAttributeValue value);
+		void SetAttributeValue(uint tag, int valueKind, int vr, IDataAttributeValue value);
 	}
 }

@@ -6,14 +6,14 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
 	public static class Representation
 	{
 		/// <summary>
-		/// The stored VR information of an attribute: its VR index and its value-kind code (length), as
+		/// The stored VR information of an attribute: its value-kind code and its VR index, in the order
 		/// SetAttributeValue takes them.
 		/// </summary>
-		public static void GetStoredVRInformation(IDataObject dataObject, uint tag, out int vr, out int length)
+		public static void GetStoredVRInformation(IDataObject dataObject, uint tag, out int valueKind, out int vr)
 		{
 			DataAttribute attribute = ((DataObject)dataObject).FindAttribute(tag);
+			valueKind = attribute.ValueKind;
 			vr = attribute.Vr;
-			length = attribute.ValueKind;
 		}
 	}
 }
