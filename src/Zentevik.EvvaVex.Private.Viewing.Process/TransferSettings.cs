@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -12,6 +13,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 	/// </summary>
 	public class TransferSettings : ITransferSettings
 	{
+		/// <summary>the mode of objects the settings give no mode for: a processed image</summary>
+		private const int ProcessedImageMode = 12;
+
 		private readonly IDataObject settings;
 
 		public TransferSettings(IDataObject theSettings)
@@ -22,6 +26,37 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		public bool ApplyPreferredPS
 		{
 			get { return IsTrue(BaseSettingsFields.ApplyPreferredPS); }
+		}
+
+		public bool SF2MFConversionRequired
+		{
+			get { return IsTrue(BaseSettingsFields.SF2MFConversionRequired); }
+		}
+
+		/// <summary>
+		/// The value from the first per-object-type item of the type (of the SOP class, or of any class when the
+		/// item names none) that holds the tag, else the general value; null when neither is set.
+		/// </summary>
+		public string GetStringValue(string objectType, string sopClassUid, uint tag)
+		{
+			IDataObject[] items = DAIUtil.GetDataObjectArrayValue(settings, (uint)BaseSettingsFields.ObjectTypeSettings);
+			if (objectType != null && items != null)
+			{
+				foreach (IDataObject item in items)
+				{
+					string itemSopClassUid = DAIUtil.GetStringValue(item, DataSetTags.SOP_CLASS_UID);
+					if (item.Type == objectType && (itemSopClassUid == null || itemSopClassUid == sopClassUid) && item.HasAttribute(tag))
+						return DAIUtil.GetStringValue(item, tag);
+				}
+			}
+			return DAIUtil.GetStringValue(settings, tag);
+		}
+
+		public int GetProcessingMode(IDataObject dataObject)
+		{
+			string mode = GetStringValue(dataObject.Type, DAIUtil.GetStringValue(dataObject, DataSetTags.SOP_CLASS_UID),
+				(uint)BaseSettingsFields.ProcessingMode);
+			return mode == null ? ProcessedImageMode : Int32.Parse(mode, CultureInfo.InvariantCulture);
 		}
 
 		private bool IsTrue(BaseSettingsFields field)

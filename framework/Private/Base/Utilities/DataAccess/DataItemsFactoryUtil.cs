@@ -1,5 +1,6 @@
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 
@@ -16,6 +17,17 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static IDataObject CreateIDataObject(Broker broker)
 		{
 			return new DataObject();
+		}
+
+		/// <summary>
+		/// A new, empty data object of the object type. The objects of this process all follow the ZENNETO
+		/// dictionary, so a dictionary given and the broker context do not change the object made.
+		/// </summary>
+		public static IDataObject CreateDataObject(string objectType, IDataDictionary dictionary, string brokerContext)
+		{
+			IDataObject dataObject = new DataObject();
+			dataObject.Init(objectType);
+			return dataObject;
 		}
 
 		/// <summary>

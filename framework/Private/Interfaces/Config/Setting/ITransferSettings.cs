@@ -1,3 +1,5 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
 namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 {
 	/// <summary>
@@ -7,5 +9,16 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 	{
 		/// <summary>true when the preferred presentation state is applied to the images sent</summary>
 		bool ApplyPreferredPS { get; }
+
+		/// <summary>true when single-frame images are converted to multi-frame images</summary>
+		bool SF2MFConversionRequired { get; }
+
+		/// <summary>
+		/// The setting under the tag for objects of the type and SOP class, else the general one; null when not set.
+		/// </summary>
+		string GetStringValue(string objectType, string sopClassUid, uint tag);
+
+		/// <summary>the processing mode for the object (the mode numbers of the attribute converter)</summary>
+		int GetProcessingMode(IDataObject dataObject);
 	}
 }

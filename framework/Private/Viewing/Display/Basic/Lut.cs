@@ -1,0 +1,19 @@
+using System;
+
+namespace Zentevik.EvvaVex.Private.Viewing.Display.Basic
+{
+	/// <summary>
+	/// A lookup table: the output values for the inputs from FirstIndex on.
+	/// </summary>
+	public class Lut
+	{
+		/// <summary>the bits of each output value, 0 when not known</summary>
+		public int Depth { get; set; }
+
+		/// <summary>the output values, a byte[] or a ushort[]</summary>
+		public Array LutData { get; set; }
+
+		/// <summary>the first input value mapped</summary>
+		public int FirstIndex { get; set; }
+	}
+}

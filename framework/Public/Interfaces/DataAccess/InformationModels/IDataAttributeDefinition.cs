@@ -1,0 +1,7 @@
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
+{
+	public interface IDataAttributeDefinition
+	{
+		uint Tag { get; }
+	}
+}

@@ -1,0 +1,134 @@
+using Xunit;
+
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+
+namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
+{
+	public class LutConverterTests
+	{
+		private const string MRImageStorage = "1.2.840.10008.5.1.4.1.1.4";
+		private const uint SOPClass = 0x00080016u;
+		private const uint Photometric = 0x00280004u;
+		private const uint BitsStored = 0x00280101u;
+		private const uint WindowCenter = 0x00281050u;
+		private const uint WindowWidth = 0x00281051u;
+		private const uint Intercept = 0x00281052u;
+		private const uint Slope = 0x00281053u;
+		private const uint VoiLuts = 0x00283010u;
+		private const uint RealWorldValueMapping = 0x00409096u;
+		private const uint RealWorldIntercept = 0x00409224u;
+		private const uint RealWorldSlope = 0x00409225u;
+		private const uint ModalityTrafos = 0x20011068u;
+		private const uint PresentationLuts = 0x20500010u;
+		private const uint PresentationShape = 0x20500020u;
+
+		private static DataObject ZennetoMRImage()
+		{
+			return ConverterTests.Make("MRImage",
+				ModalityTrafos, new IDataObject[] { ConverterTests.Make("ModalityGLTrafo", Slope, new[] { 2.0 }, Intercept, new[] { -100.0 }) },
+				VoiLuts, new IDataObject[] { ConverterTests.Make("VOILUT", WindowCenter, new[] { 300.0 }, WindowWidth, new[] { 400.0 }) },
+				PresentationShape, "INVERSE");
+		}
+
+		[Fact]
+		public void ToDICOM99ImageWritesTheMergedVOI()
+		{
+			// an MR image with the EKG switch on: the rescale is folded into the window and kept as a real world value mapping
+			DataObject settings = ConverterTests.Make("Settings", 0x30011002u, "0", 0x30011001u,
+				new IDataObject[] { ConverterTests.Make("MRImage", 0x30011005u, "TRUE") });
+			DataObject dicom = ConverterTests.Make("MRImage", SOPClass, MRImageStorage, BitsStored, (ushort)12);
+			new LutConverter(ZennetoMRImage(), dicom, new TransferSettings(settings)).ToDICOM99Image();
+
+			Assert.Equal(new[] { 200.0 }, dicom.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 200.0 }, dicom.GetDouble(WindowWidth));
+			IDataObject mapping = Assert.Single(dicom.GetDataObject(RealWorldValueMapping));
+			Assert.Equal(new[] { 2.0 }, mapping.GetDouble(RealWorldSlope));
+			Assert.Equal(new[] { -100.0 }, mapping.GetDouble(RealWorldIntercept));
+			Assert.False(dicom.HasAttribute(Slope) || dicom.HasAttribute(Intercept));
+			Assert.Equal("MONOCHROME1", DAIUtil.GetStringValue(dicom, Photometric));
+
+			// without the switch the rescale stays a rescale, the window is kept as it is; mode 2 keeps the photometry
+			settings = ConverterTests.Make("Settings", 0x30011002u, "2");
+			dicom = ConverterTests.Make("MRImage", SOPClass, MRImageStorage, BitsStored, (ushort)12);
+			new LutConverter(ZennetoMRImage(), dicom, new TransferSettings(settings)).ToDICOM99Image();
+
+			Assert.Equal(new[] { 300.0 }, dicom.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 400.0 }, dicom.GetDouble(WindowWidth));
+			Assert.Equal(new[] { 2.0 }, dicom.GetDouble(Slope));
+			Assert.Equal(new[] { -100.0 }, dicom.GetDouble(Intercept));
+			Assert.False(dicom.HasAttribute(RealWorldValueMapping) || dicom.HasAttribute(Photometric));
+		}
+
+		[Fact]
+		public void ToDICOM2000PSWritesAnInvertedPresentationLut()
+		{
+			DataObject ps = ConverterTests.Make("PresentationState");
+			PresentationGLTrafo inverse = new PresentationGLTrafo();
+			inverse.Inverse = true;
+			inverse.AddLut(GLTrafoUtilsTests.MakeLut(8, new byte[] { 0, 100, 255 }));
+			new ZENNETOCodec(ps).PresentationGLTrafo = inverse;
+
+			new LutConverter(ps, ps).ToDICOM2000PS();
+
+			Assert.False(ps.HasAttribute(PresentationShape));
+			DataObject lut = (DataObject)Assert.Single(ps.GetDataObject(PresentationLuts));
+			Assert.Equal(new ushort[] { 255, 155, 0 }, lut.GetValues<ushort>(0x00283006u));
+			Assert.Equal(new ushort[] { 3, 0, 8 }, lut.GetValues<ushort>(0x00283002u));
+
+			// no presentation trafo: DICOM gets the identity shape
+			DataObject dicom = ConverterTests.Make("PresentationState");
+			new LutConverter(ConverterTests.Make("PresentationState"), dicom).ToDICOM2000PS();
+			Assert.Equal(new uint[] { PresentationShape }, dicom.AttributeTags);
+			Assert.Equal("IDENTITY", DAIUtil.GetStringValue(dicom, PresentationShape));
+		}
+
+		[Fact]
+		public void FromDICOM99ImageOfAMonochrome1ImageSetsInverse()
+		{
+			DataObject dicom = ConverterTests.Make("CTImage", Photometric, "MONOCHROME1", Slope, "1", Intercept, "-1024",
+				WindowCenter, "40", WindowWidth, "400");
+			DataObject zenneto = ConverterTests.Make("CTImage");
+
+			new LutConverter(zenneto, dicom).FromDICOM99Image();
+
+			IDataObject modality = Assert.Single(zenneto.GetDataObject(ModalityTrafos));
+			Assert.Equal(new[] { 1.0 }, modality.GetDouble(Slope));
+			Assert.Equal(new[] { -1024.0 }, modality.GetDouble(Intercept));
+			IDataObject voi = Assert.Single(zenneto.GetDataObject(VoiLuts));
+			Assert.Equal(new[] { 40.0 }, voi.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 400.0 }, voi.GetDouble(WindowWidth));
+			Assert.Equal("INVERSE", DAIUtil.GetStringValue(zenneto, PresentationShape));
+
+			// a presentation shape in the private PS is taken as it is
+			DataObject privatePS = ConverterTests.Make("PresentationState", PresentationShape, "IDENTITY");
+			dicom = ConverterTests.Make("CTImage", Photometric, "MONOCHROME1", 0x20019000u, new IDataObject[] { privatePS });
+			zenneto = ConverterTests.Make("CTImage");
+			new LutConverter(zenneto, dicom).FromDICOM99Image();
+			Assert.Equal(new uint[] { PresentationShape }, zenneto.AttributeTags);
+			Assert.Equal("IDENTITY", DAIUtil.GetStringValue(zenneto, PresentationShape));
+		}
+
+		[Fact]
+		public void RecalculateVoiReplacesARealWorldValueMappingByTheModalityTrafo()
+		{
+			// window 100/50 through slope 2, intercept 10: 100 / 2 + 10 = 60, 50 / 2 = 25
+			DataObject mapping = ConverterTests.Make("LinearRealWorldValueMapping", RealWorldSlope, new[] { 2.0 }, RealWorldIntercept, new[] { 10.0 });
+			DataObject image = ConverterTests.Make("MRImage", Slope, "1", Intercept, "0", WindowCenter, "100", WindowWidth, "50",
+				RealWorldValueMapping, new IDataObject[] { mapping });
+
+			new LutConverter(image, image).RecalculateVoi();
+
+			Assert.Equal(new uint[] { WindowCenter, WindowWidth }, image.AttributeTags);
+			Assert.Equal(new[] { 60.0 }, image.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 25.0 }, image.GetDouble(WindowWidth));
+
+			DataObject ct = ConverterTests.Make("CTImage", WindowCenter, "100", RealWorldValueMapping, new IDataObject[] { mapping });
+			new LutConverter(ct, ct).RecalculateVoi();
+			Assert.Equal(new uint[] { WindowCenter, RealWorldValueMapping }, ct.AttributeTags);
+		}
+	}
+}
