@@ -18,6 +18,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 		private readonly IDataObject settings;
 
+		/// <summary>
+		/// The directions of a transfer.
+		/// </summary>
+		public static class ProcessingTaskEnum
+		{
+			public const int FromZennetoObject = 0;
+			public const int FromZennetoObject_And_AttachToReceivedDicomObject = 1;
+			public const int FromDicomObject = 2;
+			public const int FromDicomObject_And_AttachToReceivedZennetoObject = 3;
+		}
+
 		public TransferSettings(IDataObject theSettings)
 		{
 			settings = theSettings;
@@ -26,6 +37,24 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		public bool ApplyPreferredPS
 		{
 			get { return IsTrue(BaseSettingsFields.ApplyPreferredPS); }
+		}
+
+		/// <summary>the direction the settings name, FromZennetoObject (an export) when they name none</summary>
+		public int ProcessingTask
+		{
+			get
+			{
+				string task = DAIUtil.GetStringValue(settings, (uint)BaseSettingsFields.ProcessingTask);
+				return task == null ? ProcessingTaskEnum.FromZennetoObject : Int32.Parse(task, CultureInfo.InvariantCulture);
+			}
+		}
+
+		/// <summary>
+		/// The name of a processing mode for messages.
+		/// </summary>
+		public static string GetModeString(int mode)
+		{
+			return "processing mode " + mode.ToString(CultureInfo.InvariantCulture);
 		}
 
 		public bool SF2MFConversionRequired

@@ -18,5 +18,8 @@ namespace Zentevik.EvvaVex.Public.Exceptions
 		public FailException(string message, Exception innerException) : base(message, innerException)
 		{
 		}
+
+		/// <summary>the code of the error that made the operation fail</summary>
+		public int ErrorCode { get; set; }
 	}
 }

@@ -16,10 +16,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
     using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Log;
     using Zentevik.EvvaVex.Public.Exceptions;
     using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-    using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Exceptions;
     using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
     using Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities;
-    using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.DisplayedArea;
     using System;
     using System.Collections.Generic;
     using System.Drawing;
@@ -111,7 +109,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         public override void ToDICOM99Image()
         {
-
+            ConvertZENNETO2DICOMShutters(zennetoObject, false);
             MoveDisplayShutterAttributesToDicom(false,false);
 
             ConvertZENNETO2DICOMShutters(dicomObject, false);
@@ -126,6 +124,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         public override void ToDICOM99ExtendedImage()
         {
             CopyToDicomPrivatePs(PS_SHUTTER_SEQUENCE);
+            ConvertZENNETO2DICOMShutters(zennetoObject, false);
             MoveDisplayShutterAttributesToDicom(true,false);
             ConvertZENNETO2DICOMShutters(dicomObject, false);
 

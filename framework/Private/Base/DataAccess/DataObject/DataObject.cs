@@ -7,6 +7,7 @@ using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 {
@@ -32,6 +33,14 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public virtual void Init(string objectType)
 		{
 			Type = objectType;
+		}
+
+		public void InitFrom(IDataObject source)
+		{
+			Init(source.Type);
+			attributes.Clear();
+			foreach (uint tag in source.AttributeTags)
+				AddAttribute(DICOMCodecUtils.CopyDataAttribute(source.GetAttribute(tag)));
 		}
 
 		public bool IsKindOfType(string objectType)

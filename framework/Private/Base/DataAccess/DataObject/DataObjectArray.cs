@@ -10,5 +10,20 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public DataObjectArray(IDataObject[] theValues) : base(theValues)
 		{
 		}
+
+		public int Capacity
+		{
+			get { return Values.Length; }
+		}
+
+		public IDataObject get_Element(int index)
+		{
+			return Values[index];
+		}
+
+		public IDataObject GetElement(int index)
+		{
+			return get_Element(index);
+		}
 	}
 }

@@ -5,10 +5,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 	/// </summary>
 	public static class ValueKind
 	{
+		public const int Int16Array = 2;
 		public const int UInt16 = 3;
 		public const int UInt16Array = 4;
 		public const int Int32 = 5;
 		public const int Int32Array = 6;
+		public const int SingleArray = 12;
 		public const int Double = 13;
 		public const int DoubleArray = 14;
 		public const int String = 15;

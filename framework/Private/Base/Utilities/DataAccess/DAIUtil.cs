@@ -25,6 +25,23 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			return FirstValue(dataObject, tag, (values) => ((DataObject)values).GetValues<ushort>(tag), (ushort)0);
 		}
 
+		public static short GetInt16Value(IDataObject dataObject, uint tag)
+		{
+			return FirstValue(dataObject, tag, (values) => ((DataObject)values).GetValues<short>(tag), (short)0);
+		}
+
+		/// <summary>all values, null when absent</summary>
+		public static string[] GetStringArrayValue(IDataObject dataObject, uint tag)
+		{
+			return dataObject != null && dataObject.HasAttribute(tag) ? ((IDataObjectReadAccess)dataObject).GetString(tag) : null;
+		}
+
+		/// <summary>true when one of the values is the string</summary>
+		public static bool ContainsString(IStringArray values, string value)
+		{
+			return System.Array.IndexOf(((StringArray)values).Values, value) >= 0;
+		}
+
 		private static T FirstValue<T>(IDataObject dataObject, uint tag, System.Func<IDataObjectReadAccess, T[]> read, T absent)
 		{
 			if (dataObject == null || !dataObject.HasAttribute(tag))

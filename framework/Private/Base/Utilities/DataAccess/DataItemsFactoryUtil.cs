@@ -11,6 +11,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 	/// </summary>
 	public static class DataItemsFactoryUtil
 	{
+		private const int SQVr = 17;
+
 		/// <summary>
 		/// A new, empty data object; a null broker stands for the default context.
 		/// </summary>
@@ -28,6 +30,27 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			IDataObject dataObject = new DataObject();
 			dataObject.Init(objectType);
 			return dataObject;
+		}
+
+		public static void SetIUInt16(IDataObjectWriteAccess dataObject, uint tag, ushort value)
+		{
+			dataObject.SetUInt16(tag, ValueKind.UInt16, Dictionary.ZENNETODictionary.GetVr(tag), new ushort[] { value });
+		}
+
+		public static void SetIInt32(IDataObjectWriteAccess dataObject, uint tag, int value)
+		{
+			dataObject.SetInt32(tag, ValueKind.Int32, Dictionary.ZENNETODictionary.GetVr(tag), new int[] { value });
+		}
+
+		public static void SetIInt16(IDataObjectWriteAccess dataObject, uint tag, short value)
+		{
+			((IDataObjectAttributeModify)dataObject).SetAttributeValue(tag, Dictionary.ZENNETODictionary.GetVr(tag), ValueKind.Int16Array,
+				new Int16Array(new short[] { value }));
+		}
+
+		public static void SetIDataObjectArray(IDataObjectWriteAccess dataObject, uint tag, IDataObject[] items)
+		{
+			dataObject.SetDataObject(tag, ValueKind.DataObjectArray, SQVr, items);
 		}
 
 		/// <summary>

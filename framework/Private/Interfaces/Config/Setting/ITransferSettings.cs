@@ -10,6 +10,9 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 		/// <summary>true when the preferred presentation state is applied to the images sent</summary>
 		bool ApplyPreferredPS { get; }
 
+		/// <summary>the direction of the running transfer, one of TransferSettings.ProcessingTaskEnum</summary>
+		int ProcessingTask { get; }
+
 		/// <summary>true when single-frame images are converted to multi-frame images</summary>
 		bool SF2MFConversionRequired { get; }
 

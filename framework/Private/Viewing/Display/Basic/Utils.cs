@@ -9,5 +9,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Basic
 		{
 			return Log.ObjectInfo.ToString(anObject);
 		}
+
+		public static bool IsNullOrEmpty<T>(T[] array)
+		{
+			return array == null || array.Length == 0;
+		}
 	}
 }

@@ -1,8 +1,10 @@
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.ReferencedImageSequence;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 {
@@ -18,6 +20,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		private const uint ColumnsTag = 0x00280011u;
 		private const uint BitsAllocatedTag = 0x00280100u;
 		private const uint BitsStoredTag = 0x00280101u;
+		private const uint NumberOfFramesTag = 0x00280008u;
+		private const uint ReferencedSeriesSequenceTag = 0x00081115u;
+		private const int ISVr = 9;
+		private const int FLVr = 7;
 
 		/// <summary>true while lookups may reach beyond the object's own attributes</summary>
 		protected bool recursion = true;
@@ -62,6 +68,26 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 			get { return GetString(DataSetTags.SOP_CLASS_UID); }
 			set { DataItemsFactoryUtil.SetIString(dataObject, DataSetTags.SOP_CLASS_UID, value); }
+		}
+
+		public string SOPInstanceUID
+		{
+			get { return GetString(DataSetTags.SOP_INSTANCE_UID); }
+		}
+
+		public int NumberOfFrames
+		{
+			get { return HasAttribute(NumberOfFramesTag) ? GetValues<int>(NumberOfFramesTag)[0] : Fail<int>(); }
+		}
+
+		/// <summary>the Referenced Series Sequence; the read fails when it is absent</summary>
+		public SeriesReferences SeriesReferences
+		{
+			get
+			{
+				IDataObject[] items = GetObjectArray(ReferencedSeriesSequenceTag);
+				return items == null ? null : new SeriesReferences(items);
+			}
 		}
 
 		public string PhotometricInterpretation
@@ -168,6 +194,55 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		public string GetString(uint tag)
 		{
 			return DAIUtil.GetStringValue(dataObject, tag) ?? Fail<string>();
+		}
+
+		public void SetString(uint tag, string value)
+		{
+			DataItemsFactoryUtil.SetIString(dataObject, tag, value);
+		}
+
+		public ushort GetUInt16(uint tag)
+		{
+			return HasAttribute(tag) ? DAIUtil.GetUInt16Value(dataObject, tag) : Fail<ushort>();
+		}
+
+		public void SetUInt16(uint tag, ushort value)
+		{
+			DataItemsFactoryUtil.SetIUInt16((IDataObjectWriteAccess)dataObject, tag, value);
+		}
+
+		public int GetInt32(uint tag)
+		{
+			return HasAttribute(tag) ? GetValues<int>(tag)[0] : Fail<int>();
+		}
+
+		public int[] GetInt32Array(uint tag)
+		{
+			return HasAttribute(tag) ? GetValues<int>(tag) : Fail<int[]>();
+		}
+
+		/// <summary>writes the integers as an IS (integer string) value</summary>
+		public void SetInt32StringArray(uint tag, int[] values)
+		{
+			((IDataObjectWriteAccess)dataObject).SetString(tag, ValueKind.StringArray, ISVr,
+				System.Array.ConvertAll(values, value => value.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+		}
+
+		/// <summary>the floats; the read fails when they are absent or not as many as expected</summary>
+		public float[] GetSingleArray(uint tag, int expectedCount)
+		{
+			float[] values = HasAttribute(tag) ? GetValues<float>(tag) : null;
+			return values != null && values.Length == expectedCount ? values : Fail<float[]>();
+		}
+
+		public void SetSingleArray(uint tag, float[] values)
+		{
+			((IDataObjectAttributeModify)dataObject).SetAttributeValue(tag, FLVr, ValueKind.SingleArray, new SingleArray(values));
+		}
+
+		private T[] GetValues<T>(uint tag)
+		{
+			return ((DataObject)dataObject).GetValues<T>(tag);
 		}
 
 		/// <summary>the items of the sequence, the stored items themselves; the read fails when it is absent</summary>

@@ -17,6 +17,27 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			return new DataAttribute(attribute.Tag, attribute.ValueKind, attribute.Vr, CopyValue(attribute.Value));
 		}
 
+		/// <summary>
+		/// A deep copy of the data object, for the broker context named.
+		/// </summary>
+		public static IDataObject DeepCopyDataObject(IDataObject dataObject, string brokerContext)
+		{
+			return CopyDataObject(dataObject);
+		}
+
+		/// <summary>
+		/// True when one of the objects holds the tag. With all, true only when every object holds it; with
+		/// nested, the items of their sequences are searched too.
+		/// </summary>
+		public static bool HasAttribute(IDataObject[] dataObjects, uint tag, bool all, bool nested)
+		{
+			Func<IDataObject, bool> holds = null;
+			holds = item => item.HasAttribute(tag) || nested && item.AttributeTags
+				.Select(itemTag => item.GetAttributeValue(itemTag) as DataObjectArray)
+				.Any(items => items != null && items.Values.Any(holds));
+			return all ? dataObjects.All(holds) : dataObjects.Any(holds);
+		}
+
 		private static AttributeValue CopyValue(AttributeValue value)
 		{
 			DataObjectArray items = value as DataObjectArray;

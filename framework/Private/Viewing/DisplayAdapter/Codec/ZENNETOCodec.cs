@@ -2,6 +2,8 @@ using System.Linq;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Draw;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.ReferencedImageSequence;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
@@ -13,6 +15,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 	{
 		private const uint DisplayedAreaSelectionSequenceTag = 0x0070005Au;
 		private const uint ModalityGLTrafoSequenceTag = 0x20011068u;
+		private const uint OverlayPlaneIDTag = 0x20011051u;
+		private const uint GraphicAnnotationSequenceTag = 0x00700001u;
+		private const uint GraphicLayerTag = 0x00700002u;
+		private const uint GraphicObjectSequenceTag = 0x00700009u;
+		private const uint AnnotationGroupIDTag = 0x20011048u;
+		private const uint ParentAnnotationGroupIDTag = 0x20011005u;
+
+		/// <summary>the broker context the ZENNETO objects are made in</summary>
+		public const string DEFAULT_BROKER_CONTEXT = "DEFAULT";
 
 		public ZENNETOCodec(IDataObject aDataObject) : base(aDataObject)
 		{
@@ -87,6 +98,81 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				write(item, trafo);
 				return item;
 			}).ToArray());
+		}
+
+		/// <summary>the overlay plane ID of an overlay: the offset of its repeating group (0, 2, ... for 6000, 6002, ...)</summary>
+		public int OverlayID
+		{
+			get { return GetInt32(OverlayPlaneIDTag); }
+			set { DataItemsFactoryUtil.SetIInt32((IDataObjectWriteAccess)dataObject, OverlayPlaneIDTag, value); }
+		}
+
+		/// <summary>the Referenced Image Sequence; the read fails when it is absent</summary>
+		public ImageReferences ImageReferences
+		{
+			get
+			{
+				IDataObject[] items = GetObjectArray(SeriesReferences.ReferencedImageSequenceTag);
+				return items == null ? null : ImageReferences.Read(items);
+			}
+			set { SetObjectArray(SeriesReferences.ReferencedImageSequenceTag, value.ToDataObjects()); }
+		}
+
+		/// <summary>
+		/// The layer of a graphic annotation: its group id (2001,1048), the group id of the annotation it belongs
+		/// to (2001,1005), its graphic layer and its image references.
+		/// </summary>
+		public GfxLayer GfxLayer
+		{
+			get
+			{
+				if (dataObject == null)
+					return Fail<GfxLayer>();
+				GfxLayer layer = new GfxLayer();
+				layer.Id = DAIUtil.GetInt16Value(dataObject, AnnotationGroupIDTag);
+				layer.ParentId = DAIUtil.GetInt16Value(dataObject, ParentAnnotationGroupIDTag);
+				layer.Name = DAIUtil.GetStringValue(dataObject, GraphicLayerTag);
+				IDataObject[] references = DAIUtil.GetDataObjectArrayValue(dataObject, SeriesReferences.ReferencedImageSequenceTag);
+				layer.ImageReferences = references == null ? null : ImageReferences.Read(references);
+				return layer;
+			}
+		}
+
+		/// <summary>the graphic object the codec's object is an item of, a live view of it</summary>
+		public GfxObject GfxObject
+		{
+			get { return dataObject == null ? Fail<GfxObject>() : new GfxObject(dataObject); }
+		}
+
+		/// <summary>
+		/// Writes the Graphic Annotation Sequence: an item per layer with the layer's group ids, graphic layer,
+		/// image references and its graphic objects.
+		/// </summary>
+		public GfxAnnotations GfxAnnotations
+		{
+			set
+			{
+				SetObjectArray(GraphicAnnotationSequenceTag, value.Layers.Select(layer =>
+				{
+					IDataObjectWriteAccess item = (IDataObjectWriteAccess)DataItemsFactoryUtil.CreateIDataObject(null);
+					DataItemsFactoryUtil.SetIInt16(item, AnnotationGroupIDTag, layer.Id);
+					DataItemsFactoryUtil.SetIInt16(item, ParentAnnotationGroupIDTag, layer.ParentId);
+					if (layer.Name != null)
+						DataItemsFactoryUtil.SetIString(item, GraphicLayerTag, layer.Name);
+					if (layer.ImageReferences != null)
+						DataItemsFactoryUtil.SetIDataObjectArray(item, SeriesReferences.ReferencedImageSequenceTag, layer.ImageReferences.ToDataObjects());
+					DataItemsFactoryUtil.SetIDataObjectArray(item, GraphicObjectSequenceTag, layer.Objects.Select(gfxObject => gfxObject.Item).ToArray());
+					return (IDataObject)item;
+				}).ToArray());
+			}
+		}
+
+		/// <summary>
+		/// Copies every attribute of the source, deeply, into the codec's object.
+		/// </summary>
+		public void CopyFrom(IDataObject source)
+		{
+			DAIUpdateUtil.MoveAllAttributes(source, dataObject, false);
 		}
 
 		/// <summary>the displayed areas, written as the Displayed Area Selection Sequence</summary>

@@ -15,6 +15,9 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 
 		void Init(string objectType);
 
+		/// <summary>makes the object a deep copy of the source: its type and all its attributes</summary>
+		void InitFrom(IDataObject source);
+
 		/// <summary>true when the type is objectType or, by the data dictionary, a kind of it</summary>
 		bool IsKindOfType(string objectType);
 

@@ -5,5 +5,13 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 	/// </summary>
 	public interface IDataObjectArray : IDataAttributeValue
 	{
+		/// <summary>the number of items</summary>
+		int Capacity { get; }
+
+		/// <summary>the item at the index, the stored item itself</summary>
+		IDataObject get_Element(int index);
+
+		/// <summary>the same as get_Element</summary>
+		IDataObject GetElement(int index);
 	}
 }

@@ -1,0 +1,19 @@
+namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.ReferencedImageSequence
+{
+	/// <summary>
+	/// A referenced series with the images referenced in it.
+	/// </summary>
+	public class SeriesReference
+	{
+		public SeriesReference(string theSeriesInstanceUID, ImageReferences theImageReferences)
+		{
+			SeriesInstanceUID = theSeriesInstanceUID;
+			ImageReferences = theImageReferences;
+		}
+
+		public string SeriesInstanceUID { get; private set; }
+
+		/// <summary>the images referenced, null when the item has no Referenced Image Sequence</summary>
+		public ImageReferences ImageReferences { get; private set; }
+	}
+}
