@@ -17,7 +17,7 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 		}
 
 		/// <summary>true for a sequence-item or macro type, false for a top-level type</summary>
-		public bool IsNested { get; private set; }
+		internal bool IsNested { get; private set; }
 
 		public IEnumerable<IDataAttributeDefinition> AttributeDefinitions
 		{

@@ -5,13 +5,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.ReferencedI
 	/// </summary>
 	public class SeriesReference
 	{
-		public SeriesReference(string theSeriesInstanceUID, ImageReferences theImageReferences)
+		public SeriesReference(ImageReferences theImageReferences)
 		{
-			SeriesInstanceUID = theSeriesInstanceUID;
 			ImageReferences = theImageReferences;
 		}
-
-		public string SeriesInstanceUID { get; private set; }
 
 		/// <summary>the images referenced, null when the item has no Referenced Image Sequence</summary>
 		public ImageReferences ImageReferences { get; private set; }

@@ -10,7 +10,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.ReferencedI
 	/// </summary>
 	public class SeriesReferences
 	{
-		private const uint SeriesInstanceUIDTag = 0x0020000Eu;
 		internal const uint ReferencedImageSequenceTag = 0x00081140u;
 
 		private readonly SeriesReference[] references;
@@ -21,8 +20,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.ReferencedI
 			references = items.Select(item =>
 			{
 				IDataObject[] images = DAIUtil.GetDataObjectArrayValue(item, ReferencedImageSequenceTag);
-				return new SeriesReference(DAIUtil.GetStringValue(item, SeriesInstanceUIDTag),
-					images == null ? null : ImageReferences.Read(images));
+				return new SeriesReference(images == null ? null : ImageReferences.Read(images));
 			}).ToArray();
 		}
 
