@@ -85,7 +85,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 				back.SetMappingForSFReference(sfImage);
 			}
 			DataObject mrMayBeConverted = ConverterTests.Make("MRImage", 0x3001108Au, "TRUE");
-			DataObject settings = ConverterTests.Make("Settings", 0x30011000u, new IDataObject[] { mrMayBeConverted });
+			DataObject settings = ConverterTests.Make("Settings", 0x30011001u, new IDataObject[] { mrMayBeConverted });
 			DataObject composite = PS("PSComposite", Reference(SFClass, "1.3"), Reference(CTClass, "5.5"), Reference(SFClass, "1.1"));
 			bool converted;
 

@@ -1,5 +1,5 @@
 using System;
-using System.Linq;
+using System.Globalization;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -13,9 +13,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 	/// </summary>
 	public class TransferSettings : ITransferSettings
 	{
-		private const uint SOPClassUIDTag = 0x00080016u;
+		/// <summary>the mode of objects the settings give no mode for: a processed image</summary>
+		private const int ProcessedImageMode = 12;
 
 		private readonly IDataObject settings;
+
+		/// <summary>
+		/// The directions of a transfer.
+		/// </summary>
+		public static class ProcessingTaskEnum
+		{
+			public const int FromZennetoObject = 0;
+			public const int FromZennetoObject_And_AttachToReceivedDicomObject = 1;
+			public const int FromDicomObject = 2;
+			public const int FromDicomObject_And_AttachToReceivedZennetoObject = 3;
+		}
 
 		public TransferSettings(IDataObject theSettings)
 		{
@@ -27,25 +39,53 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			get { return IsTrue(BaseSettingsFields.ApplyPreferredPS); }
 		}
 
-		/// <summary>
-		/// The setting for objects of the type and SOP class: that of the SOP class, else that of the object type,
-		/// else the general one; null when none is set.
-		/// </summary>
-		public string GetStringValue(string objectType, string sopClassUID, uint tag)
+		/// <summary>the direction the settings name, FromZennetoObject (an export) when they name none</summary>
+		public int ProcessingTask
 		{
-			return DAIUtil.GetStringValue(FindSettings(objectType, sopClassUID, tag), tag);
+			get
+			{
+				string task = DAIUtil.GetStringValue(settings, (uint)BaseSettingsFields.ProcessingTask);
+				return task == null ? ProcessingTaskEnum.FromZennetoObject : Int32.Parse(task, CultureInfo.InvariantCulture);
+			}
 		}
 
-		private IDataObject FindSettings(string objectType, string sopClassUID, uint tag)
+		/// <summary>
+		/// The name of a processing mode for messages.
+		/// </summary>
+		public static string GetModeString(int mode)
 		{
-			IDataObject[] objectSettings = DAIUtil.GetDataObjectArrayValue(settings, (uint)BaseSettingsFields.ObjectSettings);
-			if (objectSettings == null)
-				return settings;
-			return objectSettings.FirstOrDefault(item => item.HasAttribute(tag) && sopClassUID != null
-					&& DAIUtil.GetStringValue(item, SOPClassUIDTag) == sopClassUID)
-				?? objectSettings.FirstOrDefault(item => item.HasAttribute(tag) && objectType != null
-					&& item.Type == objectType && !item.HasAttribute(SOPClassUIDTag))
-				?? settings;
+			return "processing mode " + mode.ToString(CultureInfo.InvariantCulture);
+		}
+
+		public bool SF2MFConversionRequired
+		{
+			get { return IsTrue(BaseSettingsFields.SF2MFConversionRequired); }
+		}
+
+		/// <summary>
+		/// The value from the first per-object-type item of the type (of the SOP class, or of any class when the
+		/// item names none) that holds the tag, else the general value; null when neither is set.
+		/// </summary>
+		public string GetStringValue(string objectType, string sopClassUid, uint tag)
+		{
+			IDataObject[] items = DAIUtil.GetDataObjectArrayValue(settings, (uint)BaseSettingsFields.ObjectTypeSettings);
+			if (objectType != null && items != null)
+			{
+				foreach (IDataObject item in items)
+				{
+					string itemSopClassUid = DAIUtil.GetStringValue(item, DataSetTags.SOP_CLASS_UID);
+					if (item.Type == objectType && (itemSopClassUid == null || itemSopClassUid == sopClassUid) && item.HasAttribute(tag))
+						return DAIUtil.GetStringValue(item, tag);
+				}
+			}
+			return DAIUtil.GetStringValue(settings, tag);
+		}
+
+		public int GetProcessingMode(IDataObject dataObject)
+		{
+			string mode = GetStringValue(dataObject.Type, DAIUtil.GetStringValue(dataObject, DataSetTags.SOP_CLASS_UID),
+				(uint)BaseSettingsFields.ProcessingMode);
+			return mode == null ? ProcessedImageMode : Int32.Parse(mode, CultureInfo.InvariantCulture);
 		}
 
 		private bool IsTrue(BaseSettingsFields field)

@@ -19,6 +19,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 			get { return values; }
 		}
 
+		/// <summary>the number of elements</summary>
+		public int Capacity
+		{
+			get { return values.Length; }
+		}
+
 		public T this[int index]
 		{
 			get { return values[index]; }

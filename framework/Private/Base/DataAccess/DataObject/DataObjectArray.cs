@@ -10,5 +10,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public DataObjectArray(IDataObject[] theValues) : base(theValues)
 		{
 		}
+
+		public IDataObject GetElement(int index)
+		{
+			return get_Element(index);
+		}
 	}
 }

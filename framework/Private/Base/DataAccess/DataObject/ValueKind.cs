@@ -5,16 +5,18 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 	/// </summary>
 	public static class ValueKind
 	{
+		public const int Int16Array = 2;
 		public const int UInt16 = 3;
 		public const int UInt16Array = 4;
 		public const int Int32 = 5;
 		public const int Int32Array = 6;
-		/// <summary>bulk data (OB, OW) held as bytes</summary>
-		public const int ByteArray = 12;
+		public const int SingleArray = 10;
 		public const int Double = 13;
 		public const int DoubleArray = 14;
 		public const int String = 15;
 		public const int StringArray = 16;
+		/// <summary>bulk data (OB, OW) held as bytes</summary>
+		public const int ByteArray = 18;
 		public const int DataObjectArray = 20;
 	}
 }

@@ -12,7 +12,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 	/// </summary>
 	public static class DataItemsFactoryUtil
 	{
-		private const int UsVr = 24;
+		private const int SQVr = 17;
 
 		/// <summary>
 		/// A new, empty data object; a null broker stands for the default context.
@@ -58,11 +58,35 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		}
 
 		/// <summary>
-		/// Sets a single US value, creating or replacing the attribute.
+		/// A new, empty data object of the object type. The objects of this process all follow the ZENNETO
+		/// dictionary, so a dictionary given and the broker context do not change the object made.
 		/// </summary>
+		public static IDataObject CreateDataObject(string objectType, IDataDictionary dictionary, string brokerContext)
+		{
+			IDataObject dataObject = new DataObject();
+			dataObject.Init(objectType);
+			return dataObject;
+		}
+
 		public static void SetIUInt16(IDataObjectWriteAccess dataObject, uint tag, ushort value)
 		{
-			dataObject.SetUInt16(tag, ValueKind.UInt16, UsVr, new ushort[] { value });
+			dataObject.SetUInt16(tag, ValueKind.UInt16, Dictionary.ZENNETODictionary.GetVr(tag), new ushort[] { value });
+		}
+
+		public static void SetIInt32(IDataObjectWriteAccess dataObject, uint tag, int value)
+		{
+			dataObject.SetInt32(tag, ValueKind.Int32, Dictionary.ZENNETODictionary.GetVr(tag), new int[] { value });
+		}
+
+		public static void SetIInt16(IDataObjectWriteAccess dataObject, uint tag, short value)
+		{
+			((IDataObjectAttributeModify)dataObject).SetAttributeValue(tag, ValueKind.Int16Array, Dictionary.ZENNETODictionary.GetVr(tag),
+				new Int16Array(new short[] { value }));
+		}
+
+		public static void SetIDataObjectArray(IDataObjectWriteAccess dataObject, uint tag, IDataObject[] items)
+		{
+			dataObject.SetDataObject(tag, ValueKind.DataObjectArray, SQVr, items);
 		}
 
 		/// <summary>

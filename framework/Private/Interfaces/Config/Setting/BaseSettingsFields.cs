@@ -6,9 +6,12 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 	public enum BaseSettingsFields : uint
 	{
 		ApplyPreferredPS = 0x30011010u,
-
-		/// <summary>the settings of one object type or SOP class: items of the object type they are for, restricted
-		/// to one SOP class by a SOP Class UID, each holding its settings as attributes</summary>
-		ObjectSettings = 0x30011000u,
+		/// <summary>a sequence of per-object-type settings: items of the object type, with a SOP Class UID when they hold for that class only</summary>
+		ObjectTypeSettings = 0x30011001u,
+		/// <summary>the processing mode (a number as text) of the objects the settings hold for</summary>
+		ProcessingMode = 0x30011002u,
+		SF2MFConversionRequired = 0x30011012u,
+		/// <summary>the direction of the transfer (a TransferSettings.ProcessingTaskEnum number as text)</summary>
+		ProcessingTask = 0x30011003u,
 	}
 }

@@ -1,8 +1,12 @@
 using System;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.ReferencedImageSequence;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 {
@@ -18,12 +22,37 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		private const uint ColumnsTag = 0x00280011u;
 		private const uint BitsAllocatedTag = 0x00280100u;
 		private const uint PixelDataTag = 0x7FE00010u;
+		private const uint PhotometricInterpretationTag = 0x00280004u;
+		private const uint BitsStoredTag = 0x00280101u;
+		private const uint NumberOfFramesTag = 0x00280008u;
+		private const uint ReferencedSeriesSequenceTag = 0x00081115u;
+		private const int ISVr = 9;
+		private const int FLVr = 7;
 
 		/// <summary>true while lookups may reach beyond the object's own attributes</summary>
 		protected bool recursion = true;
 
 		public DICOMCodec(IDataObject aDataObject) : base(aDataObject)
 		{
+			Ok = true;
+		}
+
+		/// <summary>
+		/// False once a read found nothing to give (the attribute absent, or no object); it stays false until
+		/// the caller sets it true again.
+		/// </summary>
+		public bool Ok { get; set; }
+
+		/// <summary>marks the read failed and gives the type's default</summary>
+		protected T Fail<T>()
+		{
+			Ok = false;
+			return default(T);
+		}
+
+		public IDataDictionary Dictionary
+		{
+			get { return Public.Base.Foundation.ToolKit.Dictionary.Dictionary.ZENNETODictionary; }
 		}
 
 		public IDataObject DataObject
@@ -38,9 +67,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 			recursion = false;
 		}
-
-		/// <summary>false after an operation failed; the caller sets it to true before</summary>
-		public bool Ok { get; set; }
 
 		/// <summary>
 		/// The stored pixel words of the frame (-1: of all frames) as they are, not shifted nor masked: byte[] for 8 bits
@@ -106,7 +132,189 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		public string SOPClassUID
 		{
+			get { return GetString(DataSetTags.SOP_CLASS_UID); }
 			set { DataItemsFactoryUtil.SetIString(dataObject, DataSetTags.SOP_CLASS_UID, value); }
+		}
+
+		public string SOPInstanceUID
+		{
+			get { return GetString(DataSetTags.SOP_INSTANCE_UID); }
+		}
+
+		public int NumberOfFrames
+		{
+			get { return HasAttribute(NumberOfFramesTag) ? GetValues<int>(NumberOfFramesTag)[0] : Fail<int>(); }
+		}
+
+		/// <summary>the Referenced Series Sequence; the read fails when it is absent</summary>
+		public SeriesReferences SeriesReferences
+		{
+			get
+			{
+				IDataObject[] items = GetObjectArray(ReferencedSeriesSequenceTag);
+				return items == null ? null : new SeriesReferences(items);
+			}
+		}
+
+		public string PhotometricInterpretation
+		{
+			get { return GetString(PhotometricInterpretationTag); }
+			set { DataItemsFactoryUtil.SetIString(dataObject, PhotometricInterpretationTag, value); }
+		}
+
+		public int BitsStored
+		{
+			get { return HasAttribute(BitsStoredTag) ? DAIUtil.GetUInt16Value(dataObject, BitsStoredTag) : Fail<int>(); }
+		}
+
+		/// <summary>the geometry of the image: rows, columns and bits all present, else the read fails</summary>
+		public ImageGeometry Geometry
+		{
+			get
+			{
+				if (!HasAttribute(RowsTag) || !HasAttribute(ColumnsTag) || !HasAttribute(BitsAllocatedTag) || !HasAttribute(BitsStoredTag))
+					return Fail<ImageGeometry>();
+				ImageGeometry geometry = new ImageGeometry();
+				geometry.Size = new System.Drawing.Size(DAIUtil.GetUInt16Value(dataObject, ColumnsTag), DAIUtil.GetUInt16Value(dataObject, RowsTag));
+				geometry.BitsAllocated = DAIUtil.GetUInt16Value(dataObject, BitsAllocatedTag);
+				geometry.BitsStored = DAIUtil.GetUInt16Value(dataObject, BitsStoredTag);
+				geometry.PixelAspectRatio = 1.0f;
+				return geometry;
+			}
+		}
+
+		/// <summary>the modality transform of the image (rescale or Modality LUT Sequence), one at most</summary>
+		public virtual ModalityGLTrafo[] ModalityGLTrafos
+		{
+			get
+			{
+				ModalityGLTrafo trafo = GLTrafoAttributes.ReadModality(dataObject);
+				return trafo == null ? Fail<ModalityGLTrafo[]>() : new ModalityGLTrafo[] { trafo };
+			}
+			set
+			{
+				RemoveModalityGLTrafos();
+				if (value != null && value.Length > 0)
+					GLTrafoAttributes.WriteModality(dataObject, value[0]);
+			}
+		}
+
+		/// <summary>
+		/// Removes the rescale attributes and the Modality LUT Sequence.
+		/// </summary>
+		public void RemoveModalityGLTrafos()
+		{
+			GLTrafoAttributes.Remove(dataObject, GLTrafoAttributes.RescaleInterceptTag, GLTrafoAttributes.RescaleSlopeTag,
+				GLTrafoAttributes.RescaleTypeTag, GLTrafoAttributes.ModalityLutSequenceTag);
+		}
+
+		/// <summary>the VOI transform of the image (windows and VOI LUT Sequence), one at most</summary>
+		public virtual VOIGLTrafo[] VOIGLTrafos
+		{
+			get
+			{
+				VOIGLTrafo trafo = GLTrafoAttributes.ReadVOI(dataObject);
+				return trafo == null ? Fail<VOIGLTrafo[]>() : new VOIGLTrafo[] { trafo };
+			}
+			set
+			{
+				GLTrafoAttributes.Remove(dataObject, GLTrafoAttributes.WindowCenterTag, GLTrafoAttributes.WindowWidthTag,
+					GLTrafoAttributes.WindowExplanationTag, GLTrafoAttributes.VoiLutSequenceTag);
+				if (value != null && value.Length > 0)
+					GLTrafoAttributes.WriteVOI(dataObject, value[0]);
+			}
+		}
+
+		/// <summary>
+		/// The presentation transform. DICOM holds either a Presentation LUT Sequence or a Presentation LUT Shape.
+		/// </summary>
+		public virtual PresentationGLTrafo PresentationGLTrafo
+		{
+			get { return GLTrafoAttributes.ReadPresentation(dataObject) ?? Fail<PresentationGLTrafo>(); }
+			set
+			{
+				RemovePresentationLut();
+				if (value.Luts != null)
+					GLTrafoAttributes.WritePresentationLuts(dataObject, value);
+				else
+					GLTrafoAttributes.WritePresentationShape(dataObject, value);
+			}
+		}
+
+		protected void RemovePresentationLut()
+		{
+			GLTrafoAttributes.Remove(dataObject, GLTrafoAttributes.PresentationLutSequenceTag, GLTrafoAttributes.PresentationLutShapeTag);
+		}
+
+		public bool HasAttribute(uint tag)
+		{
+			return dataObject != null && dataObject.HasAttribute(tag);
+		}
+
+		public void RemoveTag(uint tag)
+		{
+			((IDataObjectWriteAccess)dataObject).RemoveTag(tag);
+		}
+
+		/// <summary>the first value; the read fails when it is absent or empty</summary>
+		public string GetString(uint tag)
+		{
+			return DAIUtil.GetStringValue(dataObject, tag) ?? Fail<string>();
+		}
+
+		public void SetString(uint tag, string value)
+		{
+			DataItemsFactoryUtil.SetIString(dataObject, tag, value);
+		}
+
+		public ushort GetUInt16(uint tag)
+		{
+			return HasAttribute(tag) ? DAIUtil.GetUInt16Value(dataObject, tag) : Fail<ushort>();
+		}
+
+		public void SetUInt16(uint tag, ushort value)
+		{
+			DataItemsFactoryUtil.SetIUInt16((IDataObjectWriteAccess)dataObject, tag, value);
+		}
+
+		public int GetInt32(uint tag)
+		{
+			return HasAttribute(tag) ? GetValues<int>(tag)[0] : Fail<int>();
+		}
+
+		public int[] GetInt32Array(uint tag)
+		{
+			return HasAttribute(tag) ? GetValues<int>(tag) : Fail<int[]>();
+		}
+
+		/// <summary>writes the integers as an IS (integer string) value</summary>
+		public void SetInt32StringArray(uint tag, int[] values)
+		{
+			((IDataObjectWriteAccess)dataObject).SetString(tag, ValueKind.StringArray, ISVr,
+				System.Array.ConvertAll(values, value => value.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+		}
+
+		/// <summary>the floats; the read fails when they are absent or not as many as expected</summary>
+		public float[] GetSingleArray(uint tag, int expectedCount)
+		{
+			float[] values = HasAttribute(tag) ? GetValues<float>(tag) : null;
+			return values != null && values.Length == expectedCount ? values : Fail<float[]>();
+		}
+
+		public void SetSingleArray(uint tag, float[] values)
+		{
+			((IDataObjectAttributeModify)dataObject).SetAttributeValue(tag, ValueKind.SingleArray, FLVr, new SingleArray(values));
+		}
+
+		private T[] GetValues<T>(uint tag)
+		{
+			return ((DataObject)dataObject).GetValues<T>(tag);
+		}
+
+		/// <summary>the items of the sequence, the stored items themselves; the read fails when it is absent</summary>
+		public IDataObject[] GetObjectArray(uint tag)
+		{
+			return HasAttribute(tag) ? ((IDataObjectReadAccess)dataObject).GetDataObject(tag) : Fail<IDataObject[]>();
 		}
 
 		public void SetObjectArray(uint tag, IDataObject[] items)

@@ -5,5 +5,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
 	/// </summary>
 	public interface IDataDictionary
 	{
+		/// <summary>the definition of a top-level object type, null when it is not one</summary>
+		IDataObjectTypeDefinition GetObjectTypeDefinition(string objectType);
 	}
 }

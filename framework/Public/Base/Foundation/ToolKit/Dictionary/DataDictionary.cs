@@ -12,7 +12,7 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 	/// <summary>
 	/// A data dictionary read from its XML form: the VR of each attribute and the type each object type is a kind of.
 	/// </summary>
-	public class DataDictionary : IDataDictionary, ISopTypeMapping, IDataDictionaryModule
+	public class DataDictionary : IDataDictionary, IGetNestedObjectTypeDefinition, ISopTypeMapping, IDataDictionaryModule
 	{
 		/// <summary>the DICOM VRs in the order of the VR index used by the stored VR information</summary>
 		private static readonly string[] VrNames = {
@@ -25,6 +25,7 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 		private readonly Dictionary<string, string> kindOf = new Dictionary<string, string>();
 		private readonly Dictionary<string, string> sopClassTypes = new Dictionary<string, string>();
 		private readonly Dictionary<string, ModuleDefinition> modules = new Dictionary<string, ModuleDefinition>();
+		private readonly Dictionary<string, ObjectTypeDefinition> definitions = new Dictionary<string, ObjectTypeDefinition>();
 
 		public DataDictionary(Stream xml)
 		{
@@ -40,6 +41,7 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 			{
 				string baseType = objectType.GetAttribute("kindOf");
 				kindOf[objectType.GetAttribute("name")] = baseType.Length == 0 ? null : baseType;
+				ReadDefinition(objectType);
 			}
 			foreach (XmlElement sopClass in document.DocumentElement.GetElementsByTagName("SopClass"))
 				sopClassTypes[sopClass.GetAttribute("uid")] = sopClass.GetAttribute("type");
@@ -49,6 +51,37 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 					tag => uint.Parse(tag, NumberStyles.HexNumber));
 				modules[module.GetAttribute("name")] = new ModuleDefinition(tags);
 			}
+		}
+
+		/// <summary>
+		/// The definition of an object type with an attribute list: attributes="tag tag ...", and nested="true"
+		/// for a sequence-item or macro type.
+		/// </summary>
+		private void ReadDefinition(XmlElement objectType)
+		{
+			string attributes = objectType.GetAttribute("attributes");
+			if (attributes.Length == 0)
+				return;
+			ObjectTypeDefinition definition = new ObjectTypeDefinition(objectType.GetAttribute("nested") == "true");
+			foreach (string tag in attributes.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+				definition.Add(new AttributeDefinition(uint.Parse(tag, NumberStyles.HexNumber)));
+			definitions[objectType.GetAttribute("name")] = definition;
+		}
+
+		public IDataObjectTypeDefinition GetObjectTypeDefinition(string objectType)
+		{
+			return GetDefinition(objectType, false);
+		}
+
+		public IDataObjectTypeDefinition GetNestedObjectTypeDefinition(string objectType)
+		{
+			return GetDefinition(objectType, true);
+		}
+
+		private IDataObjectTypeDefinition GetDefinition(string objectType, bool nested)
+		{
+			ObjectTypeDefinition definition;
+			return definitions.TryGetValue(objectType, out definition) && definition.IsNested == nested ? definition : null;
 		}
 
 		/// <summary>
