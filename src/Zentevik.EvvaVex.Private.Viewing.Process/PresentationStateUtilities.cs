@@ -1,6 +1,16 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities;
+using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 
 namespace Zentevik.EvvaVex.Private.Viewing.Process
 {
@@ -25,6 +35,66 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			return Array.IndexOf(PresentationStateTags, tag) >= 0;
 		}
 
+		private const uint ReferencedSeriesSequenceTag = 0x00081115u;
+		private const uint ReferencedImageSequenceTag = 0x00081140u;
+		private const uint ReferencedSopClassUidTag = 0x00081150u;
+		private const uint ReferencedSopInstanceUidTag = 0x00081155u;
+		private const uint ReferencedFrameNumberTag = 0x00081160u;
+		private const uint ReferencedVolumeSequenceTag = 0x20011073u;
+		private const uint SeriesInstanceUidTag = 0x0020000Eu;
+		private const uint FrameNumberTag = 0x2001107Cu;
+		private const uint InstanceCreationDateTag = 0x00080012u;
+		private const uint InstanceCreationTimeTag = 0x00080013u;
+		private const int ULVr = 22;
+		private const string GrayscaleSoftcopyPresentationStateStorage = "1.2.840.10008.5.1.4.1.1.11.1";
+
+		/// <summary>
+		/// What a new presentation state takes over from its template: SOP class, creation date and time,
+		/// instance number and content label.
+		/// </summary>
+		private static readonly uint[] IdentificationTags = { 0x00080016u, InstanceCreationDateTag, InstanceCreationTimeTag, 0x00200013u, 0x00700080u };
+
+		/// <summary>
+		/// The aspects of which a presentation state holds one for all its images: spatial transformation,
+		/// shutter, modality LUT and overlays.
+		/// </summary>
+		private static readonly uint[] SplitTags = { 0x2001106Au, 0x20011069u, 0x20011068u, 0x20011065u };
+
+		/// <summary>
+		/// The sequences of presentation aspects; their items apply to the images of their Referenced Image
+		/// Sequence, or to all images of the presentation state when they have none.
+		/// </summary>
+		private static readonly uint[] SequenceTags = SplitTags.Concat(new[] {
+			0x00283110u,	// softcopy VOI LUT
+			0x0070005Au,	// displayed area selection
+			0x00700001u,	// graphic annotation
+			0x00700060u,	// graphic layer
+			0x2001106Fu,	// mixing
+			0x2001106Bu, 0x20011079u, 0x40015510u, 0x2001113Cu }).ToArray();
+
+		public static uint[] PresentationStateSplitTags
+		{
+			get { return SplitTags; }
+		}
+
+		public static uint[] PresentationStateSequenceTags
+		{
+			get { return SequenceTags; }
+		}
+
+		/// <summary>
+		/// The sequences whose items reference images: the Referenced Series Sequence and the aspect sequences.
+		/// </summary>
+		public static uint[] PSTagsWithSeriesReference
+		{
+			get { return new[] { ReferencedSeriesSequenceTag }.Concat(SequenceTags).ToArray(); }
+		}
+
+		public static bool IsPresentationStateSplittableTag(uint tag)
+		{
+			return Array.IndexOf(SplitTags, tag) >= 0;
+		}
+
 		/// <summary>
 		/// True for a presentation state of a specialized type: a kind of "PresentationState", not that type itself.
 		/// It is kept as it is: not split, and sent as a Grayscale Softcopy Presentation State.
@@ -32,6 +102,210 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		public static bool IsSpecialized(IDataObject ps)
 		{
 			return ps.Type != "PresentationState" && ps.IsKindOfType("PresentationState");
+		}
+
+		/// <summary>
+		/// A new object of the type, made by the factory (the default one when null).
+		/// </summary>
+		public static IDataObject CreateDataObject(string objectType, IDataObjectFactory factory)
+		{
+			return factory == null ? DataItemsFactoryUtil.CreateDataObject(objectType, null, null) : factory.CreateDataObject(objectType);
+		}
+
+		/// <summary>
+		/// A new, empty presentation state of the template's type with the template's SOP class, creation date and
+		/// time, instance number and content label; without template a Grayscale Softcopy Presentation State made
+		/// now. It gets a new SOP instance UID.
+		/// </summary>
+		public static IDataObject CreateEmptyPresentationState(IDataObject template, IDataDictionary dictionary, IDataObjectFactory factory)
+		{
+			IDataObject presentationState = CreateDataObject(template == null ? "PresentationState" : template.Type, factory);
+			if (template == null)
+			{
+				string now = DateTimeUtil.NowInMilliSeconds();
+				DataItemsFactoryUtil.SetIString(presentationState, DataSetTags.SOP_CLASS_UID, GrayscaleSoftcopyPresentationStateStorage);
+				DataItemsFactoryUtil.SetIString(presentationState, InstanceCreationDateTag, now.Substring(0, 8));
+				DataItemsFactoryUtil.SetIString(presentationState, InstanceCreationTimeTag, now.Substring(8));
+			}
+			else
+			{
+				foreach (uint tag in IdentificationTags.Where(template.HasAttribute))
+					((IDataObjectModify)presentationState).AddAttribute(DICOMCodecUtils.CopyDataAttribute(template.GetAttribute(tag)));
+			}
+			DataItemsFactoryUtil.SetIString(presentationState, DataSetTags.SOP_INSTANCE_UID, DicomUIDGenerator.DicomUID);
+			return presentationState;
+		}
+
+		/// <summary>
+		/// An image reference item; frameNumbers and roid are left out when null.
+		/// </summary>
+		public static IDataObject CreateImageReference(string sopClassUid, string sopInstanceUid, int[] frameNumbers, string roid, IDataObjectFactory factory)
+		{
+			ImageReferenceModel reference = DataObjectModelFactory.CreateInstance<ImageReferenceModel>(factory ?? new DataObjectFactory());
+			reference.ReferencedSopClassUid = sopClassUid;
+			reference.ReferencedSopInstanceUid = sopInstanceUid;
+			if (frameNumbers != null)
+				reference.ReferencedFrameNumber = frameNumbers;
+			if (roid != null)
+				reference.ReferencedRoid = roid;
+			return reference.DataObject;
+		}
+
+		/// <summary>
+		/// The images the aspect item applies to, by SOP instance UID, each with its referenced frames (null for
+		/// all frames): from its Referenced Image Sequence and, when includeVolumeReferences, its Referenced
+		/// Volume Sequence. Null when the item references no image, that is when it applies to all images.
+		/// </summary>
+		public static IDictionary<string, GenericSet<int>> BuildPsAspectReferencesMap(IDataObject aspect, bool includeVolumeReferences)
+		{
+			IEnumerable<IDataObject> references = DAIUtil.GetDataObjectArrayValue(aspect, ReferencedImageSequenceTag);
+			if (includeVolumeReferences)
+				references = ConcatNotNull(references, DAIUtil.GetDataObjectArrayValue(aspect, ReferencedVolumeSequenceTag));
+			if (references == null)
+				return null;
+			IDictionary<string, GenericSet<int>> map = new Dictionary<string, GenericSet<int>>(StringComparer.Ordinal);
+			foreach (IDataObject reference in references)
+			{
+				string sopInstanceUid = DAIUtil.GetStringValue(reference, ReferencedSopInstanceUidTag);
+				int[] frameNumbers = DAIUtil.GetInt32ArrayValue(reference, ReferencedFrameNumberTag);
+				GenericSet<int> frames;
+				if (!map.TryGetValue(sopInstanceUid, out frames))
+					map[sopInstanceUid] = frames = frameNumbers == null ? null : new GenericSet<int>();
+				else if (frames != null && frameNumbers == null)
+					map[sopInstanceUid] = frames = null;
+				if (frames != null)
+					frames.AddAll(frameNumbers);
+			}
+			return map;
+		}
+
+		private static IEnumerable<IDataObject> ConcatNotNull(IEnumerable<IDataObject> first, IEnumerable<IDataObject> second)
+		{
+			return first == null ? second : second == null ? first : first.Concat(second);
+		}
+
+		/// <summary>
+		/// The images and frames of the study the presentation state is in that it references; null when it is
+		/// not in a study.
+		/// </summary>
+		public static IList<IDataObject> FindAllReferencedImageFrames(IDataObject presentationState)
+		{
+			IHierarchicalDataObject study = presentationState as IHierarchicalDataObject;
+			while (study != null && !study.IsKindOfType("Study"))
+				study = study.Parent;
+			if (study == null)
+				return null;
+			List<IDataObject> imageFrames = new List<IDataObject>();
+			foreach (IDataObject seriesReference in DAIUtil.GetDataObjectArrayValue(presentationState, ReferencedSeriesSequenceTag) ?? new IDataObject[0])
+			{
+				IDictionary<string, GenericSet<int>> references = BuildPsAspectReferencesMap(seriesReference, false) ?? new Dictionary<string, GenericSet<int>>();
+				string seriesUid = DAIUtil.GetStringValue(seriesReference, SeriesInstanceUidTag);
+				foreach (IHierarchicalDataObject series in study.Children.Cast<IHierarchicalDataObject>().Where(series => DAIUtil.GetStringValue(series, SeriesInstanceUidTag) == seriesUid))
+				{
+					foreach (IHierarchicalDataObject image in series.Children)
+					{
+						GenericSet<int> frames;
+						if (!references.TryGetValue(DAIUtil.GetStringValue(image, DataSetTags.SOP_INSTANCE_UID) ?? "", out frames))
+							continue;
+						if (frames == null)
+							imageFrames.Add(image);
+						else
+							imageFrames.AddRange(image.Children.Cast<IDataObject>().Where(frame => frames.Contains((int)DAIUtil.GetUInt32Value(frame, FrameNumberTag))));
+					}
+				}
+			}
+			return imageFrames;
+		}
+
+		/// <summary>
+		/// True when the two objects have the same attributes with equal values, items compared the same way;
+		/// Referenced Image Sequences are left out, at every level.
+		/// </summary>
+		public static bool EqualsObjectByValue(IDataObject first, IDataObject second)
+		{
+			uint[] tags = first.AttributeTags.Where(tag => tag != ReferencedImageSequenceTag).ToArray();
+			if (!tags.SequenceEqual(second.AttributeTags.Where(tag => tag != ReferencedImageSequenceTag)))
+				return false;
+			foreach (uint tag in tags)
+			{
+				Array firstValues = ValuesOf(first, tag);
+				Array secondValues = ValuesOf(second, tag);
+				if (firstValues.Length != secondValues.Length)
+					return false;
+				for (int i = 0; i < firstValues.Length; i++)
+				{
+					object firstValue = firstValues.GetValue(i);
+					object secondValue = secondValues.GetValue(i);
+					bool equal = firstValue is IDataObject && secondValue is IDataObject
+						? EqualsObjectByValue((IDataObject)firstValue, (IDataObject)secondValue) : Equals(firstValue, secondValue);
+					if (!equal)
+						return false;
+				}
+			}
+			return true;
+		}
+
+		private static Array ValuesOf(IDataObject dataObject, uint tag)
+		{
+			AttributeValue value = (AttributeValue)dataObject.GetAttributeValue(tag);
+			return value == null ? new object[0] : value.Elements;
+		}
+
+		/// <summary>
+		/// The presentation states made by splitting the presentation state so that each holds at most one of
+		/// each split aspect per image; the presentation state itself when it needs no split.
+		/// </summary>
+		public IList<IDataObject> SplitPresentationState(IDataObject presentationState, IDataObjectFactory factory)
+		{
+			return new PresentationStateSplitter(presentationState, factory).SplitPresentationState();
+		}
+
+		/// <summary>
+		/// One presentation state joined from image-specific ones, each applying to the images it references.
+		/// </summary>
+		public static IDataObject JoinPresentationStates(IList<IDataObject> presentationStates)
+		{
+			List<IDataObject> joined = new List<IDataObject>();
+			List<IDataObject> imageFrames = new List<IDataObject>();
+			foreach (IDataObject presentationState in presentationStates)
+			{
+				foreach (IDataObject imageFrame in CreateReferencedImageFrames(presentationState))
+				{
+					joined.Add(presentationState);
+					imageFrames.Add(imageFrame);
+				}
+			}
+			return new PresentationStateJoin(joined.ToArray(), imageFrames.ToArray()).JoinImageSpecificPresentationStates(new DataObjectFactory());
+		}
+
+		/// <summary>
+		/// Objects for the images and frames the presentation state references, each in a series object with the
+		/// referenced series UID.
+		/// </summary>
+		private static IEnumerable<IDataObject> CreateReferencedImageFrames(IDataObject presentationState)
+		{
+			foreach (IDataObject seriesReference in DAIUtil.GetDataObjectArrayValue(presentationState, ReferencedSeriesSequenceTag) ?? new IDataObject[0])
+			{
+				DataObject series = (DataObject)DataItemsFactoryUtil.CreateDataObject("Series", null, null);
+				DataItemsFactoryUtil.SetIString(series, SeriesInstanceUidTag, DAIUtil.GetStringValue(seriesReference, SeriesInstanceUidTag));
+				foreach (IDataObject reference in DAIUtil.GetDataObjectArrayValue(seriesReference, ReferencedImageSequenceTag) ?? new IDataObject[0])
+				{
+					DataObject image = (DataObject)DataItemsFactoryUtil.CreateDataObject("Image", null, null);
+					DataItemsFactoryUtil.SetIString(image, DataSetTags.SOP_INSTANCE_UID, DAIUtil.GetStringValue(reference, ReferencedSopInstanceUidTag));
+					DataItemsFactoryUtil.SetIString(image, DataSetTags.SOP_CLASS_UID, DAIUtil.GetStringValue(reference, ReferencedSopClassUidTag));
+					series.AddChild(image);
+					int[] frameNumbers = DAIUtil.GetInt32ArrayValue(reference, ReferencedFrameNumberTag);
+					if (frameNumbers == null)
+						yield return image;
+					foreach (int frameNumber in frameNumbers ?? new int[0])
+					{
+						DataObject frame = (DataObject)DataItemsFactoryUtil.CreateDataObject("Frame", null, null);
+						frame.SetInt32(FrameNumberTag, ValueKind.Int32, ULVr, new[] { frameNumber });
+						image.AddChild(frame);
+						yield return frame;
+					}
+				}
+			}
 		}
 	}
 }

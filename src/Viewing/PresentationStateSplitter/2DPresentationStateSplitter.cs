@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Log = Zentevik.EvvaVex.Private.Base.Utilities.Logging.Log;
 using DAIUtil = Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DAIUtil;
@@ -538,7 +539,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				{
 					objArray[i] = tagDataObjectArray[i];
 				}
-				((IDataObjectWriteAccess) presState).SetDataObject(tag, ObjectTypeID.DataObject, AttributeTypeID.AT_OB, objArray);
+				((IDataObjectWriteAccess) presState).SetDataObject(tag, ObjectTypeID.DataObject, AttributeTypeID.AT_OB, (DAIUtil.GetDataObjectArrayValue(presState, tag) ?? new IDataObject[0]).Concat(objArray).ToArray());
 				return presState;
 			}
 

@@ -22,5 +22,16 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public int Vr { get; private set; }
 
 		public AttributeValue Value { get; private set; }
+
+		/// <summary>the number of values, 0 for an attribute without value</summary>
+		public int NrOfElements
+		{
+			get { return Value == null ? 0 : Value.NrOfElements; }
+		}
+
+		public int PMSRepresentation
+		{
+			get { return ValueKind; }
+		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -13,11 +14,31 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 	/// <summary>
 	/// The data object: a typed set of attributes kept in tag order.
 	/// </summary>
-	public class DataObject : IDataObjectReadAccess, IDataObjectWriteAccess, IDataObjectModify, IDataObjectAttributeModify, IPkgDataObject
+	public class DataObject : IDataObjectReadAccess, IDataObjectWriteAccess, IDataObjectModify, IDataObjectAttributeModify, IPkgDataObject,
+		IHierarchicalDataObject, IPersistentDataObject
 	{
 		private readonly SortedDictionary<uint, DataAttribute> attributes = new SortedDictionary<uint, DataAttribute>();
+		private readonly List<IDataObject> children = new List<IDataObject>();
 
 		public string Type { get; set; }
+
+		public IHierarchicalDataObject Parent { get; set; }
+
+		public IList Children
+		{
+			get { return children; }
+		}
+
+		public string ROID { get; set; }
+
+		/// <summary>
+		/// Adds the object one level down and makes this object its parent.
+		/// </summary>
+		public void AddChild(DataObject child)
+		{
+			child.Parent = this;
+			children.Add(child);
+		}
 
 		public int NumberOfAttributes
 		{
@@ -65,6 +86,41 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 			return GetValues<double>(tag);
 		}
 
+		public short[] GetInt16(uint tag)
+		{
+			return GetValues<short>(tag);
+		}
+
+		public ushort[] GetUInt16(uint tag)
+		{
+			return GetValues<ushort>(tag);
+		}
+
+		public int[] GetInt32(uint tag)
+		{
+			return GetValues<int>(tag);
+		}
+
+		public uint[] GetUInt32(uint tag)
+		{
+			return GetValues<uint>(tag);
+		}
+
+		public long[] GetInt64(uint tag)
+		{
+			return GetValues<long>(tag);
+		}
+
+		public float[] GetSingle(uint tag)
+		{
+			return GetValues<float>(tag);
+		}
+
+		public string[] GetDataROID(uint tag)
+		{
+			return GetValues<string>(tag);
+		}
+
 		public IDataObject[] GetDataObject(uint tag)
 		{
 			return GetValues<IDataObject>(tag);
@@ -78,6 +134,11 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public void SetString(uint tag, int valueKind, int vr, string[] values)
 		{
 			SetAttribute(new DataAttribute(tag, valueKind, vr, new StringArray(values)));
+		}
+
+		public void SetDataROID(uint tag, int valueKind, int vr, string[] roids)
+		{
+			SetAttribute(new DataAttribute(tag, valueKind, vr, new StringArray(roids)));
 		}
 
 		public void SetUInt16(uint tag, int valueKind, int vr, ushort[] values)

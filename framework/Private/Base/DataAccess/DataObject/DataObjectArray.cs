@@ -10,5 +10,10 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public DataObjectArray(IDataObject[] theValues) : base(theValues)
 		{
 		}
+
+		public IDataObject get_Element(int index)
+		{
+			return Values[index];
+		}
 	}
 }

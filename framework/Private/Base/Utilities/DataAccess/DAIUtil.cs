@@ -20,6 +20,17 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			return FirstValue(dataObject, tag, (values) => values.GetString(tag), null);
 		}
 
+		public static uint GetUInt32Value(IDataObject dataObject, uint tag)
+		{
+			return FirstValue(dataObject, tag, (values) => values.GetUInt32(tag), 0u);
+		}
+
+		/// <summary>all values, null when absent</summary>
+		public static int[] GetInt32ArrayValue(IDataObject dataObject, uint tag)
+		{
+			return dataObject != null && dataObject.HasAttribute(tag) ? ((IDataObjectReadAccess)dataObject).GetInt32(tag) : null;
+		}
+
 		public static ushort GetUInt16Value(IDataObject dataObject, uint tag)
 		{
 			return FirstValue(dataObject, tag, (values) => ((DataObject)values).GetValues<ushort>(tag), (ushort)0);

@@ -1,5 +1,7 @@
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 
@@ -16,6 +18,30 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static IDataObject CreateIDataObject(Broker broker)
 		{
 			return new DataObject();
+		}
+
+		/// <summary>
+		/// A new, empty data object of the type; a null dictionary or broker context stands for the default.
+		/// </summary>
+		public static IDataObject CreateDataObject(string objectType, IDataDictionary dictionary, string brokerContext)
+		{
+			return new DataObjectFactory().CreateDataObject(objectType);
+		}
+
+		/// <summary>
+		/// A deep copy, independent of the source: sequence items are copied too.
+		/// </summary>
+		public static IDataObject CopyDataObject(IDataObject source, IDataDictionary dictionary, string brokerContext)
+		{
+			return DataObjectToolkit.CopyDataObject(source, null, dictionary, null);
+		}
+
+		/// <summary>
+		/// A deep copy made by the factory (the default one when null).
+		/// </summary>
+		public static IDataObject CopyDataObjectViaFactory(IDataObject source, IDataDictionary dictionary, IDataObjectFactory factory)
+		{
+			return DataObjectToolkit.CopyDataObject(source, factory, dictionary, null);
 		}
 
 		/// <summary>

@@ -19,6 +19,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		private static AttributeValue CopyValue(AttributeValue value)
 		{
+			if (value == null)
+				return null;
 			DataObjectArray items = value as DataObjectArray;
 			if (items != null)
 				return new DataObjectArray(items.Values.Select(CopyDataObject).ToArray());

@@ -5,5 +5,9 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 	/// </summary>
 	public interface IDataAttribute
 	{
+		int NrOfElements { get; }
+
+		/// <summary>the value-kind code of the stored VR information (see AttributeRepresentation)</summary>
+		int PMSRepresentation { get; }
 	}
 }

@@ -5,5 +5,7 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 	/// </summary>
 	public interface IDataObjectArray : IDataAttributeValue
 	{
+		/// <summary>the item itself, not a copy</summary>
+		IDataObject get_Element(int index);
 	}
 }

@@ -7,6 +7,21 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 	{
 		string[] GetString(uint tag);
 
+		short[] GetInt16(uint tag);
+
+		ushort[] GetUInt16(uint tag);
+
+		int[] GetInt32(uint tag);
+
+		uint[] GetUInt32(uint tag);
+
+		long[] GetInt64(uint tag);
+
+		float[] GetSingle(uint tag);
+
+		/// <summary>the repository object ids held by a reference attribute</summary>
+		string[] GetDataROID(uint tag);
+
 		/// <summary>the items of a sequence: the stored items themselves, not copies</summary>
 		IDataObject[] GetDataObject(uint tag);
 	}

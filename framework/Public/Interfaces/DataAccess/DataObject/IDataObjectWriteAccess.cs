@@ -11,6 +11,9 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 
 		void SetString(uint tag, int valueKind, int vr, string[] values);
 
+		/// <summary>sets references to other objects by their repository object ids</summary>
+		void SetDataROID(uint tag, int valueKind, int vr, string[] roids);
+
 		void SetUInt16(uint tag, int valueKind, int vr, ushort[] values);
 
 		void SetInt32(uint tag, int valueKind, int vr, int[] values);

@@ -2,14 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Xml;
+
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 {
 	/// <summary>
 	/// A data dictionary read from its XML form: the VR of each attribute and the type each object type is a kind of.
 	/// </summary>
-	public class DataDictionary
+	public class DataDictionary : IDataDictionary
 	{
 		/// <summary>the DICOM VRs in the order of the VR index used by the stored VR information</summary>
 		private static readonly string[] VrNames = {
@@ -20,6 +23,7 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 
 		private readonly Dictionary<uint, int> vrs = new Dictionary<uint, int>();
 		private readonly Dictionary<string, string> kindOf = new Dictionary<string, string>();
+		private readonly Dictionary<string, uint[]> typeAttributes = new Dictionary<string, uint[]>();
 
 		public DataDictionary(Stream xml)
 		{
@@ -35,6 +39,9 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 			{
 				string baseType = objectType.GetAttribute("kindOf");
 				kindOf[objectType.GetAttribute("name")] = baseType.Length == 0 ? null : baseType;
+				typeAttributes[objectType.GetAttribute("name")] = objectType.GetAttribute("attributes")
+					.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
+					.Select(tag => uint.Parse(tag, NumberStyles.HexNumber)).ToArray();
 			}
 		}
 
@@ -45,6 +52,17 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 		{
 			int vr;
 			return vrs.TryGetValue(tag, out vr) && vr >= 0 ? vr : UnknownVr;
+		}
+
+		/// <summary>
+		/// The object type with the attributes listed for it and for the types it is a kind of; null when unknown.
+		/// </summary>
+		public IDataObjectTypeDefinition GetObjectTypeDefinition(string objectType)
+		{
+			uint[] tags;
+			if (objectType == null || !typeAttributes.TryGetValue(objectType, out tags))
+				return null;
+			return new DataObjectTypeDefinition(tags, GetObjectTypeDefinition(kindOf[objectType]));
 		}
 
 		/// <summary>

@@ -1,0 +1,48 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+
+namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
+{
+	public class ImageReferenceModel : DataObjectModel
+	{
+		private const uint ReferencedSopClassUidTag = 0x00081150u;
+		private const uint ReferencedSopInstanceUidTag = 0x00081155u;
+		private const uint ReferencedFrameNumberTag = 0x00081160u;
+		private const uint ReferencedRoidTag = 0x10011002u;
+		private const int Int32ArrayKind = 6;
+		private const int ISVr = 9;
+		private const int DataRoidKind = 17;
+		private const int LTVr = 11;
+
+		protected internal override string ObjectType
+		{
+			get { return "ImageReference"; }
+		}
+
+		public string ReferencedSopClassUid
+		{
+			get { return GetString(ReferencedSopClassUidTag); }
+			set { SetString(ReferencedSopClassUidTag, value); }
+		}
+
+		public string ReferencedSopInstanceUid
+		{
+			get { return GetString(ReferencedSopInstanceUidTag); }
+			set { SetString(ReferencedSopInstanceUidTag, value); }
+		}
+
+		/// <summary>the repository object id of the referenced image</summary>
+		public string ReferencedRoid
+		{
+			get { return GetString(ReferencedRoidTag); }
+			set { ((IDataObjectWriteAccess)DataObject).SetDataROID(ReferencedRoidTag, DataRoidKind, LTVr, new[] { value }); }
+		}
+
+		/// <summary>the referenced frames, null when the whole image is referenced</summary>
+		public int[] ReferencedFrameNumber
+		{
+			get { return DAIUtil.GetInt32ArrayValue(DataObject, ReferencedFrameNumberTag); }
+			set { ((IDataObjectWriteAccess)DataObject).SetInt32(ReferencedFrameNumberTag, Int32ArrayKind, ISVr, value); }
+		}
+	}
+}
