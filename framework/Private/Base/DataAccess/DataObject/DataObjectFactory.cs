@@ -1,4 +1,5 @@
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 
 namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 {
@@ -9,9 +10,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 	{
 		public IDataObject CreateDataObject(string objectType)
 		{
-			DataObject dataObject = new DataObject();
-			dataObject.Init(objectType);
-			return dataObject;
+			return DataItemsFactoryUtil.CreateDataObject(objectType, null, null);
 		}
 	}
 }

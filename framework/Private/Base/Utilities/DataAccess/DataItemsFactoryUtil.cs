@@ -21,11 +21,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		}
 
 		/// <summary>
-		/// A new, empty data object of the type; a null dictionary or broker context stands for the default.
+		/// A new, empty data object of the object type. The objects of this process all follow the ZENNETO
+		/// dictionary, so a dictionary given and the broker context do not change the object made.
 		/// </summary>
 		public static IDataObject CreateDataObject(string objectType, IDataDictionary dictionary, string brokerContext)
 		{
-			return new DataObjectFactory().CreateDataObject(objectType);
+			IDataObject dataObject = new DataObject();
+			dataObject.Init(objectType);
+			return dataObject;
 		}
 
 		/// <summary>

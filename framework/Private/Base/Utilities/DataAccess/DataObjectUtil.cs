@@ -1,3 +1,5 @@
+using System.Linq;
+
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
@@ -24,7 +26,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			foreach (uint tag in source.AttributeTags)
 			{
 				int group = ((tag >> 16) & 1) == 0 ? StandardAttributes : PrivateAttributes;
-				if ((attributeGroups & group) == 0 || !typeDefinition.HasAttribute(tag) || (keepPresent && target.HasAttribute(tag)))
+				if ((attributeGroups & group) == 0 || !typeDefinition.AttributeDefinitions.Any(definition => definition.Tag == tag) || (keepPresent && target.HasAttribute(tag)))
 					continue;
 				IDataAttribute attribute = source.GetAttribute(tag);
 				((IDataObjectModify)target).AddAttribute(shareValues ? attribute : DICOMCodecUtils.CopyDataAttribute(attribute));

@@ -1,11 +1,10 @@
+using System.Collections.Generic;
+
 namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels
 {
-	/// <summary>
-	/// The definition of an object type: the attributes that belong to it.
-	/// </summary>
 	public interface IDataObjectTypeDefinition
 	{
-		/// <summary>true when the attribute belongs to the type or to a type it is a kind of</summary>
-		bool HasAttribute(uint tag);
+		/// <summary>the attributes an object of the type holds</summary>
+		IEnumerable<IDataAttributeDefinition> AttributeDefinitions { get; }
 	}
 }
