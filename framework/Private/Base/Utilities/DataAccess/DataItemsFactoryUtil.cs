@@ -1,4 +1,5 @@
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
@@ -28,15 +29,6 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static IDataObjectArray CreateIDataObjectArray(Broker broker)
 		{
 			return new DataObjectArray(null);
-		}
-
-		/// <summary>
-		/// A deep copy: the copy's sequences hold copies of the items. The objects of this process all follow the
-		/// ZENNETO dictionary, so a dictionary given and the broker context do not change the copy made.
-		/// </summary>
-		public static IDataObject CopyDataObject(IDataObject dataObject, IDataDictionary dictionary, string brokerContext)
-		{
-			return DICOMCodecUtils.CopyDataObject(dataObject);
 		}
 
 		/// <summary>
@@ -87,6 +79,22 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static void SetIDataObjectArray(IDataObjectWriteAccess dataObject, uint tag, IDataObject[] items)
 		{
 			dataObject.SetDataObject(tag, ValueKind.DataObjectArray, SQVr, items);
+		}
+
+		/// <summary>
+		/// A deep copy, independent of the source: sequence items are copied too.
+		/// </summary>
+		public static IDataObject CopyDataObject(IDataObject source, IDataDictionary dictionary, string brokerContext)
+		{
+			return DataObjectToolkit.CopyDataObject(source, null, dictionary, null);
+		}
+
+		/// <summary>
+		/// A deep copy made by the factory (the default one when null).
+		/// </summary>
+		public static IDataObject CopyDataObjectViaFactory(IDataObject source, IDataDictionary dictionary, IDataObjectFactory factory)
+		{
+			return DataObjectToolkit.CopyDataObject(source, factory, dictionary, null);
 		}
 
 		/// <summary>

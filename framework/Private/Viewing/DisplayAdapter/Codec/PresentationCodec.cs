@@ -1,6 +1,9 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.ReferencedImageSequence;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
@@ -10,6 +13,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 	/// </summary>
 	public class PresentationCodec : DICOMCodec
 	{
+		private const uint OverlaySequenceTag = 0x20011065u;
+
+		/// <summary>the highest overlay ID: 16 groups 6000 to 601E</summary>
+		private const int MaxOverlayId = 0x1E;
+
 		public PresentationCodec(IDataObject presentationState) : base(presentationState)
 		{
 		}
@@ -24,6 +32,30 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				return new ImageReference[0];
 			return seriesReferences.AsArray.Where(series => series.ImageReferences != null)
 				.SelectMany(series => series.ImageReferences.AsArray).ToArray();
+		}
+
+		/// <summary>
+		/// Gives each overlay whose ID an earlier overlay already has, or that has none, the lowest free ID, so
+		/// that every overlay has its own repeating group. Throws IOException when no group is left.
+		/// </summary>
+		public void AssureUniqueSequencialOverlayIDs()
+		{
+			IDataObject[] overlays = DAIUtil.GetDataObjectArrayValue(dataObject, OverlaySequenceTag) ?? new IDataObject[0];
+			HashSet<int> usedIds = new HashSet<int>();
+			foreach (IDataObject overlay in overlays)
+			{
+				ZENNETOCodec overlayCodec = new ZENNETOCodec(overlay);
+				int overlayId = overlayCodec.OverlayID;
+				if (overlayCodec.Ok && usedIds.Add(overlayId))
+					continue;
+				int freeId = 0;
+				while (usedIds.Contains(freeId))
+					freeId += 2;
+				if (freeId > MaxOverlayId)
+					throw new IOException("no free overlay group for overlay " + usedIds.Count);
+				usedIds.Add(freeId);
+				overlayCodec.OverlayID = freeId;
+			}
 		}
 	}
 }
