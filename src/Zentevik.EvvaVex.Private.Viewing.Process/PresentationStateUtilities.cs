@@ -36,6 +36,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			return Array.IndexOf(PresentationStateTags, tag) >= 0;
 		}
 
+		/// <summary>
+		/// True when the object holds presentation aspects: any attribute but the presentation state's own tags.
+		/// </summary>
+		public static bool HasPresentationTags(IDataObject dataObject)
+		{
+			return dataObject != null && dataObject.AttributeTags.Any(tag => !IsPresentationStateTag(tag));
+		}
+
 		private const uint ReferencedSeriesSequenceTag = 0x00081115u;
 		private const uint ReferencedImageSequenceTag = 0x00081140u;
 		private const uint ReferencedSopClassUidTag = 0x00081150u;
@@ -226,6 +234,48 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					frames.AddAll(frameNumbers);
 			}
 			return map;
+		}
+
+		/// <summary>
+		/// A copy of the presentation state, of its own, holding only what applies to the image or frame: the items
+		/// of its referenced series and aspect sequences that apply to it, each referencing only it, the series
+		/// references with the series UID given (when not null). Null when the presentation state references images
+		/// but not this one.
+		/// </summary>
+		public static IDataObject GetStrippedPresentationState(IDataObject presentationState, IDataObject imageElement, string seriesUID,
+			IDataDictionary dictionary, IDataObjectFactory factory)
+		{
+			IDataObject stripped = DataItemsFactoryUtil.CopyDataObjectViaFactory(presentationState, dictionary, factory);
+			string sopInstanceUid = FrameUtilities.GetSOPInstanceUID(imageElement);
+			int frameNumber = FrameUtilities.IsFrame(imageElement) ? (int)DAIUtil.GetUInt32Value(imageElement, FrameNumberTag) : 0;
+			Func<IDataObject, bool> appliesToImage = item =>
+			{
+				IDictionary<string, GenericSet<int>> references = BuildPsAspectReferencesMap(item, false);
+				GenericSet<int> frames;
+				return references == null || references.TryGetValue(sopInstanceUid, out frames)
+					&& (frames == null || frameNumber == 0 || frames.Contains(frameNumber));
+			};
+			foreach (uint tag in PSTagsWithSeriesReference.Where(stripped.HasAttribute))
+			{
+				IDataObject[] items = DAIUtil.GetDataObjectArrayValue(stripped, tag).Where(appliesToImage).ToArray();
+				foreach (IDataObject item in items.Where(item => item.HasAttribute(ReferencedImageSequenceTag)))
+				{
+					DataItemsFactoryUtil.SetIDataObjectArray((IDataObjectWriteAccess)item, ReferencedImageSequenceTag, DAIUtil.GetDataObjectArrayValue(item,
+						ReferencedImageSequenceTag).Where(reference => DAIUtil.GetStringValue(reference, ReferencedSopInstanceUidTag) == sopInstanceUid).ToArray());
+				}
+				if (tag == ReferencedSeriesSequenceTag && seriesUID != null)
+				{
+					foreach (IDataObject series in items)
+						DataItemsFactoryUtil.SetIString(series, SeriesInstanceUidTag, seriesUID);
+				}
+				if (items.Length > 0)
+					DataItemsFactoryUtil.SetIDataObjectArray((IDataObjectWriteAccess)stripped, tag, items);
+				else if (tag == ReferencedSeriesSequenceTag)
+					return null;
+				else
+					DAIUpdateUtil.RemoveDataAttribute(stripped, tag);
+			}
+			return stripped;
 		}
 
 		private static IEnumerable<IDataObject> ConcatNotNull(IEnumerable<IDataObject> first, IEnumerable<IDataObject> second)

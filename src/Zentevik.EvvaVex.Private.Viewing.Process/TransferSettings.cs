@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -15,6 +16,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 	{
 		/// <summary>the mode of objects the settings give no mode for: a processed image</summary>
 		private const int ProcessedImageMode = 12;
+		private const uint RowsTag = 0x00280010u;
+		private const uint ColumnsTag = 0x00280011u;
 
 		private readonly IDataObject settings;
 
@@ -79,6 +82,48 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				}
 			}
 			return DAIUtil.GetStringValue(settings, tag);
+		}
+
+		public bool GetBooleanValue(string objectType, string sopClassUid, uint tag)
+		{
+			return String.CompareOrdinal(GetStringValue(objectType, sopClassUid, tag), "TRUE") == 0;
+		}
+
+		public IDataAttribute GetAttribute(string objectType, string sopClassUid, uint tag)
+		{
+			return DAIUtil.GetAttribute(FindSettingsHolding(objectType, sopClassUid, tag), tag);
+		}
+
+		public IDataAttributeValue GetAttributeValue(string objectType, string sopClassUid, uint tag)
+		{
+			return DAIUtil.GetAttributeValue(FindSettingsHolding(objectType, sopClassUid, tag), tag);
+		}
+
+		/// <summary>
+		/// The per-object-type item that GetStringValue reads the tag from, else the general settings.
+		/// </summary>
+		private IDataObject FindSettingsHolding(string objectType, string sopClassUid, uint tag)
+		{
+			IDataObject[] items = DAIUtil.GetDataObjectArrayValue(settings, (uint)BaseSettingsFields.ObjectTypeSettings) ?? new IDataObject[0];
+			return items.FirstOrDefault(item => objectType != null && item.Type == objectType && item.HasAttribute(tag)
+				&& (DAIUtil.GetStringValue(item, DataSetTags.SOP_CLASS_UID) ?? sopClassUid) == sopClassUid)
+				?? settings;
+		}
+
+		/// <summary>
+		/// The maximum image size set for the object type (of the image's SOP class), when the image has more rows or
+		/// columns than that.
+		/// </summary>
+		public bool GetTransferredImageSize(string objectType, IDataObject image, ref int maxImageSize)
+		{
+			string size = GetStringValue(objectType, DAIUtil.GetStringValue(image, DataSetTags.SOP_CLASS_UID), (uint)BaseSettingsFields.MaximumImageSize);
+			if (size == null)
+				return false;
+			int maximum = Int32.Parse(size, CultureInfo.InvariantCulture);
+			if (Math.Max(DAIUtil.GetUInt16Value(image, RowsTag), DAIUtil.GetUInt16Value(image, ColumnsTag)) <= maximum)
+				return false;
+			maxImageSize = maximum;
+			return true;
 		}
 
 		public int GetProcessingMode(IDataObject dataObject)

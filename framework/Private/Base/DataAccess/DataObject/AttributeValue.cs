@@ -25,7 +25,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 			{
 				case ValueKind.UInt16:
 				case ValueKind.UInt16Array:
-					return new ArrayValue<ushort>(null);
+					return new UInt16Array(null);
 				case ValueKind.Int32:
 				case ValueKind.Int32Array:
 					return new Int32Array(null);

@@ -152,7 +152,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 
 		public void SetUInt16(uint tag, int valueKind, int vr, ushort[] values)
 		{
-			SetAttribute(new DataAttribute(tag, valueKind, vr, new ArrayValue<ushort>(values)));
+			SetAttribute(new DataAttribute(tag, valueKind, vr, new UInt16Array(values)));
 		}
 
 		public void SetInt16(uint tag, int valueKind, int vr, short[] values)

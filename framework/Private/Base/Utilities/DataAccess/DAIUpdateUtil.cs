@@ -25,6 +25,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		}
 
 		/// <summary>
+		/// Moves the attribute from the source to the target under its own tag: the source loses it.
+		/// </summary>
+		public static void MoveDataAttribute(uint tag, IDataObject source, IDataObject target)
+		{
+			MoveDataAttribute(tag, source, tag, target, true);
+		}
+
+		/// <summary>
 		/// Moves every attribute of the source to the target under its own tag.
 		/// </summary>
 		public static void MoveAllAttributes(IDataObject source, IDataObject target, bool removeFromSource)

@@ -20,6 +20,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			return dataObject == null ? null : dataObject.GetAttributeValue(tag);
 		}
 
+		/// <summary>the whole attribute, null when absent</summary>
+		public static IDataAttribute GetAttribute(IDataObject dataObject, uint tag)
+		{
+			return dataObject == null ? null : dataObject.GetAttribute(tag);
+		}
+
 		/// <summary>the values as integers, null when absent</summary>
 		public static int[] GetInt32ArrayValue(IDataObject dataObject, uint tag)
 		{

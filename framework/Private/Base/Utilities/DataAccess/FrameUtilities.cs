@@ -21,5 +21,13 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		{
 			return IsFrame(imageOrFrame) ? ((IHierarchicalDataObject)imageOrFrame).Parent : imageOrFrame;
 		}
+
+		/// <summary>
+		/// The SOP Instance UID of the image, or of the image a frame belongs to.
+		/// </summary>
+		public static string GetSOPInstanceUID(IDataObject imageOrFrame)
+		{
+			return DAIUtil.GetStringValue(FindImage(imageOrFrame), DataSetTags.SOP_INSTANCE_UID);
+		}
 	}
 }

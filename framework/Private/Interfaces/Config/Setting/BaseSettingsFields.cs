@@ -11,6 +11,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 		/// <summary>the processing mode (a number as text) of the objects the settings hold for</summary>
 		ProcessingMode = 0x30011002u,
 		SF2MFConversionRequired = 0x30011012u,
+		/// <summary>the largest number of rows and of columns of an image sent (a number as text)</summary>
+		MaximumImageSize = 0x30011013u,
 		/// <summary>the direction of the transfer (a TransferSettings.ProcessingTaskEnum number as text)</summary>
 		ProcessingTask = 0x30011003u,
 	}

@@ -21,6 +21,21 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 		/// </summary>
 		string GetStringValue(string objectType, string sopClassUid, uint tag);
 
+		/// <summary>true when the setting (found as by GetStringValue) is "TRUE"</summary>
+		bool GetBooleanValue(string objectType, string sopClassUid, uint tag);
+
+		/// <summary>the setting's attribute, found as by GetStringValue; null when not set</summary>
+		IDataAttribute GetAttribute(string objectType, string sopClassUid, uint tag);
+
+		/// <summary>the setting's value, found as by GetStringValue; null when not set</summary>
+		IDataAttributeValue GetAttributeValue(string objectType, string sopClassUid, uint tag);
+
+		/// <summary>
+		/// True when images of the object type may have at most maxImageSize rows and columns and the image has more;
+		/// maxImageSize is then that size.
+		/// </summary>
+		bool GetTransferredImageSize(string objectType, IDataObject image, ref int maxImageSize);
+
 		/// <summary>the processing mode for the object (the mode numbers of the attribute converter)</summary>
 		int GetProcessingMode(IDataObject dataObject);
 	}

@@ -35,6 +35,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		}
 
 		/// <summary>
+		/// True when a reference of the presentation state names frames of its image (Referenced Frame Number).
+		/// </summary>
+		public bool HasExplicitFrameReferences()
+		{
+			return GetAllImageReferences().Any(reference => reference.Frames != null);
+		}
+
+		/// <summary>
 		/// Gives each overlay whose ID an earlier overlay already has, or that has none, the lowest free ID, so
 		/// that every overlay has its own repeating group. Throws IOException when no group is left.
 		/// </summary>
