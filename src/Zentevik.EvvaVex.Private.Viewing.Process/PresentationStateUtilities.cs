@@ -4,7 +4,6 @@ using System.Linq;
 
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
