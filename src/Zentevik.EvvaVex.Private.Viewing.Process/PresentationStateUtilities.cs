@@ -91,6 +91,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			get { return new[] { ReferencedSeriesSequenceTag }.Concat(SequenceTags).ToArray(); }
 		}
 
+		/// <summary>
+		/// The LUT aspects a repair gives the images that lack them: the modality LUTs and the softcopy VOI LUTs.
+		/// </summary>
+		public static uint[] PresentationStateRepairTags
+		{
+			get { return new[] { 0x20011068u, 0x00283110u }; }
+		}
+
 		public static bool IsPresentationStateSplittableTag(uint tag)
 		{
 			return Array.IndexOf(SplitTags, tag) >= 0;
@@ -198,6 +206,37 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			if (roid != null)
 				reference.ReferencedRoid = roid;
 			return reference.DataObject;
+		}
+
+		/// <summary>
+		/// Makes the Referenced Image Sequence of the series reference item reference each of the images.
+		/// </summary>
+		public static void AddImageReferenceSequence(IDataObject seriesReference, System.Collections.IList images, IDataObjectFactory factory)
+		{
+			DAIUtil.SetDataObjectArrayValue(seriesReference, ReferencedImageSequenceTag, images.Cast<IDataObject>()
+				.Select(image => CreateImageReference(DAIUtil.GetStringValue(image, DataSetTags.SOP_CLASS_UID),
+					DAIUtil.GetStringValue(image, DataSetTags.SOP_INSTANCE_UID), null, null, factory)).ToArray());
+		}
+
+		/// <summary>
+		/// Appends the item to the sequence under the tag, which is made when absent.
+		/// </summary>
+		public static void AddObjectByValue(uint tag, IDataObject dataObject, IDataObject item)
+		{
+			IDataObject[] items = DAIUtil.GetDataObjectArrayValue(dataObject, tag) ?? new IDataObject[0];
+			DAIUtil.SetDataObjectArrayValue(dataObject, tag, items.Concat(new[] { item }).ToArray());
+		}
+
+		/// <summary>
+		/// The images the presentation state references, by series instance UID, each series as
+		/// BuildPsAspectReferencesMap gives for its Referenced Series Sequence item (null when the item lists no image).
+		/// </summary>
+		public static IDictionary<string, IDictionary<string, GenericSet<int>>> BuildPSReferencesMap(IDataObject presentationState, bool includeVolumeReferences)
+		{
+			IDictionary<string, IDictionary<string, GenericSet<int>>> map = new Dictionary<string, IDictionary<string, GenericSet<int>>>(StringComparer.Ordinal);
+			foreach (IDataObject seriesReference in DAIUtil.GetDataObjectArrayValue(presentationState, ReferencedSeriesSequenceTag) ?? new IDataObject[0])
+				map[DAIUtil.GetStringValue(seriesReference, SeriesInstanceUidTag)] = BuildPsAspectReferencesMap(seriesReference, includeVolumeReferences);
+			return map;
 		}
 
 		/// <summary>

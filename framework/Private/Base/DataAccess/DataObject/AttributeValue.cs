@@ -11,7 +11,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 	{
 		public abstract Array Elements { get; }
 
-		public int NrOfElements
+		public virtual int NrOfElements
 		{
 			get { return Elements.Length; }
 		}

@@ -145,6 +145,11 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 			SetAttribute(new DataAttribute(tag, valueKind, vr, new StringArray(values)));
 		}
 
+		public void SetString(uint tag, DICOMVR vr, string[] values)
+		{
+			SetString(tag, ValueKind.StringArray, (int)vr, values);
+		}
+
 		public void SetDataROID(uint tag, int valueKind, int vr, string[] roids)
 		{
 			SetAttribute(new DataAttribute(tag, valueKind, vr, new StringArray(roids)));
@@ -178,6 +183,11 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public void SetDataObject(uint tag, int valueKind, int vr, IDataObject[] values)
 		{
 			SetAttribute(new DataAttribute(tag, valueKind, vr, new DataObjectArray(values)));
+		}
+
+		public void SetDataObject(uint tag, DICOMVR vr, uint obTypeVR, IDataObject[] values)
+		{
+			SetDataObject(tag, ValueKind.DataObjectArray, (int)vr, values);
 		}
 
 		public void SetAttributeNoValue(uint tag, int valueKind, int vr)

@@ -11,9 +11,22 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		{
 		}
 
+		/// <summary>
+		/// The number of items: the places holding one. After Init(size) it counts only the places set since.
+		/// </summary>
+		public override int NrOfElements
+		{
+			get { return System.Array.FindAll(Values, item => item != null).Length; }
+		}
+
 		public IDataObject GetElement(int index)
 		{
 			return get_Element(index);
+		}
+
+		public void SetElement(int index, IDataObject item)
+		{
+			set_Element(index, item);
 		}
 	}
 }

@@ -14,6 +14,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			return dataObject != null && dataObject.HasAttribute(tag) ? ((IDataObjectReadAccess)dataObject).GetDataObject(tag) : null;
 		}
 
+		/// <summary>sets the sequence items, creating or replacing the attribute</summary>
+		public static void SetDataObjectArrayValue(IDataObject dataObject, uint tag, IDataObject[] items)
+		{
+			DataItemsFactoryUtil.SetIDataObjectArray((IDataObjectWriteAccess)dataObject, tag, items);
+		}
+
 		/// <summary>the value as stored, null when absent</summary>
 		public static IDataAttributeValue GetAttributeValue(IDataObject dataObject, uint tag)
 		{
@@ -36,6 +42,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static string GetStringValue(IDataObject dataObject, uint tag)
 		{
 			return FirstValue(dataObject, tag, (values) => values.GetString(tag), null);
+		}
+
+		/// <summary>sets a single string, creating or replacing the attribute</summary>
+		public static void SetStringValue(IDataObject dataObject, uint tag, string value)
+		{
+			DataItemsFactoryUtil.SetIString(dataObject, tag, value);
 		}
 
 		public static uint GetUInt32Value(IDataObject dataObject, uint tag)

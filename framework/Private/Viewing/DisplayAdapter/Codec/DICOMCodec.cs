@@ -246,6 +246,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			GLTrafoAttributes.Remove(dataObject, GLTrafoAttributes.PresentationLutSequenceTag, GLTrafoAttributes.PresentationLutShapeTag);
 		}
 
+		/// <summary>the value as stored; the read fails when it is absent</summary>
+		public IDataAttributeValue GetAttributeValue(uint tag)
+		{
+			return HasAttribute(tag) ? dataObject.GetAttributeValue(tag) : Fail<IDataAttributeValue>();
+		}
+
 		public bool HasAttribute(uint tag)
 		{
 			return dataObject != null && dataObject.HasAttribute(tag);

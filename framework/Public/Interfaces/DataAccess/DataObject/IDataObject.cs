@@ -30,5 +30,14 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 		IDataAttributeValue GetAttributeValue(uint tag);
 
 		double[] GetDouble(uint tag);
+
+		/// <summary>removes the attribute; does nothing when it is absent</summary>
+		void RemoveTag(uint tag);
+
+		/// <summary>sets the strings with the VR given</summary>
+		void SetString(uint tag, DICOMVR vr, string[] values);
+
+		/// <summary>sets the sequence items with the VR given (SQ); obTypeVR is OBTypeVR.OT for a sequence</summary>
+		void SetDataObject(uint tag, DICOMVR vr, uint obTypeVR, IDataObject[] values);
 	}
 }

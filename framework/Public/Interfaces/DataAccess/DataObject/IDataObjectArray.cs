@@ -16,6 +16,9 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 
 		void set_Element(int index, IDataObject item);
 
+		/// <summary>the same as set_Element</summary>
+		void SetElement(int index, IDataObject item);
+
 		/// <summary>the item itself, not a copy</summary>
 		IDataObject this[int index] { get; }
 

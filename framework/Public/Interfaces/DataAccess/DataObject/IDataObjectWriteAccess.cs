@@ -6,9 +6,6 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 	/// </summary>
 	public interface IDataObjectWriteAccess : IDataObject
 	{
-		/// <summary>removes the attribute; does nothing when it is absent</summary>
-		void RemoveTag(uint tag);
-
 		void SetString(uint tag, int valueKind, int vr, string[] values);
 
 		/// <summary>sets references to other objects by their repository object ids</summary>

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Store;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 
