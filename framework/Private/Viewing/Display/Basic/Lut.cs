@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 
 namespace Zentevik.EvvaVex.Private.Viewing.Display.Basic
 {
@@ -15,5 +16,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Basic
 
 		/// <summary>the first input value mapped</summary>
 		public int FirstIndex { get; set; }
+
+		/// <summary>true for a table of the same depth and first index with the same output values</summary>
+		public override bool Equals(object obj)
+		{
+			Lut other = obj as Lut;
+			return other != null && Depth == other.Depth && FirstIndex == other.FirstIndex
+				&& StructuralComparisons.StructuralEqualityComparer.Equals(LutData, other.LutData);
+		}
+
+		public override int GetHashCode()
+		{
+			return FirstIndex;
+		}
 	}
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 
@@ -20,6 +21,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM
 		public void AddLut(Lut lut)
 		{
 			luts.Add(lut);
+		}
+
+		/// <summary>
+		/// True for a transform of the same class with equal lookup tables; the subclasses compare their
+		/// parameters too.
+		/// </summary>
+		public override bool Equals(object obj)
+		{
+			GLTrafo other = obj as GLTrafo;
+			return other != null && other.GetType() == GetType() && luts.SequenceEqual(other.luts);
+		}
+
+		public override int GetHashCode()
+		{
+			return luts.Count;
 		}
 	}
 }

@@ -13,5 +13,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM
 		public double RescaleSlope { get; set; }
 
 		public double RescaleIntercept { get; set; }
+
+		public override bool Equals(object obj)
+		{
+			return base.Equals(obj) && RescaleSlope == ((ModalityGLTrafo)obj).RescaleSlope && RescaleIntercept == ((ModalityGLTrafo)obj).RescaleIntercept;
+		}
+
+		public override int GetHashCode()
+		{
+			return RescaleSlope.GetHashCode() ^ RescaleIntercept.GetHashCode();
+		}
 	}
 }

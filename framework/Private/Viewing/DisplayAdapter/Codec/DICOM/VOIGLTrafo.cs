@@ -1,3 +1,5 @@
+using System.Collections;
+
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM
 {
 	/// <summary>
@@ -10,5 +12,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM
 
 		/// <summary>the window widths, one per window</summary>
 		public double[] WindowWidth { get; set; }
+
+		public override bool Equals(object obj)
+		{
+			return base.Equals(obj) && StructuralComparisons.StructuralEqualityComparer.Equals(WindowCenter, ((VOIGLTrafo)obj).WindowCenter)
+				&& StructuralComparisons.StructuralEqualityComparer.Equals(WindowWidth, ((VOIGLTrafo)obj).WindowWidth);
+		}
+
+		public override int GetHashCode()
+		{
+			return base.GetHashCode();
+		}
 	}
 }

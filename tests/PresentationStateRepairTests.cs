@@ -1,0 +1,127 @@
+using System.Collections.Generic;
+using System.Linq;
+
+using Xunit;
+
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository.Client;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using static Zentevik.EvvaVex.Private.Viewing.Process.Tests.PresentationStateSplitterTests;
+
+namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
+{
+	/// <summary>
+	/// Repairing a presentation state against the images an export pulled (J8).
+	/// </summary>
+	public class PresentationStateRepairTests
+	{
+		private const uint ModalityLut = 0x20011068u;
+		private const uint VoiLut = 0x00283010u;
+		private const uint WindowCenter = 0x00281050u;
+		private const uint WindowWidth = 0x00281051u;
+		private const uint RescaleSlope = 0x00281053u;
+		private const uint RescaleIntercept = 0x00281052u;
+
+		/// <summary>
+		/// An MR image as the export pulls it: its modality LUT an item of the private modality sequence, its
+		/// window an item of the VOI LUT Sequence.
+		/// </summary>
+		private static DataObject Image(string uid, double slope, double center)
+		{
+			return ConverterTests.Make("MRImage", DataSetTags.SOP_CLASS_UID, MR, DataSetTags.SOP_INSTANCE_UID, uid,
+				ModalityLut, new IDataObject[] { ConverterTests.Make("ModalityGLTrafo", RescaleSlope, new[] { slope }, RescaleIntercept, new[] { -100.0 }) },
+				VoiLut, new IDataObject[] { ConverterTests.Make("VOILUT", WindowCenter, new[] { center }, WindowWidth, new[] { 2 * center }) });
+		}
+
+		private static PresentationStateRepair Pulled(IPullFromLeafClient pullTree, string seriesUid, params DataObject[] images)
+		{
+			PresentationStateRepair repair = new PresentationStateRepair(pullTree);
+			repair.UIDManager = new UIDManager();
+			foreach (DataObject image in images)
+			{
+				repair.CacheUIDsforRepair(image, seriesUid);
+				repair.CacheImageLUTs(image);
+			}
+			return repair;
+		}
+
+		private static string[] SeriesUids(IDataObject presentationState)
+		{
+			return Values(presentationState, ReferencedSeries, SeriesUid);
+		}
+
+		private static string Uid(IDataObject dataObject)
+		{
+			return DAIUtil.GetStringValue(dataObject, DataSetTags.SOP_INSTANCE_UID);
+		}
+
+		[Fact]
+		public void RepairDropsTheImagesNotPulledAndGivesTheirLutsToThePulledOnes()
+		{
+			// series 1.1 with A and B, series 1.2 with C; a window of 40 for B only
+			DataObject original = ConverterTests.Make("PresentationState", DataSetTags.SOP_INSTANCE_UID, "9.9",
+				ReferencedSeries, new IDataObject[] { SeriesReference("1.1", ImageReference("A"), ImageReference("B")), SeriesReference("1.2", ImageReference("C")) },
+				Voi, new IDataObject[] { Aspect("SoftcopyVOILUT", WindowCenter, "40", "B") });
+
+			IDataObject repaired = Pulled(null, "1.1", Image("A", 2, 300), Image("B", 2, 50)).Repair(original, null);
+
+			Assert.NotEqual("9.9", Uid(repaired));
+			Assert.Equal(new[] { "1.1" }, SeriesUids(repaired));
+			Assert.Equal(new[] { "A", "B" }, ReferencedUids(DAIUtil.GetDataObjectArrayValue(repaired, ReferencedSeries)[0]));
+			// A and B share one modality LUT; B keeps its own window, A gets its image's
+			IDataObject modality = DAIUtil.GetDataObjectArrayValue(repaired, ModalityLut).Single();
+			Assert.Equal(new[] { 2.0 }, modality.GetDouble(RescaleSlope));
+			Assert.Equal(new[] { "A", "B" }, ReferencedUids(modality));
+			IDataObject[] windows = DAIUtil.GetDataObjectArrayValue(repaired, Voi);
+			Assert.Equal(2, windows.Length);
+			Assert.Equal(new[] { "B" }, ReferencedUids(windows[0]));
+			Assert.Equal(new[] { 300.0 }, windows[1].GetDouble(WindowCenter));
+			Assert.Equal(new[] { "A" }, ReferencedUids(windows[1]));
+			// the original is left as it was
+			Assert.Equal("9.9", Uid(original));
+			Assert.Equal(new[] { "1.1", "1.2" }, SeriesUids(original));
+
+			// nothing to repair: the presentation state keeps its UID
+			Assert.Equal("9.9", Uid(Pulled(null, "1.1", ConverterTests.Make("MRImage", DataSetTags.SOP_INSTANCE_UID, "A")).Repair(original, null)));
+		}
+
+		[Fact]
+		public void ASeriesWithoutImageListIsFilledFromTheRepositoryOrDropped()
+		{
+			// series 1.2 was not pulled and its reference lists no images
+			DataObject original = ConverterTests.Make("PresentationState", DataSetTags.SOP_INSTANCE_UID, "9.9",
+				ReferencedSeries, new IDataObject[] { SeriesReference("1.1", ImageReference("A")), ConverterTests.Make("ImagesPerSeriesReference", SeriesUid, "1.2") });
+			DataObject a = ConverterTests.Make("MRImage", DataSetTags.SOP_CLASS_UID, MR, DataSetTags.SOP_INSTANCE_UID, "A");
+
+			IDataObject repaired = Pulled(new Repository(), "1.1", a).Repair(original, null);
+			Assert.NotEqual("9.9", Uid(repaired));
+			Assert.Equal(new[] { "1.1", "1.2" }, SeriesUids(repaired));
+			Assert.Equal(new[] { "C" }, ReferencedUids(DAIUtil.GetDataObjectArrayValue(repaired, ReferencedSeries)[1]));
+			IDataObject modality = DAIUtil.GetDataObjectArrayValue(repaired, ModalityLut).Single();
+			Assert.Equal(new[] { 3.0 }, modality.GetDouble(RescaleSlope));
+			Assert.Equal(new[] { "C" }, ReferencedUids(modality));
+
+			repaired = Pulled(null, "1.1", a).Repair(original, null);
+			Assert.NotEqual("9.9", Uid(repaired));
+			Assert.Equal(new[] { "1.1" }, SeriesUids(repaired));
+		}
+
+		/// <summary>
+		/// The repository knows image C of series 1.2, whose modality LUT has a slope of 3.
+		/// </summary>
+		private class Repository : IPullFromLeafClient
+		{
+			public IList<string[]> GetImagesInfo(string seriesUID)
+			{
+				return seriesUID == "1.2" ? new[] { new[] { MR, "C" } } : null;
+			}
+
+			public IList<IDataObject> GetPSInfoFromImages(string seriesUID)
+			{
+				return seriesUID == "1.2" ? new IDataObject[] { Image("C", 3, 50) } : null;
+			}
+		}
+	}
+}
