@@ -84,7 +84,33 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			Assert.Equal(new[] { "1.1", "1.2" }, SeriesUids(original));
 
 			// nothing to repair: the presentation state keeps its UID
-			Assert.Equal("9.9", Uid(Pulled(null, "1.1", ConverterTests.Make("MRImage", DataSetTags.SOP_INSTANCE_UID, "A")).Repair(original, null)));
+			DataObject a = ConverterTests.Make("MRImage", DataSetTags.SOP_CLASS_UID, MR, DataSetTags.SOP_INSTANCE_UID, "A");
+			Assert.Equal("9.9", Uid(Pulled(null, "1.1", a).Repair(original, null)));
+
+			// A is given a new UID by the export (lossy compression): the presentation state follows it
+			PresentationStateRepair repair = Pulled(null, "1.1");
+			DataItemsFactoryUtil.SetIString(a, DataSetTags.SOP_INSTANCE_UID, "A2");
+			repair.CacheUIDsforRepair(a, "1.1", "A");
+			repair.CacheUIDsforRepair(a, "1.1");
+			Assert.Equal(new[] { "A2" }, ReferencedUids(DAIUtil.GetDataObjectArrayValue(repair.Repair(original, null), ReferencedSeries)[0]));
+		}
+
+		[Fact]
+		public void AnMRImageWithoutModalityLutGetsItsRealWorldValueMapping()
+		{
+			DataObject original = ConverterTests.Make("PresentationState", ReferencedSeries, new IDataObject[] { SeriesReference("1.1", ImageReference("D")) });
+			DataObject d = ConverterTests.Make("MRImage", DataSetTags.SOP_CLASS_UID, MR, DataSetTags.SOP_INSTANCE_UID, "D",
+				0x00409096u, new IDataObject[] { ConverterTests.Make("LinearRealWorldValueMapping", 0x00409225u, new[] { 2.0 }, 0x00409224u, new[] { 5.0 }) },
+				VoiLut, new IDataObject[] { ConverterTests.Make("VOILUT", WindowCenter, new[] { 45.0 }, WindowWidth, new[] { 80.0 }) });
+
+			IDataObject repaired = Pulled(null, "1.1", d).Repair(original, null);
+			IDataObject modality = DAIUtil.GetDataObjectArrayValue(repaired, ModalityLut).Single();
+			Assert.Equal(new[] { 2.0 }, modality.GetDouble(RescaleSlope));
+			Assert.Equal(new[] { 5.0 }, modality.GetDouble(RescaleIntercept));
+			// the window in modality values: 45 / 2 + 5, 80 / 2
+			IDataObject window = DAIUtil.GetDataObjectArrayValue(repaired, Voi)[0];
+			Assert.Equal(new[] { 27.5 }, window.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 40.0 }, window.GetDouble(WindowWidth));
 		}
 
 		[Fact]
@@ -106,6 +132,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			repaired = Pulled(null, "1.1", a).Repair(original, null);
 			Assert.NotEqual("9.9", Uid(repaired));
 			Assert.Equal(new[] { "1.1" }, SeriesUids(repaired));
+
+			// nothing pulled from any series it references: the series is looked up in the study
+			DataObject study = ConverterTests.Make("Study");
+			DataObject series = ConverterTests.Make("Series", SeriesUid, "1.2");
+			study.AddChild(series);
+			series.AddChild(ConverterTests.Make("MRImage", DataSetTags.SOP_CLASS_UID, MR, DataSetTags.SOP_INSTANCE_UID, "C"));
+			DataObject psSeries = ConverterTests.Make("Series", SeriesUid, "1.3");
+			study.AddChild(psSeries);
+			original = ConverterTests.Make("PresentationState", DataSetTags.SOP_INSTANCE_UID, "9.9",
+				ReferencedSeries, new IDataObject[] { ConverterTests.Make("ImagesPerSeriesReference", SeriesUid, "1.2") });
+			psSeries.AddChild(original);
+			repaired = Pulled(null, "1.1", a).Repair(original, null);
+			Assert.NotEqual("9.9", Uid(repaired));
+			Assert.False(repaired.HasAttribute(ReferencedSeries));
 		}
 
 		/// <summary>

@@ -208,9 +208,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 codec.Ok = true;
                 IDataObject[] modGltSequence = codec.GetObjectArray(RealWorldValueMappingSequenceTag);
                 double[] slopeIntercept = new double[1];
-                modGltSequence[0].GetDouble(RealWorldValueSlopeTag);
+                slopeIntercept = modGltSequence[0].GetDouble(RealWorldValueSlopeTag);
                 markerAnalysisGLT.RescaleSlope = slopeIntercept[0];
-                modGltSequence[0].GetDouble(RealWorldValueInterceptTag);
+                slopeIntercept = modGltSequence[0].GetDouble(RealWorldValueInterceptTag);
                 markerAnalysisGLT.RescaleIntercept = slopeIntercept[0];
 
                 LUTInfo imageLutInfo = new LUTInfo();
@@ -530,7 +530,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             IList<IDataObject> allSeriesList = new List<IDataObject>();
             for (int i = 0; i < allSeries.Count; i++)
             {
-                System.Collections.IList images = ((IHierarchicalDataObject)allSeries[i]).Children;
+                System.Collections.IList images = new object[] { allSeries[i] };
                 for (int j = 0; j < images.Count; j++)
                 {
 					allSeriesList.Add((IDataObject)images[j]);
