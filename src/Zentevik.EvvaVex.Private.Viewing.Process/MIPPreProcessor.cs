@@ -129,11 +129,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 images.RemoveAt(leafIndex);
             }
 
-            if (PreparePullFrameObjects(retDataObject))
-            {
-                return GetNextImageElement(ref lastFrame);
-            }
-
            if (retDataObject.IsKindOfType("Frame"))
             {
                 if (images.Count == leafIndex)
@@ -152,6 +147,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
            }
 
             currentImageElement = retDataObject;
+            if (PreparePullFrameObjects(retDataObject))
+            {
+                return GetNextImageElement(ref lastFrame);
+            }
             Log.LogDebug(LogEvent.zennetoProcessor, "GetNextImageElement : Image SOP UID: " + imageSopInstanceUid);
             return retDataObject;
         }

@@ -228,6 +228,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			return map;
 		}
 
+		/// <summary>
+		/// The images the presentation state applies to, by the UID of their series: for each item of its Referenced
+		/// Series Sequence, BuildPsAspectReferencesMap of the item (null when it names no image: all images of the
+		/// series).
+		/// </summary>
+		public static IDictionary<string, IDictionary<string, GenericSet<int>>> BuildPSReferencesMap(IDataObject presentationState, bool includeVolumeReferences)
+		{
+			IDictionary<string, IDictionary<string, GenericSet<int>>> map = new Dictionary<string, IDictionary<string, GenericSet<int>>>(StringComparer.Ordinal);
+			foreach (IDataObject seriesReference in DAIUtil.GetDataObjectArrayValue(presentationState, ReferencedSeriesSequenceTag) ?? new IDataObject[0])
+				map[DAIUtil.GetStringValue(seriesReference, SeriesInstanceUidTag)] = BuildPsAspectReferencesMap(seriesReference, includeVolumeReferences);
+			return map;
+		}
+
 		private static IEnumerable<IDataObject> ConcatNotNull(IEnumerable<IDataObject> first, IEnumerable<IDataObject> second)
 		{
 			return first == null ? second : second == null ? first : first.Concat(second);

@@ -39,6 +39,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			get { return IsTrue(BaseSettingsFields.ApplyPreferredPS); }
 		}
 
+		public bool FindPreferredPS
+		{
+			get { return IsTrue(BaseSettingsFields.FindPreferredPS); }
+		}
+
+		public bool SupportsPresentationStates
+		{
+			get { return IsTrue(BaseSettingsFields.SupportsPresentationStates); }
+		}
+
+		public IDataObject ExternalProcessorCookie
+		{
+			get
+			{
+				IDataObject[] items = DAIUtil.GetDataObjectArrayValue(settings, (uint)BaseSettingsFields.ExternalProcessorCookie);
+				return items == null || items.Length == 0 ? null : items[0];
+			}
+		}
+
 		/// <summary>the direction the settings name, FromZennetoObject (an export) when they name none</summary>
 		public int ProcessingTask
 		{
@@ -79,6 +98,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				}
 			}
 			return DAIUtil.GetStringValue(settings, tag);
+		}
+
+		public bool GetBooleanValue(string objectType, string sopClassUid, uint tag)
+		{
+			return String.Compare(GetStringValue(objectType, sopClassUid, tag), "TRUE", StringComparison.OrdinalIgnoreCase) == 0;
 		}
 
 		public int GetProcessingMode(IDataObject dataObject)

@@ -33,6 +33,13 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public string ROID { get; set; }
 
 		/// <summary>
+		/// A local object holds all it has: there is nothing to fetch. Objects of a repository fetch their children.
+		/// </summary>
+		public virtual void Load()
+		{
+		}
+
+		/// <summary>
 		/// Adds the object one level down and makes this object its parent.
 		/// </summary>
 		public void AddChild(DataObject child)

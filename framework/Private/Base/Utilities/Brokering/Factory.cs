@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 
 using Zentevik.EvvaVex.Public.Exceptions;
+using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
 {
@@ -10,6 +11,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
 	/// </summary>
 	public static class Factory
 	{
+		private static readonly ConfigurationAccessLayer configurationAccessLayer = new ConfigurationAccessLayer();
+
+		/// <summary>
+		/// The system configuration.
+		/// </summary>
+		public static ConfigurationAccessLayer ConfigurationAccessLayer
+		{
+			get { return configurationAccessLayer; }
+		}
+
 		/// <summary>
 		/// A new instance, made with the constructor without arguments, of the class with the name: a full class
 		/// name, searched in the loaded assemblies, or an assembly-qualified one. FailException when no class has it.

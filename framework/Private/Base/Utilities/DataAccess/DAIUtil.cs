@@ -1,3 +1,4 @@
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 
@@ -33,7 +34,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		}
 
 		/// <summary>the first value, null when absent or empty</summary>
-		public static string GetStringValue(IDataObject dataObject, uint tag)
+		public static string GetStringValue(this IDataObject dataObject, uint tag)
 		{
 			return FirstValue(dataObject, tag, (values) => values.GetString(tag), null);
 		}
@@ -63,6 +64,18 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static string[] GetStringArrayValue(IDataObject dataObject, uint tag)
 		{
 			return dataObject != null && dataObject.HasAttribute(tag) ? ((IDataObjectReadAccess)dataObject).GetString(tag) : null;
+		}
+
+		/// <summary>sets the strings, with the dictionary's VR, replacing what is there</summary>
+		public static void SetStringArrayValue(IDataObject dataObject, uint tag, string[] values)
+		{
+			((IDataObjectWriteAccess)dataObject).SetString(tag, ValueKind.StringArray, Dictionary.ZENNETODictionary.GetVr(tag), values);
+		}
+
+		/// <summary>sets the ROID of a repository object, with the dictionary's VR, replacing what is there</summary>
+		public static void SetDataROIDValue(IDataObject dataObject, uint tag, string roid)
+		{
+			((IDataObjectWriteAccess)dataObject).SetDataROID(tag, ValueKind.String, Dictionary.ZENNETODictionary.GetVr(tag), new string[] { roid });
 		}
 
 		/// <summary>true when one of the values is the string</summary>

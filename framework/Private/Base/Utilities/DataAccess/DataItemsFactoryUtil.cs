@@ -90,6 +90,30 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		}
 
 		/// <summary>
+		/// A deep copy of the object, read through its read access, into a new local object.
+		/// </summary>
+		public static IDataObject CopyDataObjectViaReadAccess(IDataObject source, IDataDictionary dictionary, string brokerContext)
+		{
+			return CopyDataObject(source, dictionary, brokerContext);
+		}
+
+		/// <summary>
+		/// A deep copy into a new local object, changeable and not stored in any repository.
+		/// </summary>
+		public static IDataObject CopyDataObject(IDataObject source)
+		{
+			return CopyDataObject(source, null, null);
+		}
+
+		/// <summary>
+		/// The object itself when it can be changed, else a deep copy that can.
+		/// </summary>
+		public static IDataObject GetModifyableDataObject(IDataObject dataObject, IDataDictionary dictionary, string brokerContext)
+		{
+			return dataObject is IDataObjectWriteAccess ? dataObject : CopyDataObject(dataObject, dictionary, brokerContext);
+		}
+
+		/// <summary>
 		/// A deep copy made by the factory (the default one when null).
 		/// </summary>
 		public static IDataObject CopyDataObjectViaFactory(IDataObject source, IDataDictionary dictionary, IDataObjectFactory factory)

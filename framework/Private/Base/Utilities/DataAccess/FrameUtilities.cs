@@ -1,15 +1,19 @@
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
 	public static class FrameUtilities
 	{
 		private const string FrameType = "Frame";
+		private const string ImageType = "Image";
+		private const uint NumberOfFramesTag = 0x00280008u;
+		private const uint SeriesInstanceUidTag = 0x0020000Eu;
 
 		/// <summary>
 		/// True for a frame of a multi-frame image.
 		/// </summary>
-		public static bool IsFrame(IDataObject dataObject)
+		public static bool IsFrame(this IDataObject dataObject)
 		{
 			return dataObject != null && dataObject.IsKindOfType(FrameType);
 		}
@@ -17,9 +21,58 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		/// <summary>
 		/// The image of a frame (its parent); any other object is returned as it is, null as null.
 		/// </summary>
-		public static IDataObject FindImage(IDataObject imageOrFrame)
+		public static IDataObject FindImage(this IDataObject imageOrFrame)
 		{
 			return IsFrame(imageOrFrame) ? ((IHierarchicalDataObject)imageOrFrame).Parent : imageOrFrame;
+		}
+
+		/// <summary>
+		/// True for an image of more than one frame: by its Number of Frames, or by the frames it holds.
+		/// </summary>
+		public static bool IsMultiFrameImage(IDataObject dataObject)
+		{
+			if (dataObject == null || !dataObject.IsKindOfType(ImageType))
+				return false;
+			int[] numberOfFrames = DAIUtil.GetInt32ArrayValue(dataObject, NumberOfFramesTag);
+			IHierarchicalDataObject image = dataObject as IHierarchicalDataObject;
+			return (numberOfFrames != null && numberOfFrames[0] > 1) || (image != null && image.Children.Count > 1);
+		}
+
+		/// <summary>the SOP Instance UID of the image, of a frame that of its image; null when absent</summary>
+		public static string GetSOPInstanceUID(this IDataObject imageOrFrame)
+		{
+			return DAIUtil.GetStringValue(FindImage(imageOrFrame), DataSetTags.SOP_INSTANCE_UID);
+		}
+
+		/// <summary>the SOP Class UID of the image, of a frame that of its image; null when absent</summary>
+		public static string GetSOPClassUID(this IDataObject imageOrFrame)
+		{
+			return DAIUtil.GetStringValue(FindImage(imageOrFrame), DataSetTags.SOP_CLASS_UID);
+		}
+
+		/// <summary>
+		/// The Series Instance UID of the object or, when it has none, of the nearest object above it that has one
+		/// (its series); null when none has.
+		/// </summary>
+		public static string GetSeriesInstanceUID(this IDataObject dataObject)
+		{
+			for (IDataObject level = dataObject; level != null; level = (level as IHierarchicalDataObject)?.Parent)
+			{
+				if (level.HasAttribute(SeriesInstanceUidTag))
+					return DAIUtil.GetStringValue(level, SeriesInstanceUidTag);
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// A copy of the frame whose parent is the image, for a frame that was handed out without its image.
+		/// </summary>
+		public static IDataObject CreateHierarchicalFrame(this IDataObject frame, IDataObject parentImage)
+		{
+			DataObject hierarchicalFrame = new DataObject();
+			hierarchicalFrame.InitFrom(frame);
+			hierarchicalFrame.Parent = (IHierarchicalDataObject)parentImage;
+			return hierarchicalFrame;
 		}
 	}
 }

@@ -10,6 +10,15 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 		/// <summary>true when the preferred presentation state is applied to the images sent</summary>
 		bool ApplyPreferredPS { get; }
 
+		/// <summary>true when the preferred presentation states of the images are looked for</summary>
+		bool FindPreferredPS { get; }
+
+		/// <summary>true when the receiver takes presentation states</summary>
+		bool SupportsPresentationStates { get; }
+
+		/// <summary>the object handed to external image processors with each session, null when there is none</summary>
+		IDataObject ExternalProcessorCookie { get; }
+
 		/// <summary>the direction of the running transfer, one of TransferSettings.ProcessingTaskEnum</summary>
 		int ProcessingTask { get; }
 
@@ -20,6 +29,9 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 		/// The setting under the tag for objects of the type and SOP class, else the general one; null when not set.
 		/// </summary>
 		string GetStringValue(string objectType, string sopClassUid, uint tag);
+
+		/// <summary>true when the setting GetStringValue finds is "TRUE"</summary>
+		bool GetBooleanValue(string objectType, string sopClassUid, uint tag);
 
 		/// <summary>the processing mode for the object (the mode numbers of the attribute converter)</summary>
 		int GetProcessingMode(IDataObject dataObject);

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
@@ -7,6 +8,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Viewing.Display.Basic;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.ReferencedImageSequence;
+using Zentevik.EvvaVex.Public.Viewing.Foundation.Models;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 {
@@ -28,6 +30,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		private const uint ReferencedSeriesSequenceTag = 0x00081115u;
 		private const int ISVr = 9;
 		private const int FLVr = 7;
+		private const int SSVr = 18;
+		private const uint OverlaySequenceTag = 0x20011065u;
+		private const uint OverlayPlaneIdTag = 0x20011051u;
+		private const uint OverlayRowsTag = 0x60000010u;
+		private const uint OverlayColumnsTag = 0x60000011u;
+		private const uint OverlayTypeTag = 0x60000040u;
+		private const uint OverlayOriginTag = 0x60000050u;
+		private const uint ImageFrameOriginTag = 0x60000051u;
+		private const uint OverlayBitsAllocatedTag = 0x60000100u;
+		private const uint OverlayBitPositionTag = 0x60000102u;
+		private const uint OverlayDataTag = 0x60003000u;
 
 		/// <summary>true while lookups may reach beyond the object's own attributes</summary>
 		protected bool recursion = true;
@@ -104,6 +117,34 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			return overlay;
 		}
 
+		/// <summary>
+		/// Puts the overlay into the Overlay Sequence as the plane of the id, in place of a plane of that id: its size,
+		/// origin (row, column, from 1), type ("G" graphics, "R" region), one bit a pixel in the order of
+		/// ExtractDICOMOverlay; on the frame (its Image Frame Origin, from 1), or on every frame for -1.
+		/// </summary>
+		public void SetOverlay(Overlay overlay, int frame, int planeId)
+		{
+			OverlayBitMap bitmap = overlay.Bitmap;
+			byte[] pixels = new byte[bitmap.Width * bitmap.Height];
+			for (int index = 0; index < pixels.Length; index++)
+				pixels[index] = bitmap.IsSet(index / bitmap.Width, index % bitmap.Width) ? (byte)1 : (byte)0;
+			IDataObject plane = DataItemsFactoryUtil.CreateIDataObject(null);
+			IDataObjectWriteAccess planeAccess = (IDataObjectWriteAccess)plane;
+			DataItemsFactoryUtil.SetIInt32(planeAccess, OverlayPlaneIdTag, planeId);
+			DataItemsFactoryUtil.SetIUInt16(planeAccess, OverlayRowsTag, (ushort)bitmap.Height);
+			DataItemsFactoryUtil.SetIUInt16(planeAccess, OverlayColumnsTag, (ushort)bitmap.Width);
+			DataItemsFactoryUtil.SetIString(plane, OverlayTypeTag, overlay.Graphics ? "G" : "R");
+			planeAccess.SetInt16(OverlayOriginTag, ValueKind.Int16Array, SSVr, new short[] { (short)(overlay.Location.Y + 1), (short)(overlay.Location.X + 1) });
+			if (frame >= 0)
+				DataItemsFactoryUtil.SetIUInt16(planeAccess, ImageFrameOriginTag, (ushort)(frame + 1));
+			DataItemsFactoryUtil.SetIUInt16(planeAccess, OverlayBitsAllocatedTag, 1);
+			DataItemsFactoryUtil.SetIUInt16(planeAccess, OverlayBitPositionTag, 0);
+			DataItemsFactoryUtil.SetIBulkData(planeAccess, OverlayDataTag, ExtractDICOMOverlay(pixels, 0, bitmap.Height, bitmap.Width), null);
+			IDataObject[] planes = DAIUtil.GetDataObjectArrayValue(dataObject, OverlaySequenceTag) ?? new IDataObject[0];
+			SetObjectArray(OverlaySequenceTag, planes.Where(other => !other.HasAttribute(OverlayPlaneIdTag)
+				|| DAIUtil.GetInt32ArrayValue(other, OverlayPlaneIdTag)[0] != planeId).Concat(new[] { plane }).ToArray());
+		}
+
 		private Array ReadWords(uint tag, int bitsAllocated, int frame)
 		{
 			if (!dataObject.HasAttribute(tag))
@@ -128,6 +169,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			for (int index = 0; index < frameWords; index++)
 				words[index] = (ushort)(bulk[first + 2 * index] | bulk[first + 2 * index + 1] << 8);
 			return words;
+		}
+
+		/// <summary>the size of the image: columns wide, rows high; the read fails when either is absent</summary>
+		public System.Drawing.Size Size
+		{
+			get
+			{
+				if (!HasAttribute(RowsTag) || !HasAttribute(ColumnsTag))
+					return Fail<System.Drawing.Size>();
+				return new System.Drawing.Size(DAIUtil.GetUInt16Value(dataObject, ColumnsTag), DAIUtil.GetUInt16Value(dataObject, RowsTag));
+			}
 		}
 
 		public string SOPClassUID

@@ -7,5 +7,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 	{
 		/// <summary>the repository object id; null while the object is not stored</summary>
 		string ROID { get; }
+
+		/// <summary>fetches what the repository has not handed out yet with the object: its children</summary>
+		void Load();
 	}
 }

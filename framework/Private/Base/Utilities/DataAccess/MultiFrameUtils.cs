@@ -1,0 +1,58 @@
+using System.Collections;
+
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+
+namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
+{
+	/// <summary>
+	/// Multi-frame images and the single-frame images they are made of.
+	/// </summary>
+	public static class MultiFrameUtils
+	{
+		private const string MRSpectroscopyStorage = "1.2.840.10008.5.1.4.1.1.4.2";
+		/// <summary>the headers of the single-frame images a multi-frame image was made of, one item each</summary>
+		private const uint ReferencedSFImageSequenceTag = 0x10011011u;
+		private const uint NumberOfFramesTag = 0x00280008u;
+		private const uint PixelDataTag = 0x7FE00010u;
+
+		public static bool IsMultiFrameImage(IDataObject dataObject)
+		{
+			return FrameUtilities.IsMultiFrameImage(dataObject);
+		}
+
+		/// <summary>
+		/// True for an MR spectroscopy object, whose frames hold voxels.
+		/// </summary>
+		public static bool IsEnhancedSpectroscopy(IDataObject dataObject)
+		{
+			return DAIUtil.GetStringValue(dataObject, DataSetTags.SOP_CLASS_UID) == MRSpectroscopyStorage;
+		}
+
+		/// <summary>
+		/// The single-frame images a multi-frame image was made of, one for each item of its Referenced SF Image
+		/// Sequence: the image's attributes without those of the frames (number of frames, pixel data) and with the
+		/// item's (SOP Class and Instance UID, frame number), of the SOP class's object type. Null when the image
+		/// holds no such item.
+		/// </summary>
+		public static IList GenerateSFImages(IDataObject multiFrameImage)
+		{
+			IDataObject[] headers = DAIUtil.GetDataObjectArrayValue(multiFrameImage, ReferencedSFImageSequenceTag);
+			if (headers == null || headers.Length == 0)
+				return null;
+			IList images = new ArrayList();
+			foreach (IDataObject header in headers)
+			{
+				IDataObject image = DataItemsFactoryUtil.CopyDataObject(multiFrameImage);
+				image.Init(Dictionary.ZENNETODictionary.SopClassUIDToDataObjectType(DAIUtil.GetStringValue(header, DataSetTags.SOP_CLASS_UID)) ?? multiFrameImage.Type);
+				foreach (uint tag in new uint[] { ReferencedSFImageSequenceTag, NumberOfFramesTag, PixelDataTag })
+					((IDataObjectWriteAccess)image).RemoveTag(tag);
+				foreach (uint tag in header.AttributeTags)
+					((IDataObjectModify)image).AddAttribute(DICOMCodecUtils.CopyDataAttribute(header.GetAttribute(tag)));
+				images.Add(image);
+			}
+			return images;
+		}
+	}
+}

@@ -1,0 +1,13 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
+{
+	/// <summary>
+	/// A private copy of a stored data object.
+	/// </summary>
+	public interface IStorableObject : IDataObject
+	{
+		/// <summary>makes the private copy now rather than on the first change</summary>
+		void ForceCopyNow();
+	}
+}

@@ -1,0 +1,80 @@
+// Stands in for the repository server (PACS, database) and the client connected to it: it holds a tree of data
+// objects (patient, study, examination, series, image, frame) in memory, gives each a ROID and evaluates queries
+// on what it holds.
+using System;
+using System.Collections;
+using System.Globalization;
+
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
+
+namespace Zentevik.EvvaVex.Stubs.Repository
+{
+	/// <summary>
+	/// An in-memory repository and its client. Queries come from the broker ("IDataQuery").
+	/// </summary>
+	public class InMemoryRepository : IDataRepositoryConnection, IRepositoryClient, IGetDataQueryExpressionFactory,
+		IDataQueryExpressionFactory, IDataQueryEvaluate
+	{
+		private int lastRoid;
+
+		/// <summary>
+		/// Stores a copy of the content below the parent (at the top when null) and gives it a new ROID. Below an
+		/// image the copy is held back until the image is loaded.
+		/// </summary>
+		public StoredObject Store(StoredObject parent, IDataObject content)
+		{
+			StoredObject stored = new StoredObject();
+			stored.InitFrom(content);
+			stored.ROID = "ROID-" + (++lastRoid).ToString(CultureInfo.InvariantCulture);
+			if (parent != null && parent.IsKindOfType("Image"))
+				parent.HoldBack(stored);
+			else if (parent != null)
+				parent.AddChild(stored);
+			return stored;
+		}
+
+		/// <summary>
+		/// The objects of this repository can all be changed, so no one asks for changeable copies.
+		/// </summary>
+		public IRepositoryCache RepositoryCache
+		{
+			get { throw new NotSupportedException("the in-memory repository hands out changeable objects only"); }
+		}
+
+		public IDataRepositoryConnection RepositoryConnection
+		{
+			get { return this; }
+		}
+
+		public IDataQueryExpressionFactory DataQueryExpressionFactory
+		{
+			get { return this; }
+		}
+
+		public IDataQueryExpression AlwaysTrue()
+		{
+			return new DataQueryExpression(dataObject => true);
+		}
+
+		public IList EvaluateRestrictedDomain(IDataQuery query, IList domainObjects)
+		{
+			IList found = new ArrayList();
+			foreach (StoredObject domainObject in domainObjects)
+				Collect(domainObject, query, found);
+			return found;
+		}
+
+		private static void Collect(StoredObject parent, IDataQuery query, IList found)
+		{
+			foreach (StoredObject child in parent.StoredChildren)
+			{
+				if (child.IsKindOfType(query.ObjectType) && ((DataQueryExpression)query.Expression).Matches(child))
+					found.Add(child);
+				Collect(child, query, found);
+			}
+		}
+	}
+}
