@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 using Xunit;
 
+using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -76,6 +77,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			Assert.Equal(new IDataObject[] { a, (IDataObject)multiFrame.Children[0], (IDataObject)multiFrame.Children[1], b }, pulled.ConvertAll(item => item.element));
 			Assert.Equal(new[] { forA, forM, forM, null }, pulled.ConvertAll(item => item.presentationState));
 			Assert.Equal(new[] { false, false, true, false }, pulled.ConvertAll(item => item.lastFrame));
+		}
+
+		[Fact]
+		public void AnExternalProcessorThatCannotBeMadeFailsTheInit()
+		{
+			PreProcessor preProcessor = new PreProcessor(repository, "repository");
+			TransferSettings settings = SWProcessImageTests.ExternalProcessorSettings("No.Such.Processor");
+
+			FailException failure = Assert.Throws<FailException>(() => preProcessor.Init(new List<IDataObject> { Image(series, "A", 1) }, null, null, settings, null));
+
+			Assert.Equal("Error Creating External Image Processor: No.Such.Processor", failure.Message);
+			Assert.IsType<FailException>(failure.InnerException);
 		}
 	}
 }
