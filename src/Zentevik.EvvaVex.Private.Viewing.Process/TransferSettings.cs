@@ -42,6 +42,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			get { return IsTrue(BaseSettingsFields.ApplyPreferredPS); }
 		}
 
+		public bool FindPreferredPS
+		{
+			get { return IsTrue(BaseSettingsFields.FindPreferredPS); }
+		}
+
+		public bool SupportsPresentationStates
+		{
+			get { return IsTrue(BaseSettingsFields.SupportsPresentationStates); }
+		}
+
+		public IDataObject ExternalProcessorCookie
+		{
+			get
+			{
+				IDataObject[] items = DAIUtil.GetDataObjectArrayValue(settings, (uint)BaseSettingsFields.ExternalProcessorCookie);
+				return items == null || items.Length == 0 ? null : items[0];
+			}
+		}
+
 		/// <summary>the direction the settings name, FromZennetoObject (an export) when they name none</summary>
 		public int ProcessingTask
 		{

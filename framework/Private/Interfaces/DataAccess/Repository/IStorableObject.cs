@@ -5,8 +5,11 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
 	/// <summary>
 	/// A private copy of a stored data object.
 	/// </summary>
-	public interface IStorableObject
+	public interface IStorableObject : IDataObject
 	{
+		/// <summary>makes the private copy now rather than on the first change</summary>
+		void ForceCopyNow();
+
 		/// <summary>the stored object this copy was made from (the one in the hierarchy)</summary>
 		IDataObject OriginalDataObject { get; }
 	}
