@@ -8,6 +8,7 @@ using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository.Client;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Stubs.Repository;
 using static Zentevik.EvvaVex.Private.Viewing.Process.Tests.PresentationStateSplitterTests;
 
 namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
@@ -121,7 +122,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 				ReferencedSeries, new IDataObject[] { SeriesReference("1.1", ImageReference("A")), ConverterTests.Make("ImagesPerSeriesReference", SeriesUid, "1.2") });
 			DataObject a = ConverterTests.Make("MRImage", DataSetTags.SOP_CLASS_UID, MR, DataSetTags.SOP_INSTANCE_UID, "A");
 
-			IDataObject repaired = Pulled(new Repository(), "1.1", a).Repair(original, null);
+			IDataObject repaired = Pulled(Repository(), "1.1", a).Repair(original, null);
 			Assert.NotEqual("9.9", Uid(repaired));
 			Assert.Equal(new[] { "1.1", "1.2" }, SeriesUids(repaired));
 			Assert.Equal(new[] { "C" }, ReferencedUids(DAIUtil.GetDataObjectArrayValue(repaired, ReferencedSeries)[1]));
@@ -149,19 +150,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		}
 
 		/// <summary>
-		/// The repository knows image C of series 1.2, whose modality LUT has a slope of 3.
+		/// A client of a repository that holds image C of series 1.2, whose modality LUT has a slope of 3.
 		/// </summary>
-		private class Repository : IPullFromLeafClient
+		private static PullFromLeafClient Repository()
 		{
-			public IList<string[]> GetImagesInfo(string seriesUID)
-			{
-				return seriesUID == "1.2" ? new[] { new[] { MR, "C" } } : null;
-			}
-
-			public IList<IDataObject> GetPSInfoFromImages(string seriesUID)
-			{
-				return seriesUID == "1.2" ? new IDataObject[] { Image("C", 3, 50) } : null;
-			}
+			InMemoryRepository repository = new InMemoryRepository();
+			StoredObject series = repository.Store(repository.Store(null, ConverterTests.Make("Study")), ConverterTests.Make("Series", SeriesUid, "1.2"));
+			repository.Store(series, Image("C", 3, 50));
+			return new PullFromLeafClient(repository);
 		}
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces.Config.Setting;
@@ -20,6 +21,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		private const uint ColumnsTag = 0x00280011u;
 
 		private readonly IDataObject settings;
+
+		/// <summary>the processing modes of an export (the mode numbers of the attribute converter)</summary>
+		public const int STANDARD_VALUE = 0;
+		public const int Without_Data_Load = 1;
+		public const int SUPERCOMPOSE = 2;
+		public const int SKIP_CONVERSION = 3;
+		public const int SUPERCOMPOSE_WITHOUT_SIZE_CHANGE = 4;
+		public const int HARD_COPY_MODE = 5;
+		public const int HARD_COPY_MODE_Without_Data_Load = 11;
+		public const int NO_CONVERTION_MODE = 12;
+		public const int ANYTHING_GO_MODE_Without_Data_Load = 13;
+
+		/// <summary>the setting that keeps objects of a type out of an export</summary>
+		public const uint SKIP_OBJECT = (uint)BaseSettingsFields.SkipObject;
 
 		/// <summary>
 		/// The directions of a transfer.
@@ -106,6 +121,23 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		public bool GetBooleanValue(string objectType, string sopClassUid, uint tag)
 		{
 			return String.CompareOrdinal(GetStringValue(objectType, sopClassUid, tag), "TRUE") == 0;
+		}
+
+		public bool GetConvertToProcessedImage(IDataObject image)
+		{
+			return GetBooleanValue(image.Type, image.GetSOPClassUID(), (uint)BaseSettingsFields.ConvertToProcessedImage);
+		}
+
+		/// <summary>true when an external image processor is set for the image's type (of its SOP class)</summary>
+		public bool GetExternalProcessedImage(IDataObject image)
+		{
+			return GetStringValue(image.FindImage().Type, image.GetSOPClassUID(), (uint)BaseSettingsFields.ExternalImageProcessor) != null;
+		}
+
+		/// <summary>true when objects of the SOP class (of its object type) are compressed lossily</summary>
+		public bool UIDChangeForLossyRequired(string sopClassUid)
+		{
+			return GetBooleanValue(Dictionary.ZENNETODictionary.SopClassUIDToDataObjectType(sopClassUid), sopClassUid, (uint)BaseSettingsFields.LossyCompression);
 		}
 
 		public IDataAttribute GetAttribute(string objectType, string sopClassUid, uint tag)

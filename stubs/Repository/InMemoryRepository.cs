@@ -3,6 +3,8 @@
 // on what it holds.
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -19,6 +21,8 @@ namespace Zentevik.EvvaVex.Stubs.Repository
 		IDataQueryExpressionFactory, IDataQueryEvaluate
 	{
 		private int lastRoid;
+		private readonly ArrayList topObjects = new ArrayList();
+		private readonly string repositoryId = Guid.NewGuid().ToString();
 
 		/// <summary>
 		/// Stores a copy of the content below the parent (at the top when null) and gives it a new ROID. Below an
@@ -33,7 +37,22 @@ namespace Zentevik.EvvaVex.Stubs.Repository
 				parent.HoldBack(stored);
 			else if (parent != null)
 				parent.AddChild(stored);
+			else
+				topObjects.Add(stored);
 			return stored;
+		}
+
+		/// <summary>
+		/// Every object the repository holds, each above the objects below it.
+		/// </summary>
+		public IEnumerable<StoredObject> StoredObjects
+		{
+			get { return topObjects.Cast<StoredObject>().SelectMany(Below); }
+		}
+
+		private static IEnumerable<StoredObject> Below(StoredObject stored)
+		{
+			return new[] { stored }.Concat(stored.StoredChildren.SelectMany(Below));
 		}
 
 		/// <summary>
@@ -47,6 +66,11 @@ namespace Zentevik.EvvaVex.Stubs.Repository
 		public IDataRepositoryConnection RepositoryConnection
 		{
 			get { return this; }
+		}
+
+		public string RepositoryID
+		{
+			get { return repositoryId; }
 		}
 
 		public IDataQueryExpressionFactory DataQueryExpressionFactory

@@ -17,6 +17,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Config;
 using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
 using Zentevik.EvvaVex.Private.Base.Utilities;
+using BootStrapping = Zentevik.EvvaVex.Private.Base.Utilities.BootStrapping;
 
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 

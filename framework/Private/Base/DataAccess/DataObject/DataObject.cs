@@ -16,7 +16,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 	/// The data object: a typed set of attributes kept in tag order.
 	/// </summary>
 	public class DataObject : IDataObjectReadAccess, IDataObjectWriteAccess, IDataObjectModify, IDataObjectAttributeModify, IPkgDataObject,
-		IHierarchicalDataObject, IPersistentDataObject
+		IHierarchicalDataObject, IPersistentDataObject, IHierarchicalDataObjectModify, IPersistentDataObjectInit
 	{
 		private readonly SortedDictionary<uint, DataAttribute> attributes = new SortedDictionary<uint, DataAttribute>();
 		private readonly List<IDataObject> children = new List<IDataObject>();
@@ -28,6 +28,11 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public IList Children
 		{
 			get { return children; }
+		}
+
+		public int NumberOfChildren
+		{
+			get { return children.Count; }
 		}
 
 		public string ROID { get; set; }

@@ -10,6 +10,7 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public const int UInt16Array = 4;
 		public const int Int32 = 5;
 		public const int Int32Array = 6;
+		public const int UInt32Array = 8;
 		public const int SingleArray = 10;
 		public const int Double = 13;
 		public const int DoubleArray = 14;

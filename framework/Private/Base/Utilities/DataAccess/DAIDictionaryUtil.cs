@@ -10,5 +10,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		{
 			get { return Dictionary.ZENNETODictionary; }
 		}
+
+		/// <summary>the dictionary of the DICOM objects the image model exports: the ZENNETO dictionary holds their attributes</summary>
+		public static IDataDictionary PIIMDICOMDictionary
+		{
+			get { return Dictionary.ZENNETODictionary; }
+		}
 	}
 }

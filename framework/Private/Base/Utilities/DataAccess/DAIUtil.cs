@@ -1,5 +1,6 @@
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
@@ -51,10 +52,29 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			return FirstValue(dataObject, tag, (values) => values.GetString(tag), null);
 		}
 
+		/// <summary>the values as text separated by backslashes, "null" when absent</summary>
+		public static string GetStringRepresentationOfValue(IDataObject dataObject, uint tag)
+		{
+			object[] values = AllValues<object>(dataObject, tag);
+			return values == null ? "null" : string.Join("\\", values);
+		}
+
 		/// <summary>sets a single string, creating or replacing the attribute</summary>
 		public static void SetStringValue(IDataObject dataObject, uint tag, string value)
 		{
 			DataItemsFactoryUtil.SetIString(dataObject, tag, value);
+		}
+
+		/// <summary>the first value as an integer, 0 when absent</summary>
+		public static int GetInt32Value(IDataObject dataObject, uint tag)
+		{
+			return FirstValue(dataObject, tag, (values) => ((DataObject)values).GetValues<int>(tag), 0);
+		}
+
+		/// <summary>the first value as an integer, read as the dictionary gives its VR; 0 when absent</summary>
+		public static int GetIntegerValue(IDataObject dataObject, IDataDictionary dictionary, uint tag)
+		{
+			return GetInt32Value(dataObject, tag);
 		}
 
 		public static uint GetUInt32Value(IDataObject dataObject, uint tag)
@@ -94,6 +114,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static void SetDataROIDValue(IDataObject dataObject, uint tag, string roid)
 		{
 			((IDataObjectWriteAccess)dataObject).SetDataROID(tag, ValueKind.String, Dictionary.ZENNETODictionary.GetVr(tag), new string[] { roid });
+		}
+
+		/// <summary>the first ROID, null when absent</summary>
+		public static string GetDataROIDValue(IDataObject dataObject, uint tag)
+		{
+			return FirstValue(dataObject, tag, (values) => values.GetDataROID(tag), null);
 		}
 
 		/// <summary>true when one of the values is the string</summary>

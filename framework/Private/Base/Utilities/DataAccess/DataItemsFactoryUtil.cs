@@ -24,6 +24,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		}
 
 		/// <summary>
+		/// A new, empty data object that can be given a ROID; a null broker stands for the default context.
+		/// </summary>
+		public static IDataObject CreateIPersistentDataObject(Broker broker)
+		{
+			return new DataObject();
+		}
+
+		/// <summary>
 		/// A new, empty sequence value; a null broker stands for the default context.
 		/// </summary>
 		public static IDataObjectArray CreateIDataObjectArray(Broker broker)
@@ -90,6 +98,34 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		}
 
 		/// <summary>
+		/// A deep copy, independent of the source, following the dictionary (the ZENNETO one when null).
+		/// </summary>
+		public static IDataObject CopyDataObject(IDataObject source, IDataDictionary dictionary)
+		{
+			return CopyDataObject(source, dictionary, null);
+		}
+
+		/// <summary>
+		/// A new object of the source's type holding the source's attribute values themselves: a change of an
+		/// attribute of either object leaves the other alone, a change inside a shared value shows in both.
+		/// </summary>
+		public static IDataObject ShallowCopyDataObject(IDataObject source, IDataDictionary dictionary)
+		{
+			IDataObject copy = CreateDataObject(source.Type, dictionary, null);
+			foreach (uint tag in source.AttributeTags)
+				((IDataObjectModify)copy).AddAttribute(source.GetAttribute(tag));
+			return copy;
+		}
+
+		/// <summary>
+		/// A deep copy of the object, read through its read access, into a new local object.
+		/// </summary>
+		public static IDataObject CopyDataObjectViaReadAccess(IDataObject source, IDataDictionary dictionary)
+		{
+			return CopyDataObject(source, dictionary, null);
+		}
+
+		/// <summary>
 		/// A deep copy of the object, read through its read access, into a new local object.
 		/// </summary>
 		public static IDataObject CopyDataObjectViaReadAccess(IDataObject source, IDataDictionary dictionary, string brokerContext)
@@ -111,6 +147,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static IDataObject GetModifyableDataObject(IDataObject dataObject, IDataDictionary dictionary, string brokerContext)
 		{
 			return dataObject is IDataObjectWriteAccess ? dataObject : CopyDataObject(dataObject, dictionary, brokerContext);
+		}
+
+		/// <summary>
+		/// The object itself when it can be changed, else a deep copy that can.
+		/// </summary>
+		public static IDataObject GetModifyableDataObject(IDataObject dataObject)
+		{
+			return GetModifyableDataObject(dataObject, null, null);
 		}
 
 		/// <summary>

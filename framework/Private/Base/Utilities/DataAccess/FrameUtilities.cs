@@ -1,5 +1,6 @@
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 {
@@ -9,6 +10,9 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		private const string ImageType = "Image";
 		private const uint NumberOfFramesTag = 0x00280008u;
 		private const uint SeriesInstanceUidTag = 0x0020000Eu;
+		private const uint PixelDataTag = 0x7FE00010u;
+		private const uint FrameNumberTag = 0x2001107Cu;
+		private const int ULVr = 22;
 
 		/// <summary>
 		/// True for a frame of a multi-frame image.
@@ -24,6 +28,38 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static IDataObject FindImage(this IDataObject imageOrFrame)
 		{
 			return IsFrame(imageOrFrame) ? ((IHierarchicalDataObject)imageOrFrame).Parent : imageOrFrame;
+		}
+
+		/// <summary>
+		/// A single-frame image of the frame: its image's attributes but the number of frames and the pixel data,
+		/// with the frame's attributes (its pixel data) but its frame number, of the image's type.
+		/// </summary>
+		public static IDataObject ConvertFrameToImage(IDataObject frame)
+		{
+			IDataObject image = FindImage(frame);
+			DataObject singleFrameImage = new DataObject();
+			singleFrameImage.InitFrom(image);
+			singleFrameImage.RemoveTag(NumberOfFramesTag);
+			singleFrameImage.RemoveTag(PixelDataTag);
+			foreach (uint tag in frame.AttributeTags)
+			{
+				if (tag != FrameNumberTag)
+					singleFrameImage.AddAttribute(DICOMCodecUtils.CopyDataAttribute(frame.GetAttribute(tag)));
+			}
+			singleFrameImage.Parent = ((IHierarchicalDataObject)image).Parent;
+			return singleFrameImage;
+		}
+
+		/// <summary>
+		/// A frame of the image's attributes with the frame number (from 1), of type "Frame".
+		/// </summary>
+		public static IDataObject ConvertImageToFrame(IDataObject image, int frameNumber)
+		{
+			DataObject frame = new DataObject();
+			frame.InitFrom(image);
+			frame.Init(FrameType);
+			frame.SetUInt32(FrameNumberTag, ValueKind.UInt32Array, ULVr, new uint[] { (uint)frameNumber });
+			return frame;
 		}
 
 		/// <summary>

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Linq;
 
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -20,6 +21,38 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static bool IsMultiFrameImage(IDataObject dataObject)
 		{
 			return FrameUtilities.IsMultiFrameImage(dataObject);
+		}
+
+		/// <summary>
+		/// The Number of Frames of the image; when it has none and countFrames is true, the number of its frames.
+		/// </summary>
+		public static int GetNrOfFrames(IDataObject image, bool countFrames)
+		{
+			if (image.HasAttribute(NumberOfFramesTag))
+				return DAIUtil.GetInt32Value(image, NumberOfFramesTag);
+			IHierarchicalDataObject hierarchicalImage = image as IHierarchicalDataObject;
+			return countFrames && hierarchicalImage != null ? hierarchicalImage.NumberOfChildren : 0;
+		}
+
+		/// <summary>
+		/// The number of single-frame images a multi-frame image was made of (items of its Referenced SF Image
+		/// Sequence); when it holds none and countFrames is true, the number of its frames.
+		/// </summary>
+		public static int GetNrOfSFImages(IHierarchicalDataObject image, bool countFrames)
+		{
+			IDataObject[] headers = DAIUtil.GetDataObjectArrayValue(image, ReferencedSFImageSequenceTag);
+			if (headers != null)
+				return headers.Length;
+			return countFrames ? image.NumberOfChildren : 0;
+		}
+
+		/// <summary>
+		/// The number of voxels of a spectroscopy object: the children of all its frames.
+		/// </summary>
+		public static int GetNrOfVoxels(IDataObject spectroscopy)
+		{
+			IHierarchicalDataObject hierarchical = spectroscopy as IHierarchicalDataObject;
+			return hierarchical == null ? 0 : hierarchical.Children.Cast<IHierarchicalDataObject>().Sum(frame => frame.NumberOfChildren);
 		}
 
 		/// <summary>

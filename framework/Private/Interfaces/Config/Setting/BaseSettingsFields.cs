@@ -14,6 +14,14 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 		ObjectTypeSettings = 0x30011001u,
 		/// <summary>the processing mode (a number as text) of the objects the settings hold for</summary>
 		ProcessingMode = 0x30011002u,
+		/// <summary>"TRUE" when images of the object type go out fully processed (presentation state burnt in)</summary>
+		ConvertToProcessedImage = 0x30011007u,
+		/// <summary>the class name of the external image processor of the object type</summary>
+		ExternalImageProcessor = 0x30011052u,
+		/// <summary>"TRUE" when objects of the SOP class are compressed lossily, so that they go out with a new UID</summary>
+		LossyCompression = 0x30011008u,
+		/// <summary>"TRUE" when objects of the object type are not exported</summary>
+		SkipObject = 0x30011009u,
 		SF2MFConversionRequired = 0x30011012u,
 		/// <summary>the largest number of rows and of columns of an image sent (a number as text)</summary>
 		MaximumImageSize = 0x30011013u,

@@ -33,6 +33,15 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 		/// <summary>true when the setting (found as by GetStringValue) is "TRUE"</summary>
 		bool GetBooleanValue(string objectType, string sopClassUid, uint tag);
 
+		/// <summary>true when the image goes out fully processed, its presentation state burnt in</summary>
+		bool GetConvertToProcessedImage(IDataObject image);
+
+		/// <summary>true when an external image processor processes the image</summary>
+		bool GetExternalProcessedImage(IDataObject image);
+
+		/// <summary>true when objects of the SOP class are compressed lossily, so that they need a new UID</summary>
+		bool UIDChangeForLossyRequired(string sopClassUid);
+
 		/// <summary>the setting's attribute, found as by GetStringValue; null when not set</summary>
 		IDataAttribute GetAttribute(string objectType, string sopClassUid, uint tag);
 

@@ -11,5 +11,8 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
 
 		/// <summary>the connection the client works through</summary>
 		IDataRepositoryConnection RepositoryConnection { get; }
+
+		/// <summary>the id of the repository the client is connected to</summary>
+		string RepositoryID { get; }
 	}
 }

@@ -196,6 +196,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		public int NumberOfFrames
 		{
 			get { return HasAttribute(NumberOfFramesTag) ? GetValues<int>(NumberOfFramesTag)[0] : Fail<int>(); }
+			set { DataItemsFactoryUtil.SetIString(dataObject, NumberOfFramesTag, value.ToString(System.Globalization.CultureInfo.InvariantCulture)); }
 		}
 
 		/// <summary>the Referenced Series Sequence; the read fails when it is absent</summary>

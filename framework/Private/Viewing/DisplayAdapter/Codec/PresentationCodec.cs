@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.Gsps.ReferencedImageSequence;
 
@@ -14,6 +15,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 	public class PresentationCodec : DICOMCodec
 	{
 		private const uint OverlaySequenceTag = 0x20011065u;
+		private const uint ReferencedFrameNumberTag = 0x00081160u;
+		private const int ISVr = 9;
 
 		/// <summary>the highest overlay ID: 16 groups 6000 to 601E</summary>
 		private const int MaxOverlayId = 0x1E;
@@ -40,6 +43,84 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		public bool HasExplicitFrameReferences()
 		{
 			return GetAllImageReferences().Any(reference => reference.Frames != null);
+		}
+
+		/// <summary>
+		/// Joins the presentation state of another frame of the same image into this one: the items of each of its
+		/// sequences are added to the sequence here. Squeeze then merges what the frames share.
+		/// </summary>
+		public void Join(IDataObject presentationState)
+		{
+			foreach (uint tag in presentationState.AttributeTags)
+			{
+				if (!(presentationState.GetAttributeValue(tag) is IDataObjectArray))
+					continue;
+				IDataObject[] items = DAIUtil.GetDataObjectArrayValue(dataObject, tag) ?? new IDataObject[0];
+				SetObjectArray(tag, items.Concat(DAIUtil.GetDataObjectArrayValue(presentationState, tag)).ToArray());
+			}
+		}
+
+		/// <summary>
+		/// Merges the items of each sequence that are equal but for the frames their image references name: one
+		/// item is kept, naming the frames of all (all frames when one of them names none).
+		/// </summary>
+		public void Squeeze()
+		{
+			foreach (uint tag in dataObject.AttributeTags)
+			{
+				if (!(dataObject.GetAttributeValue(tag) is IDataObjectArray))
+					continue;
+				List<IDataObject> kept = new List<IDataObject>();
+				foreach (IDataObject item in DAIUtil.GetDataObjectArrayValue(dataObject, tag))
+				{
+					IDataObject equal = kept.FirstOrDefault(other => EqualsButFrames(other, item));
+					if (equal == null)
+						kept.Add(item);
+					else
+						MergeFrames(equal, item);
+				}
+				SetObjectArray(tag, kept.ToArray());
+			}
+		}
+
+		/// <summary>true when the items hold the same attributes with equal values, Referenced Frame Numbers aside</summary>
+		private static bool EqualsButFrames(IDataObject first, IDataObject second)
+		{
+			uint[] tags = first.AttributeTags.Where(tag => tag != ReferencedFrameNumberTag).ToArray();
+			if (!tags.SequenceEqual(second.AttributeTags.Where(tag => tag != ReferencedFrameNumberTag)))
+				return false;
+			foreach (uint tag in tags)
+			{
+				object[] firstValues = ((AttributeValue)first.GetAttributeValue(tag)).Elements.Cast<object>().ToArray();
+				object[] secondValues = ((AttributeValue)second.GetAttributeValue(tag)).Elements.Cast<object>().ToArray();
+				if (firstValues.Length != secondValues.Length)
+					return false;
+				for (int i = 0; i < firstValues.Length; i++)
+				{
+					IDataObject firstItem = firstValues[i] as IDataObject;
+					if (firstItem != null ? !EqualsButFrames(firstItem, (IDataObject)secondValues[i]) : !Equals(firstValues[i], secondValues[i]))
+						return false;
+				}
+			}
+			return true;
+		}
+
+		/// <summary>gives the kept item, at every depth, the frames of both items (none when either names none)</summary>
+		private static void MergeFrames(IDataObject kept, IDataObject merged)
+		{
+			int[] keptFrames = DAIUtil.GetInt32ArrayValue(kept, ReferencedFrameNumberTag);
+			int[] mergedFrames = DAIUtil.GetInt32ArrayValue(merged, ReferencedFrameNumberTag);
+			if (keptFrames != null && mergedFrames != null)
+				((IDataObjectWriteAccess)kept).SetInt32(ReferencedFrameNumberTag, ValueKind.Int32Array, ISVr,
+					keptFrames.Union(mergedFrames).OrderBy(frame => frame).ToArray());
+			else
+				((IDataObjectWriteAccess)kept).RemoveTag(ReferencedFrameNumberTag);
+			foreach (uint tag in kept.AttributeTags)
+			{
+				IDataObject[] keptItems = kept.GetAttributeValue(tag) is IDataObjectArray ? DAIUtil.GetDataObjectArrayValue(kept, tag) : null;
+				for (int i = 0; keptItems != null && i < keptItems.Length; i++)
+					MergeFrames(keptItems[i], DAIUtil.GetDataObjectArrayValue(merged, tag)[i]);
+			}
 		}
 
 		/// <summary>

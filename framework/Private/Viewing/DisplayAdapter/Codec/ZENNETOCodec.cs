@@ -21,6 +21,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		private const uint GraphicObjectSequenceTag = 0x00700009u;
 		private const uint AnnotationGroupIDTag = 0x20011048u;
 		private const uint ParentAnnotationGroupIDTag = 0x20011005u;
+		private const uint FrameNumberTag = 0x2001107Cu;
 
 		/// <summary>the broker context the ZENNETO objects are made in</summary>
 		public const string DEFAULT_BROKER_CONTEXT = "DEFAULT";
@@ -41,6 +42,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		{
 			get { return ReadItems(ModalityGLTrafoSequenceTag, GLTrafoAttributes.ReadModality); }
 			set { WriteItems(ModalityGLTrafoSequenceTag, "ModalityGLTrafo", value, GLTrafoAttributes.WriteModality); }
+		}
+
+		/// <summary>the number of a frame in its image, from 1; the read fails when the object has none</summary>
+		public int FrameNumber
+		{
+			get { return HasAttribute(FrameNumberTag) ? (int)DAIUtil.GetUInt32Value(dataObject, FrameNumberTag) : Fail<int>(); }
 		}
 
 		/// <summary>the modality transforms in reverse order (as XA and RF images apply them)</summary>

@@ -12,5 +12,8 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 
 		/// <summary>the objects one level down, in the order they were added</summary>
 		IList Children { get; }
+
+		/// <summary>the number of objects one level down</summary>
+		int NumberOfChildren { get; }
 	}
 }

@@ -785,7 +785,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		private IDataObject GetNextProcessedImageElement (IDataObject [] remainingPS, FrameInfo[] frameInfo) {
 			IDataObject leaf = null;
 			bool isLastFrame = false;
-			IDataObject presImg = preProcessor.GetNextImageElement(out isLastFrame);
+			IDataObject presImg = preProcessor.GetNextImageElement(ref isLastFrame);
 			// this psSOPvsParentROID is used in this class to keep track 
 			// of which series the presentation states belongs to.
 			IDataObject ps = preProcessor.PresentationState;
