@@ -1,6 +1,6 @@
 // Stands in for the repository server (PACS, database) and the client connected to it: it holds a tree of data
 // objects (patient, study, examination, series, image, frame) in memory, gives each a ROID and evaluates queries
-// on what it holds.
+// on what it holds; its configuration says what kind of repository it is (e.g. a database, "DB").
 using System;
 using System.Collections;
 using System.Globalization;
@@ -9,6 +9,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Private.Base.Configuration;
 
 namespace Zentevik.EvvaVex.Stubs.Repository
 {
@@ -16,9 +17,15 @@ namespace Zentevik.EvvaVex.Stubs.Repository
 	/// An in-memory repository and its client. Queries come from the broker ("IDataQuery").
 	/// </summary>
 	public class InMemoryRepository : IDataRepositoryConnection, IRepositoryClient, IGetDataQueryExpressionFactory,
-		IDataQueryExpressionFactory, IDataQueryEvaluate
+		IDataQueryExpressionFactory, IDataQueryEvaluate, IConfiguration
 	{
 		private int lastRoid;
+
+		/// <summary>
+		/// The repository's configuration; its attribute Private_RepositoryType names the kind of repository ("DB").
+		/// None at first.
+		/// </summary>
+		public IDataObject ConfigurationData { get; set; }
 
 		/// <summary>
 		/// Stores a copy of the content below the parent (at the top when null) and gives it a new ROID. Below an

@@ -14,6 +14,8 @@ namespace Zentevik.EvvaVex.Private.Base
 		public const uint Private_Preferred_PS_Plugin = 0x30011493u;
 		/// <summary>the class name of the preferred presentation state plug-in</summary>
 		public const uint Private_Preferred_PS_PlugInName = 0x30011494u;
+		/// <summary>the kind of repository a repository configuration names (RepositoryType, e.g. "DB")</summary>
+		public const uint Private_RepositoryType = 0x30011495u;
 		/// <summary>the ROID of the series a presentation state belongs to</summary>
 		public const uint Private_ReferencedAttribute = 0x10011003u;
 		public const uint Private_ReferencedSeriesSequence = 0x00081115u;

@@ -21,6 +21,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			DataItemsFactoryUtil.SetIDataObjectArray((IDataObjectWriteAccess)dataObject, tag, items);
 		}
 
+		/// <summary>the object itself or the nearest object above it (Parent) that has the attribute, null when none has</summary>
+		public static IDataObject FindTagInHierarchy(IDataObject dataObject, uint tag)
+		{
+			while (dataObject != null && !dataObject.HasAttribute(tag))
+				dataObject = (dataObject as IHierarchicalDataObject)?.Parent;
+			return dataObject;
+		}
+
 		/// <summary>the value as stored, null when absent</summary>
 		public static IDataAttributeValue GetAttributeValue(IDataObject dataObject, uint tag)
 		{

@@ -106,6 +106,14 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		}
 
 		/// <summary>
+		/// Sets on the target a deep copy of the source's attribute, replacing what is there.
+		/// </summary>
+		public static void CopyAttribute(IDataObjectReadAccess source, IDataObjectWriteAccess target, uint tag)
+		{
+			((IDataObjectModify)target).AddAttribute(DICOMCodecUtils.CopyDataAttribute(source.GetAttribute(tag)));
+		}
+
+		/// <summary>
 		/// The object itself when it can be changed, else a deep copy that can.
 		/// </summary>
 		public static IDataObject GetModifyableDataObject(IDataObject dataObject, IDataDictionary dictionary, string brokerContext)

@@ -5,8 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using Zentevik.EvvaVex.Public.Foundation.ToolKit;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.Exam;
-using Zentevik.EvvaVex.Private.Interfaces.Viewing.Process;
 
 using Zentevik.EvvaVex.Private.Base.Configuration;
 using Zentevik.EvvaVex.Private.Base.Services;
@@ -19,9 +17,9 @@ using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Interfaces.Utilities;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.Display;
 
 
 namespace Zentevik.EvvaVex.Private.Viewing.Process
