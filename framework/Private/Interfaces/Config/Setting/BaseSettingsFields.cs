@@ -7,7 +7,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 	{
 		ApplyPreferredPS = 0x30011010u,
 		FindPreferredPS = 0x30011011u,
-		SupportsPresentationStates = 0x30011013u,
+		SupportsPresentationStates = 0x30011015u,
 		/// <summary>a sequence of one item: the object handed to external image processors</summary>
 		ExternalProcessorCookie = 0x30011014u,
 		/// <summary>a sequence of per-object-type settings: items of the object type, with a SOP Class UID when they hold for that class only</summary>

@@ -47,10 +47,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		/// <summary>
 		/// Joins the presentation state of another frame of the same image into this one: the items of each of its
-		/// sequences are added to the sequence here. Squeeze then merges what the frames share.
+		/// sequences are added to the sequence here. Squeeze then merges what the frames share. Nothing is joined
+		/// into or from a frame without a presentation state (null).
 		/// </summary>
 		public void Join(IDataObject presentationState)
 		{
+			if (dataObject == null || presentationState == null)
+				return;
 			foreach (uint tag in presentationState.AttributeTags)
 			{
 				if (!(presentationState.GetAttributeValue(tag) is IDataObjectArray))
@@ -62,10 +65,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 
 		/// <summary>
 		/// Merges the items of each sequence that are equal but for the frames their image references name: one
-		/// item is kept, naming the frames of all (all frames when one of them names none).
+		/// item is kept, naming the frames of all (all frames when one of them names none). A codec without a
+		/// presentation state has nothing to merge.
 		/// </summary>
 		public void Squeeze()
 		{
+			if (dataObject == null)
+				return;
 			foreach (uint tag in dataObject.AttributeTags)
 			{
 				if (!(dataObject.GetAttributeValue(tag) is IDataObjectArray))

@@ -789,6 +789,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			// this psSOPvsParentROID is used in this class to keep track 
 			// of which series the presentation states belongs to.
 			IDataObject ps = preProcessor.PresentationState;
+			presentationState = ps;
 
 			//Addded null check since we found the previous implementation to crash while the image was updated 
 			//by a preferred PS when there is a mismatch between the CT Image and the PS
