@@ -18,7 +18,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		private const uint WindowWidth = 0x00281051u;
 		private const uint Intercept = 0x00281052u;
 		private const uint Slope = 0x00281053u;
-		private const uint VoiLuts = 0x00283010u;
+		private const uint VoiLuts = 0x00283110u;
 		private const uint RealWorldValueMapping = 0x00409096u;
 		private const uint RealWorldIntercept = 0x00409224u;
 		private const uint RealWorldSlope = 0x00409225u;

@@ -18,7 +18,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 	public class PresentationStateRepairTests
 	{
 		private const uint ModalityLut = 0x20011068u;
-		private const uint VoiLut = 0x00283010u;
+		private const uint VoiLut = 0x00283110u;
 		private const uint WindowCenter = 0x00281050u;
 		private const uint WindowWidth = 0x00281051u;
 		private const uint RescaleSlope = 0x00281053u;

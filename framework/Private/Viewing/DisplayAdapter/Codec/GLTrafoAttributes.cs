@@ -23,6 +23,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		internal const uint WindowWidthTag = 0x00281051u;
 		internal const uint WindowExplanationTag = 0x00281055u;
 		internal const uint VoiLutSequenceTag = 0x00283010u;
+		/// <summary>the Softcopy VOI LUT Sequence: the VOI aspects of a presentation state</summary>
+		internal const uint SoftcopyVoiLutSequenceTag = 0x00283110u;
 		internal const uint PresentationLutSequenceTag = 0x20500010u;
 		internal const uint PresentationLutShapeTag = 0x20500020u;
 		private const uint LutDescriptorTag = 0x00283002u;

@@ -54,11 +54,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 			set { ModalityGLTrafos = value.Reverse().ToArray(); }
 		}
 
-		/// <summary>the VOI transforms, each an item "VOILUT" of the VOI LUT Sequence</summary>
+		/// <summary>the VOI transforms, each an item "VOILUT" of the Softcopy VOI LUT Sequence, as the presentation
+		/// state's VOI aspects</summary>
 		public override VOIGLTrafo[] VOIGLTrafos
 		{
-			get { return ReadItems(GLTrafoAttributes.VoiLutSequenceTag, GLTrafoAttributes.ReadVOI); }
-			set { WriteItems(GLTrafoAttributes.VoiLutSequenceTag, "VOILUT", value, GLTrafoAttributes.WriteVOI); }
+			get { return ReadItems(GLTrafoAttributes.SoftcopyVoiLutSequenceTag, GLTrafoAttributes.ReadVOI); }
+			set { WriteItems(GLTrafoAttributes.SoftcopyVoiLutSequenceTag, "VOILUT", value, GLTrafoAttributes.WriteVOI); }
 		}
 
 		/// <summary>
