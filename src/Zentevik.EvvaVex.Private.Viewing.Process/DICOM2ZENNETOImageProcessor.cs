@@ -13,7 +13,6 @@ using Zentevik.EvvaVex.Private.Interfaces.Config.Setting;
 using PublicDataItemUID = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataChannel.DataItemUID;
 using PrivateDataItemUID = Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataChannel.DataItemUID;
 using FrameworkInterfaces = Zentevik.EvvaVex.Private.Interfaces.DataAccess.DataObject;
-using LogEvent = Zentevik.EvvaVex.Private.Base.Utilities.Logging.Log.Event;
 using DAIUtil = Zentevik.EvvaVex.Private.Base.Utilities.DataAccess.DAIUtil;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataChannel;
@@ -316,7 +315,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			
 			//	If either private, singleframe or create per image we put the data into the current
 			//	series otherwise, join it into a PS for the entire series.
-			if((MultiFrameUtils.IsMultiFrameImage(pulledDataObject) && !createPSPerSeries) ||  (transferSettings.ProcessingTask == LogLevel.DICOM2000  && pulledDataObject.HasAttribute((uint)PublicDataItemUID.GraphicLayerSequence)))
+			if((MultiFrameUtils.IsMultiFrameImage(pulledDataObject) && !createPSPerSeries) ||  (transferSettings.ProcessingTask == TransferSettings.ProcessingTaskEnum.FromDicomObject  && pulledDataObject.HasAttribute((uint)PublicDataItemUID.GraphicLayerSequence)))
 			{
 				psSeries.AddPresentationState(presentationState, false);       //no joining: false
 			}

@@ -11,6 +11,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities;
 using Zentevik.EvvaVex.Private.Base.Utilities.Collections;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec.DICOM;
 
 namespace Zentevik.EvvaVex.Private.Viewing.Process
 {
@@ -53,6 +54,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		private const uint FrameNumberTag = 0x2001107Cu;
 		private const uint InstanceCreationDateTag = 0x00080012u;
 		private const uint InstanceCreationTimeTag = 0x00080013u;
+		/// <summary>how the presentation state came to be (DataItemUID.ImageSequencePresentationStateReferenceSequence)</summary>
+		private const uint PresentationStateOriginTag = 0x2001106Cu;
+		private const uint MixingSequenceTag = 0x2001106Fu;
+		private const uint MixingKindTag = 0x20011037u;
 		private const int ULVr = 22;
 		private const string GrayscaleSoftcopyPresentationStateStorage = "1.2.840.10008.5.1.4.1.1.11.1";
 
@@ -198,6 +203,63 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			}
 			DataItemsFactoryUtil.SetIString(presentationState, DataSetTags.SOP_INSTANCE_UID, DicomUIDGenerator.DicomUID);
 			return presentationState;
+		}
+
+		/// <summary>
+		/// A presentation state made at import for an image that brings none: an empty one (see above) below the
+		/// presentation-state series psParent, referencing the image of the series and marked "NEW AT IMPORT".
+		/// </summary>
+		public static IDataObject CreateEmptyPresentationState(IDataObject image, IDataObject psParent, string seriesUID, IDataDictionary dictionary, IDataObjectFactory factory)
+		{
+			IDataObject presentationState = CreateEmptyPresentationState(null, dictionary, factory);
+			IDataObject seriesReference = CreateDataObject("ImagesPerSeriesReference", factory);
+			DataItemsFactoryUtil.SetIString(seriesReference, SeriesInstanceUidTag, seriesUID);
+			AddImageReferenceSequence(seriesReference, new[] { image }, factory);
+			DAIUtil.SetDataObjectArrayValue(presentationState, ReferencedSeriesSequenceTag, new[] { seriesReference });
+			DataItemsFactoryUtil.SetIString(presentationState, PresentationStateOriginTag, "NEW AT IMPORT");
+			((DataObject)presentationState).Parent = (IHierarchicalDataObject)psParent;
+			return presentationState;
+		}
+
+		/// <summary>
+		/// Writes the VOI transform of the image (its window or VOI LUT) into the presentation state, replacing the
+		/// one there; nothing when the image has none.
+		/// </summary>
+		public static void CopyVoiLut(IDataObject image, IDataObject presentationState)
+		{
+			DICOMCodec imageCodec = new DICOMCodec(image);
+			imageCodec.Ok = true;
+			VOIGLTrafo[] trafos = imageCodec.VOIGLTrafos;
+			if (imageCodec.Ok)
+				new ZENNETOCodec(presentationState).VOIGLTrafos = trafos;
+		}
+
+		/// <summary>
+		/// Writes the modality transform of the image (its rescale or Modality LUT) into the presentation state,
+		/// replacing the one there; nothing when the image has none.
+		/// </summary>
+		public static void CopyModalityLut(IDataObject image, IDataObject presentationState)
+		{
+			DICOMCodec imageCodec = new DICOMCodec(image);
+			imageCodec.Ok = true;
+			ModalityGLTrafo[] trafos = imageCodec.ModalityGLTrafos;
+			if (imageCodec.Ok)
+				new ZENNETOCodec(presentationState).ModalityGLTrafos = trafos;
+		}
+
+		/// <summary>
+		/// Removes the items of kind "SLW" from the object's mixing sequence, and the sequence when none is left.
+		/// </summary>
+		public static void RemoveSLWItems(IDataObject dataObject)
+		{
+			IDataObject[] items = DAIUtil.GetDataObjectArrayValue(dataObject, MixingSequenceTag);
+			if (items == null)
+				return;
+			IDataObject[] kept = items.Where(item => String.Compare(DAIUtil.GetStringValue(item, MixingKindTag), "SLW", StringComparison.OrdinalIgnoreCase) != 0).ToArray();
+			if (kept.Length == 0)
+				((IDataObjectWriteAccess)dataObject).RemoveTag(MixingSequenceTag);
+			else
+				DAIUtil.SetDataObjectArrayValue(dataObject, MixingSequenceTag, kept);
 		}
 
 		/// <summary>

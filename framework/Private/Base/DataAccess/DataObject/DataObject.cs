@@ -177,6 +177,12 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 			SetAttribute(new DataAttribute(tag, valueKind, vr, new Int32Array(values)));
 		}
 
+		public void SetInt32(uint tag, ValueMultiplicity multiplicity, DataItemType itemType, int[] values)
+		{
+			SetInt32(tag, multiplicity == ValueMultiplicity.ValueMultiplicityOne ? ValueKind.Int32 : ValueKind.Int32Array,
+				Dictionary.ZENNETODictionary.GetVr(tag), values);
+		}
+
 		public void SetUInt32(uint tag, int valueKind, int vr, uint[] values)
 		{
 			SetAttribute(new DataAttribute(tag, valueKind, vr, new UInt32Array(values)));
@@ -195,6 +201,11 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		public void SetDataObject(uint tag, DICOMVR vr, uint obTypeVR, IDataObject[] values)
 		{
 			SetDataObject(tag, ValueKind.DataObjectArray, (int)vr, values);
+		}
+
+		public void SetDataObject(uint tag, ValueMultiplicity multiplicity, DataItemType itemType, IDataObject[] values)
+		{
+			SetDataObject(tag, DICOMVR.SQ, 0, values);
 		}
 
 		public void SetAttributeNoValue(uint tag, int valueKind, int vr)

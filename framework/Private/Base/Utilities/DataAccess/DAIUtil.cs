@@ -57,6 +57,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			DataItemsFactoryUtil.SetIString(dataObject, tag, value);
 		}
 
+		/// <summary>the first value as an integer (also from a number string), 0 when absent</summary>
+		public static int GetInt32Value(IDataObject dataObject, uint tag)
+		{
+			return FirstValue(dataObject, tag, (values) => ((DataObject)values).GetValues<int>(tag), 0);
+		}
+
 		public static uint GetUInt32Value(IDataObject dataObject, uint tag)
 		{
 			return FirstValue(dataObject, tag, (values) => values.GetUInt32(tag), 0u);

@@ -1,9 +1,13 @@
+using System.Collections.Generic;
+using System.Linq;
+
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
@@ -111,6 +115,17 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		public static IDataObject GetModifyableDataObject(IDataObject dataObject, IDataDictionary dictionary, string brokerContext)
 		{
 			return dataObject is IDataObjectWriteAccess ? dataObject : CopyDataObject(dataObject, dictionary, brokerContext);
+		}
+
+		/// <summary>
+		/// A deep copy holding only the source's attributes of the dictionary's module (the ZENNETO dictionary's when
+		/// null), made by the factory (the default one when null).
+		/// </summary>
+		public static IDataObject CopyDataObjectViaDictionary(IDataObject source, string moduleName, IDataDictionary dictionary, IDataObjectFactory factory)
+		{
+			IDataModuleDefinition module = ((IDataDictionaryModule)(dictionary ?? DAIDictionaryUtil.ZENNETODictionary)).GetModuleDefinition(moduleName);
+			IEnumerable<uint> moduleTags = module.AttributeTypeDefinitions.Cast<IDataAttributeTypeDefinition>().Select(definition => definition.Tag);
+			return DataObjectToolkit.CopyDataObject(source, factory, dictionary, source.AttributeTags.Except(moduleTags).ToList());
 		}
 
 		/// <summary>

@@ -7,7 +7,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 	{
 		ApplyPreferredPS = 0x30011010u,
 		FindPreferredPS = 0x30011011u,
-		SupportsPresentationStates = 0x30011013u,
+		SupportsPresentationStates = 0x30011015u,
 		/// <summary>a sequence of one item: the object handed to external image processors</summary>
 		ExternalProcessorCookie = 0x30011014u,
 		/// <summary>a sequence of per-object-type settings: items of the object type, with a SOP Class UID when they hold for that class only</summary>
@@ -19,5 +19,9 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 		MaximumImageSize = 0x30011013u,
 		/// <summary>the direction of the transfer (a TransferSettings.ProcessingTaskEnum number as text)</summary>
 		ProcessingTask = 0x30011003u,
+		/// <summary>"FALSE" when an import makes no presentation state for the grayscale images that bring none</summary>
+		PASTPresentationState = 0x30011016u,
+		/// <summary>"TRUE" when an import joins the presentation states it makes for the single-frame images of a series</summary>
+		PASTCreatePresentationStatePerSeries = 0x30011017u,
 	}
 }

@@ -17,10 +17,16 @@ namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
 
 		void SetInt32(uint tag, int valueKind, int vr, int[] values);
 
+		/// <summary>sets one or many Int32 values with the dictionary's VR</summary>
+		void SetInt32(uint tag, ValueMultiplicity multiplicity, DataItemType itemType, int[] values);
+
 		void SetUInt32(uint tag, int valueKind, int vr, uint[] values);
 
 		void SetDouble(uint tag, int valueKind, int vr, double[] values);
 
 		void SetDataObject(uint tag, int valueKind, int vr, IDataObject[] values);
+
+		/// <summary>sets the items of a sequence</summary>
+		void SetDataObject(uint tag, ValueMultiplicity multiplicity, DataItemType itemType, IDataObject[] values);
 	}
 }

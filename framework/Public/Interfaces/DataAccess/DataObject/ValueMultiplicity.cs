@@ -1,0 +1,11 @@
+namespace Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject
+{
+	/// <summary>
+	/// Whether an attribute holds one value or many.
+	/// </summary>
+	public enum ValueMultiplicity
+	{
+		ValueMultiplicityOne,
+		ValueMultiplicityMany
+	}
+}
