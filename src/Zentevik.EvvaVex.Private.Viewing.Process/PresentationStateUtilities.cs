@@ -275,6 +275,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		}
 
 		/// <summary>
+		/// True when the presentation state applies to the image or frame of the series: its item of the series lists
+		/// no image, or lists the image with no frames or with the frame.
+		/// </summary>
+		public static bool ImageIsReferencedByPresentationState(IDataObject presentationState, string seriesUID, IDataObject imageOrFrame)
+		{
+			IDictionary<string, GenericSet<int>> images;
+			GenericSet<int> frames;
+			if (seriesUID == null || !BuildPSReferencesMap(presentationState, false).TryGetValue(seriesUID, out images))
+				return false;
+			if (images == null)
+				return true;
+			return images.TryGetValue(FrameUtilities.GetSOPInstanceUID(imageOrFrame) ?? "", out frames) && (frames == null
+				|| !FrameUtilities.IsFrame(imageOrFrame) || frames.Contains((int)DAIUtil.GetUInt32Value(imageOrFrame, FrameNumberTag)));
+		}
+
+		/// <summary>
 		/// A copy of the presentation state, of its own, holding only what applies to the image or frame: the items
 		/// of its referenced series and aspect sequences that apply to it, each referencing only it, the series
 		/// references with the series UID given (when not null). Null when the presentation state references images

@@ -9,6 +9,7 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Query;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.Repository;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Stubs.Repository
 {
@@ -57,6 +58,17 @@ namespace Zentevik.EvvaVex.Stubs.Repository
 		public IDataQueryExpression AlwaysTrue()
 		{
 			return new DataQueryExpression(dataObject => true);
+		}
+
+		public IDataQueryExpression Equals(uint tag, IDataAttributeValue value)
+		{
+			return new DataQueryExpression(dataObject => dataObject.HasAttribute(tag) && StructuralComparisons.StructuralEqualityComparer.Equals(
+				((AttributeValue)dataObject.GetAttributeValue(tag)).Elements, ((AttributeValue)value).Elements));
+		}
+
+		public IDataQueryExpression And(IDataQueryExpression first, IDataQueryExpression second)
+		{
+			return new DataQueryExpression(dataObject => ((DataQueryExpression)first).Matches(dataObject) && ((DataQueryExpression)second).Matches(dataObject));
 		}
 
 		public IList EvaluateRestrictedDomain(IDataQuery query, IList domainObjects)

@@ -7,8 +7,6 @@ using Zentevik.EvvaVex.Private.Base;
 using Zentevik.EvvaVex.Private.Base.Utilities;
 using Zentevik.EvvaVex.Private.Base.Utilities.Brokering;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
-using Zentevik.EvvaVex.Private.Base.Utilities.DICOM;
-using Zentevik.EvvaVex.Private.Base.Utilities.Diagnostics;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Interfaces.Viewing;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
@@ -18,7 +16,6 @@ using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Interfaces;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model;
 using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
 using Zentevik.EvvaVex.Private.Viewing.Display.Tool;
-using Zentevik.EvvaVex.Private.Viewing.Display.View;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.Pixel;
@@ -27,13 +24,10 @@ using Zentevik.EvvaVex.Public.Interfaces.Miscellaneous;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing.DataSelection;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing.GuiModels;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.IPDC;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.Utilities;
-using Zentevik.EvvaVex.Public.Interfaces.Viewing.View.Geometry;
 using Zentevik.EvvaVex.Public.Viewing.Foundation;
 using Zentevik.EvvaVex.Public.Viewing.Foundation.GuiModels;
-using Zentevik.EvvaVex.Public.Viewing.Foundation.IPDC;
 using Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models;
+using IDataObject = Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.IDataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.Process
 {
@@ -231,8 +225,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         {
             if (image.IsKindOfType("Frame"))
                 image = (image as IHierarchicalDataObject).Parent;
-            int width = DAIUtil.GetUInt16Value(image, 0x00280010u);
-            int height = DAIUtil.GetUInt16Value(image, 0x00280011u);
+            int width = DAIUtil.GetUInt16Value(image, 0x00280011u);
+            int height = DAIUtil.GetUInt16Value(image, 0x00280010u);
             Size size = new Size(width, height);
             Size finalSize = Size.Empty;
             double ratio = (double)size.Height / (double)size.Width;
@@ -275,7 +269,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 Rectangle grabRegion = new Rectangle(0, 0, viewer.Width, viewer.Height);
                 RegionGrabber regionGrabber = new RegionGrabber(viewer);
                 pixmap = regionGrabber.Grab(ImageType.TrueColor, 24, grabRegion, viewer.CreateGraphics().DpiX, viewer.CreateGraphics().DpiY, Color.Black);
-                ((IDisposable)pixmap).Dispose();
                 regionGrabber.Dispose();
             }
 
@@ -288,6 +281,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             ScImageModel scModel = DataObjectModelFactory.CreateInstance<ScImageModel>(factory);
             ImageModelEncoder dorlelioEncoder = new ImageModelEncoder(scModel.DataObject, imageModel);
             dorlelioEncoder.ToDICOM(false);
+            ((IDisposable)pixmap).Dispose();
             SecondaryCaptureConverter converter = new SecondaryCaptureConverter(scModel.DataObject);
             converter.ToDICOM99SecCaptureImage();
 

@@ -60,6 +60,15 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
 			return Factory.CreateInstance(className);
 		}
 
+		/// <summary>
+		/// The full name of the class the name stands for in the context, null when the broker table has none.
+		/// </summary>
+		internal static string GetClassName(string name, string context)
+		{
+			string className;
+			return ClassNames.TryGetValue(context + "/" + name, out className) ? className : null;
+		}
+
 		private static Dictionary<string, string> ClassNames
 		{
 			get

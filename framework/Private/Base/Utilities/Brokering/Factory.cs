@@ -23,12 +23,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
 
 		/// <summary>
 		/// A new instance, made with the constructor without arguments, of the class with the name: a full class
-		/// name, searched in the loaded assemblies, or an assembly-qualified one. FailException when no class has it.
+		/// name, searched in the loaded assemblies, or an assembly-qualified one, or a name the broker table gives a
+		/// class for in the context DEFAULT. FailException when no class has it.
 		/// </summary>
 		public static object CreateInstance(string className)
 		{
 			Type type = Type.GetType(className)
 				?? AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(className)).FirstOrDefault(found => found != null);
+			string configuredClassName = type == null ? Broker.GetClassName(className, "DEFAULT") : null;
+			if (configuredClassName != null)
+				type = Type.GetType(configuredClassName);
 			if (type == null)
 				throw new FailException("no class is named " + className);
 			return Activator.CreateInstance(type);

@@ -51,6 +51,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			return FirstValue(dataObject, tag, (values) => values.GetString(tag), null);
 		}
 
+		/// <summary>the first value, the default value when absent or empty</summary>
+		public static string GetStringValue(this IDataObject dataObject, uint tag, string defaultValue)
+		{
+			return GetStringValue(dataObject, tag) ?? defaultValue;
+		}
+
 		/// <summary>sets a single string, creating or replacing the attribute</summary>
 		public static void SetStringValue(IDataObject dataObject, uint tag, string value)
 		{

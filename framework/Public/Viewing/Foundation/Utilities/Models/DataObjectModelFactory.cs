@@ -1,4 +1,5 @@
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
 {
@@ -17,12 +18,12 @@ namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
 		}
 
 		/// <summary>
-		/// The model of a new object of the model's type made by the factory.
+		/// The model of a new object of the model's type made by the factory (the default one when null).
 		/// </summary>
 		public static T CreateInstance<T>(IDataObjectFactory factory) where T : DataObjectModel, new()
 		{
 			T model = new T();
-			model.DataObject = factory.CreateDataObject(model.ObjectType);
+			model.DataObject = (factory ?? new DataObjectFactory()).CreateDataObject(model.ObjectType);
 			return model;
 		}
 	}

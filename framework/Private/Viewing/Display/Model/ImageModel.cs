@@ -1,0 +1,22 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject.Pixel;
+using Zentevik.EvvaVex.Private.Viewing.Display.Basic.Constants;
+using Zentevik.EvvaVex.Private.Viewing.Display.Model.Interfaces;
+
+namespace Zentevik.EvvaVex.Private.Viewing.Display.Model
+{
+	/// <summary>
+	/// An image of the display made of a pixel map.
+	/// </summary>
+	public class ImageModel : IImageModel
+	{
+		public ImageModel(IPixMap pixMap, ImageType imageType)
+		{
+			PixMap = pixMap;
+			ImageType = imageType;
+		}
+
+		public IPixMap PixMap { get; private set; }
+
+		public ImageType ImageType { get; private set; }
+	}
+}

@@ -1,0 +1,12 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
+namespace Zentevik.EvvaVex.Public.Interfaces.Viewing.DataSelection
+{
+	/// <summary>
+	/// A data selection that holds the objects selected themselves (images, frames, presentation states).
+	/// </summary>
+	public interface IPackedDataSelection
+	{
+		IDataObject[] SourceData { get; set; }
+	}
+}

@@ -1,0 +1,121 @@
+using Xunit;
+
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+
+namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
+{
+	/// <summary>
+	/// MultiFormatConverter renders, through the viewer stand-in, an MR image of 300 rows and 200 columns (stored
+	/// 1000 in its left half, 100 in its right half) of a patient's series, with a presentation state of the series
+	/// whose window (500, 1000) takes 1000 to white and 100 to grey level 26.
+	/// </summary>
+	public class MultiFormatConverterTests
+	{
+		private const uint Rows = 0x00280010u;
+		private const uint Columns = 0x00280011u;
+		private const uint PixelData = 0x7FE00010u;
+		private const uint AnonymizeFlag = 0x30011468u;
+		private const uint ImageInformationFlag = 0x300114E4u;
+
+		private DataObject image;
+		private DataObject presentationState;
+
+		private void BuildSeries()
+		{
+			image = ConverterTests.Make("MRImage", 0x00080016u, "1.2.840.10008.5.1.4.1.1.4", 0x00080018u, "1.2.3.4", Rows, (ushort)300, Columns, (ushort)200,
+				0x00280100u, (ushort)16, 0x00280101u, (ushort)12, 0x00280102u, (ushort)11, 0x00280030u, new[] { 0.5, 0.5 });
+			byte[] pixels = new byte[2 * 300 * 200];
+			for (int i = 0; i < 300 * 200; i++)
+			{
+				int stored = i % 200 < 100 ? 1000 : 100;
+				pixels[2 * i] = (byte)stored;
+				pixels[2 * i + 1] = (byte)(stored >> 8);
+			}
+			DataItemsFactoryUtil.SetIBulkData(image, PixelData, pixels, null);
+			DataObject reference = ConverterTests.Make("SeriesReference", 0x0020000Eu, "1.2.3");
+			presentationState = ConverterTests.Make("PresentationState", 0x00080018u, "1.2.3.9", 0x00081115u, new IDataObject[] { reference },
+				0x00283110u, new IDataObject[] { ConverterTests.Make("VOILUT", 0x00281050u, new[] { 500.0 }, 0x00281051u, new[] { 1000.0 }) });
+			DataObject series = ConverterTests.Make("Series", 0x0020000Eu, "1.2.3");
+			series.AddChild(image);
+			series.AddChild(presentationState);
+			ConverterTests.Make("Patient", 0x00100010u, "DOE^JOHN").AddChild(series);
+		}
+
+		/// <summary>the red, green and blue samples of the pixel (colour by pixel)</summary>
+		private static int[] Pixel(IDataObject scImage, int row, int column)
+		{
+			byte[] rgb = ((DataObject)scImage).GetValues<byte>(PixelData);
+			int first = 3 * (row * DAIUtil.GetUInt16Value(scImage, Columns) + column);
+			return new int[] { rgb[first], rgb[first + 1], rgb[first + 2] };
+		}
+
+		/// <summary>true when some pixel of the top left corner (40 rows, 200 columns) is not a grey</summary>
+		private static bool HasColouredText(IDataObject scImage)
+		{
+			for (int row = 0; row < 40; row++)
+			{
+				for (int column = 0; column < 200; column++)
+				{
+					int[] pixel = Pixel(scImage, row, column);
+					if (pixel[0] != pixel[2])
+						return true;
+				}
+			}
+			return false;
+		}
+
+		private IDataObject Render(params object[] flags)
+		{
+			BuildSeries();
+			using (MultiFormatConverter converter = new MultiFormatConverter(ConverterTests.Make("Settings", flags)))
+				return converter.ToProcessedImage(image, presentationState);
+		}
+
+		[Fact]
+		public void ToProcessedImageRendersTheImageThroughThePresentationStateIntoASecondaryCapture()
+		{
+			IDataObject scImage = Render();
+
+			Assert.NotSame(image, scImage);
+			Assert.Equal("SCImage", scImage.Type);
+			Assert.Equal("1.2.840.10008.5.1.4.1.1.7", DAIUtil.GetStringValue(scImage, 0x00080016u));
+			Assert.NotEqual("1.2.3.4", DAIUtil.GetStringValue(scImage, 0x00080018u));
+			Assert.Equal(new[] { "DERIVED", "SECONDARY" }, DAIUtil.GetStringArrayValue(scImage, 0x00080008u));
+			Assert.Equal("YES", DAIUtil.GetStringValue(scImage, 0x00280301u));
+			Assert.Equal("RGB", DAIUtil.GetStringValue(scImage, 0x00280004u));
+			Assert.Equal(3, DAIUtil.GetUInt16Value(scImage, 0x00280002u));
+			Assert.Equal(8, DAIUtil.GetUInt16Value(scImage, 0x00280100u));
+			Assert.Equal(8, DAIUtil.GetUInt16Value(scImage, 0x00280101u));
+			Assert.False(scImage.HasAttribute(0x00280030u));
+
+			// 200 columns is the shorter side: it becomes 512 wide and 300 rows 768 high; the image fills it
+			Assert.Equal(768, DAIUtil.GetUInt16Value(scImage, Rows));
+			Assert.Equal(512, DAIUtil.GetUInt16Value(scImage, Columns));
+			Assert.Equal(768 * 512 * 3, ((DataObject)scImage).GetValues<byte>(PixelData).Length);
+			Assert.Equal(new[] { 255, 255, 255 }, Pixel(scImage, 400, 100));
+			Assert.Equal(new[] { 26, 26, 26 }, Pixel(scImage, 400, 400));
+			Assert.Equal(new[] { 255, 255, 255 }, Pixel(scImage, 767, 255));
+			Assert.Equal(new[] { 26, 26, 26 }, Pixel(scImage, 767, 256));
+
+			// the image information is drawn by default, in yellow over the image
+			Assert.True(HasColouredText(scImage));
+		}
+
+		[Fact]
+		public void ImageInformationOffDrawsNoTextAndANonImageComesBackUnchanged()
+		{
+			IDataObject scImage = Render(ImageInformationFlag, "FALSE", AnonymizeFlag, "TRUE");
+
+			Assert.False(HasColouredText(scImage));
+			Assert.Equal(new[] { 255, 255, 255 }, Pixel(scImage, 10, 10));
+
+			using (MultiFormatConverter converter = new MultiFormatConverter(null))
+			{
+				Assert.Same(presentationState, converter.ToProcessedImage(presentationState, null));
+				Assert.Null(converter.ToProcessedImage(null, presentationState));
+			}
+		}
+	}
+}
