@@ -16,29 +16,39 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		private const uint Rows = 0x00280010u;
 		private const uint Columns = 0x00280011u;
 		private const uint PixelData = 0x7FE00010u;
-		private const uint AnonymizeFlag = 0x30011468u;
 		private const uint ImageInformationFlag = 0x300114E4u;
 
 		private DataObject image;
+		private DataObject secondImage;
 		private DataObject presentationState;
 
-		private void BuildSeries()
+		/// <summary>an MR image of 300 rows and 200 columns, 12 of 16 bits, its left and right halves stored as given</summary>
+		private static DataObject Image(string sopInstanceUid, int left, int right)
 		{
-			image = ConverterTests.Make("MRImage", 0x00080016u, "1.2.840.10008.5.1.4.1.1.4", 0x00080018u, "1.2.3.4", Rows, (ushort)300, Columns, (ushort)200,
-				0x00280100u, (ushort)16, 0x00280101u, (ushort)12, 0x00280102u, (ushort)11, 0x00280030u, new[] { 0.5, 0.5 });
+			DataObject mrImage = ConverterTests.Make("MRImage", 0x00080016u, "1.2.840.10008.5.1.4.1.1.4", 0x00080018u, sopInstanceUid, Rows, (ushort)300,
+				Columns, (ushort)200, 0x00280100u, (ushort)16, 0x00280101u, (ushort)12, 0x00280102u, (ushort)11, 0x00280030u, new[] { 0.5, 0.5 });
 			byte[] pixels = new byte[2 * 300 * 200];
 			for (int i = 0; i < 300 * 200; i++)
 			{
-				int stored = i % 200 < 100 ? 1000 : 100;
+				int stored = i % 200 < 100 ? left : right;
 				pixels[2 * i] = (byte)stored;
 				pixels[2 * i + 1] = (byte)(stored >> 8);
 			}
-			DataItemsFactoryUtil.SetIBulkData(image, PixelData, pixels, null);
+			DataItemsFactoryUtil.SetIBulkData(mrImage, PixelData, pixels, null);
+			return mrImage;
+		}
+
+		/// <summary>the image, a second image with the halves the other way round, and the PS, in a series of a patient</summary>
+		private void BuildSeries()
+		{
+			image = Image("1.2.3.4", 1000, 100);
+			secondImage = Image("1.2.3.5", 100, 1000);
 			DataObject reference = ConverterTests.Make("SeriesReference", 0x0020000Eu, "1.2.3");
 			presentationState = ConverterTests.Make("PresentationState", 0x00080018u, "1.2.3.9", 0x00081115u, new IDataObject[] { reference },
 				0x00283110u, new IDataObject[] { ConverterTests.Make("VOILUT", 0x00281050u, new[] { 500.0 }, 0x00281051u, new[] { 1000.0 }) });
 			DataObject series = ConverterTests.Make("Series", 0x0020000Eu, "1.2.3");
 			series.AddChild(image);
+			series.AddChild(secondImage);
 			series.AddChild(presentationState);
 			ConverterTests.Make("Patient", 0x00100010u, "DOE^JOHN").AddChild(series);
 		}
@@ -106,7 +116,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		[Fact]
 		public void ImageInformationOffDrawsNoTextAndANonImageComesBackUnchanged()
 		{
-			IDataObject scImage = Render(ImageInformationFlag, "FALSE", AnonymizeFlag, "TRUE");
+			IDataObject scImage = Render(ImageInformationFlag, "FALSE");
 
 			Assert.False(HasColouredText(scImage));
 			Assert.Equal(new[] { 255, 255, 255 }, Pixel(scImage, 10, 10));
@@ -115,6 +125,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			{
 				Assert.Same(presentationState, converter.ToProcessedImage(presentationState, null));
 				Assert.Null(converter.ToProcessedImage(null, presentationState));
+			}
+		}
+
+		[Fact]
+		public void TheSamePresentationStateShowsEachImageAskedFor()
+		{
+			BuildSeries();
+			using (MultiFormatConverter converter = new MultiFormatConverter(ConverterTests.Make("Settings", ImageInformationFlag, "FALSE")))
+			{
+				Assert.Equal(new[] { 255, 255, 255 }, Pixel(converter.ToProcessedImage(image, presentationState), 400, 100));
+				IDataObject second = converter.ToProcessedImage(secondImage, presentationState);
+				Assert.Equal(new[] { 26, 26, 26 }, Pixel(second, 400, 100));
+				Assert.Equal(new[] { 255, 255, 255 }, Pixel(second, 400, 400));
 			}
 		}
 	}

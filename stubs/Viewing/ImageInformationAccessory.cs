@@ -23,12 +23,16 @@ namespace Zentevik.EvvaVex.Stubs.Viewing
 		private readonly Action anonymize = new Action();
 		private readonly Font font = new Font(FontFamily.GenericSansSerif, 14f);
 
+		private readonly IDictionary<string, object> guiModels;
+
+		public ImageInformationAccessory()
+		{
+			guiModels = new Dictionary<string, object> { { "action.annotation.imageinformation", imageInformation }, { "action.annotation.anonymize", anonymize } };
+		}
+
 		public IDictionary<string, object> GuiModels
 		{
-			get
-			{
-				return new Dictionary<string, object> { { "action.annotation.imageinformation", imageInformation }, { "action.annotation.anonymize", anonymize } };
-			}
+			get { return guiModels; }
 		}
 
 		/// <summary>

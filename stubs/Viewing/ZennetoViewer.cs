@@ -4,11 +4,11 @@
 // image's modality transform and the presentation state's VOI window (the image's own when the presentation state
 // has none); then the image-information accessory attached to it draws its text. It renders nothing else of a
 // presentation state (no shutters, graphics, overlays or displayed area).
+using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing;
 using Zentevik.EvvaVex.Public.Interfaces.Viewing.DataSelection;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
@@ -56,18 +56,18 @@ namespace Zentevik.EvvaVex.Stubs.Viewing
 			IDataObject image = shown[0];
 			PresentedCodec codec = new PresentedCodec(image, dataView.PresentationState);
 			ImageGeometry geometry = codec.Geometry;
-			System.Array words = (System.Array)codec.GetUnalignedPixels(0);
+			Array words = (Array)codec.GetUnalignedPixels(0);
 			SampledFunction greyLevels = new DICOMLutModel(codec, geometry).LutFunction;
 			int largest = (1 << geometry.BitsStored) - 1;
 			using (Bitmap grey = new Bitmap(geometry.Size.Width, geometry.Size.Height))
 			{
 				for (int index = 0; index < words.Length; index++)
 				{
-					int stored = System.Convert.ToInt32(words.GetValue(index)) & largest;
-					int level = (int)System.Math.Round(255 * greyLevels.Evaluate((float)stored / largest));
+					int stored = Convert.ToInt32(words.GetValue(index)) & largest;
+					int level = (int)Math.Round(255 * greyLevels.Evaluate((float)stored / largest));
 					grey.SetPixel(index % geometry.Size.Width, index / geometry.Size.Width, Color.FromArgb(level, level, level));
 				}
-				float scale = System.Math.Min((float)ClientSize.Width / grey.Width, (float)ClientSize.Height / grey.Height);
+				float scale = Math.Min((float)ClientSize.Width / grey.Width, (float)ClientSize.Height / grey.Height);
 				SizeF fitted = new SizeF(grey.Width * scale, grey.Height * scale);
 				e.Graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
 				e.Graphics.PixelOffsetMode = PixelOffsetMode.Half;
