@@ -3,12 +3,9 @@ using System;
 namespace Zentevik.EvvaVex.Public.Exceptions
 {
 	/// <summary>
-	/// Thrown on a failure that was already reported where it happened; it ends the job without a further report.
+	/// Thrown for a failure that was already reported and handled where it arose: callers pass it on unchanged.
 	/// </summary>
 	public class AbsorbedException : Exception
 	{
-		public AbsorbedException(string message) : base(message)
-		{
-		}
 	}
 }

@@ -3,12 +3,9 @@ using System;
 namespace Zentevik.EvvaVex.Public.Exceptions
 {
 	/// <summary>
-	/// Thrown when a verification of the data fails; it ends the job instead of being absorbed.
+	/// Thrown when an object fails the checks made on it: callers pass it on unchanged.
 	/// </summary>
 	public class VerificationException : Exception
 	{
-		public VerificationException(string message) : base(message)
-		{
-		}
 	}
 }

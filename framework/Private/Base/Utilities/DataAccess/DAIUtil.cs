@@ -67,13 +67,19 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			return values == null ? "null" : string.Join("\\", values);
 		}
 
+		/// <summary>the first value, the default value when absent or empty</summary>
+		public static string GetStringValue(this IDataObject dataObject, uint tag, string defaultValue)
+		{
+			return GetStringValue(dataObject, tag) ?? defaultValue;
+		}
+
 		/// <summary>sets a single string, creating or replacing the attribute</summary>
 		public static void SetStringValue(IDataObject dataObject, uint tag, string value)
 		{
 			DataItemsFactoryUtil.SetIString(dataObject, tag, value);
 		}
 
-		/// <summary>the first value as an integer, 0 when absent</summary>
+		/// <summary>the first value as an integer (also from a number string), 0 when absent</summary>
 		public static int GetInt32Value(IDataObject dataObject, uint tag)
 		{
 			return FirstValue(dataObject, tag, (values) => ((DataObject)values).GetValues<int>(tag), 0);

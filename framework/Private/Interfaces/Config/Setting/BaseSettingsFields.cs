@@ -27,5 +27,9 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 		MaximumImageSize = 0x30011013u,
 		/// <summary>the direction of the transfer (a TransferSettings.ProcessingTaskEnum number as text)</summary>
 		ProcessingTask = 0x30011003u,
+		/// <summary>"FALSE" when an import makes no presentation state for the grayscale images that bring none</summary>
+		PASTPresentationState = 0x30011016u,
+		/// <summary>"TRUE" when an import joins the presentation states it makes for the single-frame images of a series</summary>
+		PASTCreatePresentationStatePerSeries = 0x30011017u,
 	}
 }
