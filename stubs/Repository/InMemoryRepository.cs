@@ -3,6 +3,8 @@
 // on what it holds; its configuration says what kind of repository it is (e.g. a database, "DB").
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -21,6 +23,8 @@ namespace Zentevik.EvvaVex.Stubs.Repository
 		IDataQueryExpressionFactory, IDataQueryEvaluate, IConfiguration
 	{
 		private int lastRoid;
+		private readonly ArrayList topObjects = new ArrayList();
+		private readonly string repositoryId = Guid.NewGuid().ToString();
 
 		/// <summary>
 		/// The repository's configuration; its attribute Private_RepositoryType names the kind of repository ("DB").
@@ -41,7 +45,22 @@ namespace Zentevik.EvvaVex.Stubs.Repository
 				parent.HoldBack(stored);
 			else if (parent != null)
 				parent.AddChild(stored);
+			else
+				topObjects.Add(stored);
 			return stored;
+		}
+
+		/// <summary>
+		/// Every object the repository holds, each above the objects below it.
+		/// </summary>
+		public IEnumerable<StoredObject> StoredObjects
+		{
+			get { return topObjects.Cast<StoredObject>().SelectMany(Below); }
+		}
+
+		private static IEnumerable<StoredObject> Below(StoredObject stored)
+		{
+			return new[] { stored }.Concat(stored.StoredChildren.SelectMany(Below));
 		}
 
 		/// <summary>
@@ -55,6 +74,11 @@ namespace Zentevik.EvvaVex.Stubs.Repository
 		public IDataRepositoryConnection RepositoryConnection
 		{
 			get { return this; }
+		}
+
+		public string RepositoryID
+		{
+			get { return repositoryId; }
 		}
 
 		public IDataQueryExpressionFactory DataQueryExpressionFactory
