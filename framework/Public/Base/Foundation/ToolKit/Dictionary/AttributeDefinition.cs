@@ -1,8 +1,12 @@
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
 
 namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 {
-	public class AttributeDefinition : IDataAttributeDefinition
+	/// <summary>
+	/// An attribute of an object type or of a module of the dictionary.
+	/// </summary>
+	public class AttributeDefinition : IDataAttributeDefinition, IDataAttributeTypeDefinition
 	{
 		public AttributeDefinition(uint tag)
 		{

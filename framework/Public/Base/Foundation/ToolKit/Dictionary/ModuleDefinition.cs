@@ -14,7 +14,7 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary
 
 		public ModuleDefinition(uint[] tags)
 		{
-			attributeTypeDefinitions = new ArrayList(tags.Select(tag => new AttributeTypeDefinition(tag)).ToArray());
+			attributeTypeDefinitions = new ArrayList(tags.Select(tag => new AttributeDefinition(tag)).ToArray());
 		}
 
 		public IList AttributeTypeDefinitions
