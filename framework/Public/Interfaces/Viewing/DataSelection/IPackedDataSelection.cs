@@ -7,6 +7,6 @@ namespace Zentevik.EvvaVex.Public.Interfaces.Viewing.DataSelection
 	/// </summary>
 	public interface IPackedDataSelection
 	{
-		IDataObject[] SourceData { get; set; }
+		IDataObject[] SourceData { set; }
 	}
 }
