@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataAttribute;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 
 namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
@@ -11,9 +13,6 @@ namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
 	/// </summary>
 	public abstract class DataObjectModel
 	{
-		private const int DataObjectArrayKind = 20;
-		private const int SQVr = 17;
-
 		/// <summary>the object type a new object of the model is made as, and a wrapped one must be a kind of</summary>
 		protected internal abstract string ObjectType { get; }
 
@@ -43,7 +42,7 @@ namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
 		/// </summary>
 		protected internal void SetModels<T>(uint tag, IEnumerable<T> models) where T : DataObjectModel
 		{
-			((IDataObjectWriteAccess)DataObject).SetDataObject(tag, DataObjectArrayKind, SQVr, models.Select(model => model.DataObject).ToArray());
+			((IDataObjectWriteAccess)DataObject).SetDataObject(tag, ValueKind.DataObjectArray, AttributeVr.SQ, models.Select(model => model.DataObject).ToArray());
 		}
 	}
 }

@@ -1,4 +1,6 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataAttribute;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 
 namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
@@ -9,10 +11,6 @@ namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
 		private const uint ReferencedSopInstanceUidTag = 0x00081155u;
 		private const uint ReferencedFrameNumberTag = 0x00081160u;
 		private const uint ReferencedRoidTag = 0x10011002u;
-		private const int Int32ArrayKind = 6;
-		private const int ISVr = 9;
-		private const int DataRoidKind = 17;
-		private const int LTVr = 11;
 
 		protected internal override string ObjectType
 		{
@@ -35,14 +33,14 @@ namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
 		public string ReferencedRoid
 		{
 			get { return GetString(ReferencedRoidTag); }
-			set { ((IDataObjectWriteAccess)DataObject).SetDataROID(ReferencedRoidTag, DataRoidKind, LTVr, new[] { value }); }
+			set { ((IDataObjectWriteAccess)DataObject).SetDataROID(ReferencedRoidTag, AttributeRepresentation.DataRoid, AttributeVr.LT, new[] { value }); }
 		}
 
 		/// <summary>the referenced frames, null when the whole image is referenced</summary>
 		public int[] ReferencedFrameNumber
 		{
 			get { return DAIUtil.GetInt32ArrayValue(DataObject, ReferencedFrameNumberTag); }
-			set { ((IDataObjectWriteAccess)DataObject).SetInt32(ReferencedFrameNumberTag, Int32ArrayKind, ISVr, value); }
+			set { ((IDataObjectWriteAccess)DataObject).SetInt32(ReferencedFrameNumberTag, ValueKind.Int32Array, AttributeVr.IS, value); }
 		}
 	}
 }

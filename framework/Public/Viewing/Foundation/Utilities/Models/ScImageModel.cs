@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataAttribute;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 
@@ -17,7 +18,6 @@ namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
 		private const uint ContentDateTag = 0x00080023u;
 		private const uint ContentTimeTag = 0x00080033u;
 		private const uint BurnedInAnnotationTag = 0x00280301u;
-		private const int CSVr = 3;
 
 		protected internal override string ObjectType
 		{
@@ -52,7 +52,7 @@ namespace Zentevik.EvvaVex.Public.Viewing.Foundation.Utilities.Models
 
 		public ScImageType ScImageType
 		{
-			set { ((IDataObjectWriteAccess)DataObject).SetString(ImageTypeTag, ValueKind.StringArray, CSVr, value.Values); }
+			set { ((IDataObjectWriteAccess)DataObject).SetString(ImageTypeTag, ValueKind.StringArray, AttributeVr.CS, value.Values); }
 		}
 	}
 }
