@@ -11,11 +11,11 @@ namespace Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess
 	{
 		/// <summary>
 		/// The value of the attribute: IDataObjectArray for a sequence, IString for a string; null when the object
-		/// or the attribute is absent or the attribute has no value.
+		/// or the attribute is absent or the attribute has no value (the same as DAIUtil.GetAttributeValue).
 		/// </summary>
 		public static IDataAttributeValue GetAttributeValue(IDataObject dataObject, uint tag)
 		{
-			return dataObject == null ? null : dataObject.GetAttributeValue(tag);
+			return DAIUtil.GetAttributeValue(dataObject, tag);
 		}
 
 		/// <summary>
