@@ -1,5 +1,3 @@
-using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
-
 namespace Zentevik.EvvaVex.Private.Interfaces.Config
 {
 	/// <summary>
@@ -7,7 +5,5 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config
 	/// </summary>
 	public interface IInParamsConfiguration
 	{
-		/// <summary>the input parameters of the job</summary>
-		IDataObject InParamsData { get; set; }
 	}
 }
