@@ -9,14 +9,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Model
 	/// </summary>
 	public class ImageModel : IImageModel
 	{
+		/// <summary>the model of the pixel map; imageType is its kind, true colour (the only kind there is)</summary>
 		public ImageModel(IPixMap pixMap, ImageType imageType)
 		{
 			PixMap = pixMap;
-			ImageType = imageType;
 		}
 
 		public IPixMap PixMap { get; private set; }
-
-		public ImageType ImageType { get; private set; }
 	}
 }
