@@ -39,7 +39,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		private static PresentationStateRepair Pulled(IPullFromLeafClient pullTree, string seriesUid, params DataObject[] images)
 		{
 			PresentationStateRepair repair = new PresentationStateRepair(pullTree);
-			repair.UIDManager = new UIDManager();
+			repair.UIDManager = new UIDManager(0);
 			foreach (DataObject image in images)
 			{
 				repair.CacheUIDsforRepair(image, seriesUid);

@@ -25,14 +25,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		private readonly HashSet<string> assignedUIDs = new HashSet<string>();
 
 		/// <summary>
-		/// A manager without options: an object gets a new UID when it is asked for always or when its UID was given
-		/// out before.
-		/// </summary>
-		public UIDManager() : this(0)
-		{
-		}
-
-		/// <summary>
 		/// A manager with options, the sum of NEW_UID_FOR_CHANGED_OBJECTS and UPDATE_REFERENCES.
 		/// </summary>
 		public UIDManager(int theOptions)
