@@ -15,8 +15,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 	/// </summary>
 	public class TransferSettings : ITransferSettings
 	{
-		/// <summary>the mode of objects the settings give no mode for: a processed image</summary>
-		private const int ProcessedImageMode = 12;
 		private const uint RowsTag = 0x00280010u;
 		private const uint ColumnsTag = 0x00280011u;
 
@@ -105,17 +103,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		/// </summary>
 		public string GetStringValue(string objectType, string sopClassUid, uint tag)
 		{
-			IDataObject[] items = DAIUtil.GetDataObjectArrayValue(settings, (uint)BaseSettingsFields.ObjectTypeSettings);
-			if (objectType != null && items != null)
-			{
-				foreach (IDataObject item in items)
-				{
-					string itemSopClassUid = DAIUtil.GetStringValue(item, DataSetTags.SOP_CLASS_UID);
-					if (item.Type == objectType && (itemSopClassUid == null || itemSopClassUid == sopClassUid) && item.HasAttribute(tag))
-						return DAIUtil.GetStringValue(item, tag);
-				}
-			}
-			return DAIUtil.GetStringValue(settings, tag);
+			return DAIUtil.GetStringValue(FindSettingsHolding(objectType, sopClassUid, tag), tag);
 		}
 
 		public bool GetBooleanValue(string objectType, string sopClassUid, uint tag)
@@ -151,7 +139,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		}
 
 		/// <summary>
-		/// The per-object-type item that GetStringValue reads the tag from, else the general settings.
+		/// The first per-object-type item of the type (of the SOP class, or of any class when the item names none)
+		/// that holds the tag, else the general settings.
 		/// </summary>
 		private IDataObject FindSettingsHolding(string objectType, string sopClassUid, uint tag)
 		{
@@ -177,16 +166,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			return true;
 		}
 
+		/// <summary>the mode set for the object's type (of its SOP class), NO_CONVERTION_MODE when none is set</summary>
 		public int GetProcessingMode(IDataObject dataObject)
 		{
 			string mode = GetStringValue(dataObject.Type, DAIUtil.GetStringValue(dataObject, DataSetTags.SOP_CLASS_UID),
 				(uint)BaseSettingsFields.ProcessingMode);
-			return mode == null ? ProcessedImageMode : Int32.Parse(mode, CultureInfo.InvariantCulture);
+			return mode == null ? NO_CONVERTION_MODE : Int32.Parse(mode, CultureInfo.InvariantCulture);
 		}
 
 		private bool IsTrue(BaseSettingsFields field)
 		{
-			return String.CompareOrdinal(DAIUtil.GetStringValue(settings, (uint)field), "TRUE") == 0;
+			return GetBooleanValue(null, null, (uint)field);
 		}
 	}
 }
