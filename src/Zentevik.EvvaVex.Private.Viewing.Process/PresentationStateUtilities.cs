@@ -438,32 +438,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		/// </summary>
 		public static bool EqualsObjectByValue(IDataObject first, IDataObject second)
 		{
-			uint[] tags = first.AttributeTags.Where(tag => tag != ReferencedImageSequenceTag).ToArray();
-			if (!tags.SequenceEqual(second.AttributeTags.Where(tag => tag != ReferencedImageSequenceTag)))
-				return false;
-			foreach (uint tag in tags)
-			{
-				Array firstValues = ValuesOf(first, tag);
-				Array secondValues = ValuesOf(second, tag);
-				if (firstValues.Length != secondValues.Length)
-					return false;
-				for (int i = 0; i < firstValues.Length; i++)
-				{
-					object firstValue = firstValues.GetValue(i);
-					object secondValue = secondValues.GetValue(i);
-					bool equal = firstValue is IDataObject && secondValue is IDataObject
-						? EqualsObjectByValue((IDataObject)firstValue, (IDataObject)secondValue) : Equals(firstValue, secondValue);
-					if (!equal)
-						return false;
-				}
-			}
-			return true;
-		}
-
-		private static Array ValuesOf(IDataObject dataObject, uint tag)
-		{
-			AttributeValue value = (AttributeValue)dataObject.GetAttributeValue(tag);
-			return value == null ? new object[0] : value.Elements;
+			return DataObjectUtil.EqualsByValue(first, second, ReferencedImageSequenceTag);
 		}
 
 		/// <summary>

@@ -79,7 +79,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				List<IDataObject> kept = new List<IDataObject>();
 				foreach (IDataObject item in DAIUtil.GetDataObjectArrayValue(dataObject, tag))
 				{
-					IDataObject equal = kept.FirstOrDefault(other => EqualsButFrames(other, item));
+					IDataObject equal = kept.FirstOrDefault(other => DataObjectUtil.EqualsByValue(other, item, ReferencedFrameNumberTag));
 					if (equal == null)
 						kept.Add(item);
 					else
@@ -87,28 +87,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				}
 				SetObjectArray(tag, kept.ToArray());
 			}
-		}
-
-		/// <summary>true when the items hold the same attributes with equal values, Referenced Frame Numbers aside</summary>
-		private static bool EqualsButFrames(IDataObject first, IDataObject second)
-		{
-			uint[] tags = first.AttributeTags.Where(tag => tag != ReferencedFrameNumberTag).ToArray();
-			if (!tags.SequenceEqual(second.AttributeTags.Where(tag => tag != ReferencedFrameNumberTag)))
-				return false;
-			foreach (uint tag in tags)
-			{
-				object[] firstValues = ((AttributeValue)first.GetAttributeValue(tag)).Elements.Cast<object>().ToArray();
-				object[] secondValues = ((AttributeValue)second.GetAttributeValue(tag)).Elements.Cast<object>().ToArray();
-				if (firstValues.Length != secondValues.Length)
-					return false;
-				for (int i = 0; i < firstValues.Length; i++)
-				{
-					IDataObject firstItem = firstValues[i] as IDataObject;
-					if (firstItem != null ? !EqualsButFrames(firstItem, (IDataObject)secondValues[i]) : !Equals(firstValues[i], secondValues[i]))
-						return false;
-				}
-			}
-			return true;
 		}
 
 		/// <summary>gives the kept item, at every depth, the frames of both items (none when either names none)</summary>
