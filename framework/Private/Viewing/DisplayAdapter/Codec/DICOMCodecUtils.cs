@@ -3,6 +3,7 @@ using System.Linq;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 
 namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 {
@@ -54,7 +55,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		/// </summary>
 		public static IDataObject DeepCopyDataObject(IDataObject dataObject, string brokerContext)
 		{
-			return CopyDataObject(dataObject);
+			return DataItemsFactoryUtil.CopyDataObject(dataObject);
 		}
 
 		/// <summary>
@@ -76,17 +77,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				return null;
 			DataObjectArray items = value as DataObjectArray;
 			if (items != null)
-				return new DataObjectArray(items.Values.Select(CopyDataObject).ToArray());
+				return new DataObjectArray(items.Values.Select(DataItemsFactoryUtil.CopyDataObject).ToArray());
 			return (AttributeValue)Activator.CreateInstance(value.GetType(), value.Elements.Clone());
-		}
-
-		internal static IDataObject CopyDataObject(IDataObject item)
-		{
-			DataObject copy = new DataObject();
-			copy.Init(item.Type);
-			foreach (uint tag in item.AttributeTags)
-				copy.AddAttribute(CopyDataAttribute(item.GetAttribute(tag)));
-			return copy;
 		}
 	}
 }
