@@ -42,9 +42,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		private const uint OverlayBitPositionTag = 0x60000102u;
 		private const uint OverlayDataTag = 0x60003000u;
 
-		/// <summary>true while lookups may reach beyond the object's own attributes</summary>
-		protected bool recursion = true;
-
 		public DICOMCodec(IDataObject aDataObject) : base(aDataObject)
 		{
 			Ok = true;
@@ -74,11 +71,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		}
 
 		/// <summary>
-		/// Restricts the codec to the object's own attributes.
+		/// Restricts the codec to the object's own attributes: this codec reads nothing else (not its parents'), so
+		/// there is nothing to switch off.
 		/// </summary>
 		public void DisableRecursion()
 		{
-			recursion = false;
 		}
 
 		/// <summary>
@@ -231,7 +228,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				geometry.Size = new System.Drawing.Size(DAIUtil.GetUInt16Value(dataObject, ColumnsTag), DAIUtil.GetUInt16Value(dataObject, RowsTag));
 				geometry.BitsAllocated = DAIUtil.GetUInt16Value(dataObject, BitsAllocatedTag);
 				geometry.BitsStored = DAIUtil.GetUInt16Value(dataObject, BitsStoredTag);
-				geometry.PixelAspectRatio = 1.0f;
 				return geometry;
 			}
 		}
