@@ -54,8 +54,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
 		/// </summary>
 		public object CreateInstance(string name)
 		{
-			string className;
-			if (!ClassNames.TryGetValue(context + "/" + name, out className))
+			string className = GetClassName(name, context);
+			if (className == null)
 				throw new FailException("the broker table has no class for " + name + " in context " + context);
 			return Factory.CreateInstance(className);
 		}
