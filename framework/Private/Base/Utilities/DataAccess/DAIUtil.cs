@@ -96,7 +96,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			return FirstValue(dataObject, tag, (values) => values.GetUInt32(tag), 0u);
 		}
 
-		/// <summary>all values, null when absent</summary>
+		/// <summary>the first value as an unsigned 16-bit integer (also from a number string), 0 when absent</summary>
 		public static ushort GetUInt16Value(IDataObject dataObject, uint tag)
 		{
 			return FirstValue(dataObject, tag, (values) => ((DataObject)values).GetValues<ushort>(tag), (ushort)0);
