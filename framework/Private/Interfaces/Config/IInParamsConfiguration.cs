@@ -1,3 +1,5 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+
 namespace Zentevik.EvvaVex.Private.Interfaces.Config
 {
 	/// <summary>
@@ -5,5 +7,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config
 	/// </summary>
 	public interface IInParamsConfiguration
 	{
+		/// <summary>the input parameters of the job</summary>
+		IDataObject InParamsData { get; set; }
 	}
 }

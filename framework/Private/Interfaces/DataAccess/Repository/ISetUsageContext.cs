@@ -1,3 +1,6 @@
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Public.Interfaces.DataAccess.InformationModels;
+
 namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
 {
 	/// <summary>
@@ -5,5 +8,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository
 	/// </summary>
 	public interface ISetUsageContext
 	{
+		/// <summary>the data dictionary and the configuration of the repository imported into</summary>
+		void SetACPImportContext(IDataDictionary targetDataDictionary, IDataObject targetConfigData);
 	}
 }
