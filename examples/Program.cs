@@ -6,6 +6,8 @@ using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces.Config.Setting;
+using Zentevik.EvvaVex.Private.Interfaces.DataAccess.Repository;
+using Zentevik.EvvaVex.Private.Interfaces.Process;
 using Zentevik.EvvaVex.Private.Viewing.Process;
 using Zentevik.EvvaVex.Stubs.Repository;
 
@@ -44,7 +46,7 @@ namespace Zentevik.EvvaVex.Example
 					0x00700060u, new IDataObject[] { Make("GraphicsLayer", 0x00700002u, "TEXT") })));
 
 			Console.WriteLine("Export (DICOM 2000 with presentation states):");
-			ZENNETO2DICOMImageProcessor export = new ZENNETO2DICOMImageProcessor();
+			IPIIM2DICOMProcessor export = new ZENNETO2DICOMImageProcessor();
 			export.Init(new PullFromLeafClient(repository, selection.ToArray()), Settings("2", TransferSettings.ProcessingTaskEnum.FromZennetoObject));
 			Console.WriteLine("  {0} leaves, {1} progress units", export.NrOfLeaves, export.ProgressUnitCount);
 			List<IDataObject> stream = new List<IDataObject>();
@@ -62,8 +64,8 @@ namespace Zentevik.EvvaVex.Example
 			Console.WriteLine("  end: parent {0}, transfer control {1}", parent, control);
 
 			Console.WriteLine("Import:");
-			DICOM2ZENNETOImageProcessor import = new DICOM2ZENNETOImageProcessor();
-			import.SetACPImportContext(null, null);
+			IDICOM2ZENNETOProcessor import = new DICOM2ZENNETOImageProcessor();
+			((ISetUsageContext)import).SetACPImportContext(null, null);
 			import.Init(new DicomSourceStream(stream[0]), Settings("8", TransferSettings.ProcessingTaskEnum.FromDicomObject));
 			for (IDataObject pulled; (pulled = import.PullObject(ref parent, ref control, ref original)) != null; )
 				Print(pulled, parent, control);
