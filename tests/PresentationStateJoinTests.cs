@@ -92,11 +92,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		public void JoiningIntoTheOriginalAddsOnlyWhatItLacks()
 		{
 			DataObject a = Image("A"), b = Image("B");
-			DataObject study = ConverterTests.Make("Study");
-			Series(study, "1.1", a, b);
+			// the product's tree: the series are children of an examination of the study
+			DataObject examination = ConverterTests.Make("Examination");
+			ConverterTests.Make("Study").AddChild(examination);
+			Series(examination, "1.1", a, b);
 			DataObject original = ConverterTests.Make("PresentationState", ReferencedSeries, new IDataObject[] { SeriesReference("1.1", ImageReference("A")) },
 				Voi, new IDataObject[] { Aspect("SoftcopyVOILUT", 0x00281050u, "40") });
-			Series(study, "9.9", original);
+			Series(examination, "9.9", original);
 			IDataObject forB = ConverterTests.Make("PresentationState", ReferencedSeries, new IDataObject[] { SeriesReference("1.1", ImageReference("B")) },
 				Spatial, new IDataObject[] { Aspect("SpatialTransformation", 0x00700042u, "90") });
 

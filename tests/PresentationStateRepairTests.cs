@@ -135,12 +135,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			Assert.Equal(new[] { "1.1" }, SeriesUids(repaired));
 
 			// nothing pulled from any series it references: the series is looked up in the study
-			DataObject study = ConverterTests.Make("Study");
+			DataObject examination = ConverterTests.Make("Examination");
+			ConverterTests.Make("Study").AddChild(examination);
 			DataObject series = ConverterTests.Make("Series", SeriesUid, "1.2");
-			study.AddChild(series);
+			examination.AddChild(series);
 			series.AddChild(ConverterTests.Make("MRImage", DataSetTags.SOP_CLASS_UID, MR, DataSetTags.SOP_INSTANCE_UID, "C"));
 			DataObject psSeries = ConverterTests.Make("Series", SeriesUid, "1.3");
-			study.AddChild(psSeries);
+			examination.AddChild(psSeries);
 			original = ConverterTests.Make("PresentationState", DataSetTags.SOP_INSTANCE_UID, "9.9",
 				ReferencedSeries, new IDataObject[] { ConverterTests.Make("ImagesPerSeriesReference", SeriesUid, "1.2") });
 			psSeries.AddChild(original);
@@ -155,7 +156,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		private static PullFromLeafClient Repository()
 		{
 			InMemoryRepository repository = new InMemoryRepository();
-			StoredObject series = repository.Store(repository.Store(null, ConverterTests.Make("Study")), ConverterTests.Make("Series", SeriesUid, "1.2"));
+			StoredObject examination = repository.Store(repository.Store(null, ConverterTests.Make("Study")), ConverterTests.Make("Examination"));
+			StoredObject series = repository.Store(examination, ConverterTests.Make("Series", SeriesUid, "1.2"));
 			repository.Store(series, Image("C", 3, 50));
 			return new PullFromLeafClient(repository);
 		}

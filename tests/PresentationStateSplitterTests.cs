@@ -104,6 +104,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 				Assert.Equal("LABEL", DAIUtil.GetStringValue(presentationState, 0x00700080u));
 				Assert.NotEqual(DAIUtil.GetStringValue(original, DataSetTags.SOP_INSTANCE_UID), DAIUtil.GetStringValue(presentationState, DataSetTags.SOP_INSTANCE_UID));
 			}
+			// the split leaves the original's aspects with a Referenced Image Sequence of no value: it reads as null
+			Assert.Null(DAIUtil.GetDataObjectArrayValue(DAIUtil.GetDataObjectArrayValue(original, Voi)[0], ReferencedImages));
 		}
 
 		[Fact]

@@ -400,8 +400,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		}
 
 		/// <summary>
-		/// The images and frames of the study the presentation state is in that it references; null when it is
-		/// not in a study.
+		/// The images and frames of the study the presentation state is in that it references (the series are the
+		/// children of the study's examinations); null when it is not in a study.
 		/// </summary>
 		public static IList<IDataObject> FindAllReferencedImageFrames(IDataObject presentationState)
 		{
@@ -415,7 +415,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			{
 				IDictionary<string, GenericSet<int>> references = BuildPsAspectReferencesMap(seriesReference, false) ?? new Dictionary<string, GenericSet<int>>();
 				string seriesUid = DAIUtil.GetStringValue(seriesReference, SeriesInstanceUidTag);
-				foreach (IHierarchicalDataObject series in study.Children.Cast<IHierarchicalDataObject>().Where(series => DAIUtil.GetStringValue(series, SeriesInstanceUidTag) == seriesUid))
+				foreach (IHierarchicalDataObject series in study.Children.Cast<IHierarchicalDataObject>().SelectMany(examination => examination.Children.Cast<IHierarchicalDataObject>())
+					.Where(series => DAIUtil.GetStringValue(series, SeriesInstanceUidTag) == seriesUid))
 				{
 					foreach (IHierarchicalDataObject image in series.Children)
 					{

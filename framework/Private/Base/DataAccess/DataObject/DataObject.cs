@@ -243,13 +243,16 @@ namespace Zentevik.EvvaVex.Private.Base.DataAccess.DataObject
 		}
 
 		/// <summary>
-		/// The values as the type asked for; an absent attribute throws NotPresentException.
+		/// The values as the type asked for; an absent attribute throws NotPresentException, one without a value
+		/// (set to null) gives null.
 		/// </summary>
 		public T[] GetValues<T>(uint tag)
 		{
 			DataAttribute attribute = FindAttribute(tag);
 			if (attribute == null)
 				throw new NotPresentException(string.Format("attribute {0:X8} is not present", tag));
+			if (attribute.Value == null)
+				return null;
 			ArrayValue<T> value = attribute.Value as ArrayValue<T>;
 			if (value != null)
 				return value.Values;

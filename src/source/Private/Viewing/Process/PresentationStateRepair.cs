@@ -530,7 +530,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             IList<IDataObject> allSeriesList = new List<IDataObject>();
             for (int i = 0; i < allSeries.Count; i++)
             {
-                System.Collections.IList images = new object[] { allSeries[i] };
+                System.Collections.IList images = ((IHierarchicalDataObject)allSeries[i]).Children;
                 for (int j = 0; j < images.Count; j++)
                 {
 					allSeriesList.Add((IDataObject)images[j]);
