@@ -62,7 +62,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		}
 
 		/// <summary>true when some pixel of the top left corner (40 rows, 200 columns) is not a grey</summary>
-		private static bool HasColouredText(IDataObject scImage)
+		internal static bool HasColouredText(IDataObject scImage)
 		{
 			for (int row = 0; row < 40; row++)
 			{
@@ -125,6 +125,35 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			{
 				Assert.Same(presentationState, converter.ToProcessedImage(presentationState, null));
 				Assert.Null(converter.ToProcessedImage(null, presentationState));
+			}
+		}
+
+		[Fact]
+		public void AFrameRendersWithThePresentationStateOnlyWhenItNamesTheFrame()
+		{
+			// a multi-frame image of two frames as the image's halves, its presentation state for frame 1 only
+			BuildSeries();
+			DataObject multiFrame = Image("1.2.3.6", 1000, 100);
+			DataObject[] frames = new DataObject[2];
+			for (int i = 0; i < 2; i++)
+			{
+				frames[i] = ConverterTests.Make("Frame");
+				frames[i].SetUInt32(0x2001107Cu, 8, 22, new[] { (uint)i + 1 });
+				DataItemsFactoryUtil.SetIBulkData(frames[i], PixelData, multiFrame.GetValues<byte>(PixelData), null);
+				multiFrame.AddChild(frames[i]);
+			}
+			((DataObject)((IHierarchicalDataObject)image).Parent).AddChild(multiFrame);
+			DataObject reference = ConverterTests.Make("ImageReference", 0x00081155u, "1.2.3.6");
+			reference.SetInt32(0x00081160u, 6, 9, new[] { 1 });
+			((DataObject)DAIUtil.GetDataObjectArrayValue(presentationState, 0x00081115u)[0]).SetDataObject(0x00081140u, 20, 17, new IDataObject[] { reference });
+
+			using (MultiFormatConverter converter = new MultiFormatConverter(ConverterTests.Make("Settings", ImageInformationFlag, "FALSE")))
+			{
+				IDataObject first = converter.ToProcessedImage(frames[0], presentationState);
+				Assert.Equal(768, DAIUtil.GetUInt16Value(first, Rows));
+				Assert.Equal(new[] { 255, 255, 255 }, Pixel(first, 400, 100));
+				// frame 2 without it: the stored values spread over the 12 bits, 1000 to grey level 62
+				Assert.Equal(new[] { 62, 62, 62 }, Pixel(converter.ToProcessedImage(frames[1], presentationState), 400, 100));
 			}
 		}
 

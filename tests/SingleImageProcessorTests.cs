@@ -5,6 +5,7 @@ using Xunit;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
+using Zentevik.EvvaVex.Private.Interfaces.Config.Setting;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 
 namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
@@ -167,6 +168,71 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		}
 
 		[Fact]
+		public void AFrameIsProcessedWithItsImagesSizeAndBitsAndStaysAFrameOfIt()
+		{
+			// an XA image of 2 frames, 3 columns by 2 rows, 10 bits stored: frame 2 holds 100, 200, ... 600
+			DataObject image = ConverterTests.Make("XAImage", 0x00080016u, "1.2.840.10008.5.1.4.1.1.12.1", Rows, (ushort)2, Columns, (ushort)3,
+				0x00280100u, (ushort)16, 0x00280101u, (ushort)10, 0x00280102u, (ushort)9, 0x00280008u, "2");
+			DataObject[] frames = new DataObject[2];
+			for (int i = 0; i < 2; i++)
+			{
+				frames[i] = ConverterTests.Make("Frame");
+				frames[i].SetUInt32(0x2001107Cu, 8, 22, new[] { (uint)i + 1 });
+				DataItemsFactoryUtil.SetIBulkData(frames[i], 0x7FE00010u, Enumerable.Range(1, 6).SelectMany(j => new[] { (byte)(100 * i * j), (byte)(100 * i * j >> 8) }).ToArray(), null);
+				image.AddChild(frames[i]);
+			}
+
+			// no settings: 8 bits, the 10 stored bits shifted down by 2
+			IDataObject output = Processor(null).ProcessImage(null, frames[1], "1.2.3");
+
+			Assert.Equal("Frame", output.Type);
+			Assert.Same(image, ((IHierarchicalDataObject)output).Parent);
+			Assert.Equal(2, image.Children.Count);
+			Assert.Equal(new uint[] { 2, 3, 8 }, new uint[] { DAIUtil.GetUInt16Value(output, Rows), DAIUtil.GetUInt16Value(output, Columns),
+				DAIUtil.GetUInt16Value(output, 0x00280100u) });
+			Assert.Equal(new byte[] { 25, 50, 75, 100, 125, 150 }, (byte[])Pixels(output));
+		}
+
+		[Fact]
+		public void ModeTwelveBurnsTheWindowInWhenTheBitDepthStays()
+		{
+			// an MR image of 8 bits stored 10, 20, ... 60, window 35/40: the DICOM linear window to 8 bits
+			DataObject image = ConverterTests.Make("MRImage", 0x00080016u, MR, 0x00080018u, "1.2.3.4", 0x0020000Eu, "1.2.3", Rows, (ushort)2, Columns, (ushort)3,
+				0x00280100u, (ushort)8, 0x00280101u, (ushort)8, 0x00280102u, (ushort)7);
+			DataItemsFactoryUtil.SetIBulkData(image, 0x7FE00010u, new byte[] { 10, 20, 30, 40, 50, 60 }, null);
+			DataObject ps = ConverterTests.Make("PresentationState", 0x00080018u, "1.2.3.5", ReferencedSeries,
+				new IDataObject[] { ConverterTests.Make("SeriesReference", 0x0020000Eu, "1.2.3", ReferencedImages, References("1.2.3.4")) },
+				VoiLut, new IDataObject[] { ConverterTests.Make("VOILUT", 0x00281050u, new[] { 35.0 }, 0x00281051u, new[] { 40.0 }) });
+			DataObject scImage = ConverterTests.Make("SCImage", Rows, (ushort)2, Columns, (ushort)3);
+
+			IDataObject output = Processor("12", 0x30011001u, new IDataObject[] { scImage }).ProcessImage(ps, image, "1.2.3");
+
+			Assert.Equal(new byte[] { 0, 33, 98, 163, 229, 255 }, (byte[])Pixels(output));
+		}
+
+		[Fact]
+		public void FindPreferredPSAndConvertToProcessedImageLeaveTheMRBitDepthAndTheGraphicsSwitch()
+		{
+			// mode 0 raises an 8-bit MR image to 16 bits allocated, whatever FindPreferredPS says
+			DataObject image = MRImage();
+			DataItemsFactoryUtil.SetIUInt16(image, 0x00280100u, 8);
+			DataItemsFactoryUtil.SetIUInt16(image, 0x00280101u, 8);
+			DataItemsFactoryUtil.SetIUInt16(image, 0x00280102u, 7);
+			DataItemsFactoryUtil.SetIBulkData(image, 0x7FE00010u, new byte[16], null);
+			IDataObject output = Processor("0", (uint)BaseSettingsFields.FindPreferredPS, "TRUE").ProcessImage(image);
+			Assert.Equal(16, DAIUtil.GetUInt16Value(output, 0x00280100u));
+
+			// mode 0 burns the graphics of a CT image in, whatever ConvertToProcessedImage says
+			DataObject ctImage = MRImage();
+			ctImage.Init("CTImage");
+			DataItemsFactoryUtil.SetIString(ctImage, 0x00080016u, "1.2.840.10008.5.1.4.1.1.2");
+			SingleImageProcessor processor = Processor("0", 0x30011001u,
+				new IDataObject[] { ConverterTests.Make("CTImage", (uint)BaseSettingsFields.ConvertToProcessedImage, "FALSE") });
+			processor.ProcessImage(PresentationState(0, Graphics, new IDataObject[] { ConverterTests.Make("GraphicAnnotation") }), ctImage, "1.2.3");
+			Assert.False(processor.PresentationState.HasAttribute(Graphics));
+		}
+
+		[Fact]
 		public void ModeFiveTakesTheRotatedDisplayedAreaOrTheMaximumImageSize()
 		{
 			IDataObject output = Processor("5").ProcessImage(PresentationState(90), MRImage(), "1.2.3");
@@ -175,8 +241,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 
 			output = Processor("5", 0x30011013u, "2").ProcessImage(PresentationState(0), MRImage(), "1.2.3");
 			Assert.Equal(new uint[] { 2, 2 }, new uint[] { DAIUtil.GetUInt16Value(output, Rows), DAIUtil.GetUInt16Value(output, Columns) });
-			// the bit depth stays: no window
-			Assert.Equal(new ushort[] { 0, 200, 400, 600 }, (ushort[])Pixels(output));
+			// the bit depth stays: the window is burnt in to 12 bits
+			Assert.Equal(new ushort[] { 2, 684, 1367, 2049 }, (ushort[])Pixels(output));
 
 			// a maximum the image is within leaves the displayed area's size
 			output = Processor("5", 0x30011013u, "8").ProcessImage(PresentationState(0), MRImage(), "1.2.3");

@@ -156,6 +156,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 				new[] { image.Type, DAIUtil.GetStringValue(image, DataSetTags.SOP_CLASS_UID), DAIUtil.GetUInt16Value(image, 0x00280100u).ToString() }));
 			Assert.Equal(3, images.Select(Uid).Except(new[] { "A", "B", "C" }).Distinct().Count());
 			Assert.All(images, image => Assert.Same(p, processor.GetAssociatedPresentationState(image)));
+			// the image information is on by default: each carries the patient's name
+			Assert.All(images, image => Assert.True(MultiFormatConverterTests.HasColouredText(image)));
 		}
 
 		[Fact]

@@ -1,9 +1,10 @@
 // Stand-in for the product's pixel engine, the renderer the broker hands out as "IImageProcessor" (context DEFAULT)
-// to SingleImageProcessor. It makes, from the input pixels, the image the control object asks for: rows, columns,
-// bits allocated, bits stored and high bit; it samples the displayed area of the presentation state object (the
-// whole image when it has none) to that size, nearest pixel first, and applies the object's VOI window when the bit
-// depth goes down (else the values are shifted down). It burns in nothing else; overlays it is handed are given
-// back in its output presentation state.
+// to SingleImageProcessor. It makes, from the input pixels (of an image, or of a frame with its image's size and
+// bits), the image the control object asks for: rows, columns, bits allocated, bits stored and high bit; it samples
+// the displayed area of the presentation state object (the whole image when it has none) to that size, nearest pixel
+// first, and applies the object's VOI window when it holds one (else the values are shifted down when the bit depth
+// goes down). The output is of the input's type and has the input's parent, without being one of its children. It
+// burns in nothing else; overlays it is handed are given back in its output presentation state.
 using System;
 
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -38,8 +39,9 @@ namespace Zentevik.EvvaVex.Stubs.Viewing
 
 		public IDataObject PresentationState { get; private set; }
 
-		public void Init(IDataObject image, IDataObject presentationState, IDataObject control)
+		public void Init(IDataObject imageOrFrame, IDataObject presentationState, IDataObject control)
 		{
+			IDataObject image = FrameUtilities.IsFrame(imageOrFrame) ? FrameUtilities.ConvertFrameToImage(imageOrFrame) : imageOrFrame;
 			int rows = DAIUtil.GetUInt16Value(image, RowsTag);
 			int columns = DAIUtil.GetUInt16Value(image, ColumnsTag);
 			int bitsStored = DAIUtil.GetUInt16Value(image, BitsStoredTag);
@@ -54,7 +56,7 @@ namespace Zentevik.EvvaVex.Stubs.Viewing
 			IDataObject area = FirstItem(presentationState, DisplayedAreaSelectionSequenceTag);
 			int[] topLeft = DAIUtil.GetInt32ArrayValue(area, TopLeftHandCornerTag) ?? new[] { 1, 1 };
 			int[] bottomRight = DAIUtil.GetInt32ArrayValue(area, BottomRightHandCornerTag) ?? new[] { columns, rows };
-			IDataObject window = outputBitsStored < bitsStored ? FirstItem(presentationState, SoftcopyVOILUTSequenceTag) : null;
+			IDataObject window = FirstItem(presentationState, SoftcopyVOILUTSequenceTag);
 
 			Array words = (Array)new DICOMCodec(image).GetUnalignedPixels(0);
 			int outputMaximum = (1 << outputBitsStored) - 1;
@@ -82,7 +84,8 @@ namespace Zentevik.EvvaVex.Stubs.Viewing
 			}
 
 			IDataObject output = DataItemsFactoryUtil.CreateIDataObject(null);
-			output.InitFrom(image);
+			output.InitFrom(imageOrFrame);
+			((IHierarchicalDataObjectModify)output).Parent = ((IHierarchicalDataObject)imageOrFrame).Parent;
 			IDataObjectWriteAccess writeAccess = (IDataObjectWriteAccess)output;
 			DataItemsFactoryUtil.SetIUInt16(writeAccess, RowsTag, (ushort)outputRows);
 			DataItemsFactoryUtil.SetIUInt16(writeAccess, ColumnsTag, (ushort)outputColumns);

@@ -1,9 +1,10 @@
 // Stands in for the product's image viewer, the WinForms control the broker hands out as "ZennetoViewer" (context
 // EvvaVex.Public) to MultiFormatConverter. It is a plain control: it paints the first image of the data view
-// connected to it, fitted into its client area on black, each pixel's grey level the stored value through the
-// image's modality transform and the presentation state's VOI window (the image's own when the presentation state
-// has none); then the image-information accessory attached to it draws its text. It renders nothing else of a
-// presentation state (no shutters, graphics, overlays or displayed area).
+// connected to it (of a frame: the frame's pixels with its image's size, bits and transforms), fitted into its
+// client area on black, each pixel's grey level the stored value through the image's modality transform and the
+// presentation state's VOI window (the image's own when the presentation state has none); then the image-information
+// accessory attached to it draws its text. It renders nothing else of a presentation state (no shutters, graphics,
+// overlays or displayed area).
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -53,7 +54,7 @@ namespace Zentevik.EvvaVex.Stubs.Viewing
 			IDataObject[] shown = dataView == null ? new IDataObject[0] : dataView.Objects;
 			if (shown.Length == 0)
 				return;
-			IDataObject image = shown[0];
+			IDataObject image = FrameUtilities.IsFrame(shown[0]) ? FrameUtilities.ConvertFrameToImage(shown[0]) : shown[0];
 			PresentedCodec codec = new PresentedCodec(image, dataView.PresentationState);
 			ImageGeometry geometry = codec.Geometry;
 			Array words = (Array)codec.GetUnalignedPixels(0);

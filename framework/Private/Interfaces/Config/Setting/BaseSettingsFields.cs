@@ -6,7 +6,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 	public enum BaseSettingsFields : uint
 	{
 		ApplyPreferredPS = 0x30011010u,
-		FindPreferredPS = 0x30011011u,
+		FindPreferredPS = 0x30011018u,
 		SupportsPresentationStates = 0x30011015u,
 		/// <summary>a sequence of one item: the object handed to external image processors</summary>
 		ExternalProcessorCookie = 0x30011014u,
@@ -15,7 +15,7 @@ namespace Zentevik.EvvaVex.Private.Interfaces.Config.Setting
 		/// <summary>the processing mode (a number as text) of the objects the settings hold for</summary>
 		ProcessingMode = 0x30011002u,
 		/// <summary>"TRUE" when images of the object type go out fully processed (presentation state burnt in)</summary>
-		ConvertToProcessedImage = 0x30011007u,
+		ConvertToProcessedImage = 0x30011019u,
 		/// <summary>the class name of the external image processor of the object type</summary>
 		ExternalImageProcessor = 0x30011052u,
 		/// <summary>"TRUE" when objects of the SOP class are compressed lossily, so that they go out with a new UID</summary>
