@@ -12,7 +12,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 {
 	/// <summary>
 	/// The import of a DICOM 2000 stream: patient, study, an MR series of an image and a multi-frame image made of two
-	/// single-frame images, and a PR series with a PS of the image.
+	/// single-frame images (a frame of two bytes each), and a PR series with a PS of the image.
 	/// </summary>
 	public class DICOM2ZENNETOImageProcessorTests
 	{
@@ -65,7 +65,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			patient.AddChild(study);
 			study.AddChild(series);
 			series.AddChild(image);
-			series.AddChild(Image("1.2.3.5", 0x00280008u, "2", SFImages, new IDataObject[] { SFHeader("1.2.3.5.1", 1), SFHeader("1.2.3.5.2", 2) }));
+			DataObject multiFrame = Image("1.2.3.5", 0x00280008u, "2", SFImages, new IDataObject[] { SFHeader("1.2.3.5.1", 1), SFHeader("1.2.3.5.2", 2) });
+			DataItemsFactoryUtil.SetIBulkData(multiFrame, 0x7FE00010u, new byte[] { 1, 2, 3, 4 }, null);
+			series.AddChild(multiFrame);
 			study.AddChild(prSeries);
 			prSeries.AddChild(ConverterTests.Make("PresentationState", SopInstanceUid, "1.2.9.1", ReferencedSeries, SeriesReference("1.2.3", "1.2.3.4")));
 			return patient;
@@ -121,6 +123,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			// the multi-frame image comes as its single-frame images, which carry no sequence to split again
 			Assert.Equal(new[] { "1.2.3.4", "1.2.3.5.1", "1.2.3.5.2" }, pulled.Skip(3).Take(3).Select(p => DAIUtil.GetStringValue(p.Object, SopInstanceUid)));
 			Assert.All(pulled.Skip(3).Take(3), p => Assert.False(p.Object.HasAttribute(SFImages)));
+			// each with the pixels of its frame
+			Assert.Equal(new[] { new byte[] { 1, 2 }, new byte[] { 3, 4 } }, pulled.Skip(4).Take(2).Select(p => ((DataObject)p.Object).GetValues<byte>(0x7FE00010u)));
 			Assert.False(pulled[3].Object.HasAttribute(DirtyFlag));
 			// the PS of the stream keeps its reference; the PR series made is new, its PS joins those of the three images
 			Assert.Equal(new[] { "1.2.3/1.2.3.4" }, References(pulled[7].Object));

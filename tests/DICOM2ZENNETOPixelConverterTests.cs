@@ -70,6 +70,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			Assert.Equal(Bytes(0x123, 0xFFF, 0x001), image.GetValues<byte>(PixelData));
 			Assert.Equal(11, DAIUtil.GetUInt16Value(image, HighBit));
 			AssertOneBitOverlay(overlay, new byte[] { 0x05 });
+
+			// 3 frames of 2 x 2, 10 bits stored at bits 2-11, an overlay in bit 15 (frame 1, pixels 1 and 4): every frame is kept
+			overlay = ConverterTests.Make("Overlay", OverlayBitsAllocated, (ushort)16, OverlayBitPosition, (ushort)15);
+			image = Image(2, 2, 10, 11, overlay, 0x8004, 0x0008, 0x000C, 0x8010, 0x0014, 0x0018, 0x001C, 0x0020, 0x0FFC, 0x0000, 0x0800, 0x0024);
+			DataItemsFactoryUtil.SetIString(image, 0x00280008u, "3");
+
+			new DICOM2ZENNETOPixelConverter().Convert(image);
+
+			Assert.Equal(Bytes(1, 2, 3, 4, 5, 6, 7, 8, 1023, 0, 512, 9), image.GetValues<byte>(PixelData));
+			Assert.Equal(new ushort[] { 16, 10, 9 }, new[] { BitsAllocated, BitsStored, HighBit }.Select(tag => DAIUtil.GetUInt16Value(image, tag)));
+			AssertOneBitOverlay(overlay, new byte[] { 0x09 });
 		}
 
 		[Fact]

@@ -3,6 +3,7 @@ using System.Linq;
 
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.Dictionary;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
+using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
 
 namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
@@ -17,6 +18,7 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		private const uint ReferencedSFImageSequenceTag = 0x10011011u;
 		private const uint NumberOfFramesTag = 0x00280008u;
 		private const uint PixelDataTag = 0x7FE00010u;
+		private const uint FrameNumberTag = 0x2001107Cu;
 
 		public static bool IsMultiFrameImage(IDataObject dataObject)
 		{
@@ -66,14 +68,16 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		/// <summary>
 		/// The single-frame images a multi-frame image was made of, one for each item of its Referenced SF Image
 		/// Sequence: the image's attributes without those of the frames (number of frames, pixel data) and with the
-		/// item's (SOP Class and Instance UID, frame number), of the SOP class's object type. Null when the image
-		/// holds no such item.
+		/// item's (SOP Class and Instance UID, frame number), of the SOP class's object type, with the pixel data of
+		/// the frame the item names (from 1). Null when the image holds no such item.
 		/// </summary>
 		public static IList GenerateSFImages(IDataObject multiFrameImage)
 		{
 			IDataObject[] headers = DAIUtil.GetDataObjectArrayValue(multiFrameImage, ReferencedSFImageSequenceTag);
 			if (headers == null || headers.Length == 0)
 				return null;
+			byte[] pixels = multiFrameImage.HasAttribute(PixelDataTag) ? ((DataObject)multiFrameImage).GetValues<byte>(PixelDataTag) : null;
+			int frameLength = pixels == null ? 0 : pixels.Length / GetNrOfFrames(multiFrameImage, false);
 			IList images = new ArrayList();
 			foreach (IDataObject header in headers)
 			{
@@ -83,6 +87,11 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 					((IDataObjectWriteAccess)image).RemoveTag(tag);
 				foreach (uint tag in header.AttributeTags)
 					((IDataObjectModify)image).AddAttribute(DICOMCodecUtils.CopyDataAttribute(header.GetAttribute(tag)));
+				if (pixels != null)
+				{
+					int first = ((int)DAIUtil.GetUInt32Value(header, FrameNumberTag) - 1) * frameLength;
+					DataItemsFactoryUtil.SetIBulkData((IDataObjectWriteAccess)image, PixelDataTag, pixels.Skip(first).Take(frameLength).ToArray(), null);
+				}
 				images.Add(image);
 			}
 			return images;

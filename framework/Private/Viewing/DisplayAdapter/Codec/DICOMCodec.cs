@@ -19,7 +19,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 	{
 		private const int DataObjectArrayKind = 20;
 		private const int SQVr = 17;
-		private const uint SamplesPerPixelTag = 0x00280002u;
 		private const uint RowsTag = 0x00280010u;
 		private const uint ColumnsTag = 0x00280011u;
 		private const uint BitsAllocatedTag = 0x00280100u;
@@ -79,23 +78,24 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 		}
 
 		/// <summary>
-		/// The stored pixel words of the frame (-1: of all frames) as they are, not shifted nor masked: byte[] for 8 bits
-		/// allocated, ushort[] for 16. Null, and Ok false, when the object holds no pixel data.
+		/// The stored pixel words of all frames, the whole Pixel Data, as they are, not shifted nor masked: byte[] for 8
+		/// bits allocated, ushort[] for 16. No caller reads a frame alone: whatever the frame given, all come. Null, and
+		/// Ok false, when the object holds no pixel data.
 		/// </summary>
 		public object GetUnalignedPixels(int frame)
 		{
-			return ReadWords(PixelDataTag, DAIUtil.GetUInt16Value(dataObject, BitsAllocatedTag), frame);
+			return ReadWords(PixelDataTag, DAIUtil.GetUInt16Value(dataObject, BitsAllocatedTag));
 		}
 
 		/// <summary>
 		/// An overlay plane held in words of bulk data of its own, as one-bit overlay data: the bit at highBit of each
-		/// word of bitsAllocated bits under the tag, of the frame (-1: of all frames), packed eight pixels a byte.
+		/// word of bitsAllocated bits under the tag, of all frames (as GetUnalignedPixels), packed eight pixels a byte.
 		/// Whatever bitsStored, the plane is one bit of each word, so it comes aligned and packed. Null, and Ok false,
 		/// when the object holds no bulk data under the tag.
 		/// </summary>
 		public object GetPixels(int frame, int bitsAllocated, int bitsStored, int highBit, uint pixelTag, bool aligned, bool packed)
 		{
-			Array words = ReadWords(pixelTag, bitsAllocated, frame);
+			Array words = ReadWords(pixelTag, bitsAllocated);
 			return words == null ? null : ExtractDICOMOverlay(words, highBit, 1, words.Length);
 		}
 
@@ -142,7 +142,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				|| DAIUtil.GetInt32ArrayValue(other, OverlayPlaneIdTag)[0] != planeId).Concat(new[] { plane }).ToArray());
 		}
 
-		private Array ReadWords(uint tag, int bitsAllocated, int frame)
+		private Array ReadWords(uint tag, int bitsAllocated)
 		{
 			if (!dataObject.HasAttribute(tag))
 			{
@@ -150,21 +150,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec
 				return null;
 			}
 			byte[] bulk = ((DataObject)dataObject).GetValues<byte>(tag);
-			int bytesPerWord = bitsAllocated <= 8 ? 1 : 2;
-			int frameWords = bulk.Length / bytesPerWord;
-			if (frame >= 0)
-				frameWords = DAIUtil.GetUInt16Value(dataObject, RowsTag) * DAIUtil.GetUInt16Value(dataObject, ColumnsTag)
-					* Math.Max(1, (int)DAIUtil.GetUInt16Value(dataObject, SamplesPerPixelTag));
-			int first = Math.Max(0, frame) * frameWords * bytesPerWord;
-			if (bytesPerWord == 1)
-			{
-				byte[] bytes = new byte[frameWords];
-				Array.Copy(bulk, first, bytes, 0, frameWords);
-				return bytes;
-			}
-			ushort[] words = new ushort[frameWords];
-			for (int index = 0; index < frameWords; index++)
-				words[index] = (ushort)(bulk[first + 2 * index] | bulk[first + 2 * index + 1] << 8);
+			if (bitsAllocated <= 8)
+				return (byte[])bulk.Clone();
+			ushort[] words = new ushort[bulk.Length / 2];
+			for (int index = 0; index < words.Length; index++)
+				words[index] = (ushort)(bulk[2 * index] | bulk[2 * index + 1] << 8);
 			return words;
 		}
 
