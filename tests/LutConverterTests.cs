@@ -130,5 +130,28 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			new LutConverter(ct, ct).RecalculateVoi();
 			Assert.Equal(new uint[] { WindowCenter, RealWorldValueMapping }, ct.AttributeTags);
 		}
+
+		[Fact]
+		public void ThePresentationStatesWindowGoesOutWithTheImage()
+		{
+			// a CT image with a PS of window 50/350, in mode 2 with Apply Preferred PS: the image takes the window
+			DataObject ps = ConverterTests.Make("PresentationState",
+				VoiLuts, new IDataObject[] { ConverterTests.Make("VOILUT", WindowCenter, new[] { 50.0 }, WindowWidth, new[] { 350.0 }) });
+			DataObject ct = ConverterTests.Make("CTImage", SOPClass, "1.2.840.10008.5.1.4.1.1.2", BitsStored, (ushort)12, WindowCenter, "40", WindowWidth, "400");
+			AttributeConverter converter = new AttributeConverter();
+			converter.Init(2, new TransferSettings(ConverterTests.Make("Settings", 0x30011002u, "2", 0x30011010u, "TRUE")));
+
+			converter.Convert(ps, ct);
+
+			Assert.Equal(new[] { 50.0 }, ct.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 350.0 }, ct.GetDouble(WindowWidth));
+
+			// mode 1 carries the PS's VOI into the private PS
+			ct = ConverterTests.Make("CTImage", SOPClass, "1.2.840.10008.5.1.4.1.1.2", BitsStored, (ushort)12);
+			converter.Init(1, new TransferSettings(ConverterTests.Make("Settings", 0x30011002u, "1")));
+			converter.Convert(ps, ct);
+			IDataObject voi = Assert.Single(DAIUtil.GetDataObjectArrayValue(DAIUtil.GetDataObjectArrayValue(ct, 0x20019000u)[0], VoiLuts));
+			Assert.Equal(new[] { 350.0 }, voi.GetDouble(WindowWidth));
+		}
 	}
 }

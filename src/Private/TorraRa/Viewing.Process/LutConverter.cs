@@ -24,7 +24,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		// DICOM attribute tags
 		private const uint ModalityTag = 0x00080060;
 		private const uint ModalityLutSequenceTag = 0x00283000;
-		private const uint VoiLutSequenceTag = 0x00283010;
+		private const uint VoiLutSequenceTag = 0x00283110;
 		private const uint RealWorldValueMappingSequenceTag = 0x00409096;
 		private const uint RealWorldValueInterceptTag = 0x00409224;
 		private const uint RealWorldValueSlopeTag = 0x00409225;
