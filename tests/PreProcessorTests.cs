@@ -33,11 +33,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			return repository.Store(repository.Store(study, ConverterTests.Make("Examination")), ConverterTests.Make("Series", SeriesUid, uid));
 		}
 
-		/// <summary>a 16 x 16 MR image of the series, with its frames when there is more than one</summary>
-		internal StoredObject Image(StoredObject parent, string uid, int frames)
+		/// <summary>an MR image of the series (16 x 16 unless given), with its frames when there is more than one</summary>
+		internal StoredObject Image(StoredObject parent, string uid, int frames, ushort columns = 16, ushort rows = 16)
 		{
 			StoredObject image = repository.Store(parent, ConverterTests.Make("MRImage", DataSetTags.SOP_CLASS_UID, MR, DataSetTags.SOP_INSTANCE_UID, uid,
-				0x00280010u, (ushort)16, 0x00280011u, (ushort)16, 0x00280008u, frames.ToString()));
+				0x00280010u, rows, 0x00280011u, columns, 0x00280008u, frames.ToString()));
 			for (int frame = 1; frame <= frames && frames > 1; frame++)
 				repository.Store(image, ConverterTests.Make("Frame", 0x00200013u, frame.ToString()));
 			return image;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 using Xunit;
 
@@ -27,25 +28,28 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			return Settings((uint)BaseSettingsFields.ObjectTypeSettings, new IDataObject[] { ConverterTests.Make("MRImage", ExternalImageProcessor, className) });
 		}
 
-		/// <summary>the pixels of the overlay plane of the 16 x 16 image that are set, as (row, column)</summary>
-		private static bool[] OverlayPixels(IDataObject image, params (int row, int column)[] pixels)
+		/// <summary>the overlay plane of the image, a row a line: '#' a pixel set, '.' one not</summary>
+		private static string[] OverlayRows(IDataObject image)
 		{
 			IDataObject plane = DAIUtil.GetDataObjectArrayValue(image, OverlaySequence)[0];
-			Assert.Equal(new object[] { (ushort)16, (ushort)16, "G" },
-				new object[] { DAIUtil.GetUInt16Value(plane, 0x60000010u), DAIUtil.GetUInt16Value(plane, 0x60000011u), DAIUtil.GetStringValue(plane, 0x60000040u) });
+			int rows = DAIUtil.GetUInt16Value(plane, 0x60000010u), columns = DAIUtil.GetUInt16Value(plane, 0x60000011u);
+			Assert.Equal("G", DAIUtil.GetStringValue(plane, 0x60000040u));
 			byte[] data = ((DataObject)plane).GetValues<byte>(0x60003000u);
-			return System.Array.ConvertAll(pixels, pixel => (data[(pixel.row * 16 + pixel.column) / 8] >> ((pixel.row * 16 + pixel.column) % 8) & 1) == 1);
+			return Enumerable.Range(0, rows).Select(row => new string(Enumerable.Range(0, columns)
+				.Select(column => (data[(row * columns + column) / 8] >> ((row * columns + column) % 8) & 1) == 1 ? '#' : '.').ToArray())).ToArray();
 		}
 
-		private static void AssertGridOverlay(IDataObject image)
+		/// <summary>the grid: a line every 64 rows and columns, and the diagonals (i, i) and (i, columns - 1 - i)</summary>
+		private static string[] Grid(int columns, int rows)
 		{
-			Assert.Equal(new[] { true, true, true, true, false }, OverlayPixels(image, (0, 5), (3, 0), (3, 3), (3, 12), (3, 5)));
+			return Enumerable.Range(0, rows).Select(row => new string(Enumerable.Range(0, columns)
+				.Select(column => row % 64 == 0 || column % 64 == 0 || column == row || column == columns - 1 - row ? '#' : '.').ToArray())).ToArray();
 		}
 
 		[Fact]
 		public void MRImagesComeBackAsCopiesWithTheGridOverlayFramesWithTheirImage()
 		{
-			StoredObject a = study.Image(study.series, "A", 1), b = study.Image(study.series, "B", 1), multiFrame = study.Image(study.series, "M", 2);
+			StoredObject a = study.Image(study.series, "A", 1, 24, 20), b = study.Image(study.series, "B", 1), multiFrame = study.Image(study.series, "M", 2, 10, 6);
 			IDataObject presentationState = PresentationState("P", "1.1", "A");
 			PreProcessor preProcessor = new PreProcessor(study.repository, "repository");
 			TransferSettings settings = ExternalProcessorSettings("Zentevik.EvvaVex.Private.Viewing.Process.Window.SWProcessImage");
@@ -57,7 +61,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			Assert.Equal(2, pulled.Count);
 			Assert.NotSame(a, pulled[0].element);
 			Assert.Equal("A", DAIUtil.GetStringValue(pulled[0].element, DataSetTags.SOP_INSTANCE_UID));
-			AssertGridOverlay(pulled[0].element);
+			Assert.Equal(Grid(24, 20), OverlayRows(pulled[0].element));
 			Assert.False(a.HasAttribute(OverlaySequence));
 			Assert.Equal("P", DAIUtil.GetStringValue(pulled[0].presentationState, DataSetTags.SOP_INSTANCE_UID));
 			Assert.Equal(new object[] { b, null }, new object[] { pulled[1].element, pulled[1].presentationState });
@@ -70,7 +74,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			IDataObject processedImage = ((IHierarchicalDataObject)pulled[0].element).Parent;
 			Assert.Same(processedImage, ((IHierarchicalDataObject)pulled[1].element).Parent);
 			Assert.Equal("M", DAIUtil.GetStringValue(processedImage, DataSetTags.SOP_INSTANCE_UID));
-			AssertGridOverlay(processedImage);
+			Assert.Equal(new[] { "##########", "##......#.", "#.#....#..", "#..#..#...", "#...##....", "#...##...." }, OverlayRows(processedImage));
 			Assert.DoesNotContain(pulled[0].element, (IEnumerable<object>)multiFrame.Children);
 		}
 	}

@@ -280,15 +280,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Window
 					}
 				}
 				for(int i=0; i<h; i++) {
-					int xblk       = Math.Min(i,w)-1;
+					int xblk       = Math.Min(i,w-1);
 					int byteOffcet = (i*bytes) + (xblk)/8;
-					int bitPos     = (i%8);
+					int bitPos     = (xblk%8);
 					int bitMask    = 1 << (7-bitPos);
 
 					data[byteOffcet] |=  (byte) bitMask;
 
 					byteOffcet     = (i*bytes) + (w-xblk-1)/8;
-					bitPos         = (i%8);
+					bitPos         = 7-(w-xblk-1)%8;
 					bitMask        = 1 << bitPos;
 
 					data[byteOffcet] |=  (byte) bitMask;				
