@@ -28,22 +28,27 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			return Settings((uint)BaseSettingsFields.ObjectTypeSettings, new IDataObject[] { ConverterTests.Make("MRImage", ExternalImageProcessor, className) });
 		}
 
-		/// <summary>the overlay plane of the image, a row a line: '#' a pixel set, '.' one not</summary>
+		/// <summary>a picture of rows by columns pixels, a row a line: '#' a pixel set, '.' one not</summary>
+		private static string[] Picture(int columns, int rows, System.Func<int, int, bool> isSet)
+		{
+			return Enumerable.Range(0, rows).Select(row => new string(Enumerable.Range(0, columns)
+				.Select(column => isSet(row, column) ? '#' : '.').ToArray())).ToArray();
+		}
+
+		/// <summary>the overlay plane of the image as a picture</summary>
 		private static string[] OverlayRows(IDataObject image)
 		{
 			IDataObject plane = DAIUtil.GetDataObjectArrayValue(image, OverlaySequence)[0];
 			int rows = DAIUtil.GetUInt16Value(plane, 0x60000010u), columns = DAIUtil.GetUInt16Value(plane, 0x60000011u);
 			Assert.Equal("G", DAIUtil.GetStringValue(plane, 0x60000040u));
 			byte[] data = ((DataObject)plane).GetValues<byte>(0x60003000u);
-			return Enumerable.Range(0, rows).Select(row => new string(Enumerable.Range(0, columns)
-				.Select(column => (data[(row * columns + column) / 8] >> ((row * columns + column) % 8) & 1) == 1 ? '#' : '.').ToArray())).ToArray();
+			return Picture(columns, rows, (row, column) => (data[(row * columns + column) / 8] >> ((row * columns + column) % 8) & 1) == 1);
 		}
 
 		/// <summary>the grid: a line every 64 rows and columns, and the diagonals (i, i) and (i, columns - 1 - i)</summary>
 		private static string[] Grid(int columns, int rows)
 		{
-			return Enumerable.Range(0, rows).Select(row => new string(Enumerable.Range(0, columns)
-				.Select(column => row % 64 == 0 || column % 64 == 0 || column == row || column == columns - 1 - row ? '#' : '.').ToArray())).ToArray();
+			return Picture(columns, rows, (row, column) => row % 64 == 0 || column % 64 == 0 || column == row || column == columns - 1 - row);
 		}
 
 		[Fact]
