@@ -144,6 +144,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		}
 
 		[Fact]
+		public void ImagesWithoutAPresentationStateAreSentToo()
+		{
+			// no presentation state selected, then one that references A only: all three go out, only A with its window
+			var stream = Pull(Export(new PullFromLeafClient(repository, a, b, c), "0", "FALSE"));
+			Assert.Equal(new[] { "MRImage", "MRImage", "MRImage", null }, stream.Skip(4).Select(item => item.pulled?.Type));
+			p.SetDataObject(ReferencedSeries, 20, 17, new IDataObject[] { SeriesReference("1.1", ImageReference("A")) });
+			stream = Pull(Export(new PullFromLeafClient(repository, a, b, c, p), "0", "FALSE"));
+			Assert.Equal(new[] { "MRImage", "MRImage", "MRImage", null }, stream.Skip(4).Select(item => item.pulled?.Type));
+			Assert.Equal(new[] { true, false, false }, stream.Skip(4).Take(3).Select(item => item.pulled.HasAttribute(0x00281050u)));
+		}
+
+		[Fact]
 		public void ModeTwelveSendsEachImageRenderedAsANewSecondaryCaptureImage()
 		{
 			ZENNETO2DICOMImageProcessor processor = Export(new PullFromLeafClient(repository, a, b, c, p), "12", "FALSE");

@@ -1058,6 +1058,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 string seriesUID = FrameUtilities.GetSeriesInstanceUID(image);
 
                 IDictionary psImageReferences = new Hashtable();
+                bool imagesAdded = false;
                 for (int taskIndex = 0; taskIndex < taskListForUpdate.Count; taskIndex++)
                 {
                     ProcessingTask task = taskListForUpdate[taskIndex];
@@ -1074,6 +1075,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     if (PsRefersSeries(psToSeriesOrImageSelection, psToCheck, seriesUID, image, psImageRefs))
                     {
                         task.AddImages(imageList);
+                        imagesAdded = true;
                         IEnumerator<KeyValuePair<string, GenericSet<int>>> psUidImageRefs =
                             psImageRefs[0].GetEnumerator();
                         while (psUidImageRefs.MoveNext())
@@ -1083,6 +1085,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         // remove it so that it is not used again...
                         unUsedPSList.Remove(psToCheck); 
                     }
+                }
+                if (imagesAdded)
+                {
+                    // the images are pulled by the tasks they were added to
+                    CountNumberOfLeafObjects(imageList, null);
+                    continue;
                 }
                 AddTasksOnPSReferencesBasis(psToSeriesOrImageSelection,
                     taskList, unUsedPSList, imageList, pendingPresentationStates, mppsObjects, psImageReferences, isCompletelyProcessed);

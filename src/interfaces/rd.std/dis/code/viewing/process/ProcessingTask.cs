@@ -804,10 +804,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         // it should not have. The explicit parent is removed here if found.
         DAIUpdateUtil.RemoveDataAttribute(ps, PrivateDicomConstant.PARENT_SERIES_ROOT);
       }
-			
-			else {
-				return null;
-			}
 
 			if (presImg == null) {
 				remainingPS[0] = ps;
