@@ -65,6 +65,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			return image;
 		}
 
+		/// <summary>M, an MR image of three frames 40 ms apart, with its frames loaded</summary>
+		private StoredObject CineImage()
+		{
+			StoredObject multiFrame = Image(series, "M", 3);
+			multiFrame.SetInt32(0x00280008u, 5, 9, new[] { 3 });
+			multiFrame.SetUInt32(0x00280009u, 8, 2, new[] { 0x00181063u });
+			multiFrame.SetDouble(0x00181063u, 13, 5, new[] { 40.0 });
+			multiFrame.Load();
+			return multiFrame;
+		}
+
 		/// <summary>the processor initialized for the selection with the settings: processing mode, PS support</summary>
 		private static ZENNETO2DICOMImageProcessor Export(PullFromLeafClient client, string mode, string supportsPresentationStates)
 		{
@@ -175,11 +186,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		[Fact]
 		public void FrameSelectionSendsANewMultiFrameImageOfTheSelectedFrames()
 		{
-			StoredObject multiFrame = Image(series, "M", 3);
-			multiFrame.SetInt32(0x00280008u, 5, 9, new[] { 3 });
-			multiFrame.SetUInt32(0x00280009u, 8, 2, new[] { 0x00181063u });
-			multiFrame.SetDouble(0x00181063u, 13, 5, new[] { 40.0 });
-			multiFrame.Load();
+			StoredObject multiFrame = CineImage();
 			ZENNETO2DICOMImageProcessor processor = Export(new PullFromLeafClient(repository, (IDataObject)multiFrame.Children[0], (IDataObject)multiFrame.Children[2], p), "0", "FALSE");
 			Assert.Equal(new[] { 1, 2 }, new[] { processor.NrOfLeaves, processor.ProgressUnitCount });
 
@@ -192,6 +199,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			// frames 1 and 3, 80 ms apart
 			Assert.Equal(new uint[] { 1, 3 }, stream.Skip(1).Take(2).Select(item => DAIUtil.GetUInt32Value(item.pulled, 0x2001107Cu)));
 			Assert.Equal(80.0, image.GetDouble(0x00181063u)[0]);
+		}
+
+		[Fact]
+		public void FrameSelectionSendsThePresentationStatesThatShowASelectedFrame()
+		{
+			StoredObject multiFrame = CineImage();
+			// Q shows frame 2 only, which is not selected: R, which shows frame 3, still goes out after it
+			StoredObject psSeries = (StoredObject)p.Parent;
+			IDataObject[] shown = new[] { "Q", "R" }.Select(uid => (IDataObject)repository.Store(psSeries, ConverterTests.Make("PresentationState", DataSetTags.SOP_INSTANCE_UID, uid,
+				DataSetTags.SOP_CLASS_UID, "1.2.840.10008.5.1.4.1.1.11.1", ReferencedSeries, new IDataObject[] { SeriesReference("1.1", ImageReference("M", uid == "Q" ? 2 : 3)) },
+				0x0070005Au, new IDataObject[] { ConverterTests.Make("DisplayedArea", ReferencedImages, new IDataObject[] { ImageReference("M", uid == "Q" ? 2 : 3) }) }))).ToArray();
+			var stream = Pull(Export(new PullFromLeafClient(repository, (IDataObject)multiFrame.Children[0], (IDataObject)multiFrame.Children[2], shown[0], shown[1]), "2", "TRUE"));
+			IDataObject[] presentationStates = stream.Select(item => item.pulled).Where(pulled => pulled != null && pulled.IsKindOfType("PresentationState")).ToArray();
+			Assert.Single(presentationStates);
+			Assert.Equal(new[] { Uid(stream[4].pulled) }, ReferencedUids(DAIUtil.GetDataObjectArrayValue(presentationStates[0], ReferencedSeries)[0]));
 		}
 	}
 }

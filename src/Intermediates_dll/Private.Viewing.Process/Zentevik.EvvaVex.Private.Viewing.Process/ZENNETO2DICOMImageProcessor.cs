@@ -928,7 +928,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     for (int imageCount = 0; imageCount < imageList.Count; imageCount++)
                     {
                         IDataObject presentationState = (IDataObject) imageList[imageCount];
-                        if (!presentationStates.Contains(presentationState))
+                        if (!presentationStates.Contains(presentationState) && imageList.IndexOf(presentationState) == imageCount)
                         {
                             presentationStates.Add(CreateModifyablePresentationState(presentationState));
                         }

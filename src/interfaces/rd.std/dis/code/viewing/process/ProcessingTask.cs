@@ -525,7 +525,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					}
 
 					if (!FrameSelectionProcessPS(splitPS)) {
-						return null;
+						return NextProcessedPresentationState;
 					}
 					if (uidList != null) {
 						uidList.Add(psSOPInstanceUID);
@@ -710,11 +710,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				objectSkipped = true;
 				if ( x is SystemException) {
 					if (!skipObjectsOnFailure) {
+						Cleanup();
 						throw;
 					} else {
 						Log.LogInfo(LogEvent.processing, "Error occured in pulling object. But skipping, as skipObjectsOnFailure is set to true.", x);
 					}
 				}else if (!skipObjectsOnFailure) {
+					Cleanup();
 					throw new FailException("Error processing image, aborting import", x, FailException.IMAGE_SECONDARY_CAPTURE);
 				} else {
 					Log.LogInfo(LogEvent.processing, "Error occured in pulling object. But skipping, as skipObjectsOnFailure is set to true.", x);
