@@ -64,6 +64,26 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		}
 
 		[Fact]
+		public void WithoutTransferSettingsTheImageGoesOutAsNoModeWereSet()
+		{
+			// an inverse presentation shape without LUTs: no mode, so the photometry is kept
+			DataObject dicom = ConverterTests.Make("MRImage", SOPClass, MRImageStorage, BitsStored, (ushort)12);
+			new LutConverter(ZennetoMRImage(), dicom).ToDICOM99Image();
+			Assert.Equal(new[] { 300.0 }, dicom.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 2.0 }, dicom.GetDouble(Slope));
+			Assert.False(dicom.HasAttribute(Photometric));
+
+			// DICOM 2000: without Apply Preferred PS the ZENNETO image takes the window of the DICOM image
+			DataObject zenneto = ConverterTests.Make("MRImage", ModalityTrafos, new IDataObject[] { ConverterTests.Make("ModalityGLTrafo", Slope, new[] { 2.0 }, Intercept, new[] { -100.0 }) });
+			dicom = ConverterTests.Make("MRImage", SOPClass, MRImageStorage, BitsStored, (ushort)12, WindowCenter, "40", WindowWidth, "400");
+			new LutConverter(zenneto, dicom).ToDICOM2000Image();
+			IDataObject voi = Assert.Single(zenneto.GetDataObject(VoiLuts));
+			Assert.Equal(new[] { 40.0 }, voi.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 40.0 }, dicom.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 2.0 }, dicom.GetDouble(Slope));
+		}
+
+		[Fact]
 		public void ToDICOM2000PSWritesAnInvertedPresentationLut()
 		{
 			DataObject ps = ConverterTests.Make("PresentationState");
@@ -102,6 +122,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			Assert.Equal(new[] { 40.0 }, voi.GetDouble(WindowCenter));
 			Assert.Equal(new[] { 400.0 }, voi.GetDouble(WindowWidth));
 			Assert.Equal("INVERSE", DAIUtil.GetStringValue(zenneto, PresentationShape));
+
+			// no window: the image's presentation LUT is still taken
+			dicom = ConverterTests.Make("CTImage", Slope, "1", Intercept, "-1024");
+			PresentationGLTrafo lut = new PresentationGLTrafo();
+			lut.AddLut(GLTrafoUtilsTests.MakeLut(8, new byte[] { 0, 100, 255 }));
+			new DICOMCodec(dicom).PresentationGLTrafo = lut;
+			zenneto = ConverterTests.Make("CTImage");
+			new LutConverter(zenneto, dicom).FromDICOM99Image();
+			Assert.Single(zenneto.GetDataObject(PresentationLuts));
 
 			// a presentation shape in the private PS is taken as it is
 			DataObject privatePS = ConverterTests.Make("PresentationState", PresentationShape, "IDENTITY");

@@ -140,7 +140,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					if (Compare.EqualsIgnoreCase(dc.GetString(ModalityTag), "DX")) {
 						dc.PresentationGLTrafo = presentationTrafo;
 					}
-					if (presentationTrafo.Inverse) {
+					if (presentationTrafo.Inverse && transferSettings != null) {
 						int processingMode = transferSettings.GetProcessingMode(dicomObject);
 						if (processingMode == 0 || processingMode == 1) {
 							dc.PhotometricInterpretation = "MONOCHROME1";
@@ -179,7 +179,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			}
 			else {
 				dc.Ok = true;
-				if (!transferSettings.ApplyPreferredPS) {
+				if (transferSettings == null || !transferSettings.ApplyPreferredPS) {
 					trafos = dc.ModalityGLTrafos;
 					if (dc.Ok) {
 						pc.ModalityGLTrafos = trafos;
@@ -195,7 +195,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			}
 			else {
 				dc.Ok = true;
-				if (!transferSettings.ApplyPreferredPS) {
+				if (transferSettings == null || !transferSettings.ApplyPreferredPS) {
 					voiTrafos = dc.VOIGLTrafos;
 					if (dc.Ok) {
 						pc.VOIGLTrafos = voiTrafos;
@@ -204,7 +204,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			}
 
 			ToDICOM99Image();
-			if (transferSettings.ApplyPreferredPS) {
+			if (transferSettings != null && transferSettings.ApplyPreferredPS) {
 				ResolveTrafoAttributesForAPPS();
 			}
 		}
@@ -411,6 +411,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			// 3) PresentationGLTrafo is technically protected by the LUT profile from being created automatically.
 			if (presentationTrafo == null) {
 				if (sdc != null) {
+					sdc.Ok = true;
 					presentationTrafo = sdc.PresentationGLTrafo;
 					if (!sdc.Ok) {
 						presentationTrafo = null;
