@@ -82,10 +82,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		[Fact]
 		public void RecalculateVOIAppliesTheRescaleToTheFirstWindow()
 		{
-			// 100 / 2 + 10 = 60, 50 / 2 = 25
+			// through the inverse rescale, as MergeToVOI: (100 - 10) / 2 = 45, 50 / 2 = 25
 			VOIGLTrafo recalculated = GLTrafoUtils.RecalculateVOI(Rescale(2, 10), Window(100, 50));
-			Assert.Equal(new[] { 60.0 }, recalculated.WindowCenter);
+			Assert.Equal(new[] { 45.0 }, recalculated.WindowCenter);
 			Assert.Equal(new[] { 25.0 }, recalculated.WindowWidth);
+			VOIGLTrafo merged = GLTrafoUtils.MergeToVOI(new List<GLTrafo> { Rescale(2, 10), Window(100, 50) }, 12);
+			Assert.Equal(merged.WindowCenter, recalculated.WindowCenter);
 
 			VOIGLTrafo voiLut = new VOIGLTrafo();
 			voiLut.AddLut(MakeLut(8, new byte[] { 0 }));

@@ -144,7 +144,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		[Fact]
 		public void RecalculateVoiReplacesARealWorldValueMappingByTheModalityTrafo()
 		{
-			// window 100/50 through slope 2, intercept 10: 100 / 2 + 10 = 60, 50 / 2 = 25
+			// window 100/50 through slope 2, intercept 10: (100 - 10) / 2 = 45, 50 / 2 = 25
 			DataObject mapping = ConverterTests.Make("LinearRealWorldValueMapping", RealWorldSlope, new[] { 2.0 }, RealWorldIntercept, new[] { 10.0 });
 			DataObject image = ConverterTests.Make("MRImage", Slope, "1", Intercept, "0", WindowCenter, "100", WindowWidth, "50",
 				RealWorldValueMapping, new IDataObject[] { mapping });
@@ -152,7 +152,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			new LutConverter(image, image).RecalculateVoi();
 
 			Assert.Equal(new uint[] { WindowCenter, WindowWidth }, image.AttributeTags);
-			Assert.Equal(new[] { 60.0 }, image.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 45.0 }, image.GetDouble(WindowCenter));
 			Assert.Equal(new[] { 25.0 }, image.GetDouble(WindowWidth));
 
 			DataObject ct = ConverterTests.Make("CTImage", WindowCenter, "100", RealWorldValueMapping, new IDataObject[] { mapping });

@@ -108,9 +108,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			IDataObject modality = DAIUtil.GetDataObjectArrayValue(repaired, ModalityLut).Single();
 			Assert.Equal(new[] { 2.0 }, modality.GetDouble(RescaleSlope));
 			Assert.Equal(new[] { 5.0 }, modality.GetDouble(RescaleIntercept));
-			// the window in modality values: 45 / 2 + 5, 80 / 2
+			// the window recalculated through the rescale: (45 - 5) / 2, 80 / 2
 			IDataObject window = DAIUtil.GetDataObjectArrayValue(repaired, Voi)[0];
-			Assert.Equal(new[] { 27.5 }, window.GetDouble(WindowCenter));
+			Assert.Equal(new[] { 20.0 }, window.GetDouble(WindowCenter));
 			Assert.Equal(new[] { 40.0 }, window.GetDouble(WindowWidth));
 		}
 

@@ -212,7 +212,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 // To the receiving end , we will pass just a data array, rescale slope, rescale intercept and voi window. Application of
                 // Modality Trafo is deduced from recueved rescale slope and intercept.
                 // so to apply Presentation State Trafos say on W/L dragging here's the formula : 
-                // Y = W/ slope + intercept, where W is new Window Center Value from presentation state trafo and Y is new rescale value
+                // Y = (W - intercept) / slope, where W is new Window Center Value from presentation state trafo and Y is new rescale value
                 double[] windowCenter = voiGLTrafo.WindowCenter;
                 double[] windowWidth = voiGLTrafo.WindowWidth;
 
@@ -222,7 +222,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 recalculatedVOIGLTrafo = new VOIGLTrafo();
 
                 // Decision currently is to understand only 1st W/L values in PState Trafos and apply the same
-                double modifiedWindowCenter = windowCenter[0] / slope + intercept;
+                double modifiedWindowCenter = (windowCenter[0] - intercept) / slope;
                 double modifiedWindowWidth = windowWidth[0] / slope;
 
                 recalculatedVOIGLTrafo.WindowCenter = new double[] { modifiedWindowCenter };
