@@ -160,5 +160,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			new AdminConverter(Make("XAPresentationState"), dicom).ToDICOM2000PS();
 			Assert.Equal("1.2.840.10008.5.1.4.1.1.11.1", DAIUtil.GetStringValue(dicom, 0x00080016u));
 		}
+
+		private class SequenceMover : AdminConverter
+		{
+			public SequenceMover(IDataObject zenneto, IDataObject dicom) : base(zenneto, dicom) { }
+			public void Move(uint tag) { MoveToDicomWithoutEnclosingSequence(tag); }
+		}
+
+		[Fact]
+		public void MovingWithoutEnclosingSequenceGivesTheDicomObjectTheZennetoItemsAttributes()
+		{
+			DataObject zenneto = Make("MRImage", DisplayedAreas, new IDataObject[] { Make("DisplayedArea", ZoomPan, "1.5") });
+			DataObject dicom = Make("MRImage");
+			new SequenceMover(zenneto, dicom).Move(DisplayedAreas);
+			Assert.Equal("1.5", DAIUtil.GetStringValue(dicom, ZoomPan));
+			Assert.Equal(0, zenneto.NumberOfAttributes);
+		}
 	}
 }

@@ -243,7 +243,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 		protected void MoveToDicomWithoutEnclosingSequence(uint tag)
 		{
-			IDataObject[] dataObjectArray = ((IDataObjectReadAccess)dicomObject).GetDataObject(tag);
+			IDataObject[] dataObjectArray = ((IDataObjectReadAccess)zennetoObject).GetDataObject(tag);
 
 			if (dataObjectArray != null)
 			{
