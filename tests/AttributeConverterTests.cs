@@ -163,9 +163,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		}
 
 		[Fact]
-		public void Modes6And8BuildTheZennetoShutterAndADefaultLayer()
+		public void ImportModesBuildTheZennetoShutterAndADefaultLayer()
 		{
-			foreach (int mode in new[] { 6, 8 })
+			foreach (int mode in new[] { 6, 8, 10 })
 			{
 				DataObject image = ConverterTests.Make("MRImage", ShutterShape, "RECTANGULAR", LeftEdge, "1", RightEdge, "100", UpperEdge, "1", LowerEdge, "80",
 					ShutterOverlayGroup, (ushort)0x6002, Overlays, new IDataObject[] { ConverterTests.Make("Overlay") });
@@ -185,8 +185,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 				Assert.Equal("CREATED_LAYER", DAIUtil.GetStringValue(layer, GraphicLayer));
 				Assert.Equal(new[] { 1 }, layer.GetValues<int>(LayerOrder));
 				Assert.Equal("CREATED_LAYER", DAIUtil.GetStringValue(zenneto.GetDataObject(Overlays)[0], GraphicLayer));
-				// mode 6 moves the overlays out of the DICOM image, mode 8 copies them
-				Assert.Equal(mode == 8, image.HasAttribute(Overlays));
+				// mode 6 moves the overlays out of the DICOM image, modes 8 and 10 copy them
+				Assert.Equal(mode != 6, image.HasAttribute(Overlays));
 				Assert.True(image.HasAttribute(ShutterShape));
 			}
 		}

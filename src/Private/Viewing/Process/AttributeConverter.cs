@@ -70,6 +70,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 				case 8:
 				case 9:
+				case 10:
 					if ((dicomContainer != null) && (dicomContainer.NumberOfAttributes > 0))
 					{
 						new LutConverter(zennetoContainer, dicomContainer).FromDICOM2000Image();
