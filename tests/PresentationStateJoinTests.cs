@@ -96,8 +96,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			DataObject examination = ConverterTests.Make("Examination");
 			ConverterTests.Make("Study").AddChild(examination);
 			Series(examination, "1.1", a, b);
+			// the original applies to all of image A, one of its windows to frame 2 of A only
+			DataObject frameWindow = Aspect("SoftcopyVOILUT", 0x00281050u, "60");
+			frameWindow.SetDataObject(ReferencedImages, 20, 17, new IDataObject[] { ImageReference("A", 2) });
 			DataObject original = ConverterTests.Make("PresentationState", ReferencedSeries, new IDataObject[] { SeriesReference("1.1", ImageReference("A")) },
-				Voi, new IDataObject[] { Aspect("SoftcopyVOILUT", 0x00281050u, "40") });
+				Voi, new IDataObject[] { Aspect("SoftcopyVOILUT", 0x00281050u, "40"), frameWindow });
 			Series(examination, "9.9", original);
 			IDataObject forB = ConverterTests.Make("PresentationState", ReferencedSeries, new IDataObject[] { SeriesReference("1.1", ImageReference("B")) },
 				Spatial, new IDataObject[] { Aspect("SpatialTransformation", 0x00700042u, "90") });
@@ -106,6 +109,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 
 			Assert.Equal(new[] { "B" }, ReferencedUids(Item(original, Spatial, 0x00700042u, "90")));
 			Assert.Empty(ReferencedUids(Item(original, Voi, 0x00281050u, "40")));
+			Assert.Equal(new[] { "A" }, ReferencedUids(Item(original, Voi, 0x00281050u, "60")));
 			Assert.Equal(new[] { "A" }, ReferencedUids(DAIUtil.GetDataObjectArrayValue(original, ReferencedSeries).Single()));
 			Assert.Equal("IDENTITY", DAIUtil.GetStringValue(original, 0x20500020u));
 		}

@@ -667,8 +667,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             while (frameNrEnum.MoveNext())
             {
               var frameNr = frameNrEnum.Current;
-              framesInSeries.TryGetValue(frameNr, out var imgRef);
-              aspect.AddImageReference(imgRef);
+              if (framesInSeries.TryGetValue(frameNr, out var imgRef))
+              {
+                aspect.AddImageReference(imgRef);
+              }
             }
           }
         }
