@@ -22,6 +22,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		private const uint ReferencedClass = 0x00081150u;
 		private const uint ReferencedInstance = 0x00081155u;
 		private const uint ReferencedFrames = 0x00081160u;
+		private const uint ReferencedSOPs = 0x00081199u;
+		private const uint Content = 0x0040A730u;
 		private const string MFClass = "1.2.840.10008.5.1.4.1.1.4.1";
 		private const string SFClass = "1.2.840.10008.5.1.4.1.1.4";
 		private const string CTClass = "1.2.840.10008.5.1.4.1.1.2";
@@ -96,6 +98,63 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			IDataObject mfReference = References(composite).Single(reference => DAIUtil.GetStringValue(reference, ReferencedInstance) == "9.9");
 			Assert.Equal(MFClass, DAIUtil.GetStringValue(mfReference, ReferencedClass));
 			Assert.Equal(new[] { 1, 3 }, DAIUtil.GetInt32ArrayValue(mfReference, ReferencedFrames));
+		}
+
+		[Fact]
+		public void AReferenceWithoutSopClassIsKeptWhenFramesBecomeImages()
+		{
+			IReferenceConversion converter = MappedConverter();
+			DataObject mfPS = PS("PresentationState", Reference(MFClass, "9.9", 2), ConverterTests.Make("ImageReference", ReferencedInstance, "5.5"));
+
+			Assert.Equal(new[] { "1.2", "5.5" }, Instances(converter.ConvertMFReference2SFReference(mfPS, true)));
+		}
+
+		private static DataObject ContentItem(params object[] tagsAndValues)
+		{
+			return ConverterTests.Make("ContentItem", tagsAndValues);
+		}
+
+		private static bool ConvertReport(ReferenceConverter converter, DataObject report)
+		{
+			DataObject mrMayBeConverted = ConverterTests.Make("MRImage", 0x3001108Au, "TRUE");
+			DataObject settings = ConverterTests.Make("Settings", 0x30011001u, new IDataObject[] { mrMayBeConverted });
+			bool converted;
+			converter.ConvertSFReference2MFReference(report, settings, Dictionary.ZENNETODictionary, null, out converted);
+			return converted;
+		}
+
+		[Fact]
+		public void AReportWithReferencesOnlyInNestedContentIsConverted()
+		{
+			ReferenceConverter converter = (ReferenceConverter)MappedConverter();
+			DataObject sfImage = SFImage("1.3", 3);
+			converter.SetSOPInstanceUIDMappingForSFReference("1.3", "9.9");
+			converter.SetMappingForSFReference(sfImage);
+			DataObject image = ContentItem(ReferencedSOPs, new IDataObject[] { Reference(SFClass, "1.3") });
+			DataObject report = ConverterTests.Make("BSRComposite", Content, new IDataObject[] { ContentItem(Content, new IDataObject[] { image }) });
+
+			Assert.True(ConvertReport(converter, report));
+			IDataObject reference = DAIUtil.GetDataObjectArrayValue(image, ReferencedSOPs).Single();
+			Assert.Equal("9.9", DAIUtil.GetStringValue(reference, ReferencedInstance));
+			Assert.Equal(new[] { 3 }, DAIUtil.GetInt32ArrayValue(reference, ReferencedFrames));
+		}
+
+		[Fact]
+		public void AReportReferenceToAnImageMappedFrameByFrameIsConverted()
+		{
+			ReferenceConverter converter = (ReferenceConverter)MappedConverter();
+			// image 2.0 holds frames 4 and 5 of the multi-frame image
+			DataObject sfImage = ConverterTests.Make("MRImage", 0x00080018u, "2.0", 0x1001100Eu, new IDataObject[] { SFImage("2.0", 4), SFImage("2.0", 5) });
+			converter.SetSOPInstanceUIDMappingForSFReference("2.0", "9.9");
+			converter.SetMappingForSFFrameReference(sfImage);
+			DataObject image = ContentItem(ReferencedSOPs, new IDataObject[] { Reference(SFClass, "2.0", 2) });
+			DataObject report = ConverterTests.Make("BSRComposite", Content, new IDataObject[] { image });
+
+			Assert.True(ConvertReport(converter, report));
+			IDataObject reference = DAIUtil.GetDataObjectArrayValue(image, ReferencedSOPs).Single();
+			Assert.Equal("9.9", DAIUtil.GetStringValue(reference, ReferencedInstance));
+			Assert.Equal(MFClass, DAIUtil.GetStringValue(reference, ReferencedClass));
+			Assert.Equal(new[] { 5 }, DAIUtil.GetInt32ArrayValue(reference, ReferencedFrames));
 		}
 
 		[Fact]

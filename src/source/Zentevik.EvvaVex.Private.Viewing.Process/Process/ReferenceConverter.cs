@@ -426,8 +426,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 for (int idx = 0; idx < numvalues; idx++)
                 {
                     IDataObject sqItem = sqAttribute.get_Element(idx);
-                    ConvertSRSequenceAttribute((uint)0x40A730, sqItem, transferSettings, sopTypeMapping,
-                                        sourceConnection, fromSF2MF, validateReferenceSequence);
+                    if (ConvertSRSequenceAttribute((uint)0x40A730, sqItem, transferSettings, sopTypeMapping,
+                                        sourceConnection, fromSF2MF, validateReferenceSequence))
+                    {
+                        referenceConverted = true;
+                    }
 
                     if (fromSF2MF)
                     {
@@ -648,7 +651,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                                             break;
                                         }
                                     }
-                                    if (validateFrameReference)
+                                    if (validateFrameReference || sfImage2FrameNumberMapping[sfSopInsUID] == null)
                                     {
                                         usedImageList.Add(mfImage);
                                         System.Collections.IList frameNumberList =
@@ -745,7 +748,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 IDataObject imageRefSeqItem = refSeq[refIdx];
                 string sopClassInSequenceItem = DAIUtil.GetStringValue(imageRefSeqItem, (uint)0x81150);
                 string sfSOPInstance = null;
-                if (!sopClassInSequenceItem.Equals(mfRefSOPClassUID))
+                if (!mfRefSOPClassUID.Equals(sopClassInSequenceItem))
                 {
                     sfSOPInstance = DAIUtil.GetStringValue(imageRefSeqItem, (uint)0x81155u);
                     referenceHash[sfSOPInstance] = imageRefSeqItem;
