@@ -230,6 +230,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     overlayPixels = null;
                 }
 
+                if (overlayPixels == null)
+                {
+                    throw new SystemException("Error converting DICOM to ZENNETO overlay data, because the overlay data can not be read.");
+                }
             }
             else
             {
