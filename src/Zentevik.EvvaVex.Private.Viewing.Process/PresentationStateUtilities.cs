@@ -401,7 +401,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 		/// <summary>
 		/// The images and frames of the study the presentation state is in that it references (the series are the
-		/// children of the study's examinations); null when it is not in a study.
+		/// children of the study's examinations; all images of a series whose item lists no image); null when it is
+		/// not in a study.
 		/// </summary>
 		public static IList<IDataObject> FindAllReferencedImageFrames(IDataObject presentationState)
 		{
@@ -413,15 +414,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			List<IDataObject> imageFrames = new List<IDataObject>();
 			foreach (IDataObject seriesReference in DAIUtil.GetDataObjectArrayValue(presentationState, ReferencedSeriesSequenceTag) ?? new IDataObject[0])
 			{
-				IDictionary<string, GenericSet<int>> references = BuildPsAspectReferencesMap(seriesReference, false) ?? new Dictionary<string, GenericSet<int>>();
+				IDictionary<string, GenericSet<int>> references = BuildPsAspectReferencesMap(seriesReference, false);
 				string seriesUid = DAIUtil.GetStringValue(seriesReference, SeriesInstanceUidTag);
 				foreach (IHierarchicalDataObject series in study.Children.Cast<IHierarchicalDataObject>().SelectMany(examination => examination.Children.Cast<IHierarchicalDataObject>())
 					.Where(series => DAIUtil.GetStringValue(series, SeriesInstanceUidTag) == seriesUid))
 				{
 					foreach (IHierarchicalDataObject image in series.Children)
 					{
-						GenericSet<int> frames;
-						if (!references.TryGetValue(DAIUtil.GetStringValue(image, DataSetTags.SOP_INSTANCE_UID) ?? "", out frames))
+						GenericSet<int> frames = null;
+						if (references != null && !references.TryGetValue(DAIUtil.GetStringValue(image, DataSetTags.SOP_INSTANCE_UID) ?? "", out frames))
 							continue;
 						if (frames == null)
 							imageFrames.Add(image);
