@@ -108,10 +108,26 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 			IDataObject modality = DAIUtil.GetDataObjectArrayValue(repaired, ModalityLut).Single();
 			Assert.Equal(new[] { 2.0 }, modality.GetDouble(RescaleSlope));
 			Assert.Equal(new[] { 5.0 }, modality.GetDouble(RescaleIntercept));
-			// the window recalculated through the rescale: (45 - 5) / 2, 80 / 2
-			IDataObject window = DAIUtil.GetDataObjectArrayValue(repaired, Voi)[0];
+			// the window recalculated through the rescale: (45 - 5) / 2, 80 / 2, and no second window from the image's own
+			IDataObject window = DAIUtil.GetDataObjectArrayValue(repaired, Voi).Single();
 			Assert.Equal(new[] { 20.0 }, window.GetDouble(WindowCenter));
 			Assert.Equal(new[] { 40.0 }, window.GetDouble(WindowWidth));
+		}
+
+		[Fact]
+		public void AVoiLutOfLookupTablesIsRepairedAsAVoiLut()
+		{
+			DataObject original = ConverterTests.Make("PresentationState", ReferencedSeries, new IDataObject[] { SeriesReference("1.1", ImageReference("E")) });
+			DataObject lut = ConverterTests.Make("Lut");
+			lut.SetUInt16(0x00283002u, 3, 24, new ushort[] { 3, 0, 8 });
+			lut.SetUInt16(0x00283006u, 3, 24, new ushort[] { 0, 100, 255 });
+			DataObject e = ConverterTests.Make("MRImage", DataSetTags.SOP_CLASS_UID, MR, DataSetTags.SOP_INSTANCE_UID, "E",
+				VoiLut, new IDataObject[] { ConverterTests.Make("VOILUT", 0x00283010u, new IDataObject[] { lut }) });
+
+			IDataObject window = DAIUtil.GetDataObjectArrayValue(Pulled(null, "1.1", e).Repair(original, null), Voi).Single();
+			Assert.Equal("NonLinearVOIGLTrafo", window.Type);
+			Assert.Equal(new ushort[] { 0, 100, 255 }, ((DataObject)DAIUtil.GetDataObjectArrayValue(window, 0x00283010u)[0]).GetValues<ushort>(0x00283006u));
+			Assert.Equal(new[] { "E" }, ReferencedUids(window));
 		}
 
 		[Fact]

@@ -229,6 +229,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     cachedVOILUTs.Add(imageVoiLutInfo);
                     imageVoiLutInfo.PutImageInstanceUID(sopInstanceUID);
                 }
+                return;
             }
             
             codec.Ok = true; 
@@ -792,7 +793,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 }
                 else
                 {
-                    gltClassName = "NonLinearModalityGLTrafo";
+                    gltClassName = "NonLinearVOIGLTrafo";
                 }
                 IDataObject voiLUT = PresentationStateUtilities.CreateDataObject(gltClassName, dataObjectFactory);
                 DICOMCodec codec = new DICOMCodec(voiLUT);
