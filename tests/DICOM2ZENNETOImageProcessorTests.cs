@@ -136,6 +136,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		}
 
 		[Fact]
+		public void AMultiFrameImageWithoutNumberOfFramesHasAFrameForEachOfItsSingleFrameImages()
+		{
+			DataObject patient = Patient(Image("1.2.3.4"));
+			DataObject series = (DataObject)((DataObject)patient.Children[0]).Children[0];
+			((DataObject)series.Children[1]).RemoveTag(0x00280008u);
+			List<Pulled> pulled = Pull(Processor(patient), 20);
+
+			Assert.Equal(new[] { "1.2.3.5.1", "1.2.3.5.2" }, pulled.Skip(4).Take(2).Select(p => DAIUtil.GetStringValue(p.Object, SopInstanceUid)));
+			Assert.Equal(new[] { new byte[] { 1, 2 }, new byte[] { 3, 4 } }, pulled.Skip(4).Take(2).Select(p => ((DataObject)p.Object).GetValues<byte>(0x7FE00010u)));
+		}
+
+		[Fact]
 		public void StopPullFromSourceGivesTheObjectsMadeSoFarThenEnds()
 		{
 			DICOM2ZENNETOImageProcessor processor = Processor(Patient(Image("1.2.3.4")));

@@ -69,7 +69,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 		/// The single-frame images a multi-frame image was made of, one for each item of its Referenced SF Image
 		/// Sequence: the image's attributes without those of the frames (number of frames, pixel data) and with the
 		/// item's (SOP Class and Instance UID, frame number), of the SOP class's object type, with the pixel data of
-		/// the frame the item names (from 1). Null when the image holds no such item.
+		/// the frame the item names (from 1); without a Number of Frames the image has a frame for each item. Null
+		/// when the image holds no such item.
 		/// </summary>
 		public static IList GenerateSFImages(IDataObject multiFrameImage)
 		{
@@ -77,7 +78,8 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.DataAccess
 			if (headers == null || headers.Length == 0)
 				return null;
 			byte[] pixels = multiFrameImage.HasAttribute(PixelDataTag) ? ((DataObject)multiFrameImage).GetValues<byte>(PixelDataTag) : null;
-			int frameLength = pixels == null ? 0 : pixels.Length / GetNrOfFrames(multiFrameImage, false);
+			int nrOfFrames = GetNrOfFrames(multiFrameImage, false);
+			int frameLength = pixels == null ? 0 : pixels.Length / (nrOfFrames > 0 ? nrOfFrames : headers.Length);
 			IList images = new ArrayList();
 			foreach (IDataObject header in headers)
 			{
