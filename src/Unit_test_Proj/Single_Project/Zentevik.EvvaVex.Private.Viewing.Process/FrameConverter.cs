@@ -184,6 +184,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 int num2 = this.GetDistance(selectedFrameNumbers);
                 if (num2 > 1)
                 {
+                    if (double1 == null)
+                        this.NotPresent("DICOM_FRAME_TIME missing");
                     double[] dbLValues = new double[1] { num2 * double1.Value };
                     (mfImage as IDataObjectWriteAccess).SetDouble(1577059U, 13, 5, dbLValues);
                 }
