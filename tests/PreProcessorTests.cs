@@ -80,6 +80,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 		}
 
 		[Fact]
+		public void SelectedFramesComeWithoutAPresentationStateWhenTheSelectionHasNone()
+		{
+			StoredObject multiFrame = Image(series, "M", 2);
+			multiFrame.Load();
+			var frames = new List<IDataObject> { (IDataObject)multiFrame.Children[0], (IDataObject)multiFrame.Children[1] };
+			PreProcessor preProcessor = new PreProcessor(repository, "repository");
+
+			Assert.True(preProcessor.Init(new List<IDataObject>(frames), null, new List<IDataObject>(), Settings(), null));
+			var pulled = Pull(preProcessor);
+
+			Assert.Equal(frames, pulled.ConvertAll(item => item.element));
+			Assert.Equal(new IDataObject[] { null, null }, pulled.ConvertAll(item => item.presentationState));
+		}
+
+		[Fact]
 		public void AnExternalProcessorThatCannotBeMadeFailsTheInit()
 		{
 			PreProcessor preProcessor = new PreProcessor(repository, "repository");

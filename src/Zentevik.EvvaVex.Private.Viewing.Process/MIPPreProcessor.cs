@@ -392,7 +392,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 Log.LogDebug(LogEvent.zennetoProcessor, "GetReferingPS: NO PS for Image UID :" + imageSopInstanceUid + "Series UID:" +
                              imageSeriesUid);
                 //For frames without a referring PS, fall back to the first PS in the list
-                if (currentImageElement != null && currentImageElement.IsKindOfType("Frame"))
+                if (currentImageElement != null && currentImageElement.IsKindOfType("Frame") && PresentationStateList.Count != 0)
                 {
                     referingPS = (IDataObject)PresentationStateList[0];
                 }
