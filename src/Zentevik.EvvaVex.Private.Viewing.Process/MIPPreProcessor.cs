@@ -326,7 +326,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 GeneratePSReferenceMap();
             }
 
-            if (psListReferringToImage == null && imageSopInstanceUid != null || !resendCurrentImage)
+            if ((psListReferringToImage == null || !resendCurrentImage) && imageSopInstanceUid != null)
             {
                 IList<IDataObject> psList = null;
                 if (psReferenceMap.TryGetValue(imageSopInstanceUid, out psList))
