@@ -245,6 +245,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 if (sortedList != null)
                 {
                     finalSortedList.AddRange(sortedList.GetSortedList());
+                    hmap[label] = null;
                 }
             }
 
