@@ -84,6 +84,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     Log.LogInfo(LogEvent.zennetoProcessor, excp.Message, excp);
                 }
                 preProcessor = null;
+                identifiedPSList = presentationStates;
 
             }
 
