@@ -267,9 +267,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             {
                 //Create region to be captured from the screen
                 Rectangle grabRegion = new Rectangle(0, 0, viewer.Width, viewer.Height);
-                RegionGrabber regionGrabber = new RegionGrabber(viewer);
-                pixmap = regionGrabber.Grab(ImageType.TrueColor, 24, grabRegion, viewer.CreateGraphics().DpiX, viewer.CreateGraphics().DpiY, Color.Black);
-                regionGrabber.Dispose();
+                using (Graphics graphics = viewer.CreateGraphics())
+                using (RegionGrabber regionGrabber = new RegionGrabber(viewer))
+                    pixmap = regionGrabber.Grab(ImageType.TrueColor, 24, grabRegion, graphics.DpiX, graphics.DpiY, Color.Black);
             }
 
             return pixmap;

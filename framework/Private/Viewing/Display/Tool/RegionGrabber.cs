@@ -30,13 +30,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.Display.Tool
 			if (imageType != ImageType.TrueColor || bitsPerPixel != 24)
 				throw new NotSupportedException("only true colour of 24 bits a pixel is grabbed");
 			Bitmap grabbed = new Bitmap(region.Width, region.Height, PixelFormat.Format24bppRgb);
-			grabbed.SetResolution(dpiX, dpiY);
-			using (Bitmap whole = new Bitmap(control.Width, control.Height, PixelFormat.Format32bppArgb))
-			using (Graphics graphics = Graphics.FromImage(grabbed))
+			try
 			{
-				control.DrawToBitmap(whole, new Rectangle(Point.Empty, control.Size));
-				graphics.Clear(background);
-				graphics.DrawImage(whole, new Rectangle(Point.Empty, region.Size), region, GraphicsUnit.Pixel);
+				grabbed.SetResolution(dpiX, dpiY);
+				using (Bitmap whole = new Bitmap(control.Width, control.Height, PixelFormat.Format32bppArgb))
+				using (Graphics graphics = Graphics.FromImage(grabbed))
+				{
+					control.DrawToBitmap(whole, new Rectangle(Point.Empty, control.Size));
+					graphics.Clear(background);
+					graphics.DrawImage(whole, new Rectangle(Point.Empty, region.Size), region, GraphicsUnit.Pixel);
+				}
+			}
+			catch
+			{
+				grabbed.Dispose();
+				throw;
 			}
 			return new PixMap(grabbed);
 		}
