@@ -28,11 +28,12 @@ namespace Zentevik.EvvaVex.Private.Base.Utilities.Brokering
 		/// </summary>
 		public static object CreateInstance(string className)
 		{
-			Type type = Type.GetType(className)
-				?? AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(className)).FirstOrDefault(found => found != null);
+			Func<string, Type> find = name => Type.GetType(name)
+				?? AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(name)).FirstOrDefault(found => found != null);
+			Type type = find(className);
 			string configuredClassName = type == null ? Broker.GetClassName(className, "DEFAULT") : null;
 			if (configuredClassName != null)
-				type = Type.GetType(configuredClassName);
+				type = find(configuredClassName);
 			if (type == null)
 				throw new FailException("no class is named " + className);
 			return Activator.CreateInstance(type);
