@@ -336,6 +336,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             else if (mfImage.HasAttribute(1577059U))
             {
                 IDouble attributeValue = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577059U);
+                if (attributeValue == null)
+                    this.NotPresent("DICOM_FRAME_TIME missing");
                 num += attributeValue.Value * (double)index1;
             }
             else
