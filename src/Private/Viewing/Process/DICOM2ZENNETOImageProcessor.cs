@@ -780,7 +780,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			
 			if (isDefaultPS)
 			{
-				presentationState = PresentationStateUtilities.CreateEmptyPresentationState(pulledDataObject, psSeries.PSParent, psSeries.OrigSeriesUID, (IDataDictionary)null, (IDataObjectFactory)null);
+				presentationState = PresentationStateUtilities.CreateEmptyPresentationState(pulledDataObject, psSeries.PSParent, psSeries.OrigSeriesUID, null, null);
 			}
 			return presentationState;
 		}

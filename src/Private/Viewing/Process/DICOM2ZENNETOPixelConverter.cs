@@ -138,7 +138,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             byte[] alignedBulkPixelData = aBulkDataFilter.GetBulk(true, true, clearHighBits);
 
             IDataObjectWriteAccess aWriteAccess = (IDataObjectWriteAccess)imageDataObject;
-            DataItemsFactoryUtil.SetIBulkData(aWriteAccess, PixelDataTag, alignedBulkPixelData, (Broker)null);
+            DataItemsFactoryUtil.SetIBulkData(aWriteAccess, PixelDataTag, alignedBulkPixelData, null);
             // Make sure that later codecs treat the pixels in the ZENNETO way
             DataItemsFactoryUtil.SetIUInt16(aWriteAccess, DicomTags.BitsAllocated, (ushort)aBulkDataFilter.BitsAllocated);
             DataItemsFactoryUtil.SetIUInt16(aWriteAccess, DicomTags.BitsStored, (ushort)aBulkDataFilter.BitsStored);
@@ -261,9 +261,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             // then replace the old pixels in overlay dataObject by the new pixel data
             // and switch to normal overlay data representation in the overlay dataObject
             IDataObjectWriteAccess aWriteAccess = (IDataObjectWriteAccess)overlay;
-            DataItemsFactoryUtil.SetIBulkData(aWriteAccess, OverlayTags.Data, overlayPixels, (Broker)null);
-            DataItemsFactoryUtil.SetIUInt16(aWriteAccess, OverlayTags.BitsAllocated, (ushort)1);
-            DataItemsFactoryUtil.SetIUInt16(aWriteAccess, OverlayTags.BitPosition, (ushort)0);
+            DataItemsFactoryUtil.SetIBulkData(aWriteAccess, OverlayTags.Data, overlayPixels, null);
+            DataItemsFactoryUtil.SetIUInt16(aWriteAccess, OverlayTags.BitsAllocated, 1);
+            DataItemsFactoryUtil.SetIUInt16(aWriteAccess, OverlayTags.BitPosition, 0);
             DataItemsFactoryUtil.SetIUInt16(aWriteAccess, OverlayTags.Rows, (ushort)overlayRows);
             DataItemsFactoryUtil.SetIUInt16(aWriteAccess, OverlayTags.Columns, (ushort)overlayCols);
 

@@ -22,8 +22,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         private static string MFIMAGEMODULE = "MFImage";
         public FrameConverter()
         {
-            this.oldUID2newUIDMapping = (IDictionary)new Hashtable();
-            this.sopUID2FrameNumberMapping = (IDictionary)new Hashtable();
+            this.oldUID2newUIDMapping = new Hashtable();
+            this.sopUID2FrameNumberMapping = new Hashtable();
         }
 
         private void RecalculatePositionAngles(
@@ -41,12 +41,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 if (num1 == 1 && numberOfFrames != 1)
                 {
                     if (selectedFrames.Length == 1)
-                        num2 = doubleArrayValue[0] * (double)(selectedFrames[0] - 1);
+                        num2 = doubleArrayValue[0] * (selectedFrames[0] - 1);
                     else
                     {
                         double[] numArray = new double[numberOfFrames];
                         for (int index = 0; index < numberOfFrames; ++index)
-                            numArray[index] = doubleArrayValue[0] * (double)index;
+                            numArray[index] = doubleArrayValue[0] * index;
                         this.SetDouble(mfImage, incrementVectorTag, numArray);
                     }
                 }
@@ -58,7 +58,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 }
                 IDouble attributeValue = (IDouble)DAIUtil.GetAttributeValue(mfImage, angleTag);
                 double num3 = attributeValue == null ? num2 : attributeValue.Value + num2;
-                ((IDataObjectWriteAccess)mfImage).SetDouble(angleTag, (short)13, (byte)5, new double[1]
+                ((IDataObjectWriteAccess)mfImage).SetDouble(angleTag, 13, 5, new double[1]
                 {
           num3
                 });
@@ -70,7 +70,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (!mfImage.HasAttribute(tag))
                 return;
             IDoubleArray attributeValue = (IDoubleArray)DAIUtil.GetAttributeValue(mfImage, tag);
-            int num1 = attributeValue == null ? 0 : ((IDataAttributeValue)attributeValue).NrOfElements;
+            int num1 = attributeValue == null ? 0 : attributeValue.NrOfElements;
             int numberOfFrames = this.GetNumberOfFrames(mfImage);
             this.CheckForEntries(numberOfFrames, num1);
             double[] dbLValues = new double[selectedFrameNumbers.Length];
@@ -87,7 +87,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (mfImage.HasAttribute(tag))
             {
                 IDoubleArray attributeValue = (IDoubleArray)DAIUtil.GetAttributeValue(mfImage, tag);
-                int num1 = attributeValue == null ? 0 : ((IDataAttributeValue)attributeValue).NrOfElements;
+                int num1 = attributeValue == null ? 0 : attributeValue.NrOfElements;
                 int numberOfFrames = this.GetNumberOfFrames(mfImage);
                 this.CheckForEntries(numberOfFrames, num1);
                 int num2 = 0;
@@ -106,7 +106,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (mfImage.HasAttribute(1577061U))
             {
                 IDoubleArray attributeValue = (IDoubleArray)DAIUtil.GetAttributeValue(mfImage, 1577061U);
-                int originalNumberOfFrames = attributeValue == null ? 0 : ((IDataAttributeValue)attributeValue).NrOfElements;
+                int originalNumberOfFrames = attributeValue == null ? 0 : attributeValue.NrOfElements;
                 this.CheckForEntries(this.GetNumberOfFrames(mfImage), originalNumberOfFrames);
                 frameTimeVector = new double[selectedFrameNumbers.Length];
                 int index1 = 0;
@@ -131,14 +131,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 frameTimeVector = new double[selectedFrameNumbers.Length];
                 frameTimeVector[0] = 0.0;
                 for (int index = 1; index < selectedFrameNumbers.Length; ++index)
-                    frameTimeVector[index] = frameTime * (double)(selectedFrameNumbers[index] - selectedFrameNumbers[index - 1]);
+                    frameTimeVector[index] = frameTime * (selectedFrameNumbers[index] - selectedFrameNumbers[index - 1]);
             }
             this.SetDouble(mfImage, 1577061U, frameTimeVector);
         }
 
         private void ConvertCine(IDataObject mfImage, int[] selectedFrameNumbers)
         {
-            IDouble double1 = (IDouble)null;
+            IDouble double1 = null;
             ((IDataObjectWriteAccess)mfImage).RemoveTag(1572978U);
             this.EnsureFramesInOrder(selectedFrameNumbers);
             if (mfImage.HasAttribute(1577062U))
@@ -146,7 +146,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 double firstFrameDelay = this.GetFirstFrameDelay(mfImage, selectedFrameNumbers);
                 IDouble double2 = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577062U);
                 double num = double2 == null ? firstFrameDelay : double2.Value + firstFrameDelay;
-                ((IDataObjectWriteAccess)mfImage).SetDouble(1577062U, (short)13, (byte)5, new double[1]
+                ((IDataObjectWriteAccess)mfImage).SetDouble(1577062U, 13, 5, new double[1]
                 {
           num
                 });
@@ -156,18 +156,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 double firstFrameDelay = this.GetFirstFrameDelay(mfImage, selectedFrameNumbers);
                 IDouble double2 = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577063U);
                 double num = double2 == null ? firstFrameDelay : double2.Value + firstFrameDelay;
-                ((IDataObjectWriteAccess)mfImage).SetDouble(1577063U, (short)13, (byte)5, new double[1]
+                ((IDataObjectWriteAccess)mfImage).SetDouble(1577063U, 13, 5, new double[1]
                 {
           num
                 });
             }
-            uint[] numArray = (uint[])null;
+            uint[] numArray = null;
             if (mfImage.HasAttribute(2621449U))
             {
                 IUInt32Array attributeValue = (IUInt32Array)DAIUtil.GetAttributeValue(mfImage, 2621449U);
                 if (attributeValue != null)
                 {
-                    int nrOfElements = ((IDataAttributeValue)attributeValue).NrOfElements;
+                    int nrOfElements = attributeValue.NrOfElements;
                     numArray = new uint[nrOfElements];
                     numArray = attributeValue.GetElementsRange(0, nrOfElements - 1);
                 }
@@ -264,13 +264,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             this.RemoveAttribute(mfImage, 1605969U);
             this.RemoveAttribute(mfImage, 1605968U);
             if (mfImage.HasAttribute(1577298U))
-                ((IDataObjectAttributeModify)mfImage).SetAttributeNoValue(1577298U, (short)5, (byte)9);
+                ((IDataObjectAttributeModify)mfImage).SetAttributeNoValue(1577298U, 5, 9);
             this.RemoveAttribute(mfImage, 1577270U);
             this.RemoveAttribute(mfImage, 1577271U);
             this.RemoveAttribute(mfImage, 1577269U);
             if (!mfImage.HasAttribute(1577268U))
                 return;
-            ((IDataObjectWriteAccess)mfImage).SetString(1577268U, (short)15, (byte)3, new string[1] { "STATIC" });
+            ((IDataObjectWriteAccess)mfImage).SetString(1577268U, 15, 3, new string[1] { "STATIC" });
         }
 
         public virtual void FrameSelectionConversion(
@@ -279,7 +279,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
           bool isFrameLevelSelection)
         {
             string stringValue = DAIUtil.GetStringValue(multiFrameParent, 524312U);
-            IList list = (ArrayList)this.sopUID2FrameNumberMapping[(object)stringValue];
+            IList list = (ArrayList)this.sopUID2FrameNumberMapping[stringValue];
             int[] numberList = this.CopyToIntArray(list);
             this.ConvertXRayCArmMotion(multiFrameParent, numberList);
             if (numberList.Length == 1 && isXRAYMFImageWith1Frame)
@@ -296,14 +296,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (multiFrameParent.HasAttribute(532753U) && isFrameLevelSelection)
             {
                 string s = DAIUtil.GetStringValue(multiFrameParent, 532753U) + ";FRAME_SELECTION";
-                ((IDataObjectWriteAccess)multiFrameParent).SetString(532753U, (short)15, (byte)19, new string[1]
+                ((IDataObjectWriteAccess)multiFrameParent).SetString(532753U, 15, 19, new string[1]
                 {
           s
                 });
             }
 
             if (!isFrameLevelSelection)
-                this.sopUID2FrameNumberMapping.Remove((object)stringValue);
+                this.sopUID2FrameNumberMapping.Remove(stringValue);
         }
         private int GetDistance(int[] frmList)
         {
@@ -338,7 +338,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 IDouble attributeValue = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577059U);
                 if (attributeValue == null)
                     this.NotPresent("DICOM_FRAME_TIME missing");
-                num += attributeValue.Value * (double)index1;
+                num += attributeValue.Value * index1;
             }
             else
                 this.NotPresent("missing mandatory time attributes");
@@ -353,7 +353,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         public virtual void RegisterUIDs(string oldUID, string newUID)
         {
-            this.oldUID2newUIDMapping[(object)oldUID] = (object)newUID;
+            this.oldUID2newUIDMapping[oldUID] = newUID;
         }
 
         private void RemoveAttribute(IDataObject dataObject, uint tag)
@@ -384,18 +384,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         public virtual void SetFrameNumbers(string uid, IList frameNumberList)
         {
-            this.sopUID2FrameNumberMapping[(object)uid] = (object)frameNumberList;
+            this.sopUID2FrameNumberMapping[uid] = frameNumberList;
         }
 
         private void SetDouble(IDataObject dataObject, uint tag, double[] doubleValue)
         {
-            ((IDataObjectWriteAccess)dataObject).SetDouble(tag, (short)14, (byte)5, doubleValue);
+            ((IDataObjectWriteAccess)dataObject).SetDouble(tag, 14, 5, doubleValue);
         }
 
         private void SetLong(IDataObject dataObject, uint tag, int intValue)
         {
             int[] int32Values = new int[1] { intValue };
-            ((IDataObjectWriteAccess)dataObject).SetInt32(tag, (short)5, (byte)9, int32Values);
+            ((IDataObjectWriteAccess)dataObject).SetInt32(tag, 5, 9, int32Values);
         }
 
         private bool IsSelectedFrame(int frameNumber, int[] selectedFrames)
@@ -475,8 +475,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         public virtual void ReplaceInstanceUIDs(IDataObject presentationState)
         {
-            IString oldValue = (IString)null;
-            IString newValue = (IString)null;
+            IString oldValue = null;
+            IString newValue = null;
             Broker broker = Broker.GetBroker("DEFAULT");
             var iterator = this.oldUID2newUIDMapping.Keys.GetEnumerator();
             
@@ -485,15 +485,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 string key = (string)iterator.Current;
                 oldValue = DataItemsFactoryUtil.CreateIString(key, broker);
                 oldValue.Value = key;
-                newValue = DataItemsFactoryUtil.CreateIString(this.oldUID2newUIDMapping[(object)key] as string, broker);
+                newValue = DataItemsFactoryUtil.CreateIString(this.oldUID2newUIDMapping[key] as string, broker);
                 try
                 {
-                    DICOMCodecUtils.ReplaceAll(presentationState, 528725U, (IDataAttributeValue)oldValue, (IDataAttributeValue)newValue);
+                    DICOMCodecUtils.ReplaceAll(presentationState, 528725U, oldValue, newValue);
                 }
                 catch (IOException ex)
                 {
-                    string message = "Error converting image references " + (object)ex;
-                    Log.LogNonRecoverableError(LogEvent.frameConverter, message, (Exception)ex);
+                    string message = "Error converting image references " + ex;
+                    Log.LogNonRecoverableError(LogEvent.frameConverter, message, ex);
                     throw;
                 }
             }
@@ -510,7 +510,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 if (attributeValue != null)
                 {
                     IDataObjectArray sequence = this.UpdateSequence(attributeValue);
-                    int nrOfElements = ((IDataAttributeValue)sequence).NrOfElements;
+                    int nrOfElements = sequence.NrOfElements;
                     if (nrOfElements == 0)
                     {
                         this.RemoveAttribute(presentationState, FrameConverter.presentationStateTags[index]);
@@ -518,7 +518,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     else
                     {
                         IDataObject[] elementsRange = sequence.GetElementsRange(0, nrOfElements - 1);
-                        ((IDataObjectWriteAccess)presentationState).SetDataObject(FrameConverter.presentationStateTags[index], (short)20, (byte)17, elementsRange);
+                        ((IDataObjectWriteAccess)presentationState).SetDataObject(FrameConverter.presentationStateTags[index], 20, 17, elementsRange);
                     }
                 }
             }
@@ -527,7 +527,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private IDataObjectArray UpdateSequence(IDataObjectArray sequence)
         {
-            int nrOfElements = ((IDataAttributeValue)sequence).NrOfElements;
+            int nrOfElements = sequence.NrOfElements;
             for (int index = 0; index < nrOfElements; ++index)
             {
                 IDataObject dataObject = sequence[index];
@@ -551,11 +551,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (attributeValue != null)
             {
                 IDataObjectArray referencedImages = this.UpdateReferences(attributeValue);
-                int nrOfElements = ((IDataAttributeValue)referencedImages).NrOfElements;
+                int nrOfElements = referencedImages.NrOfElements;
                 if (nrOfElements != 0)
                 {
                     IDataObject[] elementsRange = referencedImages.GetElementsRange(0, nrOfElements - 1);
-                    ((IDataObjectWriteAccess)currentSequence).SetDataObject(tag, (short)20, (byte)17, elementsRange);
+                    ((IDataObjectWriteAccess)currentSequence).SetDataObject(tag, 20, 17, elementsRange);
                 }
                 else
                     flag = true;
@@ -566,26 +566,26 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         private IDataObjectArray UpdateReferences(IDataObjectArray referencedImages)
         {
             int[] numArray = null;
-            IList list = (IList)new ArrayList();
-            int nrOfElements = ((IDataAttributeValue)referencedImages).NrOfElements;
+            IList list = new ArrayList();
+            int nrOfElements = referencedImages.NrOfElements;
             for (int index1 = 0; index1 < nrOfElements; ++index1)
             {
                 IDataObject referencedImage = referencedImages[index1];
                 string stringValue = DAIUtil.GetStringValue(referencedImage, 528725U);
-                if (this.sopUID2FrameNumberMapping.Contains((object)stringValue))
+                if (this.sopUID2FrameNumberMapping.Contains(stringValue))
                 {
                     if (referencedImage.HasAttribute(268505090U))
                         this.RemoveAttribute(referencedImage, 268505090U);
                     numArray = DAIUtil.GetInt32ArrayValue(referencedImage, 528736U);
                     if (numArray != null)
                     {
-                        IList numberList = (IList)this.sopUID2FrameNumberMapping[(object)stringValue];
+                        IList numberList = (IList)this.sopUID2FrameNumberMapping[stringValue];
                         int[] selectedFrames = this.CopyToIntArray(numberList);
                         for (int index2 = 0; index2 < numArray.Length; ++index2)
                         {
                             int newFrameNumber = this.GetNewFrameNumber(selectedFrames, numArray[index2]);
                             if (newFrameNumber > 0)
-                                list.Add((object)newFrameNumber);
+                                list.Add(newFrameNumber);
                         }
                         if (list.Count == 0)
                         {
@@ -600,7 +600,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         else
                         {
                             int[] array = this.CopyToIntArray(list);
-                            ((IDataObjectWriteAccess)referencedImage).SetInt32(528736U, (short)6, (byte)9, array);
+                            ((IDataObjectWriteAccess)referencedImage).SetInt32(528736U, 6, 9, array);
                         }
                         list.Clear();
                     }
@@ -612,14 +612,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         private void UpdateDisplayedArea(IDataObject presentationState)
         {
             IDataObjectArray attributeValue = (IDataObjectArray)DAIUtil.GetAttributeValue(presentationState, 7340122U);
-            if (attributeValue == null || ((IDataAttributeValue)attributeValue).NrOfElements == 0)
+            if (attributeValue == null || attributeValue.NrOfElements == 0)
                 this.NotPresent("DISPLAYED_AREA_SELECTION_SEQUENCE is missing");
-            int nrOfElements = ((IDataAttributeValue)attributeValue).NrOfElements;
+            int nrOfElements = attributeValue.NrOfElements;
             IDataObject dataObject = attributeValue[0];
             IDataObjectArray attributeValue1 = (IDataObjectArray)DAIUtil.GetAttributeValue(dataObject, 528704U);
             int num = 0;
             if (attributeValue1 != null)
-                num = ((IDataAttributeValue)attributeValue1).NrOfElements;
+                num = attributeValue1.NrOfElements;
             if (num != 0)
             {
                 IDataObject element = attributeValue1[0];
@@ -628,11 +628,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     if (element.HasAttribute(528736U))
                         this.RemoveAttribute(element, 528736U);
                     IDataObject[] dataObjectValues = new IDataObject[1] { element };
-                    ((IDataObjectWriteAccess)dataObject).SetDataObject(528704U, (short)20, (byte)17, dataObjectValues);
+                    ((IDataObjectWriteAccess)dataObject).SetDataObject(528704U, 20, 17, dataObjectValues);
                 }
             }
             IDataObject[] dataObjectValues1 = new IDataObject[1] { dataObject };
-            ((IDataObjectWriteAccess)presentationState).SetDataObject(7340122U, (short)20, (byte)17, dataObjectValues1);
+            ((IDataObjectWriteAccess)presentationState).SetDataObject(7340122U, 20, 17, dataObjectValues1);
         }
 
         public virtual bool HasSSFReference(IDataObject presentationState)
@@ -661,7 +661,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             }
             string stringValue1 = ((IString)DAIUtil.GetAttributeValue(allImageReferences[0], 528725U)).Value;
             int[] frameReferences = PresentationStateUtilities.GetFrameReferences(presentationState, stringValue1);
-            if (!this.CompareFrameReferences(frameReferences, this.CopyToIntArray((IList)this.sopUID2FrameNumberMapping[(object)stringValue1])))
+            if (!this.CompareFrameReferences(frameReferences, this.CopyToIntArray((IList)this.sopUID2FrameNumberMapping[stringValue1])))
                 flag = false;
             return flag;
         }

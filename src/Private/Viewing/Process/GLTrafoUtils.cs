@@ -154,7 +154,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
                     SampledFunction rLutFunc = lutModel.LutFunction;
                     int maxVal = (1 << imageBitsStored);
-                    PointF scale = new PointF((float)(1 / (float)(maxVal - 1)), (float)(lutMaxDN + 1));
+                    PointF scale = new PointF((float)(1 / (float)(maxVal - 1)), lutMaxDN + 1);
 
                     Array lut;
                     if (lutMaxDN <= 256)

@@ -201,7 +201,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 ushort shutterpresent = DAIUtil.GetUInt16Value(shutterObjs[i], DISPLAY_SHUTTER_SHUTTER_VALUE);
                 if (shutterpresent == 0)
                 {
-                    DataItemsFactoryUtil.SetIUInt16((IDataObjectWriteAccess)shutterObjs[i], DISPLAY_SHUTTER_SHUTTER_VALUE, (ushort)0);
+                    DataItemsFactoryUtil.SetIUInt16((IDataObjectWriteAccess)shutterObjs[i], DISPLAY_SHUTTER_SHUTTER_VALUE, 0);
                 }
             }
         }
@@ -437,13 +437,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     ImageReference[] refs = pc.GetAllImageReferences();
                     if (Utils.IsNullOrEmpty(refs) == false)
                     {
-                        string studySopUID = ((DICOMCodec) zennetoCodec).SOPInstanceUID;
+                        string studySopUID = zennetoCodec.SOPInstanceUID;
                         ImageReference firstSopRef = refs[0];
                         if (firstSopRef.SOPInstanceUID == studySopUID)
                         {
                             if (firstSopRef.Frames != null)
                             {
-                                int numberOfFrames = ((DICOMCodec)zennetoCodec).NumberOfFrames;
+                                int numberOfFrames = zennetoCodec.NumberOfFrames;
                                 if (firstSopRef.Frames.Length < numberOfFrames)
                                 {
                                     refSeq = new ImageReferences();
@@ -530,7 +530,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 return;
             }
             ImageReference imageReference = null;
-            SeriesReferences refSeq = ((DICOMCodec)zennetoCodec).SeriesReferences;
+            SeriesReferences refSeq = zennetoCodec.SeriesReferences;
             if (refSeq == null)
             {
                 throw new FailException("Presentationstate has no REFERENCED_SERIES_SEQUENCE.");
@@ -608,10 +608,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             }
             if(resultOverlays.Count == 0)
             {
-                ((DICOMCodec) zennetoCodec).RemoveTag(OVERLAY_SEQUENCE);
+                zennetoCodec.RemoveTag(OVERLAY_SEQUENCE);
                 return;
             }
-            ((DICOMCodec) zennetoCodec).SetObjectArray(OVERLAY_SEQUENCE, resultOverlays.ToArray());
+            zennetoCodec.SetObjectArray(OVERLAY_SEQUENCE, resultOverlays.ToArray());
         }
 
         private IDataObject CreateDataObject(IDataObject originalDataObject)
@@ -1254,7 +1254,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             ZENNETOCodec gfxObjectCodec = new ZENNETOCodec();
             gfxObjectCodec.CopyFrom(polylineObject);
 
-            gfxObjectCodec.SetUInt16(NUMBER_OF_GRAPHIC_POINTS, (ushort)3);
+            gfxObjectCodec.SetUInt16(NUMBER_OF_GRAPHIC_POINTS, 3);
             gfxObjectCodec.SetSingleArray(GRAPHIC_DATA, newCoords);
             gfxObjectCodec.SetString(ZENNETO_FIRSTPOINTANNOTATIONUSAGE, "NONE");
             gfxObjectCodec.SetString(ZENNETO_LASTPOINTANNOTATIONUSAGE, "NONE");
@@ -1393,8 +1393,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                             hasArrowhead = true;
                         }
 
-                        if (String.CompareOrdinal(((object)gfxObject.BeginPointStyle).ToString(), "ARROW") == 0 &&
-                            String.CompareOrdinal(((object)gfxObject.EndPointStyle).ToString(), "ARROW") == 0)
+                        if (String.CompareOrdinal(gfxObject.BeginPointStyle.ToString(), "ARROW") == 0 &&
+                            String.CompareOrdinal(gfxObject.EndPointStyle.ToString(), "ARROW") == 0)
                         {
                             break;
                         }

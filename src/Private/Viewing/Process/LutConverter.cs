@@ -105,7 +105,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			if (pc.Ok || dc.Ok) {
 				if (zennetoTrafos != null && zennetoTrafos.Length > 0) {
 					if (ekgFlag) {
-						trafos.Add((GLTrafo)zennetoTrafos[0]);
+						trafos.Add(zennetoTrafos[0]);
 						SetPrivateRealWorldValueMappingSequence(dc, zennetoTrafos[0]);
 					}
 					else {
@@ -127,7 +127,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 			if (pc.Ok || dc.Ok) {
 				if (zennetoVOITrafos != null && zennetoVOITrafos.Length > 0) {
-					trafos.Add((GLTrafo)zennetoVOITrafos[0]);
+					trafos.Add(zennetoVOITrafos[0]);
 				}
 			}
 

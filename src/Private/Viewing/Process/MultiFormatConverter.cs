@@ -229,7 +229,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             int height = DAIUtil.GetUInt16Value(image, 0x00280010u);
             Size size = new Size(width, height);
             Size finalSize = Size.Empty;
-            double ratio = (double)size.Height / (double)size.Width;
+            double ratio = size.Height / (double)size.Width;
 
             // first case both hight and width are at least 512
             // keep the original size
@@ -281,7 +281,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             ScImageModel scModel = DataObjectModelFactory.CreateInstance<ScImageModel>(factory);
             ImageModelEncoder dorlelioEncoder = new ImageModelEncoder(scModel.DataObject, imageModel);
             dorlelioEncoder.ToDICOM(false);
-            ((IDisposable)pixmap).Dispose();
+            pixmap.Dispose();
             SecondaryCaptureConverter converter = new SecondaryCaptureConverter(scModel.DataObject);
             converter.ToDICOM99SecCaptureImage();
 

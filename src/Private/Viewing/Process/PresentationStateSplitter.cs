@@ -420,7 +420,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				// for the ones with partial frame references
 				for (int i = 0; i < psTagsWithSeriesReference.Length; ++i)
 				{
-					uint tag = (uint) psTagsWithSeriesReference[i];  
+					uint tag = psTagsWithSeriesReference[i];  
 					IList<TagObject> tagObjs = null;
 					tagToObjectsMap.TryGetValue(tag, out tagObjs);
 					if (tagObjs != null)
@@ -433,7 +433,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 								while (enumerator.MoveNext())
 								{
 									string su = enumerator.Current.Key;
-									int[] frames = (int[]) enumerator.Current.Value;
+									int[] frames = enumerator.Current.Value;
 									ImageReferenceSplitter refInfo = null;
 									enclosingInstance.sopInstanceToImageReferenceHash.TryGetValue(su, out refInfo);
 									IDataObject imgRefDataObj = PresentationStateUtilities.CreateImageReference(refInfo.sopClassUID, su, frames, null, dataObjectFactory);
@@ -496,7 +496,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 				for (int i = 0; i < presentationStateTags.Length; ++i)
 				{
-					uint tag = (uint) presentationStateTags[i];
+					uint tag = presentationStateTags[i];
 					IList<int> indices = null;
 					enclosingInstance.globalLocationTable.TryGetValue(tag, out indices);
 					if (indices != null)
@@ -967,7 +967,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 								int[] imageRefFrames = DAIUtil.GetInt32ArrayValue(imageRef, psReferenceFrameNumber);
 
 								// Get The Split State of the Referenced Image
-								ImageReferenceSplitter imageRefInfo = (ImageReferenceSplitter) sopInstanceToImageReferenceHash[imageUIDObj.Value];
+								ImageReferenceSplitter imageRefInfo = sopInstanceToImageReferenceHash[imageUIDObj.Value];
 
 								// When the Global Reference is Not Frame Level
 								if (imageRefFrames == null)
@@ -1327,7 +1327,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		{
 			IDataDictionary dict = PmsDictionary.ZENNETODictionary;
 			IDataObjectTypeDefinition psDef = dict.GetObjectTypeDefinition("PresentationState");
-			DataObjectUtil.CopyAttributes(duplicatePresentationState, newPS, psDef, dict, true, false, 0x03, (Broker)null);
+			DataObjectUtil.CopyAttributes(duplicatePresentationState, newPS, psDef, dict, true, false, 0x03, null);
 			return newPS;
 		}
 

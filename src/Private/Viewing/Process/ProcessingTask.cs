@@ -179,7 +179,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					if (psSeriesObject == null) {
 						throw new FailException("psObject parent == null");
 					}
-					DAIUtil.SetDataROIDValue((IDataObject)psObject, PrivateDicomConstant.PARENT_SERIES_ROOT, ((IPersistentDataObject)psSeriesObject).ROID);
+					DAIUtil.SetDataROIDValue(psObject, PrivateDicomConstant.PARENT_SERIES_ROOT, ((IPersistentDataObject)psSeriesObject).ROID);
 				}
 			}
 		}
@@ -577,12 +577,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 				if (next != null) {	
 					String key = DAIUtil.GetStringValue(next,DicomConstant.SOPINSTANCEUID);
-					if (!((Hashtable)psSOPvsParentROID).ContainsKey(key)) {
+					if (!psSOPvsParentROID.ContainsKey(key)) {
 						// this psSOPvsParentROID is used in this class to keep track 
 						// of which series the presentation states belongs to.
 						String parentDataROID = DAIUtil.GetDataROIDValue(next, PrivateDicomConstant.PARENT_SERIES_ROOT);
 						DAIUpdateUtil.RemoveDataAttribute(next, PrivateDicomConstant.PARENT_SERIES_ROOT);
-						((Hashtable)psSOPvsParentROID).Add(key, parentDataROID);
+						psSOPvsParentROID.Add(key, parentDataROID);
 					}
 				}
 				return next;
@@ -797,9 +797,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			//by a preferred PS when there is a mismatch between the CT Image and the PS
 			if (ps != null) {
 				String key = DAIUtil.GetStringValue(ps,DicomConstant.SOPINSTANCEUID);
-				if (!((Hashtable)psSOPvsParentROID).ContainsKey(key)){
+				if (!psSOPvsParentROID.ContainsKey(key)){
 					String parentDataROID = DAIUtil.GetDataROIDValue(ps, PrivateDicomConstant.PARENT_SERIES_ROOT);
-					((Hashtable)psSOPvsParentROID).Add(key, parentDataROID);
+					psSOPvsParentROID.Add(key, parentDataROID);
 				}
         // Importing inconsistent PS from another software version causes a crash. 
         // The problem is that this ps has an explicit PARENT_SERIES_ROOT, which

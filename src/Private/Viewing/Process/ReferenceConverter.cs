@@ -133,7 +133,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (dataObject.IsKindOfType("SRDocument")
                 || dataObject.IsKindOfType("KOSDocument"))
             {
-                dataObject = DataItemsFactoryUtil.CopyDataObject(dataObject, (IDataDictionary)null, (string)null);
+                dataObject = DataItemsFactoryUtil.CopyDataObject(dataObject, null, null);
                 for (int idx = 0; idx < srDocumentTags.Length; idx++)
                 {
                     ConvertSRSequenceAttribute(srDocumentTags[idx], dataObject, null, null, null, false, validateReferenceSequence);
@@ -141,7 +141,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             }
             else if (dataObject.IsKindOfType("PresentationState"))
             {
-                dataObject = DataItemsFactoryUtil.CopyDataObject(dataObject, (IDataDictionary)null, (string)null);
+                dataObject = DataItemsFactoryUtil.CopyDataObject(dataObject, null, null);
                 for (int idx = 0; idx < presentationStateTags.Length; idx++)
                 {
                     ConvertPSSequenceAttribute(presentationStateTags[idx], dataObject, null, null, null, false, validateReferenceSequence);
@@ -161,8 +161,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         /// <param name="sfImage">To be converted SF Reference</param>
         public virtual void SetMappingForSFReference(IDataObject sfImage)
         {
-            string sfImageSOPInstanceUID = DAIUtil.GetStringValue(sfImage, (uint)0x80018u);
-            IDataAttributeValue atValue = DAIUtil.GetAttributeValue(sfImage, (uint)0x2001107Cu);
+            string sfImageSOPInstanceUID = DAIUtil.GetStringValue(sfImage, 0x80018u);
+            IDataAttributeValue atValue = DAIUtil.GetAttributeValue(sfImage, 0x2001107Cu);
             int sfFrameNum = (int)((IUInt32)atValue).Value;
             sfImage2FrameNumberMapping[sfImageSOPInstanceUID] = sfFrameNum;
         }
@@ -172,14 +172,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         /// <param name="sfImage">To be converted SF Reference</param>
         public virtual void SetMappingForSFFrameReference(IDataObject sfImage)
         {
-            string sfImageSOPInstanceUID = DAIUtil.GetStringValue(sfImage, (uint)0x80018u);
-            IDataObjectArray sfFrames = (IDataObjectArray)sfImage.GetAttributeValue((uint)0x1001100Eu);
-            int numOfSFFrames = ((IDataAttributeValue)sfFrames).NrOfElements;
+            string sfImageSOPInstanceUID = DAIUtil.GetStringValue(sfImage, 0x80018u);
+            IDataObjectArray sfFrames = (IDataObjectArray)sfImage.GetAttributeValue(0x1001100Eu);
+            int numOfSFFrames = sfFrames.NrOfElements;
             System.Collections.IDictionary sfframeHashByNum = new System.Collections.Hashtable();
             for (int idx = 1; idx <= numOfSFFrames; idx++)
             {
                 IDataObject sfFrameItem = sfFrames.get_Element(idx - 1);
-                IDataAttributeValue atValue = DAIUtil.GetAttributeValue(sfFrameItem, (uint)0x2001107Cu);
+                IDataAttributeValue atValue = DAIUtil.GetAttributeValue(sfFrameItem, 0x2001107Cu);
                 int frameNumber = (int)((IUInt32)atValue).Value;
                 sfframeHashByNum[idx] = frameNumber;
             }
@@ -396,9 +396,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 {
                     referenceHash = new System.Collections.Hashtable();
                 }
-                IDataAttributeValue atValue = DAIUtil.GetAttributeValue(sfImage, (uint)0x2001107Cu);
+                IDataAttributeValue atValue = DAIUtil.GetAttributeValue(sfImage, 0x2001107Cu);
                 int sfFrameNum = (int)((IUInt32)atValue).Value;
-                String sfSOPInstanceUID = DAIUtil.GetStringValue(sfImage, (uint)0x80018u);
+                String sfSOPInstanceUID = DAIUtil.GetStringValue(sfImage, 0x80018u);
                 referenceHash[sfFrameNum] = sfSOPInstanceUID;
                 mfImage2HashMapping[mfSOPInstanceUID] = referenceHash;
                 SetmfSOPInstance2mfSOPClassMapping(mfSOPInstanceUID, mfRefSOPClassUID);
@@ -409,7 +409,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         #region Private Methods
         private bool IsPrivatePSComposite(IDataObject dataObject)
         {
-            String sopClassUID = DAIUtil.GetStringValue(dataObject, (uint)0x80016u);
+            String sopClassUID = DAIUtil.GetStringValue(dataObject, 0x80016u);
             return (String.Compare(sopClassUID, "1.3.46.670589.2.2.1.1",
                                 true, System.Globalization.CultureInfo.InvariantCulture) == 0);
         }
@@ -421,12 +421,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             IDataObjectArray sqAttribute = (IDataObjectArray)DAIUtil.GetAttributeValue(dataObject, sqAttributeTag);
             if (sqAttribute != null)
             {
-                int numvalues = ((IDataAttributeValue)sqAttribute).NrOfElements;
+                int numvalues = sqAttribute.NrOfElements;
                 bool convertReferenceSequence = false;
                 for (int idx = 0; idx < numvalues; idx++)
                 {
                     IDataObject sqItem = sqAttribute.get_Element(idx);
-                    if (ConvertSRSequenceAttribute((uint)0x40A730, sqItem, transferSettings, sopTypeMapping,
+                    if (ConvertSRSequenceAttribute(0x40A730, sqItem, transferSettings, sopTypeMapping,
                                         sourceConnection, fromSF2MF, validateReferenceSequence))
                     {
                         referenceConverted = true;
@@ -434,12 +434,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
                     if (fromSF2MF)
                     {
-                        convertReferenceSequence = ConvertSFReferenceSequence2MF((uint)0x81199, sqItem,
+                        convertReferenceSequence = ConvertSFReferenceSequence2MF(0x81199, sqItem,
                                 transferSettings, sopTypeMapping, sourceConnection);
                     }
                     else
                     {
-                        convertReferenceSequence = ConvertMFReferenceSequence2SF((uint)0x81199, sqItem, validateReferenceSequence);
+                        convertReferenceSequence = ConvertMFReferenceSequence2SF(0x81199, sqItem, validateReferenceSequence);
                     }
 
                     if (convertReferenceSequence)
@@ -460,7 +460,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (sqAttribute != null)
             {
                 uint[] imageRefSequenceTags = GetImageRefSequenceTagsForPS(sqAttributeTag);
-                int numvalues = ((IDataAttributeValue)sqAttribute).NrOfElements;
+                int numvalues = sqAttribute.NrOfElements;
                 bool convertReferenceSequence = false;
                 for (int idx = 0; idx < numvalues; idx++)
                 {
@@ -490,13 +490,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         private uint[] GetImageRefSequenceTagsForPS(uint sqAttributeTag)
         {
             uint[] imageRefSequenceTags = null;
-            if (sqAttributeTag == (uint)0x2001106F)
+            if (sqAttributeTag == 0x2001106F)
             {
-                imageRefSequenceTags = new uint[2] { (uint)0x81140, (uint)0x20011073 };
+                imageRefSequenceTags = new uint[2] { 0x81140, 0x20011073 };
             }
             else
             {
-                imageRefSequenceTags = new uint[1] { (uint)0x81140 };
+                imageRefSequenceTags = new uint[1] { 0x81140 };
             }
             return imageRefSequenceTags;
         }
@@ -510,20 +510,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             {
                 System.Collections.IDictionary mfImage2SFImageRefSeqMapping = new System.Collections.Hashtable();
                 System.Collections.IList retainedReferenceVector = new System.Collections.ArrayList();
-                int numVal = ((IDataAttributeValue)referenceSeq).NrOfElements;
+                int numVal = referenceSeq.NrOfElements;
                 for (int idx = 0; idx < numVal; idx++)
                 {
                     IDataObject sfImageRef = referenceSeq.get_Element(idx);
-                    string sfSOPClassUID = DAIUtil.GetStringValue(sfImageRef, (uint)0x81150);// Not all DataObjects will have Ref SOp Class UID
+                    string sfSOPClassUID = DAIUtil.GetStringValue(sfImageRef, 0x81150);// Not all DataObjects will have Ref SOp Class UID
                     string dataObjectType = sopTypeMapping.SopClassUIDToDataObjectType(sfSOPClassUID);
                     string allowedToReference = transferSettings.GetStringValue(dataObjectType,
-                        sfSOPClassUID, (uint)0x3001108A);
+                        sfSOPClassUID, 0x3001108A);
                     if (allowedToReference == null)
                     {
                         retainedReferenceVector.Add(sfImageRef);
                         continue;
                     }
-                    string sfSopInsUID = DAIUtil.GetStringValue(sfImageRef, (uint)0x81155);
+                    string sfSopInsUID = DAIUtil.GetStringValue(sfImageRef, 0x81155);
                     if (sfSopInsUID == null)
                     {
                         string errorMsg = "Illegal dataObject " + dataObject.Type + " to be converted";
@@ -539,7 +539,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     else if (sfFrame2MFFrameMapping[sfSopInsUID] != null)
                     {
                         int[] frameNumArray = DAIUtil.GetInt32ArrayValue(sfImageRef,
-                            (uint)0x81160);
+                            0x81160);
                         System.Collections.IDictionary frameNumSFToMF =
                                     (System.Collections.IDictionary)sfFrame2MFFrameMapping[sfSopInsUID];
                         if (frameNumArray != null)
@@ -578,7 +578,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     IDataObjectArray imageRefSequence = PrepareMFReferenceSequence(mfImage2SFImageRefSeqMapping,
                                                             retainedReferenceVector, dataObject, referenceSequenceTag);
                     ((IDataObjectAttributeModify)dataObject).SetAttributeValue(referenceSequenceTag,
-                                20, 17, (IDataAttributeValue)imageRefSequence);
+                                20, 17, imageRefSequence);
                 }
                 else
                 {
@@ -595,7 +595,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         {
             bool validateFrameReference = true;
             System.Collections.IList imageRefAL = new System.Collections.ArrayList();
-            if (referenceSequenceTag == (uint)0x81199)//Encapsulated doc can't have frame reference
+            if (referenceSequenceTag == 0x81199)//Encapsulated doc can't have frame reference
             {
                 validateFrameReference = false;
             }
@@ -616,11 +616,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             for (int refIdx = 0; refIdx < numRefSeq; refIdx++)
             {
                 IDataObject imageRefSeqItem = refSeq[refIdx];
-                string sfSopInsUID = DAIUtil.GetStringValue(imageRefSeqItem, (uint)0x81155);
+                string sfSopInsUID = DAIUtil.GetStringValue(imageRefSeqItem, 0x81155);
                 bool retain = true;
                 for (int retainIdx = 0; retainIdx < retainedReferenceVector.Count; retainIdx++)
                 {
-                    string retainedRefSopInsUID = DAIUtil.GetStringValue((IDataObject)retainedReferenceVector[retainIdx], (uint)0x81155);
+                    string retainedRefSopInsUID = DAIUtil.GetStringValue((IDataObject)retainedReferenceVector[retainIdx], 0x81155);
                     if (string.Compare(sfSopInsUID, retainedRefSopInsUID,
                         true, System.Globalization.CultureInfo.InvariantCulture) == 0)
                     {
@@ -664,19 +664,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                                         }
                                         System.Array.Sort(array);
                                         ((IDataObjectWriteAccess)imageRefSeqItem).
-                                                        SetInt32((uint)0x81160, 6, 9, array);
+                                                        SetInt32(0x81160, 6, 9, array);
                                     }
                                     else
                                     {
                                         int frameNumber = (int)(sfImage2FrameNumberMapping[sfSopInsUID]);
                                         int[] array = { frameNumber };
                                         ((IDataObjectWriteAccess)imageRefSeqItem).
-                                                        SetInt32((uint)0x81160, 6, 9, array);
+                                                        SetInt32(0x81160, 6, 9, array);
                                     }
                                     String[] uidStr = { mfImage };
-                                    ((IDataObjectWriteAccess)imageRefSeqItem).SetString((uint)0x81155, 15, 21, uidStr);
+                                    ((IDataObjectWriteAccess)imageRefSeqItem).SetString(0x81155, 15, 21, uidStr);
                                     String[] classStr = { (string)mfSOPInstance2SOPClassMapping[mfImage] };
-                                    ((IDataObjectWriteAccess)imageRefSeqItem).SetString((uint)0x81150, 15, 21, classStr);
+                                    ((IDataObjectWriteAccess)imageRefSeqItem).SetString(0x81150, 15, 21, classStr);
                                     imageRefAL.Add(imageRefSeqItem);
                                     break;
                                 }
@@ -698,18 +698,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private static readonly Broker dicomContext = Broker.GetBroker("DICOM");
         private static readonly uint[] presentationStateTags = new uint[10]{
-                                                                            (uint)0x81115,
-                                                                            (uint)0x70005A,
-                                                                            (uint)0x700001,
-                                                                            (uint)0x283110,
-                                                                            (uint)0x20011069,
-                                                                            (uint)0x2001106B,
-                                                                            (uint)0x20011079,
-                                                                            (uint)0x2001106F,
-                                                                            (uint)0x20011068,
-                                                                            (uint)0x2001106A};
+                                                                            0x81115,
+                                                                            0x70005A,
+                                                                            0x700001,
+                                                                            0x283110,
+                                                                            0x20011069,
+                                                                            0x2001106B,
+                                                                            0x20011079,
+                                                                            0x2001106F,
+                                                                            0x20011068,
+                                                                            0x2001106A};
 
-        private static readonly uint[] srDocumentTags = new uint[1] { (uint)0x40A730 };
+        private static readonly uint[] srDocumentTags = new uint[1] { 0x40A730 };
 
 
         private static System.Collections.IDictionary sfImage2MFImageMapping = new System.Collections.Hashtable();
@@ -746,15 +746,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             for (int refIdx = 0; refIdx < numRef; refIdx++)
             {
                 IDataObject imageRefSeqItem = refSeq[refIdx];
-                string sopClassInSequenceItem = DAIUtil.GetStringValue(imageRefSeqItem, (uint)0x81150);
+                string sopClassInSequenceItem = DAIUtil.GetStringValue(imageRefSeqItem, 0x81150);
                 string sfSOPInstance = null;
                 if (!mfRefSOPClassUID.Equals(sopClassInSequenceItem))
                 {
-                    sfSOPInstance = DAIUtil.GetStringValue(imageRefSeqItem, (uint)0x81155u);
+                    sfSOPInstance = DAIUtil.GetStringValue(imageRefSeqItem, 0x81155u);
                     referenceHash[sfSOPInstance] = imageRefSeqItem;
                     continue;
                 }
-                string mfSOPInstance = DAIUtil.GetStringValue(imageRefSeqItem, (uint)0x81155u);
+                string mfSOPInstance = DAIUtil.GetStringValue(imageRefSeqItem, 0x81155u);
                 if (mfSOPInstance == null)
                 {
                     string errorMsg = "Illegal dataObject " + dataObject.Type;
@@ -775,12 +775,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         referenceHash[mfSOPInstance] = imageRefSeqItem;
                         continue;
                     }
-                    IInt32Array frameArrayValue = (IInt32Array)DAIUtil.GetAttributeValue(imageRefSeqItem, (uint)0x81160);
+                    IInt32Array frameArrayValue = (IInt32Array)DAIUtil.GetAttributeValue(imageRefSeqItem, 0x81160);
                     int numVal = 0;
                     System.Collections.IEnumerator iter = null;
                     if (frameArrayValue != null)
                     {
-                        numVal = ((IDataAttributeValue)frameArrayValue).NrOfElements;
+                        numVal = frameArrayValue.NrOfElements;
                         if (numVal == 0)
                         {
                             string failMessage = "Can not convert dataObject - " + dataObject.Type + " Suitable Frame Reference not found for SOP " + mfSOPInstance;
@@ -812,11 +812,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         }
                         IDataObjectWriteAccess sopInstanceHash = (IDataObjectWriteAccess)DataItemsFactoryUtil.CreateIDataObject(dicomContext);
                         String type = imageRefSeqItem.Type;
-                        ((IDataObject)sopInstanceHash).Init(type);
+                        sopInstanceHash.Init(type);
                         String[] cuidStr = { sfRefSOPClassUID };
-                        sopInstanceHash.SetString((uint)0x81150, 15, 21, cuidStr);
+                        sopInstanceHash.SetString(0x81150, 15, 21, cuidStr);
                         String[] uidStr = { refSFSopIns };
-                        sopInstanceHash.SetString((uint)0x81155, 15, 21, uidStr);
+                        sopInstanceHash.SetString(0x81155, 15, 21, uidStr);
                         referenceHash[refSFSopIns] = sopInstanceHash;
                     }
                 }

@@ -54,7 +54,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					IDataObject pObj = pObjs[0];
 
 					((IDataObjectWriteAccess)pObj).RemoveTag(0x2001103Fu);
-					((DICOMCodec)this.GetZENNETOCodec()).SetObjectArray(0x0070005Au, pObjs);
+					this.GetZENNETOCodec().SetObjectArray(0x0070005Au, pObjs);
 				}
 				this.MoveToDicom(0x0070005Au);
 			}
@@ -174,7 +174,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 							{
 								double[] value = pObj.GetDouble(0x00700101u);
 
-								((Zentevik.EvvaVex.Private.Viewing.Display.Codec.AbstractCodec)this.GetDICOMCodec()).Spacing = value;
+								this.GetDICOMCodec().Spacing = value;
 							}
 						}
 					}

@@ -593,7 +593,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             {
                 seriesObject = ((IHierarchicalDataObject)leaf).Parent;
             }
-            string seriesUID = DAIUtil.GetStringValue((IDataObject)seriesObject, SERIES_INSTANCE_UID_TAG);
+            string seriesUID = DAIUtil.GetStringValue(seriesObject, SERIES_INSTANCE_UID_TAG);
 
             IEnumerator psEnumerator = presentationStates.GetEnumerator();
             
@@ -1110,7 +1110,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
                 for (int taskIndex = 0; taskIndex < taskListForUpdate.Count; taskIndex++)
                 {
-                    ProcessingTask task = (ProcessingTask)taskListForUpdate[taskIndex];
+                    ProcessingTask task = taskListForUpdate[taskIndex];
                     string imagesParentROID = (leavesAreImages) ? task.ImagesParentROID : task.PrivateObjectsParentROID;
                     string leavesSopClass = task.LeavesSOPClassUID;
                     if (seriesROID.Equals(imagesParentROID) &&
