@@ -16,7 +16,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 {
 	/// <summary>
 	/// Copying the attributes of the MPPS (modality performed procedure step) that performed an image onto the
-	/// composites exported (J13).
+	/// composites exported.
 	/// </summary>
 	public class MPPSProcessorTests
 	{

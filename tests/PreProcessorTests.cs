@@ -14,7 +14,7 @@ using static Zentevik.EvvaVex.Private.Viewing.Process.Tests.PresentationStateSpl
 namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 {
 	/// <summary>
-	/// Pre-processing a selection of a repository (J11): images without an external processor (MIP).
+	/// Pre-processing a selection of a repository: images without an external processor (MIP).
 	/// </summary>
 	public class PreProcessorTests
 	{

@@ -15,7 +15,7 @@ using static Zentevik.EvvaVex.Private.Viewing.Process.Tests.PreProcessorTests;
 namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 {
 	/// <summary>
-	/// Picking the preferred presentation state of images by content label (J12), the plug-in the system
+	/// Picking the preferred presentation state of images by content label, the plug-in the system
 	/// configuration names, run by the pre-processor when the transfer settings ask for preferred presentation states.
 	/// </summary>
 	public class PreferredPSPlugInTests

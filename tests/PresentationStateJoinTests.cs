@@ -13,7 +13,7 @@ using static Zentevik.EvvaVex.Private.Viewing.Process.Tests.PresentationStateSpl
 namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 {
 	/// <summary>
-	/// Joining image-specific presentation states into one (J7).
+	/// Joining image-specific presentation states into one.
 	/// </summary>
 	public class PresentationStateJoinTests
 	{

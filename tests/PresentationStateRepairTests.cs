@@ -14,7 +14,7 @@ using static Zentevik.EvvaVex.Private.Viewing.Process.Tests.PresentationStateSpl
 namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 {
 	/// <summary>
-	/// Repairing a presentation state against the images an export pulled (J8).
+	/// Repairing a presentation state against the images an export pulled.
 	/// </summary>
 	public class PresentationStateRepairTests
 	{

@@ -11,7 +11,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 {
 	/// <summary>
-	/// Splitting a presentation state into presentation states of one set of aspects each (J6).
+	/// Splitting a presentation state into presentation states of one set of aspects each.
 	/// </summary>
 	public class PresentationStateSplitterTests
 	{

@@ -14,7 +14,7 @@ using static Zentevik.EvvaVex.Private.Viewing.Process.Tests.PreProcessorTests;
 namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 {
 	/// <summary>
-	/// The software window-processing plug-in (J15), run by the pre-processor as the external image processor of MR
+	/// The software window-processing plug-in, run by the pre-processor as the external image processor of MR
 	/// images.
 	/// </summary>
 	public class SWProcessImageTests

@@ -14,7 +14,7 @@ using static Zentevik.EvvaVex.Private.Viewing.Process.Tests.PresentationStateSpl
 namespace Zentevik.EvvaVex.Private.Viewing.Process.Tests
 {
 	/// <summary>
-	/// Exporting a selection of the repository as a DICOM stream (J1), set up as a host does: a patient with one
+	/// Exporting a selection of the repository as a DICOM stream, set up as a host does: a patient with one
 	/// series of three 4 x 4 MR images A, B, C (pixel i holds 100 i) and a presentation state P in a series of its
 	/// own with a window (600, 1201) for all and a text for A.
 	/// </summary>
