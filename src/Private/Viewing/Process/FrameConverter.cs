@@ -6,6 +6,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
@@ -15,7 +16,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
     {
         private IDictionary oldUID2newUIDMapping;
         private IDictionary sopUID2FrameNumberMapping;
-        private static readonly uint[] presentationStateTags = new uint[]{528661U, 2634000U, 7340033U, 536940650U, 536940655U, 536940649U, 536940648U, 536940651U, 536940665U, 536940645U};
+        private static readonly uint[] presentationStateTags = new uint[]{ZennetoDictionaries.ReferencedSeriesSequence, ZennetoDictionaries.PresentationLUTVOILUT, 7340033U, 536940650U, 536940655U, 536940649U, ZennetoDictionaries.PresentationLUTModalityLUT, 536940651U, 536940665U, 536940645U};
         private static readonly uint[] framePointerTags = new uint[]{2646032U, 2646048U, 2646050U};
         private static readonly uint[] maskTags = new uint[]{2646290U, 2646288U, 2646273U, 2646416U, 2646292U, 2646304U};
         private static string CINEMODULE = "Cine";
@@ -35,32 +36,32 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (mfImage.HasAttribute(angleTag))
             {
                 double[] doubleArrayValue = DAIUtil.GetDoubleArrayValue(mfImage, incrementVectorTag);
-                int num1 = doubleArrayValue != null ? doubleArrayValue.Length : 0;
+                int incrementCount = doubleArrayValue != null ? doubleArrayValue.Length : 0;
                 int numberOfFrames = this.GetNumberOfFrames(mfImage);
-                double num2 = 0.0;
-                if (num1 == 1 && numberOfFrames != 1)
+                double angleOffset = 0.0;
+                if (incrementCount == 1 && numberOfFrames != 1)
                 {
                     if (selectedFrames.Length == 1)
-                        num2 = doubleArrayValue[0] * (selectedFrames[0] - 1);
+                        angleOffset = doubleArrayValue[0] * (selectedFrames[0] - 1);
                     else
                     {
-                        double[] numArray = new double[numberOfFrames];
+                        double[] cumulativeIncrements = new double[numberOfFrames];
                         for (int index = 0; index < numberOfFrames; ++index)
-                            numArray[index] = doubleArrayValue[0] * index;
-                        this.SetDouble(mfImage, incrementVectorTag, numArray);
+                            cumulativeIncrements[index] = doubleArrayValue[0] * index;
+                        this.SetDouble(mfImage, incrementVectorTag, cumulativeIncrements);
                     }
                 }
-                else if (num1 > 0)
+                else if (incrementCount > 0)
                 {
-                    this.CheckForEntries(numberOfFrames, num1);
+                    this.CheckForEntries(numberOfFrames, incrementCount);
                     if (selectedFrames.Length == 1)
-                        num2 = doubleArrayValue[selectedFrames[0] - 1];
+                        angleOffset = doubleArrayValue[selectedFrames[0] - 1];
                 }
                 IDouble attributeValue = (IDouble)DAIUtil.GetAttributeValue(mfImage, angleTag);
-                double num3 = attributeValue == null ? num2 : attributeValue.Value + num2;
+                double angle = attributeValue == null ? angleOffset : attributeValue.Value + angleOffset;
                 ((IDataObjectWriteAccess)mfImage).SetDouble(angleTag, 13, 5, new double[1]
                 {
-          num3
+          angle
                 });
             }
         }
@@ -70,14 +71,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (!mfImage.HasAttribute(tag))
                 return;
             IDoubleArray attributeValue = (IDoubleArray)DAIUtil.GetAttributeValue(mfImage, tag);
-            int num1 = attributeValue == null ? 0 : attributeValue.NrOfElements;
+            int vectorSize = attributeValue == null ? 0 : attributeValue.NrOfElements;
             int numberOfFrames = this.GetNumberOfFrames(mfImage);
-            this.CheckForEntries(numberOfFrames, num1);
+            this.CheckForEntries(numberOfFrames, vectorSize);
             double[] dbLValues = new double[selectedFrameNumbers.Length];
-            double num2 = attributeValue == null ? 0.0 : attributeValue[selectedFrameNumbers[0] - 1];
+            double firstSelectedIncrement = attributeValue == null ? 0.0 : attributeValue[selectedFrameNumbers[0] - 1];
             dbLValues[0] = 0.0;
             for (int index = 1; index < selectedFrameNumbers.Length; ++index)
-                dbLValues[index] = attributeValue == null ? 0.0 : attributeValue[selectedFrameNumbers[index] - 1] - num2;
+                dbLValues[index] = attributeValue == null ? 0.0 : attributeValue[selectedFrameNumbers[index] - 1] - firstSelectedIncrement;
             this.SetDouble(mfImage, tag, dbLValues);
         }
 
@@ -87,14 +88,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (mfImage.HasAttribute(tag))
             {
                 IDoubleArray attributeValue = (IDoubleArray)DAIUtil.GetAttributeValue(mfImage, tag);
-                int num1 = attributeValue == null ? 0 : attributeValue.NrOfElements;
+                int vectorSize = attributeValue == null ? 0 : attributeValue.NrOfElements;
                 int numberOfFrames = this.GetNumberOfFrames(mfImage);
-                this.CheckForEntries(numberOfFrames, num1);
-                int num2 = 0;
+                this.CheckForEntries(numberOfFrames, vectorSize);
+                int selectedIndex = 0;
                 for (int frameNumber = 0; frameNumber <= numberOfFrames; ++frameNumber)
                 {
                     if (this.IsSelectedFrame(frameNumber, selectedFrameNumbers))
-                        dbLValues[num2++] = attributeValue[frameNumber - 1];
+                        dbLValues[selectedIndex++] = attributeValue[frameNumber - 1];
                 }
                 this.SetDouble(mfImage, tag, dbLValues);
             }
@@ -109,18 +110,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 int originalNumberOfFrames = attributeValue == null ? 0 : attributeValue.NrOfElements;
                 this.CheckForEntries(this.GetNumberOfFrames(mfImage), originalNumberOfFrames);
                 frameTimeVector = new double[selectedFrameNumbers.Length];
-                int index1 = 0;
+                int selectedIndex = 0;
                 int selectedFrameNumber = selectedFrameNumbers[0];
-                double num = 0.0;
-                frameTimeVector[index1++] = 0.0;
+                double timeSinceLastSelected = 0.0;
+                frameTimeVector[selectedIndex++] = 0.0;
                 for (int frameNumber = selectedFrameNumber + 1; frameNumber <= this.GetNumberOfFrames(mfImage); ++frameNumber)
                 {
                     if (attributeValue != null)
-                        num += attributeValue[frameNumber - 1];
+                        timeSinceLastSelected += attributeValue[frameNumber - 1];
                     if (this.IsSelectedFrame(frameNumber, selectedFrameNumbers))
                     {
-                        frameTimeVector[index1++] = num;
-                        num = 0.0;
+                        frameTimeVector[selectedIndex++] = timeSinceLastSelected;
+                        timeSinceLastSelected = 0.0;
                     }
                 }
             }
@@ -138,76 +139,76 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private void ConvertCine(IDataObject mfImage, int[] selectedFrameNumbers)
         {
-            IDouble double1 = null;
+            IDouble frameTime = null;
             ((IDataObjectWriteAccess)mfImage).RemoveTag(1572978U);
             this.EnsureFramesInOrder(selectedFrameNumbers);
             if (mfImage.HasAttribute(1577062U))
             {
                 double firstFrameDelay = this.GetFirstFrameDelay(mfImage, selectedFrameNumbers);
-                IDouble double2 = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577062U);
-                double num = double2 == null ? firstFrameDelay : double2.Value + firstFrameDelay;
+                IDouble frameDelay = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577062U);
+                double delay = frameDelay == null ? firstFrameDelay : frameDelay.Value + firstFrameDelay;
                 ((IDataObjectWriteAccess)mfImage).SetDouble(1577062U, 13, 5, new double[1]
                 {
-          num
+          delay
                 });
             }
             if (mfImage.HasAttribute(1577063U))
             {
                 double firstFrameDelay = this.GetFirstFrameDelay(mfImage, selectedFrameNumbers);
-                IDouble double2 = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577063U);
-                double num = double2 == null ? firstFrameDelay : double2.Value + firstFrameDelay;
+                IDouble triggerDelay = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577063U);
+                double delay = triggerDelay == null ? firstFrameDelay : triggerDelay.Value + firstFrameDelay;
                 ((IDataObjectWriteAccess)mfImage).SetDouble(1577063U, 13, 5, new double[1]
                 {
-          num
+          delay
                 });
             }
-            uint[] numArray = null;
+            uint[] frameIncrementPointer = null;
             if (mfImage.HasAttribute(2621449U))
             {
                 IUInt32Array attributeValue = (IUInt32Array)DAIUtil.GetAttributeValue(mfImage, 2621449U);
                 if (attributeValue != null)
                 {
                     int nrOfElements = attributeValue.NrOfElements;
-                    numArray = new uint[nrOfElements];
-                    numArray = attributeValue.GetElementsRange(0, nrOfElements - 1);
+                    frameIncrementPointer = new uint[nrOfElements];
+                    frameIncrementPointer = attributeValue.GetElementsRange(0, nrOfElements - 1);
                 }
             }
             else 
                 this.NotPresent("DICOM_FRAME_INCREMENT_POINTER missing");
 
-            if (numArray != null && (int)numArray[0] == 1577059)
+            if (frameIncrementPointer != null && (int)frameIncrementPointer[0] == 1577059)
             {
                 if (mfImage.HasAttribute(1577059U))
-                    double1 = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577059U);
+                    frameTime = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577059U);
                 else
                     this.NotPresent("DICOM_FRAME_TIME missing");
-                int num2 = this.GetDistance(selectedFrameNumbers);
-                if (num2 > 1)
+                int frameDistance = this.GetDistance(selectedFrameNumbers);
+                if (frameDistance > 1)
                 {
-                    if (double1 == null)
+                    if (frameTime == null)
                         this.NotPresent("DICOM_FRAME_TIME missing");
-                    double[] dbLValues = new double[1] { num2 * double1.Value };
+                    double[] dbLValues = new double[1] { frameDistance * frameTime.Value };
                     (mfImage as IDataObjectWriteAccess).SetDouble(1577059U, 13, 5, dbLValues);
                 }
                 else
                 {
-                    if (num2 < 0)
+                    if (frameDistance < 0)
                     {
                         // Remove FRAME_TIME
                         (mfImage as IDataObjectWriteAccess).RemoveTag(1577059U);
                         // Point the frame increment pointer to the frame time vector
-                        numArray[0] = 1577061U;
-                        (mfImage as IDataObjectWriteAccess).SetUInt32(2621449U, 8, 2, numArray);
+                        frameIncrementPointer[0] = 1577061U;
+                        (mfImage as IDataObjectWriteAccess).SetUInt32(2621449U, 8, 2, frameIncrementPointer);
                     }
                 }
 
             }
 
-            if (numArray != null && (int)numArray[0] == 1577061)
+            if (frameIncrementPointer != null && (int)frameIncrementPointer[0] == 1577061)
             {
-                if (double1 != null)
+                if (frameTime != null)
                 {
-                    BuildFrameTimeVector(mfImage, selectedFrameNumbers, double1.Value);
+                    BuildFrameTimeVector(mfImage, selectedFrameNumbers, frameTime.Value);
                 }
                 else
                 {
@@ -224,14 +225,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private void ConvertXRayCArmMotion(IDataObject mfImage, int[] selectedFrameNumbers)
         {
-            uint num = 1578272U;
-            if (mfImage.HasAttribute(num))
+            uint primaryAngleIncrementTag = 1578272U;
+            if (mfImage.HasAttribute(primaryAngleIncrementTag))
             {
-                this.RecalculatePositionAngles(mfImage, selectedFrameNumbers, num, 1578256U);
+                this.RecalculatePositionAngles(mfImage, selectedFrameNumbers, primaryAngleIncrementTag, 1578256U);
                 if (selectedFrameNumbers.Length == 1)
-                    ((IDataObjectWriteAccess)mfImage).RemoveTag(num);
+                    ((IDataObjectWriteAccess)mfImage).RemoveTag(primaryAngleIncrementTag);
                 else
-                    this.BuildXRayCArmMotionVector(mfImage, num, selectedFrameNumbers);
+                    this.BuildXRayCArmMotionVector(mfImage, primaryAngleIncrementTag, selectedFrameNumbers);
             }
             uint tag = 1578273U;
             if (!mfImage.HasAttribute(tag))
@@ -278,7 +279,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
           bool isXRAYMFImageWith1Frame,
           bool isFrameLevelSelection)
         {
-            string stringValue = DAIUtil.GetStringValue(multiFrameParent, 524312U);
+            string stringValue = DAIUtil.GetStringValue(multiFrameParent, ZennetoDictionaries.SOPInstanceUID);
             IList list = (ArrayList)this.sopUID2FrameNumberMapping[stringValue];
             int[] numberList = this.CopyToIntArray(list);
             this.ConvertXRayCArmMotion(multiFrameParent, numberList);
@@ -290,15 +291,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             {
                 this.ConvertCine(multiFrameParent, numberList);
                 this.ConvertXRayTable(multiFrameParent, numberList);
-                this.SetLong(multiFrameParent, 2621448U, numberList.Length);
+                this.SetLong(multiFrameParent, DataSetTags.NUM_OF_FRAMES, numberList.Length);
             }
             this.RemoveModule(multiFrameParent, FrameConverter.framePointerTags);
             if (multiFrameParent.HasAttribute(532753U) && isFrameLevelSelection)
             {
-                string s = DAIUtil.GetStringValue(multiFrameParent, 532753U) + ";FRAME_SELECTION";
+                string derivationDescription = DAIUtil.GetStringValue(multiFrameParent, 532753U) + ";FRAME_SELECTION";
                 ((IDataObjectWriteAccess)multiFrameParent).SetString(532753U, 15, 19, new string[1]
                 {
-          s
+          derivationDescription
                 });
             }
 
@@ -307,42 +308,42 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         }
         private int GetDistance(int[] frmList)
         {
-            int num = 1;
+            int distance = 1;
             if (frmList.Length > 1)
             {
-                num = frmList[1] - frmList[0];
+                distance = frmList[1] - frmList[0];
                 for (int index = 1; index < frmList.Length - 1; ++index)
                 {
-                    if (frmList[index + 1] - frmList[index] != num)
+                    if (frmList[index + 1] - frmList[index] != distance)
                     {
-                        num = -1;
+                        distance = -1;
                         break;
                     }
                 }
             }
-            return num;
+            return distance;
         }
 
         private double GetFirstFrameDelay(IDataObject mfImage, int[] selectedFrameNumbers)
         {
-            double num = 0.0;
-            int index1 = selectedFrameNumbers[0] - 1;
+            double delay = 0.0;
+            int firstFrameIndex = selectedFrameNumbers[0] - 1;
             if (mfImage.HasAttribute(1577061U))
             {
                 IDoubleArray attributeValue = (IDoubleArray)DAIUtil.GetAttributeValue(mfImage, 1577061U);
-                for (int index2 = 0; index2 <= index1; ++index2)
-                    num += attributeValue[index2];
+                for (int index2 = 0; index2 <= firstFrameIndex; ++index2)
+                    delay += attributeValue[index2];
             }
             else if (mfImage.HasAttribute(1577059U))
             {
                 IDouble attributeValue = (IDouble)DAIUtil.GetAttributeValue(mfImage, 1577059U);
                 if (attributeValue == null)
                     this.NotPresent("DICOM_FRAME_TIME missing");
-                num += attributeValue.Value * index1;
+                delay += attributeValue.Value * firstFrameIndex;
             }
             else
                 this.NotPresent("missing mandatory time attributes");
-            return num;
+            return delay;
         }
 
         private void NotPresent(string message)
@@ -405,16 +406,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private int GetNewFrameNumber(int[] numberList, int number)
         {
-            int num = -1;
+            int newFrameNumber = -1;
             for (int index = 0; index < numberList.Length; ++index)
             {
                 if (numberList[index] == number)
                 {
-                    num = index + 1;
+                    newFrameNumber = index + 1;
                     break;
                 }
             }
-            return num;
+            return newFrameNumber;
         }
 
         private void EnsureFramesInOrder(int[] frameNumbers)
@@ -431,7 +432,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private int GetNumberOfFrames(IDataObject mfImage)
         {
-            IInt32 attributeValue = (IInt32)DAIUtil.GetAttributeValue(mfImage, 2621448U);
+            IInt32 attributeValue = (IInt32)DAIUtil.GetAttributeValue(mfImage, DataSetTags.NUM_OF_FRAMES);
             if (attributeValue == null)
                 this.NotPresent("DICOM_NUMBER_OF_FRAMES is missing");
             return attributeValue.Value;
@@ -447,7 +448,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private bool CompareFrameReferences(int[] psReferredFrames, int[] subSelectedFrames)
         {
-            bool flag = false;
+            bool hasCommonFrame = false;
             if (psReferredFrames == null)
                 return true;
             for (int index1 = 0; index1 < subSelectedFrames.Length; ++index1)
@@ -456,21 +457,21 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 {
                     if (psReferredFrames[index2] == subSelectedFrames[index1])
                     {
-                        flag = true;
+                        hasCommonFrame = true;
                         break;
                     }
                 }
             }
-            return flag;
+            return hasCommonFrame;
         }
 
         private int[] CopyToIntArray(IList numberList)
         {
             int count = numberList.Count;
-            int[] numArray = new int[count];
+            int[] numbers = new int[count];
             for (int index = 0; index < count; ++index)
-                numArray[index] = (int)numberList[index];
-            return numArray;
+                numbers[index] = (int)numberList[index];
+            return numbers;
         }
 
         public virtual void ReplaceInstanceUIDs(IDataObject presentationState)
@@ -488,7 +489,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 newValue = DataItemsFactoryUtil.CreateIString(this.oldUID2newUIDMapping[key] as string, broker);
                 try
                 {
-                    DICOMCodecUtils.ReplaceAll(presentationState, 528725U, oldValue, newValue);
+                    DICOMCodecUtils.ReplaceAll(presentationState, ZennetoDictionaries.ReferencedSopInstanceUID, oldValue, newValue);
                 }
                 catch (IOException ex)
                 {
@@ -531,10 +532,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             for (int index = 0; index < nrOfElements; ++index)
             {
                 IDataObject dataObject = sequence[index];
-                bool flag = this.UpdateCurrentSequence(dataObject, 528704U);
-                if (!flag)
-                    flag = this.UpdateCurrentSequence(dataObject, 536940659U);
-                if (flag)
+                bool remove = this.UpdateCurrentSequence(dataObject, ZennetoDictionaries.ReferencedImageSequence);
+                if (!remove)
+                    remove = this.UpdateCurrentSequence(dataObject, ZennetoDictionaries.ReferencedVolumeSequence);
+                if (remove)
                 {
                     sequence = DICOMCodecUtils.RemoveFromObjectArray(sequence, dataObject);
                     --index;
@@ -546,7 +547,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         internal virtual bool UpdateCurrentSequence(IDataObject currentSequence, uint tag)
         {
-            bool flag = false;
+            bool isEmpty = false;
             IDataObjectArray attributeValue = (IDataObjectArray)DAIUtil.GetAttributeValue(currentSequence, tag);
             if (attributeValue != null)
             {
@@ -558,32 +559,32 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     ((IDataObjectWriteAccess)currentSequence).SetDataObject(tag, 20, 17, elementsRange);
                 }
                 else
-                    flag = true;
+                    isEmpty = true;
             }
-            return flag;
+            return isEmpty;
         }
 
         private IDataObjectArray UpdateReferences(IDataObjectArray referencedImages)
         {
-            int[] numArray = null;
+            int[] referencedFrames = null;
             IList list = new ArrayList();
             int nrOfElements = referencedImages.NrOfElements;
             for (int index1 = 0; index1 < nrOfElements; ++index1)
             {
                 IDataObject referencedImage = referencedImages[index1];
-                string stringValue = DAIUtil.GetStringValue(referencedImage, 528725U);
+                string stringValue = DAIUtil.GetStringValue(referencedImage, ZennetoDictionaries.ReferencedSopInstanceUID);
                 if (this.sopUID2FrameNumberMapping.Contains(stringValue))
                 {
                     if (referencedImage.HasAttribute(268505090U))
                         this.RemoveAttribute(referencedImage, 268505090U);
-                    numArray = DAIUtil.GetInt32ArrayValue(referencedImage, 528736U);
-                    if (numArray != null)
+                    referencedFrames = DAIUtil.GetInt32ArrayValue(referencedImage, 528736U);
+                    if (referencedFrames != null)
                     {
                         IList numberList = (IList)this.sopUID2FrameNumberMapping[stringValue];
                         int[] selectedFrames = this.CopyToIntArray(numberList);
-                        for (int index2 = 0; index2 < numArray.Length; ++index2)
+                        for (int index2 = 0; index2 < referencedFrames.Length; ++index2)
                         {
-                            int newFrameNumber = this.GetNewFrameNumber(selectedFrames, numArray[index2]);
+                            int newFrameNumber = this.GetNewFrameNumber(selectedFrames, referencedFrames[index2]);
                             if (newFrameNumber > 0)
                                 list.Add(newFrameNumber);
                         }
@@ -599,8 +600,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         }
                         else
                         {
-                            int[] array = this.CopyToIntArray(list);
-                            ((IDataObjectWriteAccess)referencedImage).SetInt32(528736U, 6, 9, array);
+                            int[] newFrameNumbers = this.CopyToIntArray(list);
+                            ((IDataObjectWriteAccess)referencedImage).SetInt32(528736U, 6, 9, newFrameNumbers);
                         }
                         list.Clear();
                     }
@@ -616,23 +617,23 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 this.NotPresent("DISPLAYED_AREA_SELECTION_SEQUENCE is missing");
             int nrOfElements = attributeValue.NrOfElements;
             IDataObject dataObject = attributeValue[0];
-            IDataObjectArray attributeValue1 = (IDataObjectArray)DAIUtil.GetAttributeValue(dataObject, 528704U);
-            int num = 0;
-            if (attributeValue1 != null)
-                num = attributeValue1.NrOfElements;
-            if (num != 0)
+            IDataObjectArray referencedImages = (IDataObjectArray)DAIUtil.GetAttributeValue(dataObject, ZennetoDictionaries.ReferencedImageSequence);
+            int referencedImageCount = 0;
+            if (referencedImages != null)
+                referencedImageCount = referencedImages.NrOfElements;
+            if (referencedImageCount != 0)
             {
-                IDataObject element = attributeValue1[0];
+                IDataObject element = referencedImages[0];
                 if (element != null)
                 {
                     if (element.HasAttribute(528736U))
                         this.RemoveAttribute(element, 528736U);
                     IDataObject[] dataObjectValues = new IDataObject[1] { element };
-                    ((IDataObjectWriteAccess)dataObject).SetDataObject(528704U, 20, 17, dataObjectValues);
+                    ((IDataObjectWriteAccess)dataObject).SetDataObject(ZennetoDictionaries.ReferencedImageSequence, 20, 17, dataObjectValues);
                 }
             }
-            IDataObject[] dataObjectValues1 = new IDataObject[1] { dataObject };
-            ((IDataObjectWriteAccess)presentationState).SetDataObject(7340122U, 20, 17, dataObjectValues1);
+            IDataObject[] displayedAreaValues = new IDataObject[1] { dataObject };
+            ((IDataObjectWriteAccess)presentationState).SetDataObject(7340122U, 20, 17, displayedAreaValues);
         }
 
         public virtual bool HasSSFReference(IDataObject presentationState)
@@ -642,7 +643,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             while (iterator.MoveNext())
             {
                 string key = (string)iterator.Current;
-                if (PresentationStateUtilities.GetIndex(allImageReferences, 528725U, key) >= 0)
+                if (PresentationStateUtilities.GetIndex(allImageReferences, ZennetoDictionaries.ReferencedSopInstanceUID, key) >= 0)
                     return true;
             }
             return false;
@@ -650,20 +651,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private bool IsValidPS(IDataObject presentationState)
         {
-            bool flag = true;
+            bool isValid = true;
             IDataObject[] allImageReferences = PresentationStateUtilities.GetAllImageReferences(presentationState);
             if (allImageReferences.Length > 1)
             {
-                flag = false;
+                isValid = false;
                 string message = "multi-image reference in PS, for SSF scenario is not supported";
                 Log.LogNonRecoverableError(LogEvent.frameConverter, message);
                 throw new InConstraintException(message);
             }
-            string stringValue1 = ((IString)DAIUtil.GetAttributeValue(allImageReferences[0], 528725U)).Value;
-            int[] frameReferences = PresentationStateUtilities.GetFrameReferences(presentationState, stringValue1);
-            if (!this.CompareFrameReferences(frameReferences, this.CopyToIntArray((IList)this.sopUID2FrameNumberMapping[stringValue1])))
-                flag = false;
-            return flag;
+            string referencedSopInstanceUid = ((IString)DAIUtil.GetAttributeValue(allImageReferences[0], ZennetoDictionaries.ReferencedSopInstanceUID)).Value;
+            int[] frameReferences = PresentationStateUtilities.GetFrameReferences(presentationState, referencedSopInstanceUid);
+            if (!this.CompareFrameReferences(frameReferences, this.CopyToIntArray((IList)this.sopUID2FrameNumberMapping[referencedSopInstanceUid])))
+                isValid = false;
+            return isValid;
         }
     }
 }
