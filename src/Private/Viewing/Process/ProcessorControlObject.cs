@@ -23,35 +23,35 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		public ProcessorControlObject(ITransferSettings transferSettings, IDataObject imageElement, IDataObject presentationState)
 		{
 			Init(controlType);
-			IDataObject iDataObject = FrameUtilities.FindImage(imageElement);
-			int num = (transferSettings != null) ? transferSettings.GetProcessingMode(iDataObject) : 12;
-			switch (num)
+			IDataObject image = FrameUtilities.FindImage(imageElement);
+			int processingMode = (transferSettings != null) ? transferSettings.GetProcessingMode(image) : TransferSettings.NO_CONVERTION_MODE;
+			switch (processingMode)
 			{
 				case 0:
 				case 1:
-					ToDICOM99(transferSettings, iDataObject);
+					ToDICOM99(transferSettings, image);
 					break;
 				case 2:
 				case 3:
 				case 4:
-					ToDICOM2000(transferSettings, iDataObject);
+					ToDICOM2000(transferSettings, image);
 					break;
 				case 5:
 				case 11:
 				case 13:
-					ToDICOMSC(transferSettings, iDataObject, presentationState);
+					ToDICOMSC(transferSettings, image, presentationState);
 					break;
 				case 12:
-					ToProcessedImage(transferSettings, iDataObject, presentationState);
+					ToProcessedImage(transferSettings, image, presentationState);
 					break;
 				case 6:
 				case 7:
-					FromDICOM99(transferSettings, iDataObject);
+					FromDICOM99(transferSettings, image);
 					break;
 				case 8:
 				case 9:
 				case 10:
-					FromDICOM2000(transferSettings, iDataObject);
+					FromDICOM2000(transferSettings, image);
 					break;
 			}
 		}
@@ -63,7 +63,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			if (image != null)
 			{
 				objectType = image.Type;
-				sopClassUID = DAIUtil.GetStringValue(image, 524310u);
+				sopClassUID = DAIUtil.GetStringValue(image, DataSetTags.SOP_CLASS_UID);
 			}
 			SetMRBitsAllocated(transferSettings, objectType, image);
 			SetConvertGfxToOverlay(transferSettings, objectType, sopClassUID);
@@ -81,7 +81,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			if (image != null)
 			{
 				objectType = image.Type;
-				sopClassUID = DAIUtil.GetStringValue(image, 524310u);
+				sopClassUID = DAIUtil.GetStringValue(image, DataSetTags.SOP_CLASS_UID);
 			}
 			SetMRBitsAllocated(transferSettings, objectType, image);
 			if (transferSettings.ApplyPreferredPS)
@@ -92,20 +92,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 		private void ToProcessedImage(ITransferSettings transferSettings, IDataObject image, IDataObject presentationState)
 		{
-			string text = "SCImage";
+			string objectType = "SCImage";
 			CheckRotation(image, presentationState);
-			if (!SetSupportedImageSizes(transferSettings, text, image) && transferSettings != null)
+			if (!SetSupportedImageSizes(transferSettings, objectType, image) && transferSettings != null)
 			{
-				string stringValue = DAIUtil.GetStringValue(image, 524310u);
-				IDataAttributeValue attributeValue = transferSettings.GetAttributeValue(text, stringValue, 2621456u);
-				if (attributeValue != null)
+				string sopClassUID = DAIUtil.GetStringValue(image, DataSetTags.SOP_CLASS_UID);
+				IDataAttributeValue rows = transferSettings.GetAttributeValue(objectType, sopClassUID, 2621456u);
+				if (rows != null)
 				{
-					SetRows(image, ((IUInt16)attributeValue).Value);
+					SetRows(image, ((IUInt16)rows).Value);
 				}
-				IDataAttributeValue attributeValue2 = transferSettings.GetAttributeValue(text, stringValue, 2621457u);
-				if (attributeValue2 != null)
+				IDataAttributeValue columns = transferSettings.GetAttributeValue(objectType, sopClassUID, 2621457u);
+				if (columns != null)
 				{
-					SetColumns(image, ((IUInt16)attributeValue2).Value);
+					SetColumns(image, ((IUInt16)columns).Value);
 				}
 			}
 			SetBitsAllocated(image, 8);
@@ -139,7 +139,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			{
 				return;
 			}
-			string sopClassUID = DAIUtil.GetStringValue(image, 524310u);
+			string sopClassUID = DAIUtil.GetStringValue(image, DataSetTags.SOP_CLASS_UID);
 			if (transferSettings == null || (!transferSettings.GetBooleanValue(objectType, sopClassUID, 805376017u) && !transferSettings.SF2MFConversionRequired))
 			{
 				SetBitsAllocated(image, 16);
@@ -169,25 +169,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 		private void CheckRotation(IDataObject image, IDataObject presentationState)
 		{
-			ushort[] array = CheckDisplayArea(image, presentationState);
-			uint num = 536940650u;
-			if (presentationState != null && presentationState.HasAttribute(num))
+			ushort[] displaySize = CheckDisplayArea(image, presentationState);
+			uint tag = 536940650u;
+			if (presentationState != null && presentationState.HasAttribute(tag))
 			{
-				IDataObject[] dataObjectArrayValue = DAIUtil.GetDataObjectArrayValue(presentationState, num);
-				IDataObject dataObject = dataObjectArrayValue[0];
-				num = 7340098u;
-				if (dataObject.HasAttribute(num))
+				IDataObject[] spatialTransformations = DAIUtil.GetDataObjectArrayValue(presentationState, tag);
+				IDataObject spatialTransformation = spatialTransformations[0];
+				tag = 7340098u;
+				if (spatialTransformation.HasAttribute(tag))
 				{
-					uint uint16Value = DAIUtil.GetUInt16Value(dataObject, num);
-					if (uint16Value == 90 || uint16Value == 270)
+					uint rotation = DAIUtil.GetUInt16Value(spatialTransformation, tag);
+					if (rotation == 90 || rotation == 270)
 					{
-						ushort num2 = array[0];
-						array[0] = array[1];
-						array[1] = num2;
+						ushort rows = displaySize[0];
+						displaySize[0] = displaySize[1];
+						displaySize[1] = rows;
 					}
 				}
-				SetRows(image, array[0]);
-				SetColumns(image, array[1]);
+				SetRows(image, displaySize[0]);
+				SetColumns(image, displaySize[1]);
 			}
 		}
 
@@ -196,44 +196,44 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		/// </summary>
 		private ushort[] CheckDisplayArea(IDataObject image, IDataObject presentationState)
 		{
-			ushort[] array = new ushort[2];
-			int num = 0;
-			int num2 = 0;
-			int num3 = 0;
-			int num4 = 0;
-			uint num5 = 7340122u;
+			ushort[] displaySize = new ushort[2];
+			int topLeftColumn = 0;
+			int topLeftRow = 0;
+			int bottomRightColumn = 0;
+			int bottomRightRow = 0;
+			uint tag = 7340122u;
 			if (presentationState != null)
 			{
-				if (presentationState.HasAttribute(num5))
+				if (presentationState.HasAttribute(tag))
 				{
-					IDataObject[] dataObject = ((IDataObjectReadAccess)presentationState).GetDataObject(num5);
-					IDataObject iDataObject = dataObject[0];
-					num5 = 7340114u;
-					if (iDataObject.HasAttribute(num5))
+					IDataObject[] displayedAreas = ((IDataObjectReadAccess)presentationState).GetDataObject(tag);
+					IDataObject displayedArea = displayedAreas[0];
+					tag = 7340114u;
+					if (displayedArea.HasAttribute(tag))
 					{
-						int[] int32ArrayValue = DAIUtil.GetInt32ArrayValue(iDataObject, num5);
-						num = int32ArrayValue[0];
-						num2 = int32ArrayValue[1];
+						int[] topLeftHandCorner = DAIUtil.GetInt32ArrayValue(displayedArea, tag);
+						topLeftColumn = topLeftHandCorner[0];
+						topLeftRow = topLeftHandCorner[1];
 					}
-					num5 = 7340115u;
-					if (iDataObject.HasAttribute(num5))
+					tag = 7340115u;
+					if (displayedArea.HasAttribute(tag))
 					{
-						int[] int32ArrayValue2 = DAIUtil.GetInt32ArrayValue(iDataObject, num5);
-						num3 = int32ArrayValue2[0];
-						num4 = int32ArrayValue2[1];
+						int[] bottomRightHandCorner = DAIUtil.GetInt32ArrayValue(displayedArea, tag);
+						bottomRightColumn = bottomRightHandCorner[0];
+						bottomRightRow = bottomRightHandCorner[1];
 					}
-					int num6 = Math.Abs(num4 - num2) + 1;
-					int num7 = Math.Abs(num3 - num) + 1;
-					array[0] = (ushort)num6;
-					array[1] = (ushort)num7;
+					int rows = Math.Abs(bottomRightRow - topLeftRow) + 1;
+					int columns = Math.Abs(bottomRightColumn - topLeftColumn) + 1;
+					displaySize[0] = (ushort)rows;
+					displaySize[1] = (ushort)columns;
 				}
 				else
 				{
-					array[0] = DAIUtil.GetUInt16Value(image, 2621456u);
-					array[1] = DAIUtil.GetUInt16Value(image, 2621457u);
+					displaySize[0] = DAIUtil.GetUInt16Value(image, 2621456u);
+					displaySize[1] = DAIUtil.GetUInt16Value(image, 2621457u);
 				}
 			}
-			return array;
+			return displaySize;
 		}
 
 		private bool SetSupportedImageSizes(ITransferSettings transferSettings, string objectType, IDataObject image)
