@@ -3,6 +3,7 @@ using Zentevik.EvvaVex.Private.Base.DataAccess.DataObject;
 using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Interfaces.Config.Setting;
 using Zentevik.EvvaVex.Private.Viewing.DisplayAdapter.Codec;
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
 
 namespace Zentevik.EvvaVex.Private.Viewing.Process
@@ -53,19 +54,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			{
 				return;
 			}
-			int num;
+			int processingMode;
 			if (imageElement != null)
 			{
-				IDataObject iDataObject = FrameUtilities.FindImage(imageElement);
-				string type = iDataObject.Type;
-				num = GetProcessingMode(transferSettings, iDataObject);
+				IDataObject image = FrameUtilities.FindImage(imageElement);
+				string type = image.Type;
+				processingMode = GetProcessingMode(transferSettings, image);
 			}
 			else
 			{
-				string type2 = remainingPState.Type;
-				num = GetProcessingMode(transferSettings, remainingPState);
+				string type = remainingPState.Type;
+				processingMode = GetProcessingMode(transferSettings, remainingPState);
 			}
-			switch (num)
+			switch (processingMode)
 			{
 				case 0:
 					ToDICOM99(transferSettings, imageElement);
@@ -129,31 +130,31 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			{
 				return true;
 			}
-			string text = null;
-			string text2 = null;
+			string objectType = null;
+			string sopClassUID = null;
 			if (imageElement != null)
 			{
-				IDataObject iDataObject = FrameUtilities.FindImage(imageElement);
-				text = iDataObject.Type;
-				text2 = DAIUtil.GetStringValue(iDataObject, 524310u);
+				IDataObject image = FrameUtilities.FindImage(imageElement);
+				objectType = image.Type;
+				sopClassUID = DAIUtil.GetStringValue(image, DataSetTags.SOP_CLASS_UID);
 			}
-			string stringValue = transferSettings.GetStringValue(text, text2, 805376007u);
-			return stringValue == null || !stringValue.Equals("FALSE");
+			string convertGfxToOverlay = transferSettings.GetStringValue(objectType, sopClassUID, 805376007u);
+			return convertGfxToOverlay == null || !convertGfxToOverlay.Equals("FALSE");
 		}
 
 		private void ToProcessedImage(ITransferSettings transferSettings)
 		{
 			ToDICOMSC(transferSettings);
-			MoveAttribute(2634000u);
+			MoveAttribute(ZennetoDictionaries.PresentationLUTVOILUT);
 		}
 
 		private void ToDICOMSC(ITransferSettings transferSettings)
 		{
 			MoveAttribute(536940650u);
 			MoveAttribute(7340122u);
-			MoveAttribute(536940648u);
-			MoveAttribute(542113808u);
-			MoveAttribute(542113824u);
+			MoveAttribute(ZennetoDictionaries.PresentationLUTModalityLUT);
+			MoveAttribute(GLTrafoAttributes.PresentationLutSequenceTag);
+			MoveAttribute(GLTrafoAttributes.PresentationLutShapeTag);
 			MoveAttribute(536940649u);
 			MoveAttribute(536940645u);
 			MoveAttribute(7340033u);
@@ -201,7 +202,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		/// </summary>
 		private static int GetProcessingMode(ITransferSettings transferSettings, IDataObject dataObject)
 		{
-			return (transferSettings != null) ? transferSettings.GetProcessingMode(dataObject) : 12;
+			return (transferSettings != null) ? transferSettings.GetProcessingMode(dataObject) : TransferSettings.NO_CONVERTION_MODE;
 		}
 	}
 }
