@@ -105,30 +105,30 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				
 			bool newPSInstance = true;
 
-			IDataObject imageparam = imageElement;
+			IDataObject imageForPS = imageElement;
 
 			if (FrameUtilities.IsFrame(imageElement)) {
 				string imageSOPUID = FrameUtilities.GetSOPInstanceUID(imageElement);
 
 				string psUID = DAIUtil.GetStringValue(presentationState, DataSetTags.SOP_INSTANCE_UID);
-				bool sameMF = false;
+				bool newMultiframeOrPS = false;
 				if (mfImageSOPUID == null || !mfImageSOPUID.Equals(imageSOPUID) || 
 					                       (psSOPUID == null || !psSOPUID.Equals(psUID))) {
 					PresentationCodec psCodec = new PresentationCodec(presentationState);
 					psHasFrameRef = psCodec.HasExplicitFrameReferences();
 					mfImageSOPUID = imageSOPUID;
 					psSOPUID      = psUID;
-					sameMF = true;
+					newMultiframeOrPS = true;
 				}
 
 				if (!psHasFrameRef) {
-					imageparam = FrameUtilities.FindImage(imageElement);
-					newPSInstance = sameMF;
+					imageForPS = FrameUtilities.FindImage(imageElement);
+					newPSInstance = newMultiframeOrPS;
 				}
 			}
 
 			if (newPSInstance) {
-				processorInputPS = ProcessorPresentationStateObject.GetProcessorPSObject(transferSettings, presentationState, imageparam, imageSeriesUID);
+				processorInputPS = ProcessorPresentationStateObject.GetProcessorPSObject(transferSettings, presentationState, imageForPS, imageSeriesUID);
 			}
 			IDataObject remainingPS = processorInputPS.RemainingPresentationState;
 			IImageProcessor imgProcessor = GetImageProcessor(imageElement, processorInputPS);
