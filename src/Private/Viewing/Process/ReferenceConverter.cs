@@ -4,6 +4,7 @@ using Zentevik.EvvaVex.Private.Base.Utilities.DataAccess;
 using Zentevik.EvvaVex.Private.Base.Utilities.Logging;
 using Zentevik.EvvaVex.Private.Interfaces.DataAccess.InformationModels;
 using Zentevik.EvvaVex.Private.Interfaces.Process;
+using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit;
 using Zentevik.EvvaVex.Public.Base.Foundation.ToolKit.DataAccess;
 using Zentevik.EvvaVex.Public.Exceptions;
 using Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataObject;
@@ -161,7 +162,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         /// <param name="sfImage">To be converted SF Reference</param>
         public virtual void SetMappingForSFReference(IDataObject sfImage)
         {
-            string sfImageSOPInstanceUID = DAIUtil.GetStringValue(sfImage, 0x80018u);
+            string sfImageSOPInstanceUID = DAIUtil.GetStringValue(sfImage, ZennetoDictionaries.SOPInstanceUID);
             IDataAttributeValue atValue = DAIUtil.GetAttributeValue(sfImage, 0x2001107Cu);
             int sfFrameNum = (int)((IUInt32)atValue).Value;
             sfImage2FrameNumberMapping[sfImageSOPInstanceUID] = sfFrameNum;
@@ -172,7 +173,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         /// <param name="sfImage">To be converted SF Reference</param>
         public virtual void SetMappingForSFFrameReference(IDataObject sfImage)
         {
-            string sfImageSOPInstanceUID = DAIUtil.GetStringValue(sfImage, 0x80018u);
+            string sfImageSOPInstanceUID = DAIUtil.GetStringValue(sfImage, ZennetoDictionaries.SOPInstanceUID);
             IDataObjectArray sfFrames = (IDataObjectArray)sfImage.GetAttributeValue(0x1001100Eu);
             int numOfSFFrames = sfFrames.NrOfElements;
             System.Collections.IDictionary sfframeHashByNum = new System.Collections.Hashtable();
@@ -335,15 +336,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         /// <param name="newSOPInstanceUID">New SOP Instance UID</param>
         public void SetOld2NewSopInstanceMapping(string oldSOPInstanceUID, string newSOPInstanceUID)
         {
-            System.Collections.IList mfSOPLst = (System.Collections.ArrayList)old2NewSopInstanceMapping[oldSOPInstanceUID];
-            if (mfSOPLst == null)
+            System.Collections.IList newSOPInstanceUIDs = (System.Collections.ArrayList)old2NewSopInstanceMapping[oldSOPInstanceUID];
+            if (newSOPInstanceUIDs == null)
             {
-                mfSOPLst = new System.Collections.ArrayList(10);
+                newSOPInstanceUIDs = new System.Collections.ArrayList(10);
             }
 
-            mfSOPLst.Add(newSOPInstanceUID);
+            newSOPInstanceUIDs.Add(newSOPInstanceUID);
 
-            old2NewSopInstanceMapping[oldSOPInstanceUID] = mfSOPLst;
+            old2NewSopInstanceMapping[oldSOPInstanceUID] = newSOPInstanceUIDs;
         }
         /// <summary>
         /// SetmfSOPInstance2mfSOPClassMapping: sets the sop instance with MF sop instance
@@ -398,7 +399,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 }
                 IDataAttributeValue atValue = DAIUtil.GetAttributeValue(sfImage, 0x2001107Cu);
                 int sfFrameNum = (int)((IUInt32)atValue).Value;
-                String sfSOPInstanceUID = DAIUtil.GetStringValue(sfImage, 0x80018u);
+                String sfSOPInstanceUID = DAIUtil.GetStringValue(sfImage, ZennetoDictionaries.SOPInstanceUID);
                 referenceHash[sfFrameNum] = sfSOPInstanceUID;
                 mfImage2HashMapping[mfSOPInstanceUID] = referenceHash;
                 SetmfSOPInstance2mfSOPClassMapping(mfSOPInstanceUID, mfRefSOPClassUID);
@@ -409,7 +410,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         #region Private Methods
         private bool IsPrivatePSComposite(IDataObject dataObject)
         {
-            String sopClassUID = DAIUtil.GetStringValue(dataObject, 0x80016u);
+            String sopClassUID = DAIUtil.GetStringValue(dataObject, ZennetoDictionaries.SOPClassUID);
             return (String.Compare(sopClassUID, "1.3.46.670589.2.2.1.1",
                                 true, System.Globalization.CultureInfo.InvariantCulture) == 0);
         }
@@ -492,11 +493,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             uint[] imageRefSequenceTags = null;
             if (sqAttributeTag == 0x2001106F)
             {
-                imageRefSequenceTags = new uint[2] { 0x81140, 0x20011073 };
+                imageRefSequenceTags = new uint[2] { ZennetoDictionaries.ReferencedImageSequence, ZennetoDictionaries.ReferencedVolumeSequence };
             }
             else
             {
-                imageRefSequenceTags = new uint[1] { 0x81140 };
+                imageRefSequenceTags = new uint[1] { ZennetoDictionaries.ReferencedImageSequence };
             }
             return imageRefSequenceTags;
         }
@@ -523,7 +524,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         retainedReferenceVector.Add(sfImageRef);
                         continue;
                     }
-                    string sfSopInsUID = DAIUtil.GetStringValue(sfImageRef, 0x81155);
+                    string sfSopInsUID = DAIUtil.GetStringValue(sfImageRef, ZennetoDictionaries.ReferencedSopInstanceUID);
                     if (sfSopInsUID == null)
                     {
                         string errorMsg = "Illegal dataObject " + dataObject.Type + " to be converted";
@@ -531,10 +532,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         throw new FailException(errorMsg);
                     }
                     string mfImageUID = (string)sfImage2MFImageMapping[sfSopInsUID];
-                    System.Collections.ArrayList intArrayList = new System.Collections.ArrayList();
+                    System.Collections.ArrayList mfFrameNumbers = new System.Collections.ArrayList();
                     if (sfImage2FrameNumberMapping[sfSopInsUID] != null)
                     {
-                        intArrayList.Add((int)sfImage2FrameNumberMapping[sfSopInsUID]);
+                        mfFrameNumbers.Add((int)sfImage2FrameNumberMapping[sfSopInsUID]);
                     }
                     else if (sfFrame2MFFrameMapping[sfSopInsUID] != null)
                     {
@@ -546,32 +547,32 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         {
                             for (int i = 0; i < frameNumArray.Length; i++)
                             {
-                                intArrayList.Add(frameNumSFToMF[frameNumArray[i]]);
+                                mfFrameNumbers.Add(frameNumSFToMF[frameNumArray[i]]);
                             }
                         }
                         else
                         {
                             for (int i = 1; i <= frameNumSFToMF.Count; i++)
                             {
-                                intArrayList.Add(frameNumSFToMF[i]);
+                                mfFrameNumbers.Add(frameNumSFToMF[i]);
                             }
                         }
                     }
-                    if ((mfImageUID == null) || (intArrayList.Count <= 0))
+                    if ((mfImageUID == null) || (mfFrameNumbers.Count <= 0))
                     {
                         retainedReferenceVector.Add(sfImageRef);
                         continue;
                     }
-                    System.Collections.IList ImageRefSequenceList = (System.Collections.IList)mfImage2SFImageRefSeqMapping[mfImageUID];
-                    if (ImageRefSequenceList == null)
+                    System.Collections.IList mfImageFrameNumbers = (System.Collections.IList)mfImage2SFImageRefSeqMapping[mfImageUID];
+                    if (mfImageFrameNumbers == null)
                     {
-                        ImageRefSequenceList = new System.Collections.ArrayList();
+                        mfImageFrameNumbers = new System.Collections.ArrayList();
                     }
-                    for (int fNumIdx = 0; fNumIdx < intArrayList.Count; fNumIdx++)
+                    for (int fNumIdx = 0; fNumIdx < mfFrameNumbers.Count; fNumIdx++)
                     {
-                        ImageRefSequenceList.Add(intArrayList[fNumIdx]);
+                        mfImageFrameNumbers.Add(mfFrameNumbers[fNumIdx]);
                     }
-                    mfImage2SFImageRefSeqMapping[mfImageUID] = ImageRefSequenceList;
+                    mfImage2SFImageRefSeqMapping[mfImageUID] = mfImageFrameNumbers;
                 }
                 if (mfImage2SFImageRefSeqMapping.Count > 0 || retainedReferenceVector.Count > 0)
                 {
@@ -616,11 +617,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             for (int refIdx = 0; refIdx < numRefSeq; refIdx++)
             {
                 IDataObject imageRefSeqItem = refSeq[refIdx];
-                string sfSopInsUID = DAIUtil.GetStringValue(imageRefSeqItem, 0x81155);
+                string sfSopInsUID = DAIUtil.GetStringValue(imageRefSeqItem, ZennetoDictionaries.ReferencedSopInstanceUID);
                 bool retain = true;
                 for (int retainIdx = 0; retainIdx < retainedReferenceVector.Count; retainIdx++)
                 {
-                    string retainedRefSopInsUID = DAIUtil.GetStringValue((IDataObject)retainedReferenceVector[retainIdx], 0x81155);
+                    string retainedRefSopInsUID = DAIUtil.GetStringValue((IDataObject)retainedReferenceVector[retainIdx], ZennetoDictionaries.ReferencedSopInstanceUID);
                     if (string.Compare(sfSopInsUID, retainedRefSopInsUID,
                         true, System.Globalization.CultureInfo.InvariantCulture) == 0)
                     {
@@ -657,24 +658,24 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                                         System.Collections.IList frameNumberList =
                                             (System.Collections.ArrayList)mfImage2ImageRefSeqMapping[mfImage];
                                         int frameNumberListCount = frameNumberList.Count;
-                                        int[] array = new int[frameNumberListCount];
+                                        int[] frameNumbers = new int[frameNumberListCount];
                                         for (int idx = 0; idx < frameNumberListCount; idx++)
                                         {
-                                            array[idx] = (int)frameNumberList[idx];
+                                            frameNumbers[idx] = (int)frameNumberList[idx];
                                         }
-                                        System.Array.Sort(array);
+                                        System.Array.Sort(frameNumbers);
                                         ((IDataObjectWriteAccess)imageRefSeqItem).
-                                                        SetInt32(0x81160, 6, 9, array);
+                                                        SetInt32(0x81160, 6, 9, frameNumbers);
                                     }
                                     else
                                     {
                                         int frameNumber = (int)(sfImage2FrameNumberMapping[sfSopInsUID]);
-                                        int[] array = { frameNumber };
+                                        int[] frameNumbers = { frameNumber };
                                         ((IDataObjectWriteAccess)imageRefSeqItem).
-                                                        SetInt32(0x81160, 6, 9, array);
+                                                        SetInt32(0x81160, 6, 9, frameNumbers);
                                     }
                                     String[] uidStr = { mfImage };
-                                    ((IDataObjectWriteAccess)imageRefSeqItem).SetString(0x81155, 15, 21, uidStr);
+                                    ((IDataObjectWriteAccess)imageRefSeqItem).SetString(ZennetoDictionaries.ReferencedSopInstanceUID, 15, 21, uidStr);
                                     String[] classStr = { (string)mfSOPInstance2SOPClassMapping[mfImage] };
                                     ((IDataObjectWriteAccess)imageRefSeqItem).SetString(0x81150, 15, 21, classStr);
                                     imageRefAL.Add(imageRefSeqItem);
@@ -698,15 +699,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private static readonly Broker dicomContext = Broker.GetBroker("DICOM");
         private static readonly uint[] presentationStateTags = new uint[10]{
-                                                                            0x81115,
+                                                                            ZennetoDictionaries.ReferencedSeriesSequence,
                                                                             0x70005A,
                                                                             0x700001,
-                                                                            0x283110,
+                                                                            ZennetoDictionaries.PresentationLUTVOILUT,
                                                                             0x20011069,
                                                                             0x2001106B,
                                                                             0x20011079,
                                                                             0x2001106F,
-                                                                            0x20011068,
+                                                                            ZennetoDictionaries.PresentationLUTModalityLUT,
                                                                             0x2001106A};
 
         private static readonly uint[] srDocumentTags = new uint[1] { 0x40A730 };
@@ -750,11 +751,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 string sfSOPInstance = null;
                 if (!mfRefSOPClassUID.Equals(sopClassInSequenceItem))
                 {
-                    sfSOPInstance = DAIUtil.GetStringValue(imageRefSeqItem, 0x81155u);
+                    sfSOPInstance = DAIUtil.GetStringValue(imageRefSeqItem, ZennetoDictionaries.ReferencedSopInstanceUID);
                     referenceHash[sfSOPInstance] = imageRefSeqItem;
                     continue;
                 }
-                string mfSOPInstance = DAIUtil.GetStringValue(imageRefSeqItem, 0x81155u);
+                string mfSOPInstance = DAIUtil.GetStringValue(imageRefSeqItem, ZennetoDictionaries.ReferencedSopInstanceUID);
                 if (mfSOPInstance == null)
                 {
                     string errorMsg = "Illegal dataObject " + dataObject.Type;
@@ -763,8 +764,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 }
                 if (mfSOPInstance2SOPClassMapping.Contains(mfSOPInstance))
                 {
-                    System.Collections.IDictionary mfimage = (System.Collections.IDictionary)mfImage2HashMapping[mfSOPInstance];
-                    if (mfimage == null)
+                    System.Collections.IDictionary sfImageByFrameNumber = (System.Collections.IDictionary)mfImage2HashMapping[mfSOPInstance];
+                    if (sfImageByFrameNumber == null)
                     {
                         if (validateReferenceSequence)
                         {
@@ -790,7 +791,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     }
                     else
                     {
-                        iter = mfimage.Keys.GetEnumerator();
+                        iter = sfImageByFrameNumber.Keys.GetEnumerator();
                     }
                     for (int idx = 0; (frameArrayValue != null && idx < numVal) || (iter != null && iter.MoveNext()); idx++)
                     {
@@ -803,21 +804,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         {
                             frameNumber = (int)iter.Current;
                         }
-                        string refSFSopIns = (string)mfimage[frameNumber];
+                        string refSFSopIns = (string)sfImageByFrameNumber[frameNumber];
                         if (refSFSopIns == null)
                         {
                             string failMessage = "Incorrect Frame Reference in dataObject " + dataObject.Type;
                             Log.LogNonRecoverableError(LogEvent.referenceConverter, failMessage);
                             throw new FailException(failMessage);
                         }
-                        IDataObjectWriteAccess sopInstanceHash = (IDataObjectWriteAccess)DataItemsFactoryUtil.CreateIDataObject(dicomContext);
-                        String type = imageRefSeqItem.Type;
-                        sopInstanceHash.Init(type);
+                        IDataObjectWriteAccess sfImageRefItem = (IDataObjectWriteAccess)DataItemsFactoryUtil.CreateIDataObject(dicomContext);
+                        sfImageRefItem.Init(imageRefSeqItem.Type);
                         String[] cuidStr = { sfRefSOPClassUID };
-                        sopInstanceHash.SetString(0x81150, 15, 21, cuidStr);
+                        sfImageRefItem.SetString(0x81150, 15, 21, cuidStr);
                         String[] uidStr = { refSFSopIns };
-                        sopInstanceHash.SetString(0x81155, 15, 21, uidStr);
-                        referenceHash[refSFSopIns] = sopInstanceHash;
+                        sfImageRefItem.SetString(ZennetoDictionaries.ReferencedSopInstanceUID, 15, 21, uidStr);
+                        referenceHash[refSFSopIns] = sfImageRefItem;
                     }
                 }
             }
