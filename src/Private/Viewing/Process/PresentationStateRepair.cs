@@ -293,8 +293,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             IList<IDataObject> nonPulledSeriesRef;
             bool nonPulledRefEmptyFound = false;
             bool luTRepairOccured = false;
-            SegregateSeriesRef(repairedPresentationState, out pulledEmptySeriesRef, out pulledSeriesRef, out nonPulledSeriesRef); //10
-            nonPulledRefEmptyFound = AddMissingReferences(presentationState, pulledEmptySeriesRef, pulledSeriesRef, nonPulledSeriesRef, dataObjectFactory);
+            SegregateSeriesRef(repairedPresentationState, out pulledSeriesRef, out pulledEmptySeriesRef, out nonPulledSeriesRef); //10
+            nonPulledRefEmptyFound = AddMissingReferences(presentationState, pulledSeriesRef, pulledEmptySeriesRef, nonPulledSeriesRef, dataObjectFactory);
             luTRepairOccured = RepairLUTs(repairedPresentationState, nonPulledSeriesRef, dataObjectFactory);
 
             if(nonPulledRefEmptyFound || luTRepairOccured)
@@ -328,8 +328,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             for (int i = 0; i < length; i++)
             {
                 IDataObject currentSequence = sequence[i];
-                IDataObject[] find = DAIUtil.GetDataObjectArrayValue(currentSequence, ZennetoDictionaries.ReferencedImageSequence);
-                if (find != null)
+                IDataObject[] referencedImages = DAIUtil.GetDataObjectArrayValue(currentSequence, ZennetoDictionaries.ReferencedImageSequence);
+                if (referencedImages != null)
                 {
                     string referencedSeriesUID = DAIUtil.GetStringValue(currentSequence, ZennetoDictionaries.SeriesInstanceUID);
                     if (referencedSeriesUID == null)
@@ -338,7 +338,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         Log.LogNonRecoverableError(LogEvent.zennetoPsRepair, errorMessage);
                         throw new Public.Exceptions.FailException(errorMessage);
                     }
-                    IDataObject[] images = UpdateImageRefWithNewSOPRef(referencedSeriesUID, find);
+                    IDataObject[] images = UpdateImageRefWithNewSOPRef(referencedSeriesUID, referencedImages);
                     currentSequence.SetDataObject(ZennetoDictionaries.ReferencedImageSequence, DICOMVR.SQ, (uint)OBTypeVR.OT, images);
                 }
             }
@@ -524,17 +524,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 study = item;
             }
 
-            System.Collections.IList allSeries = study.Children;
-            if (allSeries == null)
+            System.Collections.IList examinations = study.Children;
+            if (examinations == null)
                 return null;
 
             IList<IDataObject> allSeriesList = new List<IDataObject>();
-            for (int i = 0; i < allSeries.Count; i++)
+            for (int i = 0; i < examinations.Count; i++)
             {
-                System.Collections.IList images = ((IHierarchicalDataObject)allSeries[i]).Children;
-                for (int j = 0; j < images.Count; j++)
+                System.Collections.IList examinationSeries = ((IHierarchicalDataObject)examinations[i]).Children;
+                for (int j = 0; j < examinationSeries.Count; j++)
                 {
-					allSeriesList.Add((IDataObject)images[j]);
+					allSeriesList.Add((IDataObject)examinationSeries[j]);
                 }
             }
 
@@ -657,14 +657,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             for (int count = 0; count < lutTags.Length; count++)
             {
                 codec.Ok = true;
-                IDataAttributeValue dav = codec.GetAttributeValue(lutTags[count]);
-                if (codec.Ok && dav != null)
+                IDataAttributeValue lutSequence = codec.GetAttributeValue(lutTags[count]);
+                if (codec.Ok && lutSequence != null)
                 {
-                    int length = dav.NrOfElements;
+                    int length = lutSequence.NrOfElements;
                     IDictionary<string, GenericSet<int>>[] lutAspectReferences = new IDictionary<string, GenericSet<int>>[length];
                     for (int j = 0; j < length; j++)
                     {
-                        lutAspectReferences[j] = PresentationStateUtilities.BuildPsAspectReferencesMap(((IDataObjectArray)dav).GetElement(j), true);
+                        lutAspectReferences[j] = PresentationStateUtilities.BuildPsAspectReferencesMap(((IDataObjectArray)lutSequence).GetElement(j), true);
                     }
                     if (lutAspectReferences.Length > 0)
                     {
