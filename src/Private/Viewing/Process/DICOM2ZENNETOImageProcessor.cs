@@ -176,7 +176,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			//	state variables for what we have
 			IDataObject presentationState=null;
 			bool isImage = IsImage(pulledDataObject);
-			bool doRecalcApply = true;
+			bool isPrivatePS = true;
 			
 			if(sfImageList==null)
 			{
@@ -186,7 +186,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			//	Extract the PS if we have an image
 			if (isImage)
 			{
-				presentationState = ExtractPS(pulledDataObject, out doRecalcApply);
+				presentationState = ExtractPS(pulledDataObject, out isPrivatePS);
 			}
 			if(pulledDataObject.IsKindOfType("Frame") 
 				&& psSeries!=null && psSeries.HasPresentationState() )
@@ -208,7 +208,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			pulledDataObject=GetModifyableDataObject(pulledDataObject);
 			if(isImage)
 			{
-				ProcessDICOMImage(pulledDataObject, presentationState, doRecalcApply, 8);
+				ProcessDICOMImage(pulledDataObject, presentationState, isPrivatePS, 8);
 			}
 			else if(IsPresentationState(pulledDataObject)
 					|| IsSRDocument(pulledDataObject)
@@ -708,8 +708,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					IDataObject originalSFImage = (IDataObject)sfImageList[0];
 					if (IsImage(originalSFImage))
 					{
-						string sopId = DAIUtil.GetStringValue(originalSFImage, (uint)PublicDataItemUID.ImageSOPClassUID);
-						referenceConverter.SFReference = sopId;
+						string sopClassUID = DAIUtil.GetStringValue(originalSFImage, (uint)PublicDataItemUID.ImageSOPClassUID);
+						referenceConverter.SFReference = sopClassUID;
 					}
 
 					IDataObject pulledSFImage = (IDataObject)sfImageList[currentSFImageNr];
