@@ -611,11 +611,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             }
             else
             {
-                IProcessImagesWithPSList processor = currentProcessor as IProcessImagesWithPSList;
-                if (processor != null)
+                IProcessImagesWithPSList imagesWithPSProcessor = currentProcessor as IProcessImagesWithPSList;
+                if (imagesWithPSProcessor != null)
                 {
                     IDataObject ps;
-                    result = ValidateAndRepair(processor.GetNextFrame(out ps));
+                    result = ValidateAndRepair(imagesWithPSProcessor.GetNextFrame(out ps));
                     presentationState = ps;
                 }
                 else
@@ -694,10 +694,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             {
                 JLog.Info = "created:" + Utils.Id(processor);
             }
-            IContextData data = processor as IContextData;
-            if (inParamsData != null && data != null)
+            IContextData contextData = processor as IContextData;
+            if (inParamsData != null && contextData != null)
             {
-                data.ContextData = inParamsData;
+                contextData.ContextData = inParamsData;
             }
 
             return processor;
