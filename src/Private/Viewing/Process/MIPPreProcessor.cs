@@ -452,7 +452,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         {
             if (sfImageList != null && sfImageList.Count != 0)
             {
-                IDataObject TheImage = (IDataObject) sfImageList[currentSFImageNr];
+                IDataObject sfImage = (IDataObject) sfImageList[currentSFImageNr];
                 currentSFImageNr++;
                 if (currentSFImageNr == sfImageList.Count)
                 {
@@ -460,30 +460,30 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     currentSFImageNr = 0;
                     lastFrame = true;
                 }
-                return TheImage;
+                return sfImage;
             }
 
             if (voxelList != null && voxelList.Count != 0)
             {
-                IDataObject TheFrame = (IDataObject) voxelList[currentVoxelNr];
+                IDataObject voxel = (IDataObject) voxelList[currentVoxelNr];
                 currentVoxelNr++;
                 if (currentVoxelNr == voxelList.Count)
                 {
                     voxelList = null;
                     currentVoxelNr = 0;
                 }
-                return TheFrame;
+                return voxel;
             }
 
             if (frameList != null && frameList.Count != 0)
             {
-                IDataObject TheFrame = (IDataObject) frameList[currentFrameNr];
+                IDataObject frame = (IDataObject) frameList[currentFrameNr];
 
-                if (TheFrame.IsKindOfType("SpectroscopyFrame"))
+                if (frame.IsKindOfType("SpectroscopyFrame"))
                 {
-                    if (TheFrame is IHierarchicalDataObject)
+                    if (frame is IHierarchicalDataObject)
                     {
-                        voxelList = (TheFrame as IHierarchicalDataObject).Children;
+                        voxelList = (frame as IHierarchicalDataObject).Children;
                     }
 
                     if (voxelList != null)
@@ -505,7 +505,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     currentFrameNr = 0;
                     lastFrame = true;
                 }
-                return TheFrame;
+                return frame;
             }
 
             return null;
@@ -531,9 +531,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private bool PreparePullFrameObjects(IDataObject pulledDataObject)
         {
-            if (pulledDataObject.HasAttribute(0x10011011u))
+            if (pulledDataObject.HasAttribute((uint)Zentevik.EvvaVex.Public.Interfaces.DataAccess.DataChannel.DataItemUID.ReferencedSFImageSequence))
             {
-                string uid = DAIUtil.GetStringValue(pulledDataObject, Tags.SOPInstanceUID);
+                string mfSopInstanceUid = DAIUtil.GetStringValue(pulledDataObject, Tags.SOPInstanceUID);
                 sfImageList = MultiFrameUtils.GenerateSFImages(pulledDataObject);
                 if (sfImageList != null)
                 {
@@ -544,8 +544,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                             (IReferenceConversion)Broker.CreateInstance("IReferenceConversion", "DEFAULT");
                     }
                     referenceConverter.SFReference =
-                        DAIUtil.GetStringValue((IDataObject) sfImageList[0], 0x00080016u);
-                    referenceConverter.SetMappingForMFReference(sfImageList, uid);
+                        DAIUtil.GetStringValue((IDataObject) sfImageList[0], DataSetTags.SOP_CLASS_UID);
+                    referenceConverter.SetMappingForMFReference(sfImageList, mfSopInstanceUid);
                     mfReferenceConversionNeeded = true;
                     return true;
                 }
