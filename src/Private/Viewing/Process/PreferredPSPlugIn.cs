@@ -20,7 +20,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 {
     public class PreferredPSPlugIn : IPreferredPS, IConnectionPlugin, IDisposable
     {
-        private const uint SeriesInstanceUidAttribute = 2097166u;
+        private const uint SeriesInstanceUidAttribute = Tags.SeriesInstanceUID;
         private const uint PresentationCreationDateAttribute = 7340162u;
         private const uint PresentationCreationTimeAttribute = 7340163u;
 
@@ -74,9 +74,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 psLabelArray = new string[] { "AS APPROVED", "AS DICTATED", "AS LAST SEEN", "AS ACQUIRED", "AS PRINTED", "UNKNOWN", "NEW AT IMPORT" };
             }
 
-            string val = DAIUtil.GetStringValue(inParamsObject, AttributeId.Private_Transfer_PSMostRecentlyModified);
+            string mostRecentlyModified = DAIUtil.GetStringValue(inParamsObject, AttributeId.Private_Transfer_PSMostRecentlyModified);
 
-            roidOrder = !string.IsNullOrEmpty(val) && val.Equals("TRUE", StringComparison.CurrentCultureIgnoreCase);
+            roidOrder = !string.IsNullOrEmpty(mostRecentlyModified) && mostRecentlyModified.Equals("TRUE", StringComparison.CurrentCultureIgnoreCase);
 
             IList sortedPSList = null;
 
@@ -110,24 +110,24 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         {
             IList referencedPSList = new ArrayList();
             IHierarchicalDataObject imageItem = (IHierarchicalDataObject)imagesList[0];
-            IHierarchicalDataObject studyItem = null;
+            IHierarchicalDataObject seriesItem = null;
             if (imageItem.IsKindOfType("Image"))
             {
-                studyItem = imageItem.Parent;
+                seriesItem = imageItem.Parent;
             }
             else if (imageItem.IsKindOfType("Frame"))
             {
                 IHierarchicalDataObject imageElement = imageItem.Parent;
-                studyItem = imageElement.Parent;
+                seriesItem = imageElement.Parent;
             }
 
-            string seriesInstanceUid = DAIUtil.GetStringValue(studyItem, SeriesInstanceUidAttribute);
+            string seriesInstanceUid = DAIUtil.GetStringValue(seriesItem, SeriesInstanceUidAttribute);
             while (imageItem.IsKindOfType("Study") == false)
             {
                 imageItem = imageItem.Parent;
             }
-            IList studyInputX = new ArrayList();
-            studyInputX.Add(imageItem);
+            IList studyInput = new ArrayList();
+            studyInput.Add(imageItem);
             IDataQuery dataQuery = null;
             if (repConnection is IDataQueryItemsFactory)
             {
@@ -142,39 +142,39 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             dataQuery.ObjectType = "PresentationState";
             dataQuery.Expression = expr;
 
-            IList outParams = ((IDataQueryEvaluate)repConnection).EvaluateRestrictedDomain(dataQuery, studyInputX);
+            IList outParams = ((IDataQueryEvaluate)repConnection).EvaluateRestrictedDomain(dataQuery, studyInput);
             int numReturned = (outParams != null) ? outParams.Count : 0;
             for (int i = 0; i < numReturned; i++)
             {
-                IDataObject uidDObj = (IDataObject)outParams[i];
-                IDataObject[] ll = DAIUtil.GetDataObjectArrayValue(uidDObj, AttributeId.Private_ReferencedSeriesSequence);
-                string referencedSeriesInstanceUid = DAIUtil.GetStringValue(ll[0], SeriesInstanceUidAttribute);
+                IDataObject presentationState = (IDataObject)outParams[i];
+                IDataObject[] referencedSeries = DAIUtil.GetDataObjectArrayValue(presentationState, AttributeId.Private_ReferencedSeriesSequence);
+                string referencedSeriesInstanceUid = DAIUtil.GetStringValue(referencedSeries[0], SeriesInstanceUidAttribute);
                 if (String.Compare(referencedSeriesInstanceUid, seriesInstanceUid, true, CultureInfo.InvariantCulture) == 0)
                 {
                     if (psLabelArray != null && psLabelArray.Length > 0)
                     {
-                        string label = DAIUtil.GetStringValue(uidDObj, AttributeId.Private_ContentLabel);
+                        string label = DAIUtil.GetStringValue(presentationState, AttributeId.Private_ContentLabel);
                         for (int j = 0; j < psLabelArray.Length; j++)
                         {
                             if (String.Compare(label, psLabelArray[j], true, CultureInfo.InvariantCulture) == 0)
                             {
-                                IPersistentDataObject pObj = uidDObj as IPersistentDataObject;
-                                if (pObj != null)
+                                IPersistentDataObject persistentPS = presentationState as IPersistentDataObject;
+                                if (persistentPS != null)
                                 {
                                     // Loading the PS in memory as in activite {non Lazy} mode would have loaded it
                                     // This will ensure ROID order will be correct, which is required for this class
-                                    pObj.Load();
-                                    referencedPSList.Add(pObj);
+                                    persistentPS.Load();
+                                    referencedPSList.Add(persistentPS);
                                     break;
                                 }
-                                referencedPSList.Add(uidDObj);
+                                referencedPSList.Add(presentationState);
                                 break;
                             }
                         }
                     }
                     else
                     {
-                        referencedPSList.Add(uidDObj);
+                        referencedPSList.Add(presentationState);
                     }
                 }
             }
@@ -183,13 +183,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private IList OrderPSList()
         {
-            HashMap hmap = new HashMap();
-            int count = 0;
-            for (count = 0; count < psLabelArray.Length; count++)
+            HashMap sortedListByLabel = new HashMap();
+            int index = 0;
+            for (index = 0; index < psLabelArray.Length; index++)
             {
                 try
                 {
-                    hmap.Add(psLabelArray[count].ToUpperInvariant(), null);
+                    sortedListByLabel.Add(psLabelArray[index].ToUpperInvariant(), null);
                 }
                 catch (ArgumentException)
                 {
@@ -198,28 +198,28 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 }
             }
 
-            hmap.Add("OTHERS", null);
+            sortedListByLabel.Add("OTHERS", null);
 
             SortedPSList sortedList = null;
 
-            for (count = 0; count < presentationStateList.Count; count++)
+            for (index = 0; index < presentationStateList.Count; index++)
             {
-                string label = DAIUtil.GetStringValue((IDataObject)presentationStateList[count], AttributeId.Private_ContentLabel);
+                string label = DAIUtil.GetStringValue((IDataObject)presentationStateList[index], AttributeId.Private_ContentLabel);
                 label = label.ToUpperInvariant();
-                if (!hmap.ContainsKey(label))
+                if (!sortedListByLabel.ContainsKey(label))
                 {
                     label = "OTHERS";
                 }
 
-                sortedList = (SortedPSList)hmap[label];
+                sortedList = (SortedPSList)sortedListByLabel[label];
                 if (sortedList == null)
                 {
                     sortedList = new SortedPSList();
-                    hmap[label] = sortedList;
+                    sortedListByLabel[label] = sortedList;
                 }
 
-                string dateString = DAIUtil.GetStringValue((IDataObject)presentationStateList[count], PresentationCreationDateAttribute);
-                string timeString = DAIUtil.GetStringValue((IDataObject)presentationStateList[count], PresentationCreationTimeAttribute);
+                string dateString = DAIUtil.GetStringValue((IDataObject)presentationStateList[index], PresentationCreationDateAttribute);
+                string timeString = DAIUtil.GetStringValue((IDataObject)presentationStateList[index], PresentationCreationTimeAttribute);
                 long timeticks = 0;
                 try
                 {
@@ -231,25 +231,25 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 {
                     Log.LogDebug(LogEvent.zennetoProcessor, "Unexpected exception while parsing DateTime" + dateString + timeString, ex);
                 }
-                sortedList.AddPSObject(timeticks, presentationStateList[count]);
+                sortedList.AddPSObject(timeticks, presentationStateList[index]);
 
             }
 
             ArrayList finalSortedList = new ArrayList(presentationStateList.Count);
 
-            for (int count2 = 0; count2 < psLabelArray.Length; count2++)
+            for (int i = 0; i < psLabelArray.Length; i++)
             {
-                string label = psLabelArray[count2].ToUpperInvariant();
-                sortedList = (SortedPSList)hmap[label];
+                string label = psLabelArray[i].ToUpperInvariant();
+                sortedList = (SortedPSList)sortedListByLabel[label];
 
                 if (sortedList != null)
                 {
                     finalSortedList.AddRange(sortedList.GetSortedList());
-                    hmap[label] = null;
+                    sortedListByLabel[label] = null;
                 }
             }
 
-            sortedList = (SortedPSList)hmap["OTHERS"];
+            sortedList = (SortedPSList)sortedListByLabel["OTHERS"];
             if (sortedList != null)
             {
                 finalSortedList.AddRange(sortedList.GetSortedList());
