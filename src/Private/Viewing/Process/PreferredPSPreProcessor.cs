@@ -63,7 +63,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 currentPlugIn = CreatePreferredPSPlugin();
             }
 
-            IList refPSList = null;
+            IList preferredPSList = null;
 
             if (currentPlugIn != null)
             {
@@ -73,17 +73,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         DAIUtil.SetStringArrayValue(inParamsData, AttributeId.Private_Preferred_PS_Text, psLabelArray);
                 }
                 
-                refPSList = currentPlugIn.GetPreferredPSList(imageElements, presentationStateList, inParamsData);
+                preferredPSList = currentPlugIn.GetPreferredPSList(imageElements, presentationStateList, inParamsData);
                 /* PresentationState ROIDs except images are be ordered now.Make sure that sorted list is copied
                  * back to the collection used by transfer
                  */
-                if (refPSList != null)
+                if (preferredPSList != null)
                 {
-                    if (presentationStateList == null || (presentationStateList != null && presentationStateList.Count < refPSList.Count))
+                    if (presentationStateList == null || (presentationStateList != null && presentationStateList.Count < preferredPSList.Count))
                     {
-                        for (int count = 0; count < refPSList.Count; count++)
+                        for (int count = 0; count < preferredPSList.Count; count++)
                         {
-                            IHierarchicalDataObject psObject = (IHierarchicalDataObject)refPSList[count];
+                            IHierarchicalDataObject psObject = (IHierarchicalDataObject)preferredPSList[count];
                             if (psObject != null && !psObject.HasAttribute(AttributeId.Private_ReferencedAttribute))
                             {
                                 IHierarchicalDataObject parent = psObject.Parent;
@@ -93,20 +93,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                                 }
                                 psObject = (IHierarchicalDataObject)GetModifyableDataObject(psObject);
                                 DAIUtil.SetDataROIDValue(psObject, AttributeId.Private_ReferencedAttribute, ((IPersistentDataObject)parent).ROID);
-                                refPSList[count] = psObject;
+                                preferredPSList[count] = psObject;
                             }
                         }
                     }
                 }
             }
-            return refPSList;
+            return preferredPSList;
         }
         #endregion
         #region Private Methods
 
         private IPreferredPS CreatePreferredPSPlugin()
         {
-            IPreferredPS refPSObject = null;
+            IPreferredPS plugIn = null;
             ConfigurationAccessLayer confLayer = Factory.ConfigurationAccessLayer;
             IDataObject preferredPSConfig = (IDataObject)confLayer.GetSystemAttribute(AttributeId.Private_Preferred_PS_Plugin, false);
             if (preferredPSConfig != null)
@@ -116,17 +116,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 {
                     try
                     {
-                        refPSObject = (IPreferredPS)Factory.CreateInstance(plugInName);
-                        IConnectionPlugin connectionPlugIn = refPSObject as IConnectionPlugin;
+                        plugIn = (IPreferredPS)Factory.CreateInstance(plugInName);
+                        IConnectionPlugin connectionPlugIn = plugIn as IConnectionPlugin;
                         if (connectionPlugIn != null)
                         {
                             connectionPlugIn.Initialize(repID, null, repConnection, null);
                         }
                         else
                         {
-                            string str = plugInName + " does not provide IConnectionPlugin";
-                            Log.LogNonRecoverableError(LogEvent.processing, str);
-                            throw new FailException(str);
+                            string message = plugInName + " does not provide IConnectionPlugin";
+                            Log.LogNonRecoverableError(LogEvent.processing, message);
+                            throw new FailException(message);
                         }
                         psLabelArray = DAIUtil.GetStringArrayValue(preferredPSConfig, AttributeId.Private_Preferred_PS_Text);
                     }
@@ -139,9 +139,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             }
             if (LogEvent.zennetoProcessor.isOn)
             {
-                JLog.Info = "created:" + Utils.Id(refPSObject);
+                JLog.Info = "created:" + Utils.Id(plugIn);
             }
-            return refPSObject;
+            return plugIn;
         }
 
         /// <summary>
