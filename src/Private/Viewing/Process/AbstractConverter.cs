@@ -30,7 +30,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			zennetoObject = aZennetoObject;
 			dicomObject = aDicomObject;
 			transferSettings = theTransferSettings;
-			updateDicomObjectRenamedField = doUpdateDicomObject;
+			updateDicomObject = doUpdateDicomObject;
 		}
 		
 		public AbstractConverter(IDataObject aZennetoObject, IDataObject aDicomObject, ITransferSettings theTransferSettings)
@@ -83,9 +83,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 				if(privatePSSequence != null)
 				{
-					int mapToLength = privatePSSequence.Length;
+					int itemCount = privatePSSequence.Length;
 
-					if (mapToLength > 0)
+					if (itemCount > 0)
 					{
 						privatePS = privatePSSequence[0];
 					}
@@ -103,7 +103,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			}
 		}
 
-		private bool updateDicomObjectRenamedField = true;
+		private bool updateDicomObject = true;
 		protected internal virtual void RemoveFromZENNETO(uint tag)
 		{
 			((IDataObjectWriteAccess)zennetoObject).RemoveTag(tag);
@@ -120,29 +120,29 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			{
 				try
 				{
-					IDataAttribute dataAttribute1 = zennetoObject.GetAttribute(tag);
+					IDataAttribute zennetoAttribute = zennetoObject.GetAttribute(tag);
 
-					if (dataAttribute1 != null)
+					if (zennetoAttribute != null)
 					{
 						((IDataObjectWriteAccess)zennetoObject).RemoveTag(tag);
 
-						IDataAttribute dataAttribute2 = dicomObject.GetAttribute(tag);
+						IDataAttribute dicomAttribute = dicomObject.GetAttribute(tag);
 
-						if (dataAttribute2 != null)
+						if (dicomAttribute != null)
 						{
 							((IDataObjectWriteAccess)dicomObject).RemoveTag(tag);
-							IDataAttribute attributeToAdd = DICOMMerger.Merge(dataAttribute2, dataAttribute1);
+							IDataAttribute attributeToAdd = DICOMMerger.Merge(dicomAttribute, zennetoAttribute);
 
 							if (attributeToAdd == null)
 							{
-								attributeToAdd = dataAttribute1;
+								attributeToAdd = zennetoAttribute;
 							}
 
 							((IDataObjectModify)dicomObject).AddAttribute(attributeToAdd);
 						}
 						else
 						{
-							((IDataObjectModify)dicomObject).AddAttribute(dataAttribute1);
+							((IDataObjectModify)dicomObject).AddAttribute(zennetoAttribute);
 						}
 					}
 				}
@@ -183,7 +183,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					Representation.GetStoredVRInformation(dicomObject, tag, out vr, out length);
 					((IDataObjectAttributeModify)zennetoObject).SetAttributeValue(tag, vr, length, dataAttributeValue);
 
-					if (updateDicomObjectRenamedField == true)
+					if (updateDicomObject == true)
 					{
 						((IDataObjectWriteAccess)dicomObject).RemoveTag(tag);
 					}
@@ -234,7 +234,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				Representation.GetStoredVRInformation(dicomObject, dicomTag, out vr, out length);
 				((IDataObjectAttributeModify)zennetoObject).SetAttributeValue(zennetoTag, vr, length, dataAttributeValue);
 
-				if (updateDicomObjectRenamedField == true)
+				if (updateDicomObject == true)
 				{
 					((IDataObjectWriteAccess)dicomObject).RemoveTag(dicomTag);
 				}
@@ -247,9 +247,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 			if (dataObjectArray != null)
 			{
-				int mapToLength = dataObjectArray.Length;
+				int itemCount = dataObjectArray.Length;
 
-				if (mapToLength > 0)
+				if (itemCount > 0)
 				{
 					IDataObject dataObject = dataObjectArray[0];
 					uint[] tagsToMove = dataObject.AttributeTags;
@@ -321,7 +321,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 		protected internal virtual bool UpdateDicomObject()
 		{
-			return updateDicomObjectRenamedField;
+			return updateDicomObject;
 		}
 
 		public override string ToString()
