@@ -25,9 +25,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				return;
 			}
 
-			int number = tags.Length;
+			int tagCount = tags.Length;
 
-			for (int i = 0; i < number; i++)
+			for (int i = 0; i < tagCount; i++)
 			{
 				uint tag = tags[i];
 
