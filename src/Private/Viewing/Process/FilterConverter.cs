@@ -110,15 +110,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         /// <summary>
         /// Check for subtraction related tags
         /// </summary>
-        /// <param name="tmpDataObject">Input data set</param>
-        void ConvertMixing(IDataObject tmpDataObject)
+        /// <param name="presentationState">Input data set</param>
+        void ConvertMixing(IDataObject presentationState)
         {
             //Read the attribute
-            if (tmpDataObject.HasAttribute(536940655u))
+            if (presentationState.HasAttribute(536940655u))
             {
-                string psSubActiveValue = GetPSSubtractionActiveValue(tmpDataObject);
+                string psSubActiveValue = GetPSSubtractionActiveValue(presentationState);
 
-                IDataObject[] mixingDataSet = DAIUtil.GetDataObjectArrayValue(tmpDataObject, 536940655u);
+                IDataObject[] mixingDataSet = DAIUtil.GetDataObjectArrayValue(presentationState, 536940655u);
 
                 if (mixingDataSet == null)
                 {
@@ -143,17 +143,17 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         /// Gets the ps subtraction active value.
         /// Remove the value from ZENNETO
         /// </summary>
-        /// <param name="tmpDataObject">The data object.</param>
-        internal string GetPSSubtractionActiveValue(IDataObject tmpDataObject)
+        /// <param name="presentationState">The data object.</param>
+        internal string GetPSSubtractionActiveValue(IDataObject presentationState)
         {
             string psSubActiveValue;
             uint tag = 536940582u;
-            if (tmpDataObject.HasAttribute(tag))
+            if (presentationState.HasAttribute(tag))
             {
-                psSubActiveValue = DAIUtil.GetStringValue(tmpDataObject, tag);
+                psSubActiveValue = DAIUtil.GetStringValue(presentationState, tag);
 
                 //Remove the attribute
-                ((IDataObjectWriteAccess)tmpDataObject).RemoveTag(tag);
+                ((IDataObjectWriteAccess)presentationState).RemoveTag(tag);
             }
             else
             {
