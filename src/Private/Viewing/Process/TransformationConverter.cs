@@ -42,19 +42,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		{
 			this.MoveToDicom(0x2001106Au);
 
-			IDataObject[] pObjs = DAIUtil.GetDataObjectArrayValue(
+			IDataObject[] displayedAreas = DAIUtil.GetDataObjectArrayValue(
 				this.zennetoObject, 0x0070005Au);
 
-			if (pObjs != null)
+			if (displayedAreas != null)
 			{
-				int length = pObjs.Length;
+				int length = displayedAreas.Length;
 
 				if (length > 0)
 				{
-					IDataObject pObj = pObjs[0];
+					IDataObject displayedArea = displayedAreas[0];
 
-					((IDataObjectWriteAccess)pObj).RemoveTag(0x2001103Fu);
-					this.GetZENNETOCodec().SetObjectArray(0x0070005Au, pObjs);
+					((IDataObjectWriteAccess)displayedArea).RemoveTag(0x2001103Fu);
+					this.GetZENNETOCodec().SetObjectArray(0x0070005Au, displayedAreas);
 				}
 				this.MoveToDicom(0x0070005Au);
 			}
@@ -159,22 +159,22 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			{
 				if (this.zennetoObject.HasAttribute(0x0070005Au))
 				{
-					IDataObject[] pObjs = DAIUtil.GetDataObjectArrayValue(
+					IDataObject[] displayedAreas = DAIUtil.GetDataObjectArrayValue(
 						this.zennetoObject, 0x0070005Au);
 
-					if (pObjs != null)
+					if (displayedAreas != null)
 					{
-						int length = pObjs.Length;
+						int length = displayedAreas.Length;
 
 						if (length > 0)
 						{
-							IDataObject pObj = pObjs[0];
+							IDataObject displayedArea = displayedAreas[0];
 
-							if (pObj.HasAttribute(0x00700101u))
+							if (displayedArea.HasAttribute(0x00700101u))
 							{
-								double[] value = pObj.GetDouble(0x00700101u);
+								double[] presentedPixelSpacing = displayedArea.GetDouble(0x00700101u);
 
-								this.GetDICOMCodec().Spacing = value;
+								this.GetDICOMCodec().Spacing = presentedPixelSpacing;
 							}
 						}
 					}
