@@ -62,9 +62,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     GLTrafo trafo = trafos[i];
                     if (trafo is ModalityGLTrafo)
                     {
-                        ModalityGLTrafo rTrafo = (ModalityGLTrafo)trafo;
-                        intercept = rTrafo.RescaleIntercept;
-                        slope = rTrafo.RescaleSlope;
+                        ModalityGLTrafo modalityTrafo = (ModalityGLTrafo)trafo;
+                        intercept = modalityTrafo.RescaleIntercept;
+                        slope = modalityTrafo.RescaleSlope;
                     }
                     else if (trafo is VOIGLTrafo)
                     {
@@ -152,7 +152,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
                     LutModel lutModel = new DICOMLutModel(codec, geometry);
 
-                    SampledFunction rLutFunc = lutModel.LutFunction;
+                    SampledFunction lutFunction = lutModel.LutFunction;
                     int maxVal = (1 << imageBitsStored);
                     PointF scale = new PointF((float)(1 / (float)(maxVal - 1)), lutMaxDN + 1);
 
@@ -166,14 +166,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         lut = ArrayFactory.Create(typeof(short), maxVal);
                     }
 
-                    rLutFunc.Resample(lut, maxVal, 0, lutMaxDN, 0f, scale.X, scale.Y, new PointF(0, 0));
+                    lutFunction.Resample(lut, maxVal, 0, lutMaxDN, 0f, scale.X, scale.Y, new PointF(0, 0));
 
                     mergedVoiLut = new VOIGLTrafo();
-                    Lut rLut = new Lut();
-                    rLut.LutData = lut;
-                    rLut.Depth = depth;
+                    Lut mergedLut = new Lut();
+                    mergedLut.LutData = lut;
+                    mergedLut.Depth = depth;
 
-                    mergedVoiLut.AddLut(rLut);
+                    mergedVoiLut.AddLut(mergedLut);
                 }
                 catch (Exception e)
                 {
@@ -187,14 +187,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         public static VOIGLTrafo MergeToVOI(IList<GLTrafo> trafos,
                                             int imageBitsStored)
         {
-            GLTrafo[] tlist = new GLTrafo[trafos.Count];
-            IEnumerator<GLTrafo> tenum = trafos.GetEnumerator();
+            GLTrafo[] trafoArray = new GLTrafo[trafos.Count];
+            IEnumerator<GLTrafo> enumerator = trafos.GetEnumerator();
             int index = 0;
-            while (tenum.MoveNext())
+            while (enumerator.MoveNext())
             {
-                tlist[index++] = tenum.Current;
+                trafoArray[index++] = enumerator.Current;
             }
-            return MergeToVOI(tlist, imageBitsStored);
+            return MergeToVOI(trafoArray, imageBitsStored);
         }        
 
         public static VOIGLTrafo RecalculateVOI(ModalityGLTrafo modalityTrafo, VOIGLTrafo voiGLTrafo)
