@@ -70,31 +70,31 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		public override void ToDICOM99Image() {
 			DICOMCodec dc = GetDICOMCodec();
 			ZENNETOCodec pc = GetZENNETOCodec();
-			bool ekgFlag = false;
+			bool combineMrRescaling = false;
 			if (dicomObject.IsKindOfType("MRImage") && transferSettings != null) {
 
 				dc.Ok = true;
-				string imageType = dc.SOPClassUID;
+				string mrSopClassUid = dc.SOPClassUID;
 				if (dc.Ok) {
-					string value = transferSettings.GetStringValue("MRImage", imageType, 0x30011005u);
-					ekgFlag = transferSettings.SF2MFConversionRequired == false && value != null && String.CompareOrdinal(value, "TRUE") == 0;
+					string value = transferSettings.GetStringValue("MRImage", mrSopClassUid, PrivateProcessingConstant.COMBINE_MR_RESCALING);
+					combineMrRescaling = transferSettings.SF2MFConversionRequired == false && value != null && String.CompareOrdinal(value, "TRUE") == 0;
 				}
 			}
 
 			IList<GLTrafo> trafos = new List<GLTrafo>();
-			String imageTypeValue = DAIUtil.GetStringValue(dicomObject, DC.SOPCLASSUID);
+			String sopClassUid = DAIUtil.GetStringValue(dicomObject, DC.SOPCLASSUID);
 
 			ModalityGLTrafo[] zennetoTrafos = null;
 			pc.Ok = true;
 
-			if ((String.CompareOrdinal(imageTypeValue, sopClassXa) == 0 || String.CompareOrdinal(imageTypeValue, sopClassRf) == 0)) {
+			if ((String.CompareOrdinal(sopClassUid, sopClassXa) == 0 || String.CompareOrdinal(sopClassUid, sopClassRf) == 0)) {
 				//Defect 25044:: As this instance returns modality trafo are return in reversed order
 				ZENNETOCodec reversedModalityZennetoCodec = new ZENNETOCodec(dicomObject);
 				zennetoTrafos = reversedModalityZennetoCodec.ReversedModalityGLTrafos;
 			}
 			else {
 				zennetoTrafos = pc.ModalityGLTrafos;
-				if (ekgFlag) {
+				if (combineMrRescaling) {
 					if (zennetoTrafos == null || zennetoTrafos.Length <= 0) {
 						dc.Ok = true;
 						zennetoTrafos = dc.ModalityGLTrafos;
@@ -104,7 +104,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 			if (pc.Ok || dc.Ok) {
 				if (zennetoTrafos != null && zennetoTrafos.Length > 0) {
-					if (ekgFlag) {
+					if (combineMrRescaling) {
 						trafos.Add(zennetoTrafos[0]);
 						SetPrivateRealWorldValueMappingSequence(dc, zennetoTrafos[0]);
 					}
@@ -117,7 +117,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			pc.Ok = true;
 
 			VOIGLTrafo[] zennetoVOITrafos = pc.VOIGLTrafos;
-			if (ekgFlag) {
+			if (combineMrRescaling) {
 				if (zennetoVOITrafos == null || zennetoVOITrafos.Length <= 0) {
 					dc.Ok = true;
 					zennetoVOITrafos = dc.VOIGLTrafos;
@@ -230,16 +230,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 			// XA and RF
 			bool xaRfImage = false;
-			string imageType = DAIUtil.GetStringValue(dicomObject, DC.SOPCLASSUID);
-			if (String.CompareOrdinal(imageType, sopClassXa) == 0 || String.CompareOrdinal(imageType, sopClassRf) == 0) {
+			string sopClassUid = DAIUtil.GetStringValue(dicomObject, DC.SOPCLASSUID);
+			if (String.CompareOrdinal(sopClassUid, sopClassXa) == 0 || String.CompareOrdinal(sopClassUid, sopClassRf) == 0) {
 				xaRfImage = true;
 			}
 
 			for (int i = 0; i < tags.Length; i++) {
 				uint tag = tags[i];
 				// Check whether Item Sequence exist in source.
-				IDataObject[] seqDos = DAIUtil.GetDataObjectArrayValue(zennetoObject, tag);
-				if (seqDos == null || seqDos.Length == 0) {
+				IDataObject[] sequenceItems = DAIUtil.GetDataObjectArrayValue(zennetoObject, tag);
+				if (sequenceItems == null || sequenceItems.Length == 0) {
 					// Remove attributes of Item Sequence fromt target.
 
 					string objectType = itemTypes[i];
@@ -257,8 +257,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 						throw new FailException(msg);
 					}
 
-					foreach (IDataAttributeDefinition ida in seqItemDataObjectDef.AttributeDefinitions) {
-						uint attribTag = ida.Tag;
+					foreach (IDataAttributeDefinition attributeDefinition in seqItemDataObjectDef.AttributeDefinitions) {
+						uint attribTag = attributeDefinition.Tag;
 						if (dicomObject.HasAttribute(attribTag)) {
 							// For XA and RF images, generate target DICOM image with only PS related info
 							if (xaRfImage) {
@@ -299,11 +299,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			}
 
 			if (pc.Ok) {
-				Lut[] pluts = presentationTrafo.Luts;
-				bool pinv = presentationTrafo.Inverse;
-				if (pluts != null) {
-					if (pinv) {
-						GLTrafoUtils.Invert(pluts, GetBitsStored(pluts[0]));
+				Lut[] presentationLuts = presentationTrafo.Luts;
+				bool inverse = presentationTrafo.Inverse;
+				if (presentationLuts != null) {
+					if (inverse) {
+						GLTrafoUtils.Invert(presentationLuts, GetBitsStored(presentationLuts[0]));
 						presentationTrafo.Inverse = false;
 					}
 				}
@@ -372,7 +372,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			DICOMCodec pdc = null; // DICOM Codec of the private PS
 			RecalculateVoi();
 
-			// 3) Take the private PS sequence
+			// Take the private PS sequence
 			if (dicomObject.HasAttribute(DicomPrivatePsTag)) {
 				pdc = new ZENNETOCodec(DICOMPrivatePS);
 				cdc = pdc;
@@ -382,8 +382,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			cdc.Ok = true;
 			ModalityGLTrafo[] modTrafos = cdc.ModalityGLTrafos;
 			if (cdc.Ok) {
-				string imageType = DAIUtil.GetStringValue(dicomObject, DC.SOPCLASSUID);
-				if (String.CompareOrdinal(imageType, sopClassXa) == 0 || String.CompareOrdinal(imageType, sopClassRf) == 0) {
+				string sopClassUid = DAIUtil.GetStringValue(dicomObject, DC.SOPCLASSUID);
+				if (String.CompareOrdinal(sopClassUid, sopClassXa) == 0 || String.CompareOrdinal(sopClassUid, sopClassRf) == 0) {
 					pc.ReversedModalityGLTrafos = modTrafos;
 				}
 				else {
@@ -408,7 +408,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				}
 			}
 
-			// 3) PresentationGLTrafo is technically protected by the LUT profile from being created automatically.
+			// PresentationGLTrafo is technically protected by the LUT profile from being created automatically.
 			if (presentationTrafo == null) {
 				if (sdc != null) {
 					sdc.Ok = true;
@@ -518,9 +518,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			if (lut != null) {
 				bitsStored = lut.Depth;
 				if (bitsStored <= 0) {
-					Array luts = lut.LutData;
-					if (luts != null) {
-						int len = luts.Length;
+					Array lutData = lut.LutData;
+					if (lutData != null) {
+						int len = lutData.Length;
 						int highestIndex = lut.FirstIndex + len - 1;
 
 						// compute highest bit number 
@@ -542,10 +542,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		void SetPrivateRealWorldValueMappingSequence(DICOMCodec dicomCodec, ModalityGLTrafo modalityTrafo) {
 			if (modalityTrafo.Luts == null) {
 				//Defect 43565 :: Store the Rescale Slope and Rescale Intercept value in dicom ObejctType LinearRealWorldValueMapping
-				IDataObject d0 = DataItemsFactoryUtil.CreateDataObject("LinearRealWorldValueMapping", dicomCodec.Dictionary, "DEFAULT");
-				((IDataObjectWriteAccess)d0).SetDouble(RealWorldValueInterceptTag, ValueRepr.DS, 8, new double[] { modalityTrafo.RescaleIntercept });
-				((IDataObjectWriteAccess)d0).SetDouble(RealWorldValueSlopeTag, ValueRepr.DS, 8, new double[] { modalityTrafo.RescaleSlope });
-				dicomCodec.SetObjectArray(RealWorldValueMappingSequenceTag, new IDataObject[] { d0 });
+				IDataObject mapping = DataItemsFactoryUtil.CreateDataObject("LinearRealWorldValueMapping", dicomCodec.Dictionary, "DEFAULT");
+				((IDataObjectWriteAccess)mapping).SetDouble(RealWorldValueInterceptTag, ValueRepr.DS, 8, new double[] { modalityTrafo.RescaleIntercept });
+				((IDataObjectWriteAccess)mapping).SetDouble(RealWorldValueSlopeTag, ValueRepr.DS, 8, new double[] { modalityTrafo.RescaleSlope });
+				dicomCodec.SetObjectArray(RealWorldValueMappingSequenceTag, new IDataObject[] { mapping });
 			}
 			dicomCodec.RemoveModalityGLTrafos();
 		}
