@@ -365,9 +365,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
                 IDataObject[] overlayArray = DAIUtil.GetDataObjectArrayValue(psObject, OVERLAY_SEQUENCE);
 
-                int oal = overlayArray != null ? overlayArray.Length : 0;
+                int overlayCount = overlayArray != null ? overlayArray.Length : 0;
 
-                for (int j = 0; j < oal; j++)
+                for (int j = 0; j < overlayCount; j++)
                 {
                     IDataObject overlay = overlayArray[j];
 
@@ -395,18 +395,18 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             if (overlays == null)
                 return;
 
-            int aLength = overlays.Length;
+            int overlayCount = overlays.Length;
 
-            if (aLength > MAX_OVERLAYS)
+            if (overlayCount > MAX_OVERLAYS)
             {
-                JLog.Info = "Converted more than 16 overlays. Number of overlays = " + aLength;
+                JLog.Info = "Converted more than 16 overlays. Number of overlays = " + overlayCount;
             }
 
-            for (int j = 0; j < aLength; j++)
+            for (int j = 0; j < overlayCount; j++)
             {
-                IDataObject aDataObject = overlays[j];
+                IDataObject overlay = overlays[j];
 
-                ZENNETOCodec overlayCodec = new ZENNETOCodec(aDataObject);
+                ZENNETOCodec overlayCodec = new ZENNETOCodec(overlay);
                 overlayCodec.Ok = true;
                 int overlayNumberInGSPS = overlayCodec.OverlayID;
                 if (overlayCodec.Ok)
@@ -433,8 +433,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     // import overlay from current dicomObject present in presentation state dicomObject.
                     // create Image reference Sequence using number of frames in current overlay.
                     // no refernce present in original overlay as overlay created history is not preserved in the presentation state.
-                    PresentationCodec pc = new PresentationCodec(zennetoObject);
-                    ImageReference[] refs = pc.GetAllImageReferences();
+                    PresentationCodec presentationCodec = new PresentationCodec(zennetoObject);
+                    ImageReference[] refs = presentationCodec.GetAllImageReferences();
                     if (Utils.IsNullOrEmpty(refs) == false)
                     {
                         string studySopUID = zennetoCodec.SOPInstanceUID;
@@ -477,7 +477,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         SetOverlayFields(overlayCodec, frames.Length, (ushort)frames[0]);
                     }
                 }
-                DAIUpdateUtil.RemoveDataAttribute(aDataObject, EXTENDED_IMAGE_REFERENCE);
+                DAIUpdateUtil.RemoveDataAttribute(overlay, EXTENDED_IMAGE_REFERENCE);
             }
         }
 
@@ -566,8 +566,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             List<IDataObject> resultOverlays = new List<IDataObject>();
             for (int j = 0; j < length; j++)
             {
-                IDataObject aDataObject = overlays[j];
-                ZENNETOCodec overlayCodec = new ZENNETOCodec(aDataObject);
+                IDataObject overlay = overlays[j];
+                ZENNETOCodec overlayCodec = new ZENNETOCodec(overlay);
                 overlayCodec.Ok = true;
                 int numberofFrames = overlayCodec.GetInt32(OVERLAY_FRAMES);
                 if(overlayCodec.Ok && numberofFrames > 1)
@@ -590,20 +590,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     if (imageReference.References(overlayRefernce))
                     {
                         // we do a deep copy so that we don't mess around with the original presentation state.
-                        aDataObject = DICOMCodecUtils.DeepCopyDataObject(aDataObject, ZENNETOCodec.DEFAULT_BROKER_CONTEXT);
+                        overlay = DICOMCodecUtils.DeepCopyDataObject(overlay, ZENNETOCodec.DEFAULT_BROKER_CONTEXT);
                         //update codec
-                        overlayCodec = new ZENNETOCodec(aDataObject);
+                        overlayCodec = new ZENNETOCodec(overlay);
                         overlayCodec.RemoveTag(SOP_INSTANCE_NUMBER_IN_SERIES);
                         ImageReferences imageRefs = new ImageReferences();
                         imageRefs.Add(overlayRefernce);
                         overlayCodec.ImageReferences = imageRefs;
 
-                        resultOverlays.Add(aDataObject);
+                        resultOverlays.Add(overlay);
                     }
                 }
                 else
                 {
-                    resultOverlays.Add(aDataObject);
+                    resultOverlays.Add(overlay);
                 }
             }
             if(resultOverlays.Count == 0)
@@ -621,9 +621,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 defaultbroker = Broker.GetBroker(ZENNETOCodec.DEFAULT_BROKER_CONTEXT);
             }
             // deep copy, create new data object
-            IDataObject tmpDataObject = DataItemsFactoryUtil.CreateIDataObject(defaultbroker);
-            tmpDataObject.InitFrom(originalDataObject);
-            return tmpDataObject;
+            IDataObject copy = DataItemsFactoryUtil.CreateIDataObject(defaultbroker);
+            copy.InitFrom(originalDataObject);
+            return copy;
         }
 
         /**
@@ -723,14 +723,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                                                                 new PointF(r2[0] - 1, r2[1] - 1),
                                                                 new PointF(angle[0] - 1, angle[1] - 1), ellipseSamples);
 
-                        int pl = pts.Length;
-                        int[] pc = new int[pl * 2];
-                        for (int pi = 0, dpi = 0; pi < pl; pi++)
+                        int pointCount = pts.Length;
+                        int[] polygonCoords = new int[pointCount * 2];
+                        for (int pointIndex = 0, coordIndex = 0; pointIndex < pointCount; pointIndex++)
                         {
-                            pc[dpi++] = (int) pts[pi].X + 1;
-                            pc[dpi++] = (int) pts[pi].Y + 1;
+                            polygonCoords[coordIndex++] = (int) pts[pointIndex].X + 1;
+                            polygonCoords[coordIndex++] = (int) pts[pointIndex].Y + 1;
                         }
-                        codec.SetInt32StringArray(DICOM_SHUTTER_POLYGONAL_COORD, pc);
+                        codec.SetInt32StringArray(DICOM_SHUTTER_POLYGONAL_COORD, polygonCoords);
                     }
                     catch (Exception e)
                     {
@@ -1054,23 +1054,23 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		private void ConvertDICOM2ZENNETOGraphics(IDataObject anObject)
 		{
             IDataAttributeValue graphicAnnotations = DataObjectToolkit.GetAttributeValue(anObject, GRAPHIC_ANNOTATION);
-			int groupAnnotationIdCounter = 0;
+			int annotationCount = 0;
 			if (graphicAnnotations != null)
 			{
-                groupAnnotationIdCounter = graphicAnnotations.NrOfElements;
+                annotationCount = graphicAnnotations.NrOfElements;
             }
 
             IDictionary<short, IList<IDataObject>> childIdToArrowheadAnnotations = new Dictionary<short, IList<IDataObject>>();
 
-            for (int graphicAnnotIndex = 0; graphicAnnotIndex < groupAnnotationIdCounter; graphicAnnotIndex++)
+            for (int graphicAnnotIndex = 0; graphicAnnotIndex < annotationCount; graphicAnnotIndex++)
             {
                 IDataObject tmpAnnotation = ((IDataObjectArray) graphicAnnotations).get_Element(graphicAnnotIndex);
                 CheckForArrowhead(tmpAnnotation, childIdToArrowheadAnnotations);
             }
 
-            for (short annotaionIdCounter = 0; annotaionIdCounter < groupAnnotationIdCounter; annotaionIdCounter++)
+            for (short annotationIndex = 0; annotationIndex < annotationCount; annotationIndex++)
             {
-                IDataObject tmpAnnotation = ((IDataObjectArray) graphicAnnotations).get_Element( annotaionIdCounter );
+                IDataObject tmpAnnotation = ((IDataObjectArray) graphicAnnotations).get_Element( annotationIndex );
                 ConvertGraphicObjectSequenceToZENNETO(tmpAnnotation, childIdToArrowheadAnnotations, anObject);
             }
 		}
@@ -1091,8 +1091,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             {
                 for (int nr = graphicObjects.NrOfElements, i = 0; i < nr; i++)
                 {
-                    IDataObject tmpAnnotation = ((IDataObjectArray) graphicObjects).get_Element(i);
-                    ConvertGraphicObjectToZENNETO(tmpAnnotation, annotationCombos, dicomObj);
+                    IDataObject graphicObject = ((IDataObjectArray) graphicObjects).get_Element(i);
+                    ConvertGraphicObjectToZENNETO(graphicObject, annotationCombos, dicomObj);
                 }
             }
         }
@@ -1301,8 +1301,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 {
                     for (int nr = graphicObjects.NrOfElements, i = 0; i < nr; i++)
                     {
-                        IDataObject tmpAnnotation = ((IDataObjectArray) graphicObjects).get_Element(i);
-                        IDataAttributeValue arrowhead = tmpAnnotation.GetAttributeValue(ZENNETO_GRAPHICS_POLYLINE_ARROWHEAD);
+                        IDataObject graphicObject = ((IDataObjectArray) graphicObjects).get_Element(i);
+                        IDataAttributeValue arrowhead = graphicObject.GetAttributeValue(ZENNETO_GRAPHICS_POLYLINE_ARROWHEAD);
                         if (arrowhead != null)
                         {
                             string value = ((IString) arrowhead).Value;
@@ -1337,8 +1337,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             gfxCodec.Ok = true;
             GfxObject gfxObject = gfxCodec.GfxObject;
             float[] origCoords = gfxObject.Coordinates;
-            float[] originalCoords = origCoords;
-            float[] startCoords = ComputeArrowheadCoords(originalCoords);
+            float[] startCoords = ComputeArrowheadCoords(origCoords);
 
             float[] endThreeCoords = new float[4];
             endThreeCoords[0] = origCoords[origCoords.Length - 2];
@@ -1356,8 +1355,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 if (arrowheadGfxObject != null)
                 {
                     IList<IDataObject> createdAnnotations = null;
-                    int gfxObjects = arrowheadGfxObject.Capacity;
-                    for (int j = 0; j < gfxObjects; j++)
+                    int gfxObjectCount = arrowheadGfxObject.Capacity;
+                    for (int j = 0; j < gfxObjectCount; j++)
                     {
                         IDataObject grapicObject = arrowheadGfxObject.get_Element(j);
 
@@ -1403,7 +1402,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     if (createdAnnotations != null)
                     {
                         List<IDataObject> unConvertedArrowheads = new List<IDataObject>();
-                        for (int j = 0; j < gfxObjects; j++)
+                        for (int j = 0; j < gfxObjectCount; j++)
                         {
                             IDataObject grapicObject = arrowheadGfxObject.get_Element(j);
 
@@ -1488,9 +1487,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             double baseAngle = Math.Atan2((y - y1),(x - x1));
 
             double arrowheadSize = (Math.Pow(Math.Pow(y - y1, 2) + Math.Pow(x - x1, 2), 0.5)) * 0.05;
-            double aplha = baseAngle - (Math.PI/6); // 30 degree arrowhead
+            double alpha = baseAngle - (Math.PI/6); // 30 degree arrowhead
             double beta = baseAngle + (Math.PI/6); // 30 degree arrowhead
-            float[] arrowheadtopLeftCoords = new[] { x - (float)(arrowheadSize * Math.Cos(aplha)), y - (float)(arrowheadSize * Math.Sin(aplha)) };
+            float[] arrowheadtopLeftCoords = new[] { x - (float)(arrowheadSize * Math.Cos(alpha)), y - (float)(arrowheadSize * Math.Sin(alpha)) };
             float[] arrowheadtopRightCoords = new[] { x - (float)(arrowheadSize * Math.Cos(beta)), y - (float)(arrowheadSize * Math.Sin(beta)) };
             return new[]
                       {
