@@ -199,13 +199,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					framesParentROID = ((IPersistentDataObject) image).ROID;
 				}
 				if (image.IsKindOfType("Frame")) {
-					IHierarchicalDataObject frame = image.Parent;
-					if (frame == null) {
+					IHierarchicalDataObject frameParent = image.Parent;
+					if (frameParent == null) {
 						throw new FailException("frame parent == null");
 					}
-					leavesSOPClassUID = DAIUtil.GetStringValue(frame, DicomConstant.SOPCLASSUID);
-					framesParentROID = ((IPersistentDataObject) frame).ROID;
-					imageParent = frame.Parent;
+					leavesSOPClassUID = DAIUtil.GetStringValue(frameParent, DicomConstant.SOPCLASSUID);
+					framesParentROID = ((IPersistentDataObject) frameParent).ROID;
+					imageParent = frameParent.Parent;
 					isFrameLevelSelection = true;
 				} else {
 					leavesSOPClassUID = DAIUtil.GetStringValue(image, DicomConstant.SOPCLASSUID);
@@ -294,7 +294,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 						uidManager.AssignInstanceUID(image);
 						return image;
 					} else if (mode == TransferSettings.NO_CONVERTION_MODE) {
-						String modalityLutSequenceString = null;
+						String mfImageSOPInstanceUID = null;
 						if (mode == TransferSettings.NO_CONVERTION_MODE) {
 							IDataObject mfImage = null;
 							if (MultiFrameUtils.IsMultiFrameImage(image)) {
@@ -303,7 +303,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 								mfImage = FrameUtilities.FindImage(image);
 							}
 							if (mfImage != null) {
-								modalityLutSequenceString = DAIUtil.GetStringValue(mfImage, DicomConstant.SOPINSTANCEUID);
+								mfImageSOPInstanceUID = DAIUtil.GetStringValue(mfImage, DicomConstant.SOPINSTANCEUID);
 							}
 						}
 						string uniqueID = DAIUtil.GetStringValue(image, PrivateDicomConstant.RECON_UNIQUE_PROCESS_ID);
@@ -314,8 +314,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 							multiFormatConverter = new MultiFormatConverter(inParamsData);
 						}
 						image = multiFormatConverter.ToProcessedImage(image, remainingPS[0]);
-						if (modalityLutSequenceString != null) {
-							((IDataObjectWriteAccess)image).SetString(0x40071003u, 15, 0x15, new string[]{modalityLutSequenceString});
+						if (mfImageSOPInstanceUID != null) {
+							((IDataObjectWriteAccess)image).SetString(0x40071003u, 15, 0x15, new string[]{mfImageSOPInstanceUID});
 						}
 						uidManager.AssignInstanceUID(image);
 						return image;
@@ -494,7 +494,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					return null;
 				}
 
-				string referencedSopInstanceUID = null;
+				string psSeriesUID = null;
 				if (splitPresentationStates == null || splitPresentationStates.Count == 0) {
 					IDataObject psForSplitting = null;
 					if (preProcessPSList == null){
@@ -507,7 +507,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					if (psForSplitting is IHierarchicalDataObject) {
 						IDataObject psSeriesObject = ((IHierarchicalDataObject) psForSplitting).Parent;
 						if (psSeriesObject != null){
-							referencedSopInstanceUID = DAIUtil.GetStringValue(psSeriesObject, DicomConstant.SERIESINSTANCEUID);
+							psSeriesUID = DAIUtil.GetStringValue(psSeriesObject, DicomConstant.SERIESINSTANCEUID);
 						}
 					}
 					String psSOPInstanceUID = DAIUtil.GetStringValue(psForSplitting, DicomConstant.SOPINSTANCEUID);
@@ -551,7 +551,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				uidManager.AssignInstanceUID(splitPresentationState);
 				currentPSParentROID = splitPSParentROID;
 				Log.LogDebug(LogEvent.zennetoProcessor, "PS being returned: " + DAIUtil.GetStringValue(splitPresentationState, DicomConstant.SOPINSTANCEUID));
-				mppsProcessor.FindAndApplyMPPSAttributesToComposite(splitPresentationState, referencedSopInstanceUID);
+				mppsProcessor.FindAndApplyMPPSAttributesToComposite(splitPresentationState, psSeriesUID);
 				return splitPresentationState;
 			}			
 		}
@@ -906,8 +906,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 						try {
 							uidManager.AssignInstanceUIDAlways(presentationState, null);
 						} catch (System.IO.IOException e) {
-							string temp = "Error changing instance UID " + e.ToString();
-							Log.LogNonRecoverableError(LogEvent.zennetoProcessor, temp, e);
+							string message = "Error changing instance UID " + e.ToString();
+							Log.LogNonRecoverableError(LogEvent.zennetoProcessor, message, e);
 							throw;
 						}
 					}
@@ -928,8 +928,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				try {
 					uidManager.AssignInstanceUIDAlways(multiframeParent, null);
 				} catch (System.IO.IOException e) {
-					string temp = "error changing instance uid " + e.ToString();
-					Log.LogNonRecoverableError(LogEvent.zennetoProcessor, temp, e);
+					string message = "error changing instance uid " + e.ToString();
+					Log.LogNonRecoverableError(LogEvent.zennetoProcessor, message, e);
 					throw;
 				}
 				newInstanceUID = GetInstanceUID(multiframeParent);
