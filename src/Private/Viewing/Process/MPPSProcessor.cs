@@ -126,10 +126,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
                 if (mppsDataObject != null)
                 {
-                    IHierarchicalDataObject parentOfMpps = mppsDataObject as IHierarchicalDataObject;
-                    if (parentOfMpps != null && parentOfMpps.Parent != null)
+                    IHierarchicalDataObject hierarchicalMpps = mppsDataObject as IHierarchicalDataObject;
+                    if (hierarchicalMpps != null && hierarchicalMpps.Parent != null)
                     {
-                        IDataObject ppsSeries = parentOfMpps.Parent;
+                        IDataObject ppsSeries = hierarchicalMpps.Parent;
                         string ppsSeriesROID = ((IPersistentDataObject)ppsSeries).ROID;
                         if (!mppsParentPPSSeriesROIDs.Contains(ppsSeriesROID))
                             mppsParentPPSSeriesROIDs.Add(ppsSeriesROID);
@@ -327,8 +327,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
         private string GetSeriesInstanceUIDForObject(IDataObject leafObject)
         {
-            IDataObject leafObjectForSopInstanceUidTag = DAIUtil.FindTagInHierarchy(leafObject, ElementIndex.SeriesInstanceUID);
-            string seriesInstanceUID = DAIUtil.GetStringValue(leafObjectForSopInstanceUidTag, ElementIndex.SeriesInstanceUID);
+            IDataObject leafObjectForSeriesInstanceUidTag = DAIUtil.FindTagInHierarchy(leafObject, ElementIndex.SeriesInstanceUID);
+            string seriesInstanceUID = DAIUtil.GetStringValue(leafObjectForSeriesInstanceUidTag, ElementIndex.SeriesInstanceUID);
             return seriesInstanceUID;
         }
 
@@ -354,15 +354,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     parentExam = parentExam.Parent;
                 }
 
-                IList incomingObjects1Element = null;
+                IList mppsObjectsOfExam = null;
                 string examROID = ((IPersistentDataObject)parentExam).ROID;
 
                 if (!string.IsNullOrEmpty(examROID))
                 {
-                    if (!examRoidToMPPSList.TryGetValue(examROID, out incomingObjects1Element))
+                    if (!examRoidToMPPSList.TryGetValue(examROID, out mppsObjectsOfExam))
                     {
-                        IList incomingObjects1 = new ArrayList();
-                        incomingObjects1.Add(parentExam);
+                        IList examDomain = new ArrayList();
+                        examDomain.Add(parentExam);
 
                         IDataQuery queryForMPPSsInPresentExam;
                         if (repConnection is IDataQueryItemsFactory)
@@ -374,12 +374,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                             queryForMPPSsInPresentExam = (IDataQuery)Broker.CreateInstance("IDataQuery", "DEFAULT");
                         }
                         IDataQueryExpressionFactory dataQueryExpressionFactoryFlatDB = (repConnection as IGetDataQueryExpressionFactory).DataQueryExpressionFactory;
-                        IDataQueryExpression incomingObjects1Expression = dataQueryExpressionFactoryFlatDB.AlwaysTrue();
+                        IDataQueryExpression alwaysTrueExpression = dataQueryExpressionFactoryFlatDB.AlwaysTrue();
                         queryForMPPSsInPresentExam.ObjectType = "MPPS";
-                        queryForMPPSsInPresentExam.Expression = incomingObjects1Expression;
+                        queryForMPPSsInPresentExam.Expression = alwaysTrueExpression;
 
-                        incomingObjects1Element = ((IDataQueryEvaluate)repConnection).EvaluateRestrictedDomain(queryForMPPSsInPresentExam, incomingObjects1);
-                        examRoidToMPPSList.Add(examROID, incomingObjects1Element);
+                        mppsObjectsOfExam = ((IDataQueryEvaluate)repConnection).EvaluateRestrictedDomain(queryForMPPSsInPresentExam, examDomain);
+                        examRoidToMPPSList.Add(examROID, mppsObjectsOfExam);
                     }
                 }
                 else
@@ -387,10 +387,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     Log.LogWarning(LogEvent.mppsProcessor, "Parent examination of MPPS does not have ROID.");
                 }
 
-                int nrOfMpps = (incomingObjects1Element != null) ? incomingObjects1Element.Count : 0;
+                int nrOfMpps = (mppsObjectsOfExam != null) ? mppsObjectsOfExam.Count : 0;
                 for (int i = 0; i < nrOfMpps; i++)
                 {
-                    IDataObject mppsObjInDB = (IDataObject)incomingObjects1Element[i];
+                    IDataObject mppsObjInDB = (IDataObject)mppsObjectsOfExam[i];
                     IList<string> referencedSeriesUIDs = null;
                     IList<string> referencedSOPInstanceUIDs = null;
                     GetReferencedSeriesAndSOPInstanceUIDForMPPS(mppsObjInDB, out referencedSeriesUIDs, out referencedSOPInstanceUIDs);
