@@ -478,13 +478,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                             studyToExamROIDMap[studyROIDList[sIdx]];
                         for (int eIdx = 0; eIdx < examROIDList.Count; eIdx++)
                         {
-                            IList<string> seriesROIDList2 =
+                            IList<string> examSeriesROIDList =
                                     examToSeriesROIDMap[examROIDList[eIdx]];
-                            for (int seriesIdx = 0; seriesIdx < seriesROIDList2.Count; seriesIdx++)
+                            for (int seriesIdx = 0; seriesIdx < examSeriesROIDList.Count; seriesIdx++)
                             {
                                 IList<ProcessingTask> relatedTasks = null;
                                 if (tasksPerSeriesROID.TryGetValue(
-                                    seriesROIDList2[seriesIdx], out relatedTasks) && relatedTasks != null)
+                                    examSeriesROIDList[seriesIdx], out relatedTasks) && relatedTasks != null)
                                 {
                                     for (int i = 0; i < relatedTasks.Count; i++)
                                     {
@@ -773,8 +773,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                         while (imageEnumerator.MoveNext())
                         {
                             IDataObject imageObject = (IDataObject)imageEnumerator.Current;
-                            string parentROID = DAIUtil.GetStringValue(imageObject, SOP_INSTANCE_UID_TAG);
-                            if (psImageReferences.Contains(parentROID))
+                            string sopInstanceUID = DAIUtil.GetStringValue(imageObject, SOP_INSTANCE_UID_TAG);
+                            if (psImageReferences.Contains(sopInstanceUID))
                             {
                                 underTaskLeaves++;
                                 CountNumberOfFramesOrSFImages(imageObject, 1);
@@ -915,12 +915,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 IList imageList = (IList)leavesIterator.Current;
                 IDataObject image = (IDataObject)imageList[0];
 
-                IHierarchicalDataObject pObject = ((IHierarchicalDataObject)image).Parent;
+                IHierarchicalDataObject seriesObject = ((IHierarchicalDataObject)image).Parent;
                 if (image.IsKindOfType(FRAME_TYPE))
                 {
-                    pObject = pObject.Parent;
+                    seriesObject = seriesObject.Parent;
                 }
-                PopulateHierarchy((IPersistentDataObject)pObject);
+                PopulateHierarchy((IPersistentDataObject)seriesObject);
 
                 
                 if (image.IsKindOfType(PRESENTATION_STATE_TYPE))
@@ -1165,10 +1165,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         {
             if (!transferSettings.SupportsPresentationStates)
             {
-                string parentROID = DAIUtil.GetStringValue(pulledObject, SOP_INSTANCE_UID_TAG);
-                if (parentROID != null)
+                string sopInstanceUID = DAIUtil.GetStringValue(pulledObject, SOP_INSTANCE_UID_TAG);
+                if (sopInstanceUID != null)
                 {
-                    processedImagesToPSMap[parentROID] = processingTask.PresentationState;
+                    processedImagesToPSMap[sopInstanceUID] = processingTask.PresentationState;
                 }
             }
         }
