@@ -108,9 +108,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             Size viewerSize = GetViewerSize(picture);
             if (ps != null && picture.IsKindOfType("Frame"))  // use the ps only its related with the current frame.
             {
-                IDataObject study = (picture as IHierarchicalDataObject).Parent.Parent;
-                string studyUid = DAIUtil.GetStringValue(study, 0x0020000Eu);
-                if (!PresentationStateUtilities.ImageIsReferencedByPresentationState(ps, studyUid, picture))
+                IDataObject series = (picture as IHierarchicalDataObject).Parent.Parent;
+                string seriesUid = DAIUtil.GetStringValue(series, DataSetTags.SERIES_INSTANCE_UID);
+                if (!PresentationStateUtilities.ImageIsReferencedByPresentationState(ps, seriesUid, picture))
                 {
                     ps = null;
                     cachedPS = null;
@@ -138,7 +138,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                 image = (picture as IHierarchicalDataObject).Parent;
             if (queryFactory != null && expressionFactory != null)
             {
-                IDataQueryExpression query = expressionFactory.Equals(0x00080018u, image.GetAttributeValue(0x00080018u));
+                IDataQueryExpression query = expressionFactory.Equals(DataSetTags.SOP_INSTANCE_UID, image.GetAttributeValue(DataSetTags.SOP_INSTANCE_UID));
                 if (picture.IsKindOfType("Frame"))
                 {
                     IDataQueryExpression expr = expressionFactory.Equals(0x2001107Cu, picture.GetAttributeValue(0x2001107Cu));
@@ -279,8 +279,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         {
             IImageModel imageModel = new Zentevik.EvvaVex.Private.Viewing.Display.Model.ImageModel(pixmap, ImageType.TrueColor);
             ScImageModel scModel = DataObjectModelFactory.CreateInstance<ScImageModel>(factory);
-            ImageModelEncoder dorlelioEncoder = new ImageModelEncoder(scModel.DataObject, imageModel);
-            dorlelioEncoder.ToDICOM(false);
+            ImageModelEncoder encoder = new ImageModelEncoder(scModel.DataObject, imageModel);
+            encoder.ToDICOM(false);
             pixmap.Dispose();
             SecondaryCaptureConverter converter = new SecondaryCaptureConverter(scModel.DataObject);
             converter.ToDICOM99SecCaptureImage();
@@ -293,7 +293,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             scModel.SopInstanceUid = DicomUIDGenerator.DicomUID;
             scModel.ScImageType = new ScImageType(ImageTypeValue1.DERIVED, ImageTypeValue2.SECONDARY);
 
-            DAIUpdateUtil.RemoveDataAttribute(scModel.DataObject, 0x00280030u);
+            DAIUpdateUtil.RemoveDataAttribute(scModel.DataObject, DataSetTags.PIXEL_SPACING);
 
             return scModel.DataObject;
         }
