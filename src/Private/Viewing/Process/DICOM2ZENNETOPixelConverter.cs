@@ -291,7 +291,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         /// <returns>list with DataObjects of the overlays</returns>
         private static IList GetInterleavedOverlays(IDataObject imageDataObject)
         {
-            IList aList = null;
+            IList interleavedOverlays = null;
             IDataObject[] overlayArray = DAIUtil.GetDataObjectArrayValue(imageDataObject, OverlaySequenceTag);
             if (overlayArray != null)
             {
@@ -308,15 +308,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                     // stored in plain overlay bit representation
                     if (!hasOverlayData || aOverlayBitsAllocated != 1)
                     {
-                        if (aList == null)
+                        if (interleavedOverlays == null)
                         {
-                            aList = new ArrayList();
+                            interleavedOverlays = new ArrayList();
                         }
-                        aList.Add(overlayDataObject);
+                        interleavedOverlays.Add(overlayDataObject);
                     }
                 }
             }
-            return aList;
+            return interleavedOverlays;
         }
         #endregion
     }
