@@ -227,12 +227,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Window
 
 		private bool IsChildOf(IDataObject child, IDataObject parent)
 		{
-			IDataObject parentDO = ((IHierarchicalDataObject) child).Parent;
-			uint attrSopUID = 0x00080018u;
-			IString parentUID = (IString) DAIUtil.GetAttributeValue(parentDO, attrSopUID);
-			IString childUID = (IString) DAIUtil.GetAttributeValue(parent, attrSopUID);
-			string str = parentUID.Value;
-			return (str != null && str.Equals(childUID.Value)); 
+			IDataObject childsParent = ((IHierarchicalDataObject) child).Parent;
+			IString childsParentUID = (IString) DAIUtil.GetAttributeValue(childsParent, DataSetTags.SOP_INSTANCE_UID);
+			IString parentUID = (IString) DAIUtil.GetAttributeValue(parent, DataSetTags.SOP_INSTANCE_UID);
+			string childsParentUIDValue = childsParentUID.Value;
+			return (childsParentUIDValue != null && childsParentUIDValue.Equals(parentUID.Value)); 
 		}
 
 		private void CreateOverlayData(IDataObject imageIn)
