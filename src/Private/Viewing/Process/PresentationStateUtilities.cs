@@ -65,7 +65,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		/// What a new presentation state takes over from its template: SOP class, creation date and time,
 		/// instance number and content label.
 		/// </summary>
-		private static readonly uint[] IdentificationTags = { 0x00080016u, InstanceCreationDateTag, InstanceCreationTimeTag, 0x00200013u, 0x00700080u };
+		private static readonly uint[] IdentificationTags = { DataSetTags.SOP_CLASS_UID, InstanceCreationDateTag, InstanceCreationTimeTag, 0x00200013u, 0x00700080u };
 
 		/// <summary>
 		/// The aspects of which a presentation state holds one for all its images: spatial transformation,
