@@ -124,8 +124,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 								// for all the objects referencing the image-frame pair
 								foreach (int index in tagEnumerator.Current.Value)
 								{
-									int split = frameRef.psIndex;
-									enclosingInstance.splitPS[split].AddImageReference(sopClassUID, sopInstanceUID, seriesInstanceUID, frame, tag, index);
+									enclosingInstance.splitPS[frameRef.psIndex].AddImageReference(sopClassUID, sopInstanceUID, seriesInstanceUID, frame, tag, index);
 								}
 							}
 						}
@@ -257,24 +256,24 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				}
 				else
 				{
-					foreach (TagObject tObj1 in tagObjs)
+					foreach (TagObject existingTObj in tagObjs)
 					{
-						if (tObj1.objIndex == index)
+						if (existingTObj.objIndex == index)
 						{
 							if (!hasFrames)
 							{
 								if (isIncrement)
 								{
-									++tObj1.refCount;
+									++existingTObj.refCount;
 								}
 								else
 								{
-									--tObj1.refCount;
+									--existingTObj.refCount;
 								}
 							}
 							else
 							{
-								UpdateFrameCount(tObj1, sopInstance, isIncrement);
+								UpdateFrameCount(existingTObj, sopInstance, isIncrement);
 							}
 							return;
 						}
@@ -432,11 +431,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 								IEnumerator<KeyValuePair<string,int[]>> enumerator = tObj.imageToFrameHash.GetEnumerator();
 								while (enumerator.MoveNext())
 								{
-									string su = enumerator.Current.Key;
+									string sopInstanceUID = enumerator.Current.Key;
 									int[] frames = enumerator.Current.Value;
 									ImageReferenceSplitter refInfo = null;
-									enclosingInstance.sopInstanceToImageReferenceHash.TryGetValue(su, out refInfo);
-									IDataObject imgRefDataObj = PresentationStateUtilities.CreateImageReference(refInfo.sopClassUID, su, frames, null, dataObjectFactory);
+									enclosingInstance.sopInstanceToImageReferenceHash.TryGetValue(sopInstanceUID, out refInfo);
+									IDataObject imgRefDataObj = PresentationStateUtilities.CreateImageReference(refInfo.sopClassUID, sopInstanceUID, frames, null, dataObjectFactory);
 									if (tObj.imageReferences == null)
 									{
 										int count = GetCountOfImageWithFrameReferences(tObj);
@@ -594,12 +593,12 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				{
 					if (inObjectArray.Length > 1)
 					{
-						foreach(IDataObject tmpObj in inObjectArray)
+						foreach(IDataObject imageReference in inObjectArray)
 						{
-							string sopInstanceUIDVal = DAIUtil.GetStringValue(tmpObj, PresentationStateSplitter.psRefSOPInstanceUID);
+							string sopInstanceUIDVal = DAIUtil.GetStringValue(imageReference, PresentationStateSplitter.psRefSOPInstanceUID);
 							if (!sopInstances.ContainsKey(sopInstanceUIDVal))
 							{
-								sopInstances.Add(sopInstanceUIDVal, tmpObj);	
+								sopInstances.Add(sopInstanceUIDVal, imageReference);	
 							}
 						}
 						ICollection<IDataObject> sopInstCollection = sopInstances.Values;
@@ -743,16 +742,16 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		/// </summary>
 		virtual public IList<IDataObject> SplitPresentationState()
 		{
-			int flag = MustSplit();
-			if (flag == noSplit)
+			int splitDecision = MustSplit();
+			if (splitDecision == noSplit)
 			{
 				IList<IDataObject> objList = new List<IDataObject>();
 				objList.Add(originalPresentationState);
 				return objList;
 			}
 			InitialiseAllImageReferences();
-			bool split = UpdatePSTagLocation(presentationStateSplitTags);
-			if (flag == dontKnow && !split)
+			bool imageSplitPossible = UpdatePSTagLocation(presentationStateSplitTags);
+			if (splitDecision == dontKnow && !imageSplitPossible)
 			{
 				IList<IDataObject> objList = new List<IDataObject>();
 				objList.Add(originalPresentationState);
@@ -827,7 +826,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 		private int SeriesImageReferenceCount 
 		{
 			get{
-			int imageReferenceCickCountInPS = 0;
+			int imageReferenceCountInPS = 0;
 			IDataObjectArray refSerSeqObjSeriesArr = (IDataObjectArray) DataObjectToolkit.GetAttributeValue(originalPresentationState, PresentationStateSplitter.psReferencedSeriesSequenceDOT);
 			if (refSerSeqObjSeriesArr == null || refSerSeqObjSeriesArr.NrOfElements == 0)
 			{
@@ -843,9 +842,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 					Log.LogNonRecoverableError(LogEvent.psSplit, message);
 					throw new FailException(message);
 				}
-				imageReferenceCickCountInPS += refImageSeqObj.NrOfElements;
+				imageReferenceCountInPS += refImageSeqObj.NrOfElements;
 			}
-			return imageReferenceCickCountInPS;
+			return imageReferenceCountInPS;
 			}
 		}
 
@@ -870,20 +869,20 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			// For all Series in the PState
 			for (int i = 0; i < length; i++)
 			{
-				IDataObject data = referencedSerSeqobjs.get_Element(i);
-				string seriesInstUID = DAIUtil.GetStringValue(data, PresentationStateSplitter.psSeriesInstanceUID);
-				IDataAttributeValue refImageSeqObj = DataObjectToolkit.GetAttributeValue(data, PresentationStateSplitter.psReferencedImageSequence); 
+				IDataObject seriesRefObj = referencedSerSeqobjs.get_Element(i);
+				string seriesInstUID = DAIUtil.GetStringValue(seriesRefObj, PresentationStateSplitter.psSeriesInstanceUID);
+				IDataAttributeValue refImageSeqObj = DataObjectToolkit.GetAttributeValue(seriesRefObj, PresentationStateSplitter.psReferencedImageSequence); 
 				int refImageSeqCount = refImageSeqObj.NrOfElements;
 				imageReferenceCount = refImageSeqCount;
 				IDataObjectArray referencedImageSeqObjs = (IDataObjectArray) refImageSeqObj;
 				// for all the Image and its references in the Series
 				for (int j = 0; j < refImageSeqCount; j++)
 				{
-					IDataObject data1 = referencedImageSeqObjs.get_Element(j);
-					string sopClassUID = DAIUtil.GetStringValue(data1, PresentationStateSplitter.psRefSOPClassUID);
-					String sopInstanceUID = DAIUtil.GetStringValue(data1, PresentationStateSplitter.psRefSOPInstanceUID);
+					IDataObject imageRefObj = referencedImageSeqObjs.get_Element(j);
+					string sopClassUID = DAIUtil.GetStringValue(imageRefObj, PresentationStateSplitter.psRefSOPClassUID);
+					String sopInstanceUID = DAIUtil.GetStringValue(imageRefObj, PresentationStateSplitter.psRefSOPInstanceUID);
 					ImageReferenceSplitter imageRef = new ImageReferenceSplitter(this, sopClassUID, sopInstanceUID, seriesInstUID, dataObjectFactory);
-					int[] frames = DAIUtil.GetInt32ArrayValue(data1, PresentationStateSplitter.psReferenceFrameNumber);
+					int[] frames = DAIUtil.GetInt32ArrayValue(imageRefObj, PresentationStateSplitter.psReferenceFrameNumber);
 					if (frames != null)
 					{
 						imageRef.InitializeFrameRefs(frames, i);
@@ -954,7 +953,6 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 						// When the Tag References Images
 						else
 						{
-							uint tmp = psTag;
 							int imageRefSeqCount = imageReferenceSeq.NrOfElements;
 							int position = imageRefSeqCount;
 							// For every Referenced Image 
@@ -982,7 +980,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 									else
 									{
 										// Update the Reference Image Global References
-										imageRefInfo.SetObjectIndex(tmp, i);
+										imageRefInfo.SetObjectIndex(psTag, i);
 									}
 								}
 
@@ -994,7 +992,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 									{
 										framesToFrameHash = new Dictionary<int, FrameReferenceSplitter>();
 									}
-									if (PresentationStateUtilities.IsPresentationStateSplittableTag(tmp) && tmp != psOverlayRecord && framesToFrameHash.Count != imageRefFrames.Length)
+									if (PresentationStateUtilities.IsPresentationStateSplittableTag(psTag) && psTag != psOverlayRecord && framesToFrameHash.Count != imageRefFrames.Length)
 									{
 										imageSplitPossible = true;
 									}
@@ -1016,13 +1014,13 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 
 											// Create and Update the FrameReferenceSplitter and Index
 											imageFrameInfo = new FrameReferenceSplitter(this, imageRefFrames[l]);
-											if (PresentationStateUtilities.IsPresentationStateSplittableTag(tmp) && tmp != psOverlayRecord)
+											if (PresentationStateUtilities.IsPresentationStateSplittableTag(psTag) && psTag != psOverlayRecord)
 											{
 												imageSplitPossible = true;
 											}
 											framesToFrameHash[imageRefFrames[l]] = imageFrameInfo;
 										}
-										imageFrameInfo.SetObjectIndex(tmp, i);
+										imageFrameInfo.SetObjectIndex(psTag, i);
 									}
 
 									// Update the Image's Series Frame Reference
@@ -1035,7 +1033,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 									imageRefInfo.frameToFrameRefHash = framesToFrameHash;
 								}							
 							}
-							splitPS[0].AddTagObject(tmp, i, position, imagesOfSeriesRef);
+							splitPS[0].AddTagObject(psTag, i, position, imagesOfSeriesRef);
 							imagesOfSeriesRef = null;
 						}
 					}
@@ -1101,14 +1099,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 											// that lies in its own pstate may need to be separated
 											// this breaks the continuity
 											psIndex = refInfo.psIndex;
-											int overlaySplitPSIndex = GetSplitPSIndex(psIndex);
-											refInfo.psIndex = overlaySplitPSIndex;
+											int splitPSIndex = GetSplitPSIndex(psIndex);
+											refInfo.psIndex = splitPSIndex;
 											// create a new pstate for this newly created index if there does not exist
-											if (!splitPS.ContainsKey(overlaySplitPSIndex))
+											if (!splitPS.ContainsKey(splitPSIndex))
 											{
-												splitPS[overlaySplitPSIndex] = new PState(this, dataObjectFactory);
+												splitPS[splitPSIndex] = new PState(this, dataObjectFactory);
 											}
-											refInfo.UpdateCount(splitPS[overlaySplitPSIndex], true);
+											refInfo.UpdateCount(splitPS[splitPSIndex], true);
 											refInfo.UpdateCount(splitPS[psIndex], false);
 										}
 									}
@@ -1194,14 +1192,14 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 				IDataObjectArray pStateArr = (IDataObjectArray) DataObjectToolkit.GetAttributeValue(originalPresentationState, tag);
 				if (pStateArr != null)
 				{
-					int gLen = pStateArr.NrOfElements;
-					for (int y = 0; y < gLen; ++y)
+					int aspectCount = pStateArr.NrOfElements;
+					for (int y = 0; y < aspectCount; ++y)
 					{
-						IDataObject g = pStateArr.get_Element(y);
-						IDataObject[] image = DAIUtil.GetDataObjectArrayValue(g, psReferencedImageSequence);
-						if (image != null)
+						IDataObject aspect = pStateArr.get_Element(y);
+						IDataObject[] imageReferences = DAIUtil.GetDataObjectArrayValue(aspect, psReferencedImageSequence);
+						if (imageReferences != null)
 						{
-							((IDataObjectAttributeModify) g).SetAttributeValue(psReferencedImageSequence, ObjectTypeID.DataObject, AttributeTypeID.AT_OB, null);
+							((IDataObjectAttributeModify) aspect).SetAttributeValue(psReferencedImageSequence, ObjectTypeID.DataObject, AttributeTypeID.AT_OB, null);
 						}
 					}
 				}
@@ -1218,8 +1216,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
 			for (int i = 0; i < latestPSIndex; ++i)
 			{
 				PState pState = null;
-				bool finalised = splitPS.TryGetValue(i, out pState);
-				if (finalised)
+				if (splitPS.TryGetValue(i, out pState))
 				{
 					pState.Finalise();
 				}
