@@ -117,7 +117,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         PresentationStateUtilities.CreateEmptyPresentationState(null,
           null, dataObjectFactory);
       var compositeWriteAccess = (IDataObjectWriteAccess) compositePS;
-      compositeWriteAccess.SetString(7340160u, AttributeRepresentation.String,
+      compositeWriteAccess.SetString(AttributeId.Private_ContentLabel, AttributeRepresentation.String,
         AttributeVr.CS, new[] {"NEW AT JOIN"});
       JoinMandatoryStringAttribute(compositePS, 536940663u,
         "L_PRESENTATION");
@@ -256,15 +256,15 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         // Looping to join the presentation state Objects and adding the tags
         // if any after building the presentation state tag
         var psAspectTag = presentationStateTags[nr];
-        IEnumerable<object> contexText = null;
+        IEnumerable<object> contexts = null;
         if (customAspectJoiner != null)
         {
-          contexText = customAspectJoiner.GetAspectStrategyContexts(psAspectTag);
+          contexts = customAspectJoiner.GetAspectStrategyContexts(psAspectTag);
         }
 
-        if (contexText != null)
+        if (contexts != null)
         {
-          foreach (var context in contexText)
+          foreach (var context in contexts)
           {
             var customStrategy = customAspectJoiner.GetStrategy(psAspectTag,
               context);
@@ -292,9 +292,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
           //In this Object, the AssureUniqueSequencialOverlayIDs function 
           //checks for unique IOD id. In case there are duplicate IOD id
           //in the tag, the duplicate ID are modified.
-          var tempObject =
+          var codec =
             new PresentationCodec(compositePS);
-          tempObject.AssureUniqueSequencialOverlayIDs();
+          codec.AssureUniqueSequencialOverlayIDs();
         }
         catch (IOException exceptionToRethrow)
         {
@@ -398,12 +398,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
       IDataObject presentationState)
     {
       var referencedSeries = new GenericSet<ImageFrameReference>();
-      var imageFrameIsFrameChecked = imageFrame;
       int frameNumber;
       IDataObject image;
       if (FrameUtilities.IsFrame(imageFrame))
       {
-        frameNumber = (int) DAIUtil.GetUInt32Value(imageFrameIsFrameChecked,
+        frameNumber = (int) DAIUtil.GetUInt32Value(imageFrame,
           536940668u);
         image = FrameUtilities.FindImage(imageFrame);
       }
@@ -546,10 +545,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
                               psAspectTag) == null;
             if (isRegular)
             {
-              var joinWithCustomStrategy = presentationState.GetAttribute(psAspectTag);
-              if (joinWithCustomStrategy != null)
+              var aspectAttribute = presentationState.GetAttribute(psAspectTag);
+              if (aspectAttribute != null)
               {
-                var nrAspects = joinWithCustomStrategy.NrOfElements;
+                var nrAspects = aspectAttribute.NrOfElements;
                 if (nrAspects != 0)
                 {
                   var aspects = ((IDataObjectReadAccess) presentationState).
@@ -600,10 +599,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
       for (var nr = 0; nr < presentationStateTags.Length; nr++)
       {
         var psAspectTags = presentationStateTags[nr];
-        var joinWithCustomStrategy = originalPS.GetAttribute(psAspectTags);
-        if (joinWithCustomStrategy != null)
+        var aspectAttribute = originalPS.GetAttribute(psAspectTags);
+        if (aspectAttribute != null)
         {
-          var nrAspects = joinWithCustomStrategy.NrOfElements;
+          var nrAspects = aspectAttribute.NrOfElements;
           if (nrAspects == 0)
           {
             GetAspect(nr, null);
@@ -636,8 +635,8 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
           false);
       if (referencesMap == null)
       {
-        var limi = originalReferences.Count;
-        for (var i = 0; i < limi; i++)
+        var referenceCount = originalReferences.Count;
+        for (var i = 0; i < referenceCount; i++)
         {
           aspect.AddImageReference(originalReferences[i]);
         }
@@ -916,7 +915,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
               excludeSet);
           if (references.Count < allImageReferences.Count)
           {
-            var memberiOf = (IDataObjectWriteAccess) asObject;
+            var writeAccess = (IDataObjectWriteAccess) asObject;
             var set = JoinImageFrameReferences(references);
             var enumerator = set.GetEnumerator();
             var dataObjectSet = new IDataObject[set.Count];
@@ -928,7 +927,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
               j++;
             }
 
-            memberiOf.SetDataObject(ReferencedImageSqInheritedDataObject,
+            writeAccess.SetDataObject(ReferencedImageSqInheritedDataObject,
               AttributeRepresentation.TaggedDataObject,
               AttributeVr.SQ, dataObjectSet);
           }
