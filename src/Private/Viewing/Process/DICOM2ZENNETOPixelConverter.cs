@@ -295,10 +295,10 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             IDataObject[] overlayArray = DAIUtil.GetDataObjectArrayValue(imageDataObject, OverlaySequenceTag);
             if (overlayArray != null)
             {
-                int items = overlayArray.Length;
+                int itemCount = overlayArray.Length;
 
                 // evaluate all (sequence) items
-                for (int itemIndex = 0; itemIndex < items; itemIndex++)
+                for (int itemIndex = 0; itemIndex < itemCount; itemIndex++)
                 {
                     IDataObject overlayDataObject = overlayArray[itemIndex];
                     int aOverlayBitsAllocated = DAIUtil.GetUInt16Value(overlayDataObject, OverlayTags.BitsAllocated);

@@ -227,11 +227,11 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
         /// <returns></returns>
         public virtual IDataObject GetAssociatedPresentationState(IDataObject dataObject)
         {
-            string roid = DAIUtil.GetStringValue(dataObject, SOP_INSTANCE_UID_TAG);
-            if (roid == null) return null;
-            if (processedImagesToPSMap.ContainsKey(roid))
+            string sopInstanceUID = DAIUtil.GetStringValue(dataObject, SOP_INSTANCE_UID_TAG);
+            if (sopInstanceUID == null) return null;
+            if (processedImagesToPSMap.ContainsKey(sopInstanceUID))
             {
-                return (processedImagesToPSMap[roid]);
+                return (processedImagesToPSMap[sopInstanceUID]);
             }
             return (null);
         }
@@ -648,9 +648,9 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process
             bool seriesIsSelectedBySelector = false;
             if (psToSeriesOrImageSelection != null)
             {
-                string psPersistentRoid = DAIUtil.GetStringValue(presentationState, SOP_INSTANCE_UID_TAG);
+                string psSopInstanceUID = DAIUtil.GetStringValue(presentationState, SOP_INSTANCE_UID_TAG);
                 IList<string> seriesOrImageSelectionList = null;
-                psToSeriesOrImageSelection.TryGetValue(psPersistentRoid, out seriesOrImageSelectionList);
+                psToSeriesOrImageSelection.TryGetValue(psSopInstanceUID, out seriesOrImageSelectionList);
                 if (seriesOrImageSelectionList != null)
                 {
                     if (seriesOrImageSelectionList.Contains(seriesUID))

@@ -191,7 +191,7 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Window
 			}
 			if(frames == null  && images != null) {
 				frames = new IDataObject[16];
-				int fin = 0;
+				int frameCount = 0;
 				for(int imageIndex = 0; imageIndex < nrOfImages; imageIndex++) {
 					if(images[imageIndex] is IHierarchicalDataObject) {
 						IList childrenList = ((IHierarchicalDataObject)images[imageIndex]).Children;
@@ -207,19 +207,19 @@ namespace Zentevik.EvvaVex.Private.Viewing.Process.Window
 							
 						int count = childrenList.Count;
 						for(int i = 0; i < count; i++) {
-							if(fin == frames.Length) {
-								IDataObject[] newFrameArray = new IDataObject[fin*2];
+							if(frameCount == frames.Length) {
+								IDataObject[] newFrameArray = new IDataObject[frameCount*2];
 								Array.Copy(frames, 0, newFrameArray, 0, frames.Length);
 								frames = newFrameArray;
 							}
-							frames[fin++] = (IDataObject)childrenList[i] ;
+							frames[frameCount++] = (IDataObject)childrenList[i] ;
 						}										
 					} else {
 						errorStr = " MFImage object should be an instance of Hierarchical DO";
 						Error(errorStr);
 					}
 				}
-				nrOfFrames = fin;
+				nrOfFrames = frameCount;
 			}	
 		}		
 		#endregion MF Interface Implementation
